@@ -32,7 +32,7 @@ namespace Rallefen.Core
 
         OpResult OpenPack();
         OpResult BuyModule(string moduleDefId, int x, int level);
-        OpResult PlaceItem(string moduleId, string itemDefId, int gx, int gy, int rot, string hostId);
+        OpResult PlaceItem(string moduleId, string itemDefId, int gx, int gy, int rot, string hostId = null);
         OpResult RemoveItem(string moduleId, string itemId);
         OpResult RotateItem(string itemId);
         OpResult ToggleDoor(int column, int level);
@@ -60,7 +60,7 @@ namespace Rallefen.Core
         OpResult MarkSeen(string catId);
         OpResult EquipTool(string catId, string toolKey);
         OpResult UnequipTool(string catId, Profession profession);
-        OpResult UseConsumable(string key, string catId);
+        OpResult UseConsumable(string key, string catId = null);
         OpResult SetHotbarSlot(int slot, string key);
         OpResult BuyPacks(int count);
         OpResult BuyItem(string key, int quantity);

@@ -77,7 +77,7 @@ public static class Bag
     /// </summary>
     public static int Count(GameState s, string key) => key != null && s.inventory.TryGetValue(key, out var n) ? n : 0;
 
-    public static void Add(GameState s, string key, int amount)
+    public static void Add(GameState s, string key, int amount = 1)
     {
         s.inventory.TryGetValue(key, out var n);
         s.inventory[key] = n + amount;

@@ -107,7 +107,7 @@ public static class DecorLogic
     }
 
     public static Check CanPlace(RulesData r, GameState s, ModuleInstance m, ItemDef def,
-        int gx, int gy, int rot, string hostId)
+        int gx, int gy, int rot, string hostId = null)
     {
         var g = Grid(r, m);
         Footprint(def, rot, out var fw, out var fd);

@@ -235,3 +235,16 @@ public static class HouseSim
         return false;
     }
 }
+
+/// <summary>
+/// Litter boxes: an item that serves the toilet need. A box whose def gives no use limit
+/// cleans itself and is never full.
+/// </summary>
+public static class Litter
+{
+    public static bool IsBox(RulesData r, ItemInstance i) =>
+        i != null && r.Item(i.def)?.need == NeedKind.Toilet;
+
+    public static bool IsFull(RulesData r, ItemInstance i) =>
+        IsBox(r, i) && r.Item(i.def).litterUses > 0 && i.litterUsed >= r.Item(i.def).litterUses;
+}

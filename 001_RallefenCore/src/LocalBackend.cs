@@ -333,6 +333,7 @@ namespace Rallefen.Core
             if (!Costs.CanAfford(s, price)) return OpResult.Fail(Costs.Missing(s, price));
 
             Costs.Pay(s, price);
+            if (price.free) s.freeModules[def.id]--;
             string entry = null;
             // The pair always covers floors low and low + 1. The returned module is the one on the
             // floor that was asked for. For example, level 3 with otherLevel 2 builds floors 2 and
@@ -385,7 +386,7 @@ namespace Rallefen.Core
         // ================================================================
         //  MUEBLES
         // ================================================================
-        public OpResult PlaceItem(string moduleId, string itemDefId, int gx, int gy, int rot, string hostId)
+        public OpResult PlaceItem(string moduleId, string itemDefId, int gx, int gy, int rot, string hostId = null)
         {
             RulesData r = Rules;
             GameState s = State;
@@ -1156,7 +1157,7 @@ namespace Rallefen.Core
         }
 
         /// <summary>Spends one unit of a consumable: a meal/drink buff on a cat, or a house-wide speed buff.</summary>
-        public OpResult UseConsumable(string key, string catId)
+        public OpResult UseConsumable(string key, string catId = null)
         {
             ConsumableDef def = Rules.Consumable(key);
             if (def == null) return OpResult.Fail("Eso no se consume");
@@ -1524,7 +1525,7 @@ namespace Rallefen.Core
             c.expedition = exp;
             Notify();
             AreaDef area = Expeditions.Area(Rules, lvl.area);
-            return OpResult.Ok($"{Collection.DisplayName(Rules, c)} salió de expedición a {area.name} (nivel {level}), vuelve en {lvl.hours:0.#} h");
+            return OpResult.Ok($"{Collection.DisplayName(Rules, c)} salió de expedición a {area.name} (nivel {level}), vuelve en {exp.endsAt - exp.startedAt:0.#} h");
         }
 
         int ReturnExpeditions(List<string> events)

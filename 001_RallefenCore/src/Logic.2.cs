@@ -432,6 +432,48 @@ namespace Rallefen.Core
 
         public int pantryMeals = 40;    // su despensa
         public int jarCookies = 400;    // cookies en sus potes
+
+        // Vecinos reales del servidor (online)
+        public bool neighbour;          // jugador real, no bot
+        public int account;             // id de su cuenta en el servidor
+        public int cats;
+        public string helpRequest;      // lo que pide ahora mismo (null = nada)
+    }
+
+    // Un vecino tal como lo lista el servidor.
+    public sealed class NeighbourInfo
+    {
+        public int id;
+        public string name;
+        public int rooms;
+        public int cats;
+        public int meals;
+        public int jar;
+        public long created;            // unix s
+        public long seen;               // unix s
+        public string helpRequest;
+    }
+
+    // Carta que sale hacia un vecino real: "visita", "regalo", "ayuda" o "sabotaje".
+    public sealed class Letter
+    {
+        public string kind;
+        public int cookies;
+        public string item;
+        public int qty;
+        public string attack;           // "dirt", "power" o "theft"
+        public int account;             // cuenta del destinatario
+        public string to;               // nombre del destinatario
+    }
+
+    // Tarea de reparación tras un sabotaje: 1 = arreglar el daño, 2 = alimentar a los escondidos.
+    public sealed class RepairStep
+    {
+        public int step;
+        public string kind;             // "dirt", "fusing", "fuse", "meals", "feed"
+        public string task;
+        public string count;            // null si no hay nada que contar
+        public string hint;
     }
 
     public sealed class SabotageGame
@@ -467,6 +509,8 @@ namespace Rallefen.Core
         public int unitPrice;      // en cookies
         public string seller;      // nombre del vendedor
         public double listedAt;    // hora de juego
+        public int serverId;       // 0 = local o sin enviar; >0 = id en el servidor
+        public bool pending;       // envío o retirada en curso
     }
 
 }

@@ -76,7 +76,7 @@ namespace Rallefen.Core
         }
 
         // Saca raciones: vacía primero los huecos con menos raciones, para no dejar migas sueltas.
-        public static void Remove(GameState s, string key, int qty)
+        public static void Remove(GameState s, string key, int qty = 1)
         {
             // Smallest piles are emptied first, so a single feeder frees up sooner. If qty is more
             // than the total stored, the rest is dropped without any signal.
@@ -387,6 +387,10 @@ namespace Rallefen.Core
             foreach (var kv in up.perCell) cost[kv.Key] = kv.Value * m.width * m.height;
             return cost;
         }
+
+        /// <summary>Horas de constructor de una mejora, con las mismas bandas que las obras nuevas.</summary>
+        public static double UpgradeHours(RulesData r, GameState s, RoomUpgrade up) =>
+            up.hours * PlotLogic.EarlyBuildFactor(r, s);
 
         public static Check CanUpgrade(RulesData r, GameState s, ModuleInstance m)
         {

@@ -3,6 +3,18 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace Rallefen.Core {
+    public sealed class MarketState {
+        public double nextRefreshAt;
+        public int sold;
+
+        // Factor de precio por ítem (deriva lentamente hacia 1).
+        public Dictionary<string, double> factors = new Dictionary<string, double>();
+
+        // Lo que hay puesto ahora mismo.
+        public List<Listing> offers = new List<Listing>();   // de los bots (para comprar)
+        public List<Listing> mine = new List<Listing>();     // tuyos (para que vendan)
+    }
+
     /// <summary>
     /// Mercado: anuncios bot y anuncios propios en la misma lista. El factor de cada objeto,
     /// acotado entre bandMin y bandMax, multiplica su valor base; las compras lo suben y los
@@ -327,7 +339,7 @@ namespace Rallefen.Core {
             return true;
         }
 
-        public static void Log(GameState s, string text, List<string> events) {
+        public static void Log(GameState s, string text, List<string> events = null) {
             s.socialLog.Insert(0, text);
             if (s.socialLog.Count > 20) {
                 s.socialLog.RemoveAt(s.socialLog.Count - 1);
@@ -421,7 +433,7 @@ namespace Rallefen.Core {
 
         /// <summary>Un vecino/bot te golpea: suciedad, apagón o robo, y algunos gatos se esconden.</summary>
         public static string AttackPlayer(RulesData r, GameState s, string kind, string by,
-            IRandom rng, List<string> events) {
+            IRandom rng, List<string> events = null) {
             if (s.attack != null) {
                 return null;
             }

@@ -26,13 +26,6 @@ namespace Rallefen.Core
         public static Check Fail(string reason) { return new Check { ok = false, reason = reason }; }
     }
 
-    /// <summary>cosmetic randomness behind a seam: system in the app, fixed in tests.</summary>
-    public interface IRandom
-    {
-        double NextDouble();
-        int Next(int maxExclusive);
-    }
-
     public sealed class SystemRandom : IRandom
     {
         private readonly Random random;
@@ -47,14 +40,5 @@ namespace Rallefen.Core
         /// a maxExclusive of 0 returns 0, and a negative value throws ArgumentOutOfRangeException.
         /// </summary>
         public int Next(int maxExclusive) { return random.Next(maxExclusive); }
-    }
-
-    /// <summary>a module-to-module edge and what kind it is.</summary>
-    public sealed class Link
-    {
-        public ModuleInstance to;
-        public LinkKind kind;
-        public int level;
-        public int side;
     }
 }

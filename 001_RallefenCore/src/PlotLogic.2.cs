@@ -6,6 +6,45 @@ namespace Rallefen.Core
     /// </summary>
     public static class PlotLogic
     {
+        /// <summary>
+        /// Horas de constructor para levantar un módulo nuevo: las del catálogo por la banda de
+        /// las primeras habitaciones, más lentas bajo tierra, más el desescombro de las ruinas.
+        /// </summary>
+        public static double BuildHours(RulesData r, GameState s, ModuleDef def, int earthCells, int ruinCells)
+        {
+            double hours = def.hours * EarlyBuildFactor(r, s);
+            if (earthCells > 0)
+            {
+                hours *= r.plot.basementTimeFactor;
+            }
+            return hours + ruinCells * r.plot.ruinClearMinutes / 60.0;
+        }
+
+        /// <summary>
+        /// Factor de las bandas earlyBuild: la primera cuyo número de habitaciones terminadas
+        /// (sin lobby ni conectores) aún no se alcanza; 1 cuando ya no queda ninguna.
+        /// </summary>
+        public static double EarlyBuildFactor(RulesData r, GameState s)
+        {
+            ModuleInstance lobby = Navigation.Lobby(s);
+            int rooms = 0;
+            foreach (ModuleInstance m in s.modules)
+            {
+                if (m != lobby && m.buildHoursLeft <= 0 && !Navigation.IsConnector(r, m))
+                {
+                    rooms++;
+                }
+            }
+            foreach (EarlyBuildBand band in r.plot.earlyBuild)
+            {
+                if (rooms < band.rooms)
+                {
+                    return band.factor;
+                }
+            }
+            return 1.0;
+        }
+
         public static bool InPlot(RulesData r, int x, int level)
         {
             // Width is exclusive and the level range is inclusive at both ends, so maxLevel itself

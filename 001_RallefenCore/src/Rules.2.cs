@@ -64,6 +64,7 @@ namespace Rallefen.Core
         public int botListings = 12;           // ofertas mostradas en el mercado
         public double refreshHours = 4;        // cada cuánto rotan
         public int maxPlayerListings = 5;
+        public int maxListingUnits = 10;       // unidades como mucho en un anuncio propio
         /// <summary>
         /// Listing 5 units lowers the factor by 0.10; each purchase raises it by 0.05.
         /// </summary>

@@ -80,7 +80,7 @@ namespace Rallefen.Game
                     }, i =>
                     {
                         var (cons, qty) = food[i];
-                        Toast(game.Backend.BuyConsumable(cons.id, qty, cons.shopCookies * qty).message, "feed");
+                        Toast(game.Backend.BuyItem(cons.id, qty).message, "feed");
                     });
                     break;
                 case 2: // decorar: categorías abajo, objetos en grande arriba
