@@ -8,7 +8,7 @@ namespace Rallefen.Game
     public sealed partial class Hud : MonoBehaviour
     {
         readonly List<Rect> uiRects = new();
-        readonly List<(string text, float bornAt, string sfx, float pitch)> toasts = new();
+        readonly List<(string text, float expire, string icon, float born)> toasts = new();
         readonly Dictionary<string, int> toastCounts = new();
         readonly List<Rect> toastRects = new();
         readonly List<Rect> labelRects = new();
@@ -201,6 +201,9 @@ namespace Rallefen.Game
         int foodSlideFrame = -1;
         public int MenuChangedFrame { get; private set; } = -1;
         MenuScreen creditsReturn = MenuScreen.Pause;
+        float introStart = -1f;
+        MenuScreen introNext = MenuScreen.Title;
+        MenuScreen optionsReturn = MenuScreen.Title;
 
         string birthDay = "", birthMonth = "", birthYear = "";
         readonly Dictionary<string, Hud.NeedTips> needTips = new();

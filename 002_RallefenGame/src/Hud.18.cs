@@ -24,15 +24,8 @@ namespace Rallefen.Game
         string renameOpenFor;             // which cat's rename field is open
         bool settingsOpen;                // a light popover — not a window
         float trackerHeight;              // the explorer tracker's measured height
-        static readonly string[] WallSwatches = {"#c2cfd9", "#dbc6ac", "#c7bab8"};
         KitArt kitArt; bool kitArtTried;
         Album3D album3D; bool albumTried;
-        /// <summary>The decoration kinds — kind, icon, label, and what a demonstration names them.</summary>
-        static readonly (string kind, string icon, string label, string describe)[] DecorKinds = {
-            ("window",   "plot",     "ventana",     null),
-            ("boarding", "plotdown", "tablones",    "la ventana"),
-            ("piece",    "sparkle",  "decoración",  null),
-        };
 
         public bool PointerOverUI { get; private set; }
         public bool Typing { get; private set; }
@@ -53,7 +46,6 @@ namespace Rallefen.Game
         float cookTurns, cookLastAngle;
         bool cookStirring;
         const float CookTurnsNeeded = 3f;
-        static readonly (string id, string icon, string label, string describe)[] DecorRooms;
         string decorRoom = "sala";
         Vector2 decorTrayScroll;
         string dragKey;
@@ -61,8 +53,6 @@ namespace Rallefen.Game
         bool dragging;
         string demoKey;
         Vector2 demoAt;
-        static readonly Dictionary<string, string> GuideNames;
-        static readonly GuideTopic[] GuideTopics;
         GuideTopic guideTopic;
         int guidePage;
         float guidePageAt;
@@ -77,7 +67,7 @@ namespace Rallefen.Game
             var kind = ToastKind(text);
             // Only a toast of the same kind that is still on screen is reused; an expired one of
             // that kind starts a fresh toast, so the count never carries over a quiet gap.
-            int shown = toasts.FindLastIndex(t => ToastKind(t.text) == kind && t.until > Time.unscaledTime);
+            int shown = toasts.FindLastIndex(t => ToastKind(t.text) == kind && t.expire > Time.unscaledTime);
             if (shown >= 0)
             {
                 toastCounts.TryGetValue(kind, out int n);
@@ -133,8 +123,6 @@ namespace Rallefen.Game
             if (t.Contains("compra") || t.Contains("tienda") || t.Contains("sobre")) return "shop";
             return "paw";
         }
-        /// <summary>The shop's categories.</summary>
-        static readonly (string tab, string icon, string kind)[] ShopTabs;
         Vector2 shopScroll;
         /// <summary>The opening menu. Null until Init runs (OnGUI can fire first).</summary>
         public MenuScreen Menu;
@@ -179,61 +167,14 @@ namespace Rallefen.Game
         const float IntroLength = 3.7f;
         static readonly Color IntroPaper = new Color(0.71f, 0.79f, 0.86f);
 
-        /// <summary>The kit's widget frames: 9-slice borders per frame name.</summary>
-        static readonly Dictionary<string, Vector4> KitBorders = new Dictionary<string, Vector4>
-        {
-                                                                     {"paper",        new Vector4(20, 20, 150, 20)},
-            {"rich",         new Vector4(28, 28, 212, 28)},          {"ink",          new Vector4(18, 28, 144, 79)},
-            {"jade",         new Vector4(103, 25, 299, 25)},         {"vermilion",    new Vector4(12, 8, 150, 8)},
-            {"gold",         new Vector4(7, 7, 152, 7)},             {"moss",         new Vector4(1, 1, 151, 1)},
-            {"plum",         new Vector4(6, 6, 152, 6)},            {"pine",         new Vector4(1, 1, 151, 1)},
-            {"lacquer",      new Vector4(20, 20, 150, 20)},          {"ribbon",       new Vector4(20, 20, 150, 20)},
-            {"velvet",       new Vector4(20, 20, 150, 20)},          {"night",        new Vector4(1, 1, 149, 1)},
-            {"moonlit",      new Vector4(1, 1, 170, 1)},             {"lantern",      new Vector4(4, 2, 151, 2)},
-            {"dawn",         new Vector4(1, 1, 149, 1)},             {"desert",       new Vector4(0, 2, 215, 2)},
-            {"ui_jade_book", new Vector4(151, 151, 298, 151)},
-            {"ui_card",      new Vector4(135, 135, 150, 135)},
-            {"ui_cloth_paper",new Vector4(150, 150, 149, 150)},
-                                                                     {"ui_depth_sheet",new Vector4(166, 197, 191, 100)},
-                                                                     {"ui_strip",      new Vector4(131, 131, 147, 131)},
-            {"ui_plank",     new Vector4(20, 20, 150, 20)},
-        };
-
-        /// <summary>Per-frame logical/texture ratio of the kit's widget frames.</summary>
-        static readonly Dictionary<string, float> KitScales = new Dictionary<string, float>
-        {
-                                                                                        {"rich",                0.79f},
-                                                       {"jade",                0.54f},        {"vermilion",           0.79f},
-            {"gold",                0.79f},                                                                 {"plum",                0.79f},
-            {"pine",                1},           {"lacquer",             0.59f},
-                                                  {"night",               1},                  {"moonlit",             0.71f},
-            {"lantern",             0.87f},        {"dawn",                0.79f},         {"desert",              1},
-            {"ui_jade_book",        0.54f},         {"ui_gold_ticket",      0.79f},         {"ui_card",             0.59f},
-                                                       {"ui_tray",             0.79f},
-            {"ui_magnifier",        1},           {"ui_feature_tag",      1},
-            {"ui_shelf_row",        0.64f},
-                                                                                                            {"ui_frame_sand",       1},                                                         {"ui_bracket",          0.79f},
-            {"ui_bag_panel",        1},                                                         {"ui_trouble_box",      1},
-                                                  {"ui_road_sign",        0.82941175f},         {"ui_codex",            0.2265442f},
-            {"ui_orders_parchment", 1},           {"ui_secret_card",      0.79f},         {"ui_book_page",        0.79f},
-            {"ui_hpad",             0.66f},        {"ui_tape_corner",      0.79f},         {"ui_corner_tape",      0.79f},
-                                                                                            {"snowy_ticket",        0.75f},
-            {"coastal_ticket",      0.54f},         {"dryland_ticket",      0.75f},         {"ui_labeled_ribbon",   0.79f},         {"ui_state_banner",     0.79f},
-                                                  {"ui_timecard",         0.87f},         {"ui_ticket_heart",     0.87f},         {"ui_hw_panel_axis_point",  0.8065615f},
-            {"ui_hw_watermark",     0.79f},         {"ui_hw_kit_name",      1},
-        };
 
         GUIStyle kitTextStyle;
 
         string orderSel;
         AlbumArt albumArt; bool albumArtTried;
-        static readonly string[] TabIcons = {"food", "pot", "pantry", "sofa", "palette", "cat", "tools", "ingredient", "game", "hearth", "medicine"};
-        static readonly string[] TabNames = {"Comida", "Cookware", "Despensa", "Decoración", "Arte y artesanía", "Gatos", "Accesorios", "Ingredientes", "Golosinas", "Comederos", "Medicina"};
-        static readonly string[] NeedIcons = {"rosette", "mood", "play", "coins", "safety", "cleanliness", "hunger", "health"};
 
         // Paper & ink: one vocabulary for every panel.
         const float PanelCorner = 74f, PanelBottom = 104f, PanelTail = 37f, TailHalf = 40f, PanelScale = 0.4f;
-        static readonly Color Ink, Cream, Good, Bad, Gold;
         GUIStyle paperCard, paperTag, paperButton, paperOn, number, numberSmall, tipStyle;
         string tip;
         int marketTab;
@@ -241,8 +182,6 @@ namespace Rallefen.Game
         string sellItem;
         int sellPrice;
         string helpItem;
-        static readonly (string id, string icon, string label)[] MarketTabs;
-        static readonly (string id, string icon, string label)[] MarketFilters;
         int marketFilter;
         int stationTier;
         Vector2 recipeScroll;
@@ -426,79 +365,6 @@ namespace Rallefen.Game
             // Typing is read after every widget has had this event, so it reflects focus as it
             // stands at the end of the frame.
             Typing = GUIUtility.keyboardControl != 0;
-        }
-
-        // ------------------------------------------------------------ Top bar
-
-        void TopBar()
-        {
-            double cl = Economy.Cleanliness(R, S), mo = Economy.Morale(R, cl);
-            int stations = PlotLogic.StationCount(R, S);
-            // gameHours counts from the start of play: hour 0 is day 1, and 53.5 gives day 3 at
-            // 05:30.
-            int day = (int)(S.gameHours / 24) + 1; double tod = S.gameHours % 24;
-            long bill = Economy.DailyBill(R, stations);
-            double toBill = S.nextBillAt - S.gameHours;
-            // pCap * 0.1f makes the pantry light turn red once the stock is 10% of capacity or
-            // less: with a capacity of 200, 20 items or fewer shows red.
-            int pTotal = Pantry.Total(S), pCap = Pantry.Capacity(R, S);
-            float x = 10f;
-            cookieCounter = new Rect(x, 8f, 54f, 54f);
-            // cookieCounter keeps only the icon square, not the whole 200-wide value box; it
-            // serves as a screen point for things that fly to the counter.
-            if (IconValue(new Rect(x, 8f, 200f, 54f), "cookie", S.cookies.ToString("N0"), "Cookies: " + S.cookies.ToString("N0") + (Friends.SafeKeeps(R, S) > 0 ? " · a salvo en cajas fuertes: " + Friends.SafeKeeps(R, S).ToString("N0") : "") + " (clic: la tienda)")) Open(HudWindow.Shop);
-            x += 208f;
-            var comfort = new Rect(x, 8f, 214f, 54f); uiRects.Add(comfort);
-            GUI.Box(comfort, GUIContent.none, paperTag);
-            var supplies = new (string icon, bool ok, string warn, HudWindow go)[]
-            {
-                ("bulb",   S.servicesOn, S.servicesOn ? "Luz: pagada" : "Luz CORTADA: paga " + S.unpaidBill + " cookies", HudWindow.None),
-                ("drop",   S.servicesOn, S.servicesOn ? "Agua: pagada" : "Agua CORTADA: paga " + S.unpaidBill + " cookies", HudWindow.None),
-                ("pantry", pTotal > pCap * 0.1f, $"Despensa: {pTotal}/{pCap} (clic: la despensa)", HudWindow.Pantry),
-                ("broom",  cl >= 0.5, $"Limpieza: {cl:P0} (producción ×{mo:0.00})", HudWindow.None),
-            };
-            for (int i = 0; i < supplies.Length; i++)
-            {
-                var r = new Rect(comfort.x + 8f + i * 50, 14f, 42f, 42f);
-                DrawIcon(r, supplies[i].icon);
-                // The last two arguments give a 12-pixel square with a 6-pixel corner radius, so
-                // the status dot is drawn as a circle.
-                GUI.DrawTexture(new Rect(r.xMax - 10f, r.yMax - 10f, 12f, 12f), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, supplies[i].ok ? Good : Bad, 0, 6);
-                if (r.Contains(Event.current.mousePosition))
-                {
-                    tip = supplies[i].warn;
-                    // Only a left-button press opens the target, and only when Use() accepts the
-                    // event, so the same click doesn't also fall through to the world.
-                    if (supplies[i].go != HudWindow.None && Event.current.type == EventType.MouseDown && Event.current.button == 0 && Use()) Open(supplies[i].go);
-                }
-            }
-            x += comfort.width + 8f;
-            var population = new Rect(x, 8f, 150f, 54f);
-            var catKind = "cat";
-            var catWords = Collection.InHouse(S).ToString();
-            var catTip = $"Gatos en casa: {Collection.InHouse(S)}/{PlotLogic.TotalCatCapacity(R, S)} · estaciones {stations}/{R.plot.maxStations} (clic: el álbum)";
-            // The count turns gold once the house is full, which includes being over capacity.
-            if (IconValue(population, catKind, catWords, catTip, Collection.InHouse(S) >= PlotLogic.TotalCatCapacity(R, S) ? Gold : (Color?)null)) Open(HudWindow.Book);
-            x += 158f;
-            // The house-dish tag takes up space only while its buff lasts; after that the gap at x
-            // is left empty.
-            if (S.houseBuffUntil > S.gameHours)
-                IconValue(new Rect(x, 8f, 150f, 54f), "pot", "+" + S.houseBuff.ToString("P0"), $"Plato de la casa: +{S.houseBuff:P0} durante {S.houseBuffUntil - S.gameHours:0.0} h");
-            float rx = vw - 10f;
-            var clock = new Rect(rx - 230f, 8f, 230f, 54f); uiRects.Add(clock);
-            GUI.Box(clock, GUIContent.none, paperTag);
-            // Daytime runs from 06:00 up to but not including 19:00.
-            bool day_ = tod >= 6 && tod < 19;
-            DrawIcon(new Rect(clock.x + 8f, 14f, 42f, 42f), day_ ? "sun" : "moon");
-            GUI.Label(new Rect(clock.x + 58f, 8f, 70f, 54f), day.ToString(), number);
-            DrawIcon(new Rect(clock.x + 84f, 20f, 30f, 30f), "calendar");
-            // Minutes come from the fractional hour, cut down rather than rounded: 13.999 shows
-            // 13:59.
-            GUI.Label(new Rect(clock.x + 124f, 8f, 100f, 54f), $"{(int)tod:00}:{(int)(tod % 1 * 60):00}", number);
-            if (clock.Contains(Event.current.mousePosition)) tip = $"Día {day}, {(int)tod:00}:{(int)(tod % 1 * 60):00}";
-            // The bill box sits to the left of the clock, anchored to the right edge, so it
-            // follows the clock on any width. toBill can go below zero if the due time has passed.
-            IconValue(new Rect(clock.x - 168f, 8f, 160f, 54f), "bill", toBill.ToString("0.0") + " h", $"Factura: {bill} cookies en {toBill:0.0} h");
         }
     }
 }

@@ -377,8 +377,8 @@ namespace Rallefen.Game
                     continue;
                 }
                 var now = Time.unscaledTime;
-                // t.kind is read as the time the toast appeared. Fading in takes 0.25 s.
-                var fadeIn = Mathf.Clamp01((now - t.kind) / 0.25f);
+                // Fading in takes 0.25 s from the time the toast appeared.
+                var fadeIn = Mathf.Clamp01((now - t.born) / 0.25f);
                 // Fades out over the last 0.4 s before expiry. The lower of the two fades sets the
                 // alpha.
                 var fadeOut = Mathf.Clamp01((t.expire - now) / 0.4f);
@@ -405,6 +405,56 @@ namespace Rallefen.Game
                 // The colour is restored so the fade alpha does not leak into later controls.
                 GUI.color = pre;
                 y += th + 10;
+            }
+        }
+
+        /// <summary>El panel de opciones rápidas que sale sobre el engranaje de la barra.</summary>
+        void SettingsPopover()
+        {
+            // The popover is centred on the gear but clamped so its 300-pixel width stays 10
+            // pixels inside both screen edges.
+            var pop = Panel(new Rect(Mathf.Clamp(gearRect.center.x - 150f, 10f, vw - 310f), DockTop - 296f, 300f, 288f));
+            GUI.Label(new Rect(pop.x + 12f, pop.y + 8f, pop.width - 24f, 26f), "Opciones", title);
+            float y = pop.y + TailHalf;
+            int current = Array.IndexOf(GameSettings.UiScaleChoices, GameSettings.UiScale);
+            // A scale not found among the choices is treated as index 1, so the minus and plus
+            // buttons still step to a valid choice.
+            if (current < 0) current = 1;
+            if (IconButton(new Rect(pop.x + 12f, y, 44f, 44f), "minus", "Interfaz más pequeña", false, current > 0))
+            {
+                GameSettings.UiScale = GameSettings.UiScaleChoices[current - 1];
+                GameSettings.Save();
+            }
+            GUI.Label(new Rect(pop.x + 62f, y, pop.width - 124f, 44f),
+                "Interfaz " + Mathf.RoundToInt(GameSettings.UiScale * 100f) + " %",
+                new GUIStyle(label) { alignment = TextAnchor.MiddleCenter, fontStyle = FontStyle.Bold });
+            if (IconButton(new Rect(pop.xMax - 56f, y, 44f, 44f), "plus", "Interfaz más grande", false, current < GameSettings.UiScaleChoices.Length - 1))
+            {
+                GameSettings.UiScale = GameSettings.UiScaleChoices[current + 1];
+                GameSettings.Save();
+            }
+            y += 54f;
+            if (GUI.Button(new Rect(pop.x + 12f, y, 86f, 36f), "Casa (1)", smallButton))
+                game.Interaction.FocusHouse();
+            if (GUI.Button(new Rect(pop.x + 106f, y, 86f, 36f), "Hab. (2)", smallButton))
+                game.Interaction.FocusRoom();
+            if (GUI.Button(new Rect(pop.x + 200f, y, 86f, 36f), "Gato (3)", smallButton))
+                game.Interaction.FocusCat();
+            y += 46f;
+            // The toggle sends a change only when its returned value differs from the saved one,
+            // so nothing is sent on frames without a click.
+            if (GUI.Toggle(new Rect(pop.x + 12f, y, pop.width - 24f, 36f), S.autoAssign,
+                    S.autoAssign ? "Trabajo automático: SÍ" : "Trabajo automático: NO", smallButton) != S.autoAssign)
+                game.Backend.SetAutoAssign(!S.autoAssign);
+            y += 46f;
+            if (GUI.Button(new Rect(pop.x + 12f, y, pop.width - 24f, 36f),
+                    "Debug (" + GameSettings.KeyName(GameSettings.KeyOf(GameAction.Debug)) + ")", smallButton))
+                showDebug = !showDebug;
+            y += 46f;
+            if (GUI.Button(new Rect(pop.x + 12f, y, pop.width - 24f, 36f), "Más opciones: sonido, pantalla, teclas…", smallButton))
+            {
+                settingsOpen = false;
+                OpenMenu(MenuScreen.Options);
             }
         }
     }

@@ -1,6 +1,7 @@
 namespace Rallefen.Game
 {
     using System;
+    using System.IO;
     using System.Linq;
     using Rallefen.Core;
     using UnityEngine;
@@ -286,6 +287,11 @@ namespace Rallefen.Game
                 ScaleMode.StretchToFill, true, 0, new Color(0.08f, 0.05f, 0.09f, alpha), 0, 0);
         }
 
+        private void TitleShade()
+        {
+            GUI.DrawTexture(new Rect(0, 0, Mathf.Min(vw * 0.6f, 1100f), vh), shade, ScaleMode.StretchToFill);
+        }
+
         /// <summary>Centred paper card the logo can hang over, not pasted onto a plate.</summary>
         private Rect MenuCard(float w, float h)
         {
@@ -563,6 +569,60 @@ namespace Rallefen.Game
                 { fontSize = 30, alignment = TextAnchor.MiddleCenter });
 
             if (MenuButton(new Rect(card.center.x - 150, card.yMax - 88, 300, 64), "menu_back", "Volver")) MenuBack();
+        }
+
+        private void TitleScreen()
+        {
+            TitleShade();
+            DrawLogo(TitleLogoRect, 99f);
+            // A save file on disk decides whether the title offers Continue or Start, and whether
+            // New Game is shown.
+            bool save = File.Exists(GameBootstrap.SavePath);
+            float x = 110f, y = 420f, w = 520f, h = 72f, gap = 14f;
+            if (MenuButton(new Rect(x, y, w, h), "menu_play", save ? "Continuar" : "Empezar", save ? "Volver a tu casa" : "Abrir tu casa de gatos"))
+            {
+                CloseMenu();
+                // The tutorial starts only for a house with no save.
+                if (!save) game.Tutorial.Begin();
+            }
+            y += h + gap;
+            if (save)
+            {
+                if (MenuButton(new Rect(x, y, w, h), "menu_new", "Nueva partida", "Empezar otra casa desde cero")) OpenMenu(MenuScreen.ConfirmNew);
+                y += h + gap;
+            }
+            if (MenuButton(new Rect(x, y, w, h), "settings", "Opciones", "Sonido, pantalla, efectos, controles y contenido")) OpenMenu(MenuScreen.Options);
+            y += h + gap;
+            if (MenuButton(new Rect(x, y, w, h), "menu_credits", "Créditos")) OpenMenu(MenuScreen.Credits);
+            y += h + gap;
+            if (MenuButton(new Rect(x, y, w, h), "menu_exit", "Salir")) Quit();
+            GUI.Label(new Rect(x, vh - 52f, 700f, 28f), "Rallefen · greybox de prueba · " + Application.version,
+                new GUIStyle(menuSmall) { normal = { textColor = new Color(Cream.r, Cream.g, Cream.b, 0.85f) } });
+        }
+
+        private void ConfirmNewScreen()
+        {
+            Rect card = MenuCard(760f, 360f);
+            GUI.Label(new Rect(card.x, card.y + 26f, card.width, 44f), "¿Empezar una partida nueva?", menuTitle);
+            GUI.Label(new Rect(card.x + 60f, card.y + 92f, card.width - 120f, 100f),
+                "Tu casa, tus gatos, tus cartas y tus cookies de ahora se borrarán. No se puede deshacer.",
+                new GUIStyle(menuText) { alignment = TextAnchor.UpperCenter });
+            if (MenuButton(new Rect(card.x + 50f, card.yMax - 110f, 310f, 68f), "menu_back", "Volver"))
+                MenuBack();
+            // the destructive action: paper re-tinted red
+            Color was = GUI.backgroundColor;
+            GUI.backgroundColor = new Color(1f, 0.75f, 0.7f);
+            bool start = MenuButton(new Rect(card.xMax - 360f, card.yMax - 110f, 310f, 68f), "menu_new", "Empezar de cero");
+            GUI.backgroundColor = was;
+            if (start)
+            {
+                // Order matters: reset the game, start the tutorial, then save so the old save is
+                // overwritten before the menu closes.
+                game.NewGame();
+                game.Tutorial.Begin();
+                game.Save();
+                CloseMenu();
+            }
         }
 
         /// <summary>Flush the save and leave.</summary>

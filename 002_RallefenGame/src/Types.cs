@@ -7,16 +7,6 @@ namespace Rallefen.Game
 
     public enum MenuScreen { None, AgeGate, Title, Options, Credits, ConfirmNew, Pause, Intro }
 
-    public enum GameAction
-    {
-        PanUp, PanDown, PanLeft, PanRight,
-        ViewHouse, ViewRoom, ViewCat,
-        /// <summary>
-        /// Input actions that can be bound, from camera panning to opening windows.
-        /// </summary>
-        Build, Decor, Rotate, Album, Bag, Shop, Orders, Pantry, Market, Friends, Debug
-    }
-
     public enum HudWindow
     {
         /// <summary>
