@@ -11,7 +11,7 @@ namespace Rallefen.Game
         /// <summary>
         /// Monta el escenario de muestra amueblado y, por cada modo de renderizado, mide los FPS y hace una foto; al final se cierra el juego.
         /// </summary>
-        System.Collections.IEnumerator Run()
+        System.Collections.IEnumerator RunFps()
         {
             var backend = game.Backend;
             var state = game.State;

@@ -9,7 +9,7 @@ namespace Rallefen.Game
 {
     public sealed partial class DemoDirector : MonoBehaviour
     {
-        private IEnumerator Run()
+        private IEnumerator RunFurniture()
         {
             var backend = game.Backend;
             var S = game.State;
@@ -201,92 +201,114 @@ namespace Rallefen.Game
                 S.modules.SelectMany(m => m.items).FirstOrDefault(i => i.def == key);
         }
 
-        private IEnumerator RunKit()
+        /// <summary>
+        /// Windows with backgrounds in every room, portals, the door, the
+        /// elevator and the stairs.
+        /// </summary>
+        private System.Collections.Generic.IEnumerator<object> RunKit()
         {
             var backend = game.Backend;
-            var S = game.State;
-            var R = game.Rules;
-            var ix = game.Interaction;
-            yield return null;
-            yield return null;
+            var s = game.State;
+            var rules = game.Rules;
+            var itx = game.Interaction;
 
+            yield return null;
+            yield return null;
             backend.DebugSetFreeBuild(true);
-            int n = 0;
-            foreach (var (key, x, level) in GameBootstrap.SampleLayout)
+            var slot = 0;
+            foreach (var (def, x, level) in GameBootstrap.SampleLayout)
             {
-                var m = backend.BuyModule(key, x, level);
-                if (m.ok) game.Furnish(PlotLogic.Module(S, m.id), n++);
+                var bought = backend.BuyModule(def, x, level);
+                if (bought.ok) game.Furnish(PlotLogic.Module(s, bought.id), slot++);
             }
-            backend.DebugAddCookies(20000);
-            FillHouse();
+            backend.DebugAddCookies(20_000);
+            FillHouse(int.MaxValue);
             game.AssignIdleCats();
-            S.friends.Clear();
+            s.friends.Clear();
 
-            string[] windowKeys = { "window_simple", "window_elegant", "window_modern", "window_metal" };
-            string[] skins = { "bg_garden", "bg_city_day", "bg_beach", "bg_night_city", "bg_snow", "bg_space" };
-            int w = 0;
-            var rooms = S.modules.Where(m => m.def != "lobby" && m.def != "large" && m.def != "balcony").ToList();
-            foreach (var m in rooms)
+            // one window per room, each with its own background
+            var windows = new[] { "window_simple", "window_elegant", "window_modern", "window_metal" };
+            var backgrounds = new[] { "bg_garden", "bg_city_day", "bg_beach", "bg_night_city", "bg_snow", "bg_space" };
+            var windowCount = 0;
+            // Basements (negative levels) and transport modules get no window.
+            var rooms = s.modules.Where(m => m.level >= 0 && m.def != "elevator" && m.def != "stairs").ToList();
+            foreach (var room in rooms)
             {
-                // The design is chosen by how many windows were already placed, not by room index,
-                // so a room with no space does not skip a design.
-                var def = R.Item(windowKeys[w % windowKeys.Length]);
-                var grid = DecorLogic.Grid(R, m);
-                bool done = false;
-                // Candidate positions start at 2 and step by 2 while pos + window width stays
-                // below W - 1. With W 10 and width 2, pos tries 2, 4 and 6.
-                for (int pos = 2; pos < grid.W - def.w - 1 && !done; pos += 2)
-                    if (DecorLogic.CanPlace(R, S, m, def, pos, side: 3).ok)
+                var windowDef = rules.Item(windows[windowCount % windows.Length]);
+                var grid = DecorLogic.Grid(rules, room);
+                var done = false;
+                // Candidates start at column 2 and step by 2 at row 3, leaving at least a one-cell
+                // margin past the window's width. A room too narrow for that gets no window.
+                for (var x = 2; x < grid.W - windowDef.w - 1 && !done; x += 2)
+                {
+                    if (DecorLogic.CanPlace(rules, s, room, windowDef, x, 3, 0, null).ok)
                     {
-                        var r = backend.PlaceItem(m.id, def.id, pos, 3);
-                        // The backdrop uses the same counter as the window design, so window and
-                        // backdrop advance together.
-                        if (r.ok) { backend.SetItemSkin(m.id, r.id, skins[w % skins.Length]); done = true; }
+                        var placed = backend.PlaceItem(room.id, windowDef.id, x, 3, 0, null);
+                        if (placed.ok)
+                        {
+                            backend.SetItemSkin(room.id, placed.id, backgrounds[windowCount % backgrounds.Length]);
+                            done = true;
+                        }
                     }
-                if (done) w++;
+                }
+                // The count advances only on a placement, so window styles (4) and backgrounds (6)
+                // cycle over placed windows only. Their pairing repeats every 12 windows.
+                if (done) windowCount++;
             }
-            Log("windows placed: " + w);
-            // Positions with no module are filtered out; the lobby is always tried.
-            foreach (var m in new[] { PlotLogic.ModuleAt(S, 0, 1), PlotLogic.ModuleAt(S, 5, 3), PlotLogic.ModuleAt(S, 1, -2), Navigation.Lobby(S) }.Where(x => x != null))
-                Log("portal in " + m.def + " (" + m.x + "," + m.level + "): " + (PlaceSomewhere(m, "portal", DecorLogic.Grid(R, m)) != null ? "ok" : "no space"));
+            Log("windows placed: " + windowCount);
 
+            var portalRooms = new[] { PlotLogic.ModuleAt(s, 0, 1), PlotLogic.ModuleAt(s, 5, 3), PlotLogic.ModuleAt(s, 1, -2), Navigation.Lobby(s) };
+            // Missing modules are filtered out, so a layout without one of these cells just logs
+            // fewer portals.
+            foreach (var m in portalRooms.Where(m => m != null))
+                Log("portal in " + m.def + " (" + m.x + "," + m.level + "): " + (PlaceSomewhere(m, "portal", DecorLogic.Grid(rules, m)) != null ? "ok" : "no space"));
             backend.DebugSetFreeBuild(false);
             game.View.ForceRebuild();
             capturing = true;
-            // This speed is kept until quit.
-            game.timeScale = 60;
-            ix.FocusHouse(); game.Rig.SnapNow();
+            // This speed stays at 60x for the rest of this demo, including the portal shots.
+            game.timeScale = 60f;
+            itx.FocusHouse();
+            game.Rig.SnapNow();
             yield return Frames(90);
             yield return Still("180-casa-kit");
 
-            var withWindow = rooms.FirstOrDefault(m => m.items.Any(i => i.def.StartsWith("window_")) && m.level == 0);
-            if (withWindow != null)
+            // Only a ground-level room that actually got a window is shown. If none exists, the
+            // shot is skipped.
+            var windowRoom = rooms.FirstOrDefault(m => m.items.Any(i => i.def.StartsWith("window_")) && m.level == 0);
+            if (windowRoom != null)
             {
-                ix.SelectModule(withWindow.id); ix.FocusRoom();
+                itx.SelectModule(windowRoom.id);
+                itx.FocusRoom();
                 yield return Frames(90);
                 yield return Still("181-habitacion-ventana");
             }
 
-            // Throws if there is no ground-level large module.
-            var big = S.modules.First(m => m.def == "large" && m.level == 0);
-            // Aims at the right edge of that module, (x + width) * cellWidth.
-            yield return To(new Vector3((big.x + big.width) * game.Rules.plot.cellWidth, 1.6f, 3f), 9f, "182-puerta", 150);
+            // Both this and the elevator and stairs lookups throw if the layout lacks the module.
+            var large = s.modules.First(m => m.def == "large" && m.level == 0);
+            // The shot aims at the right edge of the ground-level large room, measured in cell
+            // widths.
+            yield return Shot(new Vector3((large.x + large.width) * game.Rules.plot.cellWidth, 1.6f, 3f), 9f, "182-puerta", 150);
+            var elevator = s.modules.First(m => m.def == "elevator");
+            yield return Shot(new Vector3((elevator.x + 0.5f) * rules.plot.cellWidth, elevator.level * rules.plot.levelHeight + 2f, 4.3f), 11f, "183-ascensor", 160);
+            var stairs = s.modules.First(m => m.def == "stairs");
+            yield return Shot(new Vector3((stairs.x + 0.5f) * rules.plot.cellWidth, stairs.level * rules.plot.levelHeight + 3.5f, 3f), 14f, "184-escalera", 90);
 
-            var stand = S.modules.First(m => m.def == "elevator_stand");
-            yield return To(new Vector3((stand.x + 0.5f) * R.plot.cellWidth, stand.level * R.plot.levelHeight + 2f, 4.3f), 11f, "183-ascensor", 160);
-            var stairs = S.modules.First(m => m.def == "stairs");
-            yield return To(new Vector3((stairs.x + 0.5f) * R.plot.cellWidth, stairs.level * R.plot.levelHeight + 3.5f, 3f), 14, "184-escalera", 90);
+            var lobbyPortal = Navigation.Lobby(s).items.FirstOrDefault(i => i.def == "portal");
+            // The item may exist in state without a built transform. In that case the portal shot
+            // is skipped.
+            var lobbyPortalT = lobbyPortal != null ? game.View.ItemTransform(lobbyPortal.id) : null;
+            if (lobbyPortalT != null)
+                yield return Shot(lobbyPortalT.position + Vector3.up * 1.1f, 6f, "185-portal", 90);
 
-            var lobby = Navigation.Lobby(S);
-            var portal = lobby.items.FirstOrDefault(i => i.def == "portal");
-            var pt = portal != null ? game.View.ItemTransform(portal.id) : null;
-            if (pt != null) yield return To(pt.position + Vector3.up * 1.1f, 6, "185-portal", 90);
-            var shared = PlotLogic.ModuleAt(S, 1, -2);
-            var poolPortal = shared == null ? null : shared.items.FirstOrDefault(i => i.def == "portal");
-            var ppTr = poolPortal != null ? game.View.ItemTransform(poolPortal.id) : null;
-            if (ppTr != null) yield return To(ppTr.position + Vector3.up * 1.1f, 6, "186-portal-pareja", 90);
+            var below = PlotLogic.ModuleAt(s, 1, -2);
+            // This is the same cell as the third portal room, so the shot shows the second portal
+            // of the pair.
+            var pairPortal = below?.items.FirstOrDefault(i => i.def == "portal");
+            var pairPortalT = pairPortal != null ? game.View.ItemTransform(pairPortal.id) : null;
+            if (pairPortalT != null)
+                yield return Shot(pairPortalT.position + Vector3.up * 1.1f, 6f, "186-portal-pareja", 90);
 
-            ix.FocusHouse();
+            itx.FocusHouse();
             yield return Frames(60);
             Log("end: frames " + frame);
             capturing = false;
@@ -333,6 +355,338 @@ namespace Rallefen.Game
                 yield return Still("ground-" + (shot ?? "scene"));
                 scene.transform.position = new Vector3(5.1f, 0, 3.93f);
             }
+        }
+
+        /// <summary>
+        /// Scripted screenshot run: builds the sample lot, clears needs, walks through stations, an
+        /// outing, personal needs and a power cut, then quits. Each step is skipped with a log line
+        /// when no matching cat exists.
+        /// </summary>
+        private IEnumerator RunRoutines()
+        {
+            IGameBackend backend = game.Backend;
+            GameState state = game.State;
+            Rules rules = game.Rules;
+
+            // Two empty frames let the scene and the crowd agents come up before the backend is
+            // driven.
+            yield return null;
+            yield return null;
+
+            // The sample lot.
+            backend.DebugSetFreeBuild(true);
+            // The running counter passes each successfully bought module its order; failed
+            // purchases do not consume a value, so the order has no gaps.
+            int z = 0;
+            foreach ((string kind, int gx, int gz) in GameBootstrap.SampleLayout)
+            {
+                OpResult bought = backend.BuyModule(kind, gx, gz);
+                if (bought.ok) game.Furnish(PlotLogic.Module(state, bought.id)!, z++);
+            }
+            // Free build is switched off right after the layout, so only the sample modules are
+            // placed without cost.
+            backend.DebugSetFreeBuild(false);
+            backend.DebugAddCookies(20000);
+            FillHouse(int.MaxValue);
+            game.AssignIdleCats();
+            // With friends cleared, agents are not drawn to visitors and stay at their own rooms
+            // and stations.
+            state.friends.Clear();     // no characters to cluster around
+            foreach (var cat in state.cats)
+            {
+                // Resetting these flags and the rest timer keeps every cat available, so no shot
+                // catches a cat resting or stressed.
+                cat.tired = false;
+                cat.stressed = false;
+                cat.restUntil = 0;
+            }
+            foreach (var cat in state.cats)
+            {
+                Profession? work = rules.WorkProfession(cat);
+                // Gives a working cat at least one tool for its own trade and never lowers a
+                // higher count, so each station can run.
+                if (work != null) cat.tools[(int)work] = Math.Max(1, cat.tools[(int)work]);
+            }
+            // Adding zero cookies leaves the balance unchanged; it is used here just after editing
+            // cats and tools.
+            backend.DebugAddCookies(0);
+
+            // Frames are recorded only while this flag is set; it is cleared just before quitting.
+            capturing = true;
+            game.Interaction.FocusHouse();
+            game.Rig.SnapNow();
+            yield return Frames(90);
+
+            // --- r20: from the bin, every station ---
+            Profession[] trades = { Profession.Cook, Profession.Nurse };
+            foreach (Profession p in trades)
+            {
+                // Takes the first active, non-exiled cat of the trade; a missing trade only logs
+                // and moves on.
+                CatInstance? c = state.cats.FirstOrDefault(x => rules.Profession(x) == p && !x.inactive && !x.exile);
+                if (c == null) { Log($"no {p}"); continue; }
+                // Shot name prefix is the profession's enum value plus one.
+                yield return CameraToBin(c, 120, $"r{(int)p + 1}-{p.ToString().ToLowerInvariant()}-en-su-estacion");
+                Report(c, p.ToString());
+            }
+
+            // --- r30: the cook at work ---
+            CatInstance? chef = state.cats.FirstOrDefault(c => rules.Profession(c) == Profession.Cook);
+            if (chef != null)
+            {
+                yield return CameraToBin(chef, 100, "r31-cocinero-pica");
+                Report(chef, "Cook chop");
+                yield return Frames(130);
+                yield return Still("r32-cocinero-cocina");
+                Report(chef, "Cook stir");
+                yield return Frames(130);
+                yield return Still("r33-cocinero-sirve");
+                Report(chef, "Cook serve");
+            }
+
+            // --- r40: the recycler ---
+            CatInstance? recycle = state.cats.FirstOrDefault(c => rules.Profession(c) == Profession.Recycler);
+            if (recycle != null)
+            {
+                // An empty queue at the recycler's station comes right before its sweep is filmed.
+                StationOf(recycle)?.queue.Clear();
+                backend.DebugAddCookies(0);
+                yield return CameraToBin(recycle, 150, "r41-reciclador-barre");
+                CatCrowd.Agent? ra = game.Crowd.Get(recycle.id);
+                Log($"recycler: room {ra?.room}, working {ra?.working}, act {ra?.act ?? "-"}, sweep {ra?.sweep}");
+                yield return Frames(150);
+                yield return Still("r42-reciclador-otra-sala");
+                Log($"recycler later: room {ra?.room}, act {ra?.act ?? "-"}");
+            }
+
+            // --- r50: expedition ---
+            CatInstance? explorer = state.cats.FirstOrDefault(c => rules.Profession(c) == Profession.Explorer);
+            if (explorer != null)
+            {
+                CatCrowd.Agent? a = game.Crowd.Get(explorer.id);
+                // The camera reaches the explorer before the outing starts, so the packing shot
+                // shows the departure.
+                yield return CameraToBin(explorer, 40);
+                Log($"expedition: {backend.StartExpedition(explorer.id, 1, new string[0]).message}");
+                yield return Frames(45);
+                yield return Still("r51-explorador-empaca");
+                // Captures until the agent's leaving stage reaches 4 or 900 frames pass, with a
+                // state log every 90 frames; a missing agent skips the loop.
+                for (int f = 0; f < 900 && a != null && a.leaving < 4; f++)
+                {
+                    if (f % 90 == 0)
+                        Log($"explorer: leaving {a.leaving}, wait {a.wait:F1}, path {a.pathIndex}/{a.path.Count}, gaze {a.gaze:F1}, room {a.room}");
+                    yield return Capture();
+                }
+                Log($"explorer: leaving {a?.leaving}, room {a?.room}, at {a?.go.transform.position:F1}");
+                // Following ends because the explorer has left; the lobby is framed for the "left"
+                // shot instead.
+                game.Rig.follow = null;
+                ModuleInstance? lobby = Navigation.Lobby(state);
+                if (lobby != null) { game.Interaction.SelectModule(lobby.id); game.Interaction.FocusRoom(); }
+                yield return Frames(45);
+                yield return Still("r52-explorador-salio");
+                game.Interaction.ClearSelection();
+            }
+
+            // --- r60: every personal need, one demonstration each ---
+            List<CatInstance> homebodies = state.cats.Where(CatCrowd.CanRest).ToList();
+            // The litter cat needs progress above 1; the nap cat is any other active homebody, so
+            // the two demos use different cats.
+            CatInstance? potty = homebodies.FirstOrDefault(c => !c.inactive && !c.exile && c.progress > 1);
+            if (potty != null)
+            {
+                game.Crowd.DemoPotty(potty.id);
+                CatCrowd.Agent? a = game.Crowd.Get(potty.id);
+                yield return CameraToBin(potty, 20);
+                // Waits at most 300 frames for the "Poop" act; the shot is taken whether or not it
+                // was reached.
+                for (int f = 0; f < 300 && a!.act != "Poop"; f++) yield return Capture();
+                yield return Frames(30);
+                yield return Still("r61-arenero");
+                Log($"litter box: act {a!.act ?? "-"}");
+            }
+            CatInstance? sleepy = homebodies.FirstOrDefault(c => c != potty && !c.inactive && !c.exile);
+            if (sleepy != null)
+            {
+                game.Crowd.DemoNap(sleepy.id);
+                CatCrowd.Agent? a = game.Crowd.Get(sleepy.id);
+                yield return CameraToBin(sleepy, 20);
+                for (int f = 0; f < 300 && !a!.napping; f++) yield return Capture();
+                yield return Frames(60);
+                yield return Still("r62-siesta");
+                Log($"nap: napping {a!.napping}");
+            }
+            var lobbyId = Navigation.Lobby(state)?.id;
+            // Prefers a cat with progress from 3 to 5 and falls back to any active cat, so the
+            // drink and meal shots still run.
+            CatInstance? thirsty = state.cats.FirstOrDefault(c => !c.inactive && !c.exile
+                                      && c.progress > 2 && c.progress < 6)
+                                   ?? state.cats.FirstOrDefault(c => !c.inactive && !c.exile);
+            if (thirsty != null)
+            {
+                game.Crowd.DemoMealBreak(thirsty.id, "water");
+                CatCrowd.Agent? a = game.Crowd.Get(thirsty.id);
+                yield return CameraToBin(thirsty, 20);
+                for (int f = 0; f < 300 && a!.act != "Drink"; f++) yield return Capture();
+                yield return Frames(40);
+                yield return Still("r63-bebe");
+                Log($"drink: act {a!.act ?? "-"}");
+                // The meal break starts only after the drink shot, reusing the same agent, so both
+                // acts are shown in turn.
+                game.Crowd.DemoMealBreak(thirsty.id, "meal");
+                for (int f = 0; f < 300 && a.act != "Eat"; f++) yield return Capture();
+                yield return Frames(40);
+                yield return Still("r64-come");
+                Log($"eat: act {a.act ?? "-"}");
+            }
+            game.Rig.follow = null;
+            game.Interaction.FocusHouse();
+            yield return Frames(40);
+
+            // --- r70: no power ---
+            state.servicesOn = false;
+            yield return Frames(20);
+            yield return Still("r71-susto-sin-luz");
+            int scared = game.Crowd.Agents.Count(x => x.act == "Scared");
+            Log($"scared: {scared}");
+            yield return Frames(60);
+            // Services are restored before quitting so the last frames show normal behaviour.
+            state.servicesOn = true;
+            yield return Frames(40);
+            Log($"end: frames {frame}");
+            capturing = false;
+            Application.Quit();
+        }
+
+        /// <summary>
+        /// Builds the sample house and shows every job station at room levels 1 to 3,
+        /// waiting for each station to leave its idle state before taking the still.
+        /// </summary>
+        IEnumerator RunStationLooks()
+        {
+            var backend = game.Backend;
+            var S = game.State;
+            yield return null;
+            yield return null;
+
+            backend.DebugSetFreeBuild(true);
+            int furnished = 0;
+            foreach (var (type, x, z) in GameBootstrap.SampleLayout)
+            {
+                var bought = backend.BuyModule(type, x, z);
+                if (bought.ok)
+                {
+                    game.Furnish(PlotLogic.Module(S, bought.id), furnished++);
+                }
+            }
+            backend.DebugSetFreeBuild(false);
+            backend.DebugAddCookies(20000d);
+            backend.DebugLearnAllRecipes();
+            backend.DebugAddMaterials(50);
+            FillHouse();
+            game.AssignIdleCats();
+            S.friends.Clear();
+            PrepareCats();
+            capturing = true;
+            // The game runs 60 times faster, so the frame waits below cover more game time.
+            game.timeScale = 60f;
+            game.Interaction.FocusHouse();
+            game.Rig.SnapNow();
+
+            var professions = new[]
+            {
+                Profession.Baker, Profession.Cook, Profession.Crafter, Profession.Recycler, Profession.Explorer,
+            };
+            var styles = new[] { "vieja", "madera", "tecno" };
+            for (int level = 1; level <= 3; level++)
+            {
+                foreach (var module in S.modules)
+                {
+                    // Every module gets the same level. ForceRebuild then redraws the house at
+                    // that level before any still is taken.
+                    module.roomLevel = level;
+                }
+                PrepareCats();
+                game.View.ForceRebuild();
+                // Level 1 maps to styles[0], so level 1 is "vieja" and level 3 is "tecno".
+                game.Hud.Toast("Nivel de habitación " + level + ": estaciones " + styles[level - 1], null);
+                game.Interaction.FocusHouse();
+                yield return Frames(60);
+                // The house still uses slot 0. Station stills use (int)p + 1, so the two never
+                // share a name.
+                yield return Still($"s{level}0-casa-{styles[level - 1]}");
+
+                foreach (var p in professions)
+                {
+                    ItemInstance station = null;
+                    ModuleInstance room = null;
+                    // Runs every module with IsStationFor(..., true) first and falls back to false
+                    // only when no module matched. Within a pass, the first match in S.modules
+                    // order wins.
+                    foreach (var pass in new[] { true, false })
+                    {
+                        foreach (var module in S.modules)
+                        {
+                            station = module.items.FirstOrDefault(item => IsStationFor(item, p, pass));
+                            if (station != null)
+                            {
+                                room = module;
+                                break;
+                            }
+                        }
+                        if (station != null)
+                        {
+                            break;
+                        }
+                    }
+                    if (station == null)
+                    {
+                        Log($"no {p} station with a cat");
+                        continue;
+                    }
+
+                    if (p == Profession.Explorer)
+                    {
+                        var explorer = S.cats.First(c => WorksAt(c, station));
+                        if (explorer.expedition == null)
+                        {
+                            Log("expedition: " + backend.StartExpedition(explorer.id, 1, new string[0]).message);
+                        }
+                    }
+
+                    game.Interaction.SelectStation(station.id);
+                    var anchor = game.View.ItemTransform(station.id);
+                    game.Rig.follow = null;
+                    // Fixed framing for every station, so stills across professions and levels
+                    // line up.
+                    game.Rig.target = anchor.position + Vector3.up * 0.7f;
+                    game.Rig.distance = 4.2f;
+                    game.Rig.pitch = 14f;
+                    game.Rig.yaw = 0f;
+                    yield return Frames(30);
+
+                    // Waits up to 120 frames for the station to leave "Idle", then 60 more frames
+                    // so the new state is on screen.
+                    for (int i = 0; i < 120 && game.View.StationState(station.id) == "Idle"; i++)
+                    {
+                        yield return Capture();
+                    }
+                    yield return Frames(60);
+                    // Logs the level zero-based, so level 1 prints L0. A null state prints as
+                    // "primitive".
+                    Log($"L{level - 1} {p}: {game.View.StationState(station.id) ?? "primitive"}, room level {room.roomLevel}");
+                    // With level 2 and (int)p equal to 0 for Baker, this gives "s21-baker-madera".
+                    yield return Still($"s{level}{(int)p + 1}-{p.ToString().ToLowerInvariant()}-{styles[level - 1]}");
+                }
+            }
+
+            game.Interaction.ClearSelection();
+            game.Interaction.FocusHouse();
+            yield return Frames(30);
+            Log("end: frames " + frame);
+            capturing = false;
+            Application.Quit();
         }
     }
 }

@@ -8,7 +8,7 @@ namespace Rallefen.Game
 {
     public sealed partial class DemoDirector : MonoBehaviour
     {
-        IEnumerator Journey()
+        IEnumerator RunTalk()
         {
             var backend = game.Backend;
             var interaction = game.Interaction;
@@ -175,7 +175,7 @@ namespace Rallefen.Game
             Application.Quit();
         }
 
-        IEnumerator ToolTour()
+        IEnumerator RunTools()
         {
             var backend = game.Backend;
             var S = game.State;
@@ -188,7 +188,7 @@ namespace Rallefen.Game
                 var b = backend.BuyModule(def, row, col);
                 if (b.ok) game.Furnish(PlotLogic.Module(S, b.id), placed++);
             }
-            // Unlike Journey, free build is switched off after furnishing, so equipping tools goes
+            // Unlike RunTalk, free build is switched off after furnishing, so equipping tools goes
             // through the normal rules.
             backend.DebugSetFreeBuild(false);
             backend.DebugAddCookies(20000.0);

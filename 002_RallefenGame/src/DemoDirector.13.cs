@@ -12,7 +12,7 @@ namespace Rallefen.Game
         /// Stages every scene in order, captures a still for each, and quits at the end. Each wait
         /// for a cat's action is capped, so the still is taken even if the action never happens.
         /// </summary>
-        IEnumerator Run()
+        IEnumerator RunChaos()
         {
             var backend = game.Backend;
             var S = game.State;

@@ -11,7 +11,7 @@ namespace Rallefen.Game
     /// </summary>
     public sealed partial class DemoDirector : MonoBehaviour
     {
-        IEnumerator Run()
+        IEnumerator RunPatch10()
         {
             IGameBackend g = game.Backend;
             Interaction inter = game.Interaction;

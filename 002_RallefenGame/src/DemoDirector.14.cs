@@ -7,7 +7,7 @@ namespace Rallefen.Game
 {
     public sealed partial class DemoDirector : MonoBehaviour
     {
-        IEnumerator demo_full(bool fromMenu)
+        IEnumerator RunTutorial(bool fromMenu)
         {
             var B = game.Backend; var S = game.State; var R = game.Rules; var tut = game.Tutorial; var inter = game.Interaction;
             yield return null;

@@ -11,7 +11,7 @@ namespace Rallefen.Game
     {
         // ---- breeding, kitten and wallpaper scenario ----
 
-        IEnumerator BreedingDemo()
+        IEnumerator RunBreeding()
         {
             var backend = game.Backend;
             var ix = game.Interaction;

@@ -9,7 +9,7 @@ namespace Rallefen.Game
 {
     public sealed partial class DemoDirector : MonoBehaviour
     {
-        private IEnumerator Play()
+        private IEnumerator RunCats()
         {
             var ctx = game.Backend;
             var intent = game.Interaction;

@@ -9,7 +9,7 @@ namespace Rallefen.Game
         /// Scripted recording: builds the sample house, then films a lift ride, a stair climb, a
         /// door knock and a fight, and quits the application when done.
         /// </summary>
-        private IEnumerator RecordTransitDemo() {
+        private IEnumerator RunCorrections() {
             IGameBackend backend = game.Backend;
             var S = game.State;
             RulesData rules = game.Rules;

@@ -13,7 +13,7 @@ namespace Rallefen.Game
         /// Scripted showcase: builds the sample house, settles the cats, then steps the camera and
         /// cats through each scene, taking a still at each and quitting at the end.
         /// </summary>
-        private IEnumerator Run()
+        private IEnumerator RunPatch11()
         {
             var backend = game.Backend;
             var st = game.State;
