@@ -1,0 +1,169 @@
+// A stand-in of the Unity engine for running the game here (not Unity itself): the host entry,
+// which is not Unity API. A start program or a test uses it to set the scene up, run frames, feed
+// input and read what the GUI drew.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine.InputSystem;
+
+namespace UnityEngine.StandIn
+{
+    /// <summary>
+    /// Runs the stand-in's player loop. Typical use:
+    /// <code>
+    /// Host.SetScreenSize(1920, 1080);
+    /// Host.DataPath = "/tmp/run1";                      // saves and preferences
+    /// Host.Start&lt;GameBootstrap&gt;();                      // scene: one object with that behaviour
+    /// Host.RunFrames(120);
+    /// var play = Host.Gui.First(i =&gt; i.Kind == "Button" &amp;&amp; i.Text == "Jugar");
+    /// Host.ClickGui(play);                              // down now, up on the next frame
+    /// Host.RunFrames(2);
+    /// Host.RunUntilQuit(10000);
+    /// </code>
+    /// Input fed between frames takes effect at the start of the next frame. Screen points have
+    /// (0,0) at the bottom left (as the Input System's); GUI points at the top left (as Gui's rects).
+    /// </summary>
+    public static class Host
+    {
+        static readonly List<(LogType type, string text)> log = new List<(LogType, string)>();
+        static bool started;
+
+        /// <summary>Seconds each frame advances when Time.captureFramerate is not set (default 1/60).</summary>
+        public static float FrameStep { get { return Time.frameStep; } set { Time.frameStep = value; } }
+        /// <summary>Application.persistentDataPath (saves, PlayerPrefs.json).</summary>
+        public static string DataPath { get { return Application.persistentDataPath; } set { Application.SetPersistentDataPath(value); } }
+        /// <summary>The Resources folder (default: Resources beside the app).</summary>
+        public static string ResourcesPath { get { return Resources.Root; } set { Resources.Root = value; } }
+        public static bool MobilePlatform { get { return Application.isMobilePlatform; } set { Application.isMobilePlatform = value; } }
+        /// <summary>The screen's size in pixels (default 1920 x 1080); the safe area becomes the whole screen.</summary>
+        public static void SetScreenSize(int width, int height) { Screen.SetSize(width, height); }
+        /// <summary>Screen.safeArea, as a phone with a notch has it (set after the size).</summary>
+        public static void SetSafeArea(Rect area) { Screen.safeArea = area; }
+        /// <summary>The names of the quality levels (default "Mobile", "PC").</summary>
+        public static string[] QualityNames { get { return QualitySettings.names; } set { QualitySettings.names = value; } }
+
+        /// <summary>Frames run so far (Time.frameCount).</summary>
+        public static int Frame => PlayerLoop.frame;
+        /// <summary>True once Application.Quit went through (after OnApplicationQuit).</summary>
+        public static bool HasQuit => PlayerLoop.hasQuit;
+
+        /// <summary>Starts the loop: runs the [RuntimeInitializeOnLoadMethod] methods of the given
+        /// assemblies (else of the loaded ones that use the engine) made for before the scene,
+        /// builds the scene, then runs those made for after it.</summary>
+        public static void Start(Action buildScene = null, params Assembly[] scripts)
+        {
+            if (started) Reset();
+            started = true;
+            var assemblies = scripts != null && scripts.Length > 0 ? scripts : ScriptAssemblies();
+            PlayerLoop.RunInitializers(assemblies, true);
+            buildScene?.Invoke();
+            PlayerLoop.RunInitializers(assemblies, false);
+        }
+        /// <summary>Starts with a scene of one game object holding a T.</summary>
+        public static T Start<T>() where T : MonoBehaviour
+        {
+            T made = null;
+            Start(() => made = new GameObject(typeof(T).Name).AddComponent<T>(), typeof(T).Assembly);
+            return made;
+        }
+        static Assembly[] ScriptAssemblies()
+        {
+            var engine = typeof(Host).Assembly.GetName().Name;
+            var seen = new List<Assembly>(AppDomain.CurrentDomain.GetAssemblies());
+            foreach (var root in new[] { Assembly.GetEntryAssembly() }.Concat(seen.ToArray()).Where(a => a != null))
+                foreach (var r in root.GetReferencedAssemblies())
+                    try { if (!seen.Any(a => a.GetName().Name == r.Name)) seen.Add(Assembly.Load(r)); } catch (Exception) { }
+            return seen.Where(a => a.GetReferencedAssemblies().Any(r => r.Name == engine)).ToArray();
+        }
+
+        /// <summary>Clears the scene, time, input, GUI state and log (between tests).</summary>
+        public static void Reset()
+        {
+            PlayerLoop.Reset();
+            Time.Reset();
+            InputRuntime.Reset();
+            GUI.lastFrame = new GuiItem[0];
+            GUIUtility.hotControl = 0; GUI.keyboardFocus = 0;
+            Application.openedUrls.Clear();
+            log.Clear();
+            started = false;
+        }
+
+        public static void RunFrame() { PlayerLoop.Frame(); }
+        public static void RunFrames(int count) { for (int i = 0; i < count && !HasQuit; i++) PlayerLoop.Frame(); }
+        /// <summary>Runs until Application.Quit has ended the loop or maxFrames ran; true if it quit.</summary>
+        public static bool RunUntilQuit(int maxFrames = int.MaxValue)
+        {
+            for (int i = 0; i < maxFrames && !HasQuit; i++) PlayerLoop.Frame();
+            return HasQuit;
+        }
+        /// <summary>Runs frames until the condition holds (checked before each frame) or maxFrames
+        /// ran; true if it held.</summary>
+        public static bool RunUntil(Func<bool> condition, int maxFrames)
+        {
+            for (int i = 0; i < maxFrames && !HasQuit; i++) { if (condition()) return true; PlayerLoop.Frame(); }
+            return condition();
+        }
+        public static void Pause(bool paused) { PlayerLoop.SendPause(paused); }
+        public static void Focus(bool focused) { Application.RaiseFocus(focused); PlayerLoop.SendFocus(focused); }
+
+        // Devices present (a keyboard and a mouse by default; a touchscreen when asked or with
+        // touch simulation).
+        public static void UseKeyboard(bool present) { if (present) { if (Keyboard.current == null) InputSystem.InputSystem.AddDevice<Keyboard>(); } else if (Keyboard.current != null) InputSystem.InputSystem.RemoveDevice(Keyboard.current); }
+        public static void UseMouse(bool present) { if (present) { if (Mouse.current == null) InputSystem.InputSystem.AddDevice<Mouse>(); } else if (Mouse.current != null) InputSystem.InputSystem.RemoveDevice(Mouse.current); }
+        public static void UseTouchscreen(bool present) { if (present) { if (Touchscreen.current == null) InputSystem.InputSystem.AddDevice<Touchscreen>(); } else if (Touchscreen.current != null) InputSystem.InputSystem.RemoveDevice(Touchscreen.current); }
+
+        // Keyboard.
+        public static void KeyDown(Key key) { InputRuntime.KeyEvent(key, true); }
+        public static void KeyUp(Key key) { InputRuntime.KeyEvent(key, false); }
+        /// <summary>Down on the next frame, up on the one after.</summary>
+        public static void PressKey(Key key) { InputRuntime.KeyEvent(key, true); InputRuntime.KeyEvent(key, false, 1); }
+        /// <summary>Typed characters, for text fields (and Keyboard.onTextInput); '\b' is a backspace.</summary>
+        public static void TypeText(string text) { foreach (char c in text) InputRuntime.TextEvent(c); }
+
+        // Mouse, in screen points (origin bottom left).
+        public static void MoveMouse(Vector2 screenPoint) { InputRuntime.MoveMouse(screenPoint); }
+        public static void MouseDown(int button = 0) { InputRuntime.MouseButton(button, true); }
+        public static void MouseUp(int button = 0) { InputRuntime.MouseButton(button, false); }
+        /// <summary>Moves there and presses on the next frame, releases on the one after.</summary>
+        public static void Click(Vector2 screenPoint, int button = 0)
+        {
+            InputRuntime.MoveMouse(screenPoint);
+            InputRuntime.MouseButton(button, true);
+            InputRuntime.MouseButton(button, false, 1);
+        }
+        /// <summary>Clicks a point given in GUI coordinates (origin top left).</summary>
+        public static void ClickGui(Vector2 guiPoint, int button = 0) { Click(GuiToScreen(guiPoint), button); }
+        /// <summary>Clicks the middle of something the GUI drew.</summary>
+        public static void ClickGui(GuiItem item, int button = 0) { ClickGui(item.Rect.center, button); }
+        /// <summary>Wheel notches: positive scrolls up (away from the user).</summary>
+        public static void Scroll(float notches) { InputRuntime.Scroll(new Vector2(0f, notches)); }
+        public static Vector2 GuiToScreen(Vector2 guiPoint) { return new Vector2(guiPoint.x, Screen.height - guiPoint.y); }
+
+        // Touches, in screen points; ids from 1.
+        public static void TouchDown(int id, Vector2 screenPoint) { InputRuntime.Touch(id, screenPoint, 0); }
+        public static void TouchMove(int id, Vector2 screenPoint) { InputRuntime.Touch(id, screenPoint, 1); }
+        public static void TouchUp(int id, Vector2 screenPoint) { InputRuntime.Touch(id, screenPoint, 2); }
+        public static void TouchCancel(int id) { InputRuntime.Touch(id, Vector2.zero, 3); }
+        /// <summary>Touch down on the next frame, up on the one after.</summary>
+        public static void Tap(Vector2 screenPoint, int id = 1) { InputRuntime.Touch(id, screenPoint, 0); InputRuntime.Touch(id, screenPoint, 2, 1); }
+
+        /// <summary>What the GUI drew in the last frame, in drawing order.</summary>
+        public static IReadOnlyList<GuiItem> Gui => GUI.lastFrame;
+        /// <summary>The items of the last frame whose text contains this (ignoring case).</summary>
+        public static IEnumerable<GuiItem> GuiWithText(string text)
+        {
+            return GUI.lastFrame.Where(i => i.Text != null && i.Text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
+        }
+
+        /// <summary>The lines logged through Debug (and uncaught exceptions of scripts).</summary>
+        public static IReadOnlyList<(LogType type, string text)> Log => log;
+        public static IEnumerable<string> Errors => log.Where(l => l.type == LogType.Error || l.type == LogType.Exception || l.type == LogType.Assert).Select(l => l.text);
+        public static void ClearLog() { log.Clear(); }
+        /// <summary>URLs the game asked to open.</summary>
+        public static IReadOnlyList<string> OpenedUrls => Application.openedUrls;
+
+        internal static void RecordLog(LogType type, string text) { lock (log) log.Add((type, text)); }
+    }
+}

@@ -1,0 +1,335 @@
+// A stand-in of the Unity engine for running the game here (not Unity itself): the render
+// pipeline's hooks and settings, volumes and their post-processing overrides (URP), as data holders.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine.Rendering
+{
+    public struct ScriptableRenderContext
+    {
+        public void Submit() { }
+    }
+
+    public abstract class RenderPipelineAsset : ScriptableObject { }
+
+    public static class GraphicsSettings
+    {
+        public static RenderPipelineAsset defaultRenderPipeline { get; set; } = ScriptableObject.CreateInstance<Universal.UniversalRenderPipelineAsset>();
+        public static RenderPipelineAsset renderPipelineAsset { get { return defaultRenderPipeline; } set { defaultRenderPipeline = value; } }
+        public static RenderPipelineAsset currentRenderPipeline => QualitySettings.renderPipeline != null ? QualitySettings.renderPipeline : defaultRenderPipeline;
+    }
+
+    /// <summary>The camera hooks: each frame every active camera "renders" (in depth order), which
+    /// only calls these events.</summary>
+    public static class RenderPipelineManager
+    {
+        public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
+        public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
+        public static event Action<ScriptableRenderContext, List<Camera>> beginContextRendering;
+        public static event Action<ScriptableRenderContext, List<Camera>> endContextRendering;
+        internal static void RenderCameras()
+        {
+            var cams = Camera.allCameras.OrderBy(c => c.depth).ToList();
+            PlayerLoop.Call(() => beginContextRendering?.Invoke(default, cams));
+            foreach (var c in cams) RenderCamera(c);
+            PlayerLoop.Call(() => endContextRendering?.Invoke(default, cams));
+        }
+        internal static void RenderCamera(Camera c)
+        {
+            Camera.current = c;
+            PlayerLoop.Call(() => beginCameraRendering?.Invoke(default, c));
+            PlayerLoop.Call(() => endCameraRendering?.Invoke(default, c));
+            Camera.current = null;
+        }
+    }
+
+    public abstract class VolumeParameter
+    {
+        public bool overrideState { get; set; }
+    }
+
+    public class VolumeParameter<T> : VolumeParameter
+    {
+        protected T m_Value;
+        public VolumeParameter() { }
+        public VolumeParameter(T value, bool overrideState) { m_Value = value; this.overrideState = overrideState; }
+        public virtual T value { get { return m_Value; } set { m_Value = value; } }
+        public void Override(T x) { overrideState = true; value = x; }
+        public static implicit operator T(VolumeParameter<T> prop) { return prop.m_Value; }
+        public override string ToString() { return value + " (" + overrideState + ")"; }
+    }
+
+    public class BoolParameter : VolumeParameter<bool> { public BoolParameter(bool value, bool overrideState = false) : base(value, overrideState) { } }
+    public class IntParameter : VolumeParameter<int> { public IntParameter(int value, bool overrideState = false) : base(value, overrideState) { } }
+    public class FloatParameter : VolumeParameter<float> { public FloatParameter(float value, bool overrideState = false) : base(value, overrideState) { } }
+    public class MinFloatParameter : FloatParameter
+    {
+        public float min;
+        public MinFloatParameter(float value, float min, bool overrideState = false) : base(value, overrideState) { this.min = min; }
+        public override float value { get { return m_Value; } set { m_Value = Mathf.Max(value, min); } }
+    }
+    public class ClampedFloatParameter : FloatParameter
+    {
+        public float min, max;
+        public ClampedFloatParameter(float value, float min, float max, bool overrideState = false) : base(value, overrideState) { this.min = min; this.max = max; }
+        public override float value { get { return m_Value; } set { m_Value = Mathf.Clamp(value, min, max); } }
+    }
+    public class ClampedIntParameter : IntParameter
+    {
+        public int min, max;
+        public ClampedIntParameter(int value, int min, int max, bool overrideState = false) : base(value, overrideState) { this.min = min; this.max = max; }
+        public override int value { get { return m_Value; } set { m_Value = Mathf.Clamp(value, min, max); } }
+    }
+    public class ColorParameter : VolumeParameter<Color>
+    {
+        public bool hdr, showAlpha = true, showEyeDropper = true;
+        public ColorParameter(Color value, bool overrideState = false) : base(value, overrideState) { }
+        public ColorParameter(Color value, bool hdr, bool showAlpha, bool showEyeDropper, bool overrideState = false) : base(value, overrideState) { this.hdr = hdr; this.showAlpha = showAlpha; this.showEyeDropper = showEyeDropper; }
+    }
+    public class Vector2Parameter : VolumeParameter<Vector2> { public Vector2Parameter(Vector2 value, bool overrideState = false) : base(value, overrideState) { } }
+    public class Vector4Parameter : VolumeParameter<Vector4> { public Vector4Parameter(Vector4 value, bool overrideState = false) : base(value, overrideState) { } }
+    public class TextureParameter : VolumeParameter<Texture> { public TextureParameter(Texture value, bool overrideState = false) : base(value, overrideState) { } }
+
+    public class VolumeComponent : ScriptableObject
+    {
+        public bool active { get; set; } = true;
+        public string displayName { get; protected set; } = "";
+        /// <summary>The component's parameters (its fields of parameter types).</summary>
+        public IReadOnlyList<VolumeParameter> parameters => GetType().GetFields().Where(f => typeof(VolumeParameter).IsAssignableFrom(f.FieldType)).Select(f => (VolumeParameter)f.GetValue(this)).ToList();
+        public void SetAllOverridesTo(bool state) { foreach (var p in parameters) p.overrideState = state; }
+    }
+
+    public sealed class VolumeProfile : ScriptableObject
+    {
+        public List<VolumeComponent> components = new List<VolumeComponent>();
+        public T Add<T>(bool overrides = false) where T : VolumeComponent { return (T)Add(typeof(T), overrides); }
+        public VolumeComponent Add(Type type, bool overrides = false)
+        {
+            if (Has(type)) throw new InvalidOperationException("Component already exists in the volume");
+            var c = (VolumeComponent)CreateInstance(type);
+            if (overrides) c.SetAllOverridesTo(true);
+            components.Add(c);
+            return c;
+        }
+        public void Remove<T>() where T : VolumeComponent { components.RemoveAll(c => c is T); }
+        public bool Has<T>() where T : VolumeComponent { return components.Any(c => c is T); }
+        public bool Has(Type type) { return components.Any(c => c.GetType() == type); }
+        public bool TryGet<T>(out T component) where T : VolumeComponent
+        {
+            component = components.OfType<T>().FirstOrDefault();
+            return component != null;
+        }
+        internal override Object StandInClone()
+        {
+            var p = (VolumeProfile)base.StandInClone();
+            p.components = components.Select(c => (VolumeComponent)c.StandInClone()).ToList();
+            return p;
+        }
+    }
+
+    public class Volume : MonoBehaviour
+    {
+        VolumeProfile own;
+        public bool isGlobal = true;
+        public float weight = 1f;
+        public float priority;
+        public float blendDistance;
+        public VolumeProfile sharedProfile;
+        /// <summary>The volume's own copy of its shared profile, made on first use.</summary>
+        public VolumeProfile profile
+        {
+            get
+            {
+                if (own == null) { own = sharedProfile != null ? Instantiate(sharedProfile) : ScriptableObject.CreateInstance<VolumeProfile>(); }
+                return own;
+            }
+            set { own = value; }
+        }
+        public bool HasInstantiatedProfile() { return own != null; }
+    }
+}
+
+namespace UnityEngine.Rendering.Universal
+{
+    public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing, TemporalAntiAliasing }
+    public enum AntialiasingQuality { Low, Medium, High }
+    public enum CameraRenderType { Base, Overlay }
+    public enum TonemappingMode { None, Neutral, ACES }
+    public enum ShadowResolution { _256 = 256, _512 = 512, _1024 = 1024, _2048 = 2048, _4096 = 4096 }
+    public enum MsaaQuality { Disabled = 1, _2x = 2, _4x = 4, _8x = 8 }
+
+    public abstract class ScriptableRendererFeature : ScriptableObject
+    {
+        bool activeValue = true;
+        public bool isActive => activeValue;
+        public void SetActive(bool active) { activeValue = active; }
+    }
+
+    /// <summary>Screen-space ambient occlusion, a renderer feature (a holder of its on/off state).</summary>
+    public sealed class ScreenSpaceAmbientOcclusion : ScriptableRendererFeature { }
+
+    public abstract class ScriptableRendererData : ScriptableObject
+    {
+        public List<ScriptableRendererFeature> rendererFeatures { get; } = new List<ScriptableRendererFeature>();
+    }
+
+    public sealed class UniversalRendererData : ScriptableRendererData { }
+
+    public class UniversalRenderPipelineAsset : RenderPipelineAsset
+    {
+        ScriptableRendererData[] rendererData;
+        /// <summary>The renderers: one, with an ambient occlusion feature.</summary>
+        public ScriptableRendererData[] rendererDataList
+        {
+            get
+            {
+                if (rendererData == null)
+                {
+                    var data = CreateInstance<UniversalRendererData>();
+                    data.rendererFeatures.Add(CreateInstance<ScreenSpaceAmbientOcclusion>());
+                    rendererData = new ScriptableRendererData[] { data };
+                }
+                return rendererData;
+            }
+        }
+        public float renderScale { get; set; } = 1f;
+        public int msaaSampleCount { get; set; } = 1;
+        public float shadowDistance { get; set; } = 50f;
+        public int shadowCascadeCount { get; set; } = 1;
+        public bool supportsHDR { get; set; } = true;
+        public bool supportsCameraDepthTexture { get; set; }
+        public bool supportsCameraOpaqueTexture { get; set; }
+        public int maxAdditionalLightsCount { get; set; } = 4;
+        public ShadowResolution mainLightShadowmapResolution { get; set; } = ShadowResolution._2048;
+        public ShadowResolution additionalLightsShadowmapResolution { get; set; } = ShadowResolution._2048;
+        public bool useSRPBatcher { get; set; } = true;
+    }
+
+    public class UniversalAdditionalCameraData : MonoBehaviour
+    {
+        public bool renderPostProcessing { get; set; }
+        public AntialiasingMode antialiasing { get; set; }
+        public AntialiasingQuality antialiasingQuality { get; set; } = AntialiasingQuality.High;
+        public bool renderShadows { get; set; } = true;
+        public bool requiresDepthTexture { get; set; }
+        public bool requiresColorTexture { get; set; }
+        public bool stopNaN { get; set; }
+        public bool dithering { get; set; }
+        public LayerMask volumeLayerMask { get; set; } = 1;
+        public Transform volumeTrigger { get; set; }
+        public CameraRenderType renderType { get; set; }
+        public List<Camera> cameraStack { get; } = new List<Camera>();
+    }
+
+    public class UniversalAdditionalLightData : MonoBehaviour
+    {
+        public bool usePipelineSettings { get; set; } = true;
+        public uint renderingLayers { get; set; } = 1;
+    }
+
+    public static class CameraExtensions
+    {
+        public static UniversalAdditionalCameraData GetUniversalAdditionalCameraData(this Camera camera)
+        {
+            var d = camera.GetComponent<UniversalAdditionalCameraData>();
+            return d != null ? d : camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
+        }
+    }
+
+    public sealed class TonemappingModeParameter : VolumeParameter<TonemappingMode> { public TonemappingModeParameter(TonemappingMode value, bool overrideState = false) : base(value, overrideState) { } }
+
+    public sealed class Tonemapping : VolumeComponent { public TonemappingModeParameter mode = new TonemappingModeParameter(TonemappingMode.None); }
+    public sealed class Bloom : VolumeComponent
+    {
+        public MinFloatParameter threshold = new MinFloatParameter(0.9f, 0f);
+        public MinFloatParameter intensity = new MinFloatParameter(0f, 0f);
+        public ClampedFloatParameter scatter = new ClampedFloatParameter(0.7f, 0f, 1f);
+        public MinFloatParameter clamp = new MinFloatParameter(65472f, 0f);
+        public ColorParameter tint = new ColorParameter(Color.white, false, false, true);
+        public BoolParameter highQualityFiltering = new BoolParameter(false);
+        public TextureParameter dirtTexture = new TextureParameter(null);
+        public MinFloatParameter dirtIntensity = new MinFloatParameter(0f, 0f);
+    }
+    public sealed class Vignette : VolumeComponent
+    {
+        public ColorParameter color = new ColorParameter(Color.black, false, false, true);
+        public Vector2Parameter center = new Vector2Parameter(new Vector2(0.5f, 0.5f));
+        public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
+        public ClampedFloatParameter smoothness = new ClampedFloatParameter(0.2f, 0.01f, 1f);
+        public BoolParameter rounded = new BoolParameter(false);
+    }
+    public sealed class ColorAdjustments : VolumeComponent
+    {
+        public FloatParameter postExposure = new FloatParameter(0f);
+        public ClampedFloatParameter contrast = new ClampedFloatParameter(0f, -100f, 100f);
+        public ColorParameter colorFilter = new ColorParameter(Color.white, true, false, true);
+        public ClampedFloatParameter hueShift = new ClampedFloatParameter(0f, -180f, 180f);
+        public ClampedFloatParameter saturation = new ClampedFloatParameter(0f, -100f, 100f);
+    }
+    public sealed class WhiteBalance : VolumeComponent
+    {
+        public ClampedFloatParameter temperature = new ClampedFloatParameter(0f, -100f, 100f);
+        public ClampedFloatParameter tint = new ClampedFloatParameter(0f, -100f, 100f);
+    }
+    public sealed class SplitToning : VolumeComponent
+    {
+        public ColorParameter shadows = new ColorParameter(Color.grey, false, false, true);
+        public ColorParameter highlights = new ColorParameter(Color.grey, false, false, true);
+        public ClampedFloatParameter balance = new ClampedFloatParameter(0f, -100f, 100f);
+    }
+    public sealed class ShadowsMidtonesHighlights : VolumeComponent
+    {
+        public Vector4Parameter shadows = new Vector4Parameter(new Vector4(1f, 1f, 1f, 0f));
+        public Vector4Parameter midtones = new Vector4Parameter(new Vector4(1f, 1f, 1f, 0f));
+        public Vector4Parameter highlights = new Vector4Parameter(new Vector4(1f, 1f, 1f, 0f));
+        public MinFloatParameter shadowsStart = new MinFloatParameter(0f, 0f);
+        public MinFloatParameter shadowsEnd = new MinFloatParameter(0.3f, 0f);
+        public MinFloatParameter highlightsStart = new MinFloatParameter(0.55f, 0f);
+        public MinFloatParameter highlightsEnd = new MinFloatParameter(1f, 0f);
+    }
+}
+
+namespace Unity.Profiling
+{
+    public readonly struct ProfilerCategory
+    {
+        readonly string categoryName;
+        public ProfilerCategory(string categoryName) { this.categoryName = categoryName; }
+        public string Name => categoryName ?? "";
+        public static ProfilerCategory Render => new ProfilerCategory("Render");
+        public static ProfilerCategory Scripts => new ProfilerCategory("Scripts");
+        public static ProfilerCategory Memory => new ProfilerCategory("Memory");
+        public static ProfilerCategory Internal => new ProfilerCategory("Internal");
+        public static ProfilerCategory Physics => new ProfilerCategory("Physics");
+        public static ProfilerCategory Audio => new ProfilerCategory("Audio");
+        public static ProfilerCategory Animation => new ProfilerCategory("Animation");
+        public static ProfilerCategory Gui => new ProfilerCategory("GUI");
+    }
+
+    [Flags]
+    public enum ProfilerRecorderOptions { None = 0, StartImmediately = 1, KeepAliveDuringDomainReload = 2, CollectOnlyOnCurrentThread = 4, WrapAroundWhenCapacityExceeded = 8, SumAllSamplesInFrame = 16, GpuRecorder = 64, Default = 24 }
+
+    /// <summary>A recorder of engine counters; this stand-in has none to give, so it is never valid.</summary>
+    public struct ProfilerRecorder : IDisposable
+    {
+        bool running;
+        public static ProfilerRecorder StartNew(ProfilerCategory category, string statName, int capacity = 1, ProfilerRecorderOptions options = ProfilerRecorderOptions.Default)
+        {
+            return new ProfilerRecorder { running = true };
+        }
+        public bool Valid => false;
+        public bool IsRunning => running;
+        public long CurrentValue => 0;
+        public double CurrentValueAsDouble => 0;
+        public long LastValue => 0;
+        public double LastValueAsDouble => 0;
+        public int Count => 0;
+        public int Capacity => 1;
+        public bool WrappedAround => false;
+        public void Start() { running = true; }
+        public void Stop() { running = false; }
+        public void Reset() { }
+        public void Dispose() { running = false; }
+    }
+}
