@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Linq;
 using Rallefen.Core;
-using CatCrowd;
 using UnityEngine;
 
 namespace Rallefen.Game
