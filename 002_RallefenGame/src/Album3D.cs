@@ -179,8 +179,8 @@ namespace Rallefen.Game
 
         private void RenderPage(int page, RenderTexture paper, RenderTexture art)
         {
-            pages.Render(page, paper, false);
-            pages.Render(page, art, true);
+            pages.Render(page, paper);
+            pages.Render(page, art);
         }
 
         private bool albumFog;          // RenderSettings.fog as it was, while the book's camera is drawing

@@ -16,6 +16,8 @@ namespace Rallefen.Game
         public float distance = 70f;
         public float yaw;
         public float pitch = 10f;
+        /// <summary>How fast the current* values ease toward the goals, per second.</summary>
+        public float speed = 8f;
 
         public const float MaxYaw = 30f, HouseYaw = 0f;
 
@@ -39,6 +41,7 @@ namespace Rallefen.Game
 
         public Camera Camera => cam;
         public float Distance => currentDistance;
+        public Vector3 Position => currentTarget;
 
         private void Awake()
         {
@@ -109,7 +112,7 @@ namespace Rallefen.Game
             if (follow != null) target = follow.position + Vector3.up * 0.4f;
 
             // ------------------------------------------------------- smoothing
-            var a = 1f - Mathf.Exp(-8f * dt);
+            var a = 1f - Mathf.Exp(-speed * dt);
             currentTarget = Vector3.Lerp(currentTarget, target, a);
             currentDistance = Mathf.Lerp(currentDistance, distance, a);
             currentYaw = Mathf.Lerp(currentYaw, yaw, a);

@@ -1388,11 +1388,11 @@ namespace Rallefen.Game
         private static readonly Dictionary<Profession, (string[] nodes, int level)> ToolNodes
             = new Dictionary<Profession, (string[] nodes, int level)>
         {
-            { Profession.Recycler,   (new[] { "Tool_Worker_Glove_R", "Tool_Worker_Glove_L" }, 0) },
+            { Profession.Worker,     (new[] { "Tool_Worker_Glove_R", "Tool_Worker_Glove_L" }, 0) },
             { Profession.Builder,    (new[] { "Tool_Builder_Hammer" }, 1) },
             { Profession.Cook,       (new[] { "Tool_Cook_Knife" }, 1) },
-            { Profession.Smith,      (new[] { "Tool_Recycler_Broom" }, 2) },
-            { Profession.Researcher, (new[] { "Tool_Explorer_Backpack", "Tool_Explorer_Straps" }, 0) },
+            { Profession.Cleaner,    (new[] { "Tool_Recycler_Broom" }, 2) },
+            { Profession.Explorer,   (new[] { "Tool_Explorer_Backpack", "Tool_Explorer_Straps" }, 0) },
         };
 
         /// <summary>

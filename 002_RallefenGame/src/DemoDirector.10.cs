@@ -47,7 +47,7 @@ namespace Rallefen.Game
             for (int i = 0; i < 30; i++) yield return null;
 
             // Puesta recordada de cada cosa que se estudia, para dejarla tal y como estaba.
-            var cats = game.Crowd.Agents.Where(a => a != null).Select(a => a.gameObject).ToArray();
+            var cats = game.Crowd.Agents.Where(a => a != null).Select(a => a.go).ToArray();
             // Arrays like this one are index-aligned with their source array.
             var catActive = cats.Select(c => c.activeSelf).ToArray();
             // Summed as long so many cats with large meshes cannot overflow; renderers without a
@@ -72,7 +72,10 @@ namespace Rallefen.Game
             var post = camera.renderPostProcessing;
             var cameraShadows = camera.renderShadows;
             var ssao = new System.Collections.Generic.List<ScriptableRendererFeature>();
-            RenderSceneLook.CollectAmbientOcclusionFeatures(ssao);
+            // The same walk SceneLook makes over the pipeline's renderers.
+            if (GraphicsSettings.currentRenderPipeline is UniversalRenderPipelineAsset pipeline)
+                foreach (var data in pipeline.rendererDataList)
+                    if (data != null) ssao.AddRange(data.rendererFeatures.Where(feature => feature is ScreenSpaceAmbientOcclusion));
             var ssaoActive = ssao.Select(feature => feature.isActive).ToArray();
             var hidePointLights = game.View.DemoHidePointLights;
             var materials = new System.Collections.Generic.List<(Renderer renderer, Material[] shared, Material[] current)>();
@@ -80,7 +83,7 @@ namespace Rallefen.Game
             int outlineWidth = Shader.PropertyToID("_OutlineWidth");
 
             Log($"gatos: {cats.Length}; vértices de gatos: {vertices}; huesos de un gato: {bones}");
-            Log($"renderizadores activos: {FindObjectsByType<Renderer>(FindObjectsSortMode.None).Count(r => r.isActiveAndEnabled)}");
+            Log($"renderizadores activos: {FindObjectsByType<Renderer>(FindObjectsSortMode.None).Count(r => r.enabled && r.gameObject.activeInHierarchy)}");
             Log($"luces puntuales activas: {points.Count(l => l.isActiveAndEnabled)}");
             LogRendererBreakdown(cats);
 
@@ -90,7 +93,7 @@ namespace Rallefen.Game
                 ("sin_gatos", () => TrackRenderers(HideCats)),
                 ("gatos_sin_animacion", () => TrackRenderers(FreezeCatAnimation)),
                 ("gatos_sin_contorno", () => TrackRenderers(HideCatOutlines)),
-                ("sin_sombras", () => GameSettings.Shadows = ShadowQuality.Off),
+                ("sin_sombras", () => GameSettings.Shadows = false),
                 ("sin_postproceso", () => camera.renderPostProcessing = false),
                 ("sin_luces_puntuales", () => HidePointLights()),
                 ("sin_molduras", () => HideTrims()),
@@ -144,6 +147,107 @@ namespace Rallefen.Game
             // Counts only the frames of the stage loops, 180 per stage.
             Log($"fin: fotogramas {frame}");
             Application.Quit();
+
+            // Runs a change on the cats and logs how many renderers are still drawn.
+            void TrackRenderers(System.Action change)
+            {
+                change();
+                Log($"renderizadores activos: {FindObjectsByType<Renderer>(FindObjectsSortMode.None).Count(r => r.enabled && r.gameObject.activeInHierarchy)}");
+            }
+
+            void HideCats()
+            {
+                game.Crowd.DemoHideCats = true;
+                foreach (var c in cats) c.SetActive(false);
+            }
+
+            void FreezeCatAnimation()
+            {
+                foreach (var a in animators) a.enabled = false;
+            }
+
+            // The outline width of each cat material is kept the first time it is zeroed, so
+            // Restore can give it back.
+            void HideCatOutlines()
+            {
+                foreach (var m in catRenderers.SelectMany(r => r.sharedMaterials).Where(m => m != null && m.HasProperty(outlineWidth)))
+                {
+                    if (!widths.ContainsKey(m)) widths[m] = m.GetFloat(outlineWidth);
+                    m.SetFloat(outlineWidth, 0f);
+                }
+            }
+
+            void HidePointLights()
+            {
+                game.View.DemoHidePointLights = true;
+                foreach (var l in points) l.enabled = false;
+            }
+
+            void HideTrims()
+            {
+                foreach (var t in trims) t.SetActive(false);
+            }
+
+            // Only the house itself: no cats, point lights, shadows, post-processing or ambient
+            // occlusion.
+            void ShowOnlyHouse()
+            {
+                HideCats();
+                HidePointLights();
+                GameSettings.Shadows = false;
+                if (sun != null) sun.shadows = LightShadows.None;
+                camera.renderShadows = false;
+                camera.renderPostProcessing = false;
+                foreach (var feature in ssao) feature.SetActive(false);
+            }
+
+            void HideHud() => game.Hud.enabled = false;
+
+            void PauseSimulation() => game.paused = true;
+
+            void HideHudAndPauseSimulation()
+            {
+                HideHud();
+                PauseSimulation();
+            }
+
+            // The first room that is not the lobby, stairs or a lift fills the view.
+            void PutCameraInOneRoom()
+            {
+                var room = state.modules.First(m => !Core.Navigation.IsConnector(game.Rules, m) && m.def != "lobby");
+                ix.SelectModule(room.id);
+                ix.FocusRoom();
+                game.Rig.SnapNow();
+            }
+
+            void HideAllButHouse()
+            {
+                ShowOnlyHouse();
+                HideHudAndPauseSimulation();
+            }
+
+            // Puts back everything the stages change, as it was recorded before the first one.
+            void Restore()
+            {
+                for (int i = 0; i < cats.Length; i++) cats[i].SetActive(catActive[i]);
+                game.Crowd.DemoHideCats = hideCats;
+                for (int i = 0; i < animators.Length; i++) animators[i].enabled = animationEnabled[i];
+                foreach (var w in widths) w.Key.SetFloat(outlineWidth, w.Value);
+                widths.Clear();
+                for (int i = 0; i < points.Length; i++) points[i].enabled = pointEnabled[i];
+                game.View.DemoHidePointLights = hidePointLights;
+                for (int i = 0; i < trims.Length; i++) trims[i].SetActive(trimActive[i]);
+                if (sun != null) sun.shadows = sunShadows;
+                GameSettings.Shadows = shadows;
+                camera.renderPostProcessing = post;
+                camera.renderShadows = cameraShadows;
+                for (int i = 0; i < ssao.Count; i++) ssao[i].SetActive(ssaoActive[i]);
+                game.Hud.enabled = true;
+                game.paused = false;
+                ix.ClearSelection();
+                ix.FocusHouse();
+                game.Rig.SnapNow();
+            }
         }
     }
 }

@@ -53,7 +53,7 @@ namespace Rallefen.Game
             }
             foreach (var (key, pos, side) in new[] { ("clock", 4, 5), ("first_aid_kit", 6, 3) })
             {
-                var r = backend.PlaceItem(room.id, key, pos, side);
+                var r = backend.PlaceItem(room.id, key, pos, side, 0);
                 Log(key + ": " + (r.ok ? "placed" : r.message));
             }
             backend.DebugSetFreeBuild(false);
@@ -191,10 +191,9 @@ namespace Rallefen.Game
 
             Vector3 Near(ItemInstance item, float forwardOffset)
             {
-                var origin = game.View.FloorOrigin(room);
-                // x is the centre of the item's column. With cellWidth 2 and item.x 3, that is 7.
-                // Depth is slot + 1.6 + forwardOffset, measured from the chosen room's origin.
-                return origin + new Vector3((item.x + 0.5f) * R.plot.cellWidth, 0, item.slot + 1.6f + forwardOffset);
+                // The centre of the item's square, measured from the chosen room's origin, with
+                // forwardOffset added to its depth.
+                return game.View.SquareCenter(room, item.gx, item.gy) + new Vector3(0, 0, forwardOffset);
             }
 
             ItemInstance FindItem(string key) =>
@@ -321,15 +320,15 @@ namespace Rallefen.Game
             // Every move drops cat following, so To always targets a fixed point.
             rig.follow = null;
             if (spd > 0) rig.speed = spd;
-            rig.focus = dst;
+            rig.target = dst;
             rig.distance = dist;
             // When the camera already sits within 0.05 of the target, the focus is shifted for one
             // frame and then restored so the rig moves.
-            if ((rig.focus - rig.Position).magnitude < 0.05f)
+            if ((rig.target - rig.Position).magnitude < 0.05f)
             {
-                rig.focus = dst + new Vector3(0.5f, 0, 0.3f);
+                rig.target = dst + new Vector3(0.5f, 0, 0.3f);
                 yield return Frames(1);
-                rig.focus = dst;
+                rig.target = dst;
             }
             Log("camera to " + dst + " dist " + dist + " (at " + rig.Position + ")");
             for (int i = 0; i < frames; i++)
@@ -358,6 +357,32 @@ namespace Rallefen.Game
         }
 
         /// <summary>
+        /// Aims the camera at a fixed point, then takes the still after the frames.
+        /// </summary>
+        private IEnumerator Shot(Vector3 at, float distance, string still, int frames)
+        {
+            game.Interaction.ClearSelection();
+            // Following is cleared so the rig aims at the fixed point instead of tracking a cat.
+            game.Rig.follow = null;
+            game.Rig.target = at; game.Rig.distance = distance;
+            game.Rig.pitch = 12f; game.Rig.yaw = 0f;
+            yield return Frames(frames);
+            yield return Still(still);
+        }
+
+        /// <summary>
+        /// Selects and frames a room, then takes the still after the frames; the room stays
+        /// selected.
+        /// </summary>
+        private IEnumerator Shot(ModuleInstance room, string still, int frames)
+        {
+            game.Interaction.SelectModule(room.id);
+            game.Interaction.FocusRoom();
+            yield return Frames(frames);
+            yield return Still(still);
+        }
+
+        /// <summary>
         /// Scripted screenshot run: builds the sample lot, clears needs, walks through stations, an
         /// outing, personal needs and a power cut, then quits. Each step is skipped with a log line
         /// when no matching cat exists.
@@ -366,7 +391,7 @@ namespace Rallefen.Game
         {
             IGameBackend backend = game.Backend;
             GameState state = game.State;
-            Rules rules = game.Rules;
+            RulesData rules = game.Rules;
 
             // Two empty frames let the scene and the crowd agents come up before the backend is
             // driven.
@@ -402,7 +427,7 @@ namespace Rallefen.Game
             }
             foreach (var cat in state.cats)
             {
-                Profession? work = rules.WorkProfession(cat);
+                Profession? work = ProfessionOf(cat);
                 // Gives a working cat at least one tool for its own trade and never lowers a
                 // higher count, so each station can run.
                 if (work != null) cat.tools[(int)work] = Math.Max(1, cat.tools[(int)work]);
@@ -418,12 +443,12 @@ namespace Rallefen.Game
             yield return Frames(90);
 
             // --- r20: from the bin, every station ---
-            Profession[] trades = { Profession.Cook, Profession.Nurse };
+            Profession[] trades = { Profession.Cook, Profession.Worker };
             foreach (Profession p in trades)
             {
                 // Takes the first active, non-exiled cat of the trade; a missing trade only logs
                 // and moves on.
-                CatInstance? c = state.cats.FirstOrDefault(x => rules.Profession(x) == p && !x.inactive && !x.exile);
+                CatInstance? c = state.cats.FirstOrDefault(x => ProfessionOf(x) == p && x.moduleId != null && x.expedition == null);
                 if (c == null) { Log($"no {p}"); continue; }
                 // Shot name prefix is the profession's enum value plus one.
                 yield return CameraToBin(c, 120, $"r{(int)p + 1}-{p.ToString().ToLowerInvariant()}-en-su-estacion");
@@ -431,7 +456,7 @@ namespace Rallefen.Game
             }
 
             // --- r30: the cook at work ---
-            CatInstance? chef = state.cats.FirstOrDefault(c => rules.Profession(c) == Profession.Cook);
+            CatInstance? chef = state.cats.FirstOrDefault(c => ProfessionOf(c) == Profession.Cook);
             if (chef != null)
             {
                 yield return CameraToBin(chef, 100, "r31-cocinero-pica");
@@ -445,7 +470,7 @@ namespace Rallefen.Game
             }
 
             // --- r40: the recycler ---
-            CatInstance? recycle = state.cats.FirstOrDefault(c => rules.Profession(c) == Profession.Recycler);
+            CatInstance? recycle = state.cats.FirstOrDefault(c => ProfessionOf(c) == Profession.Cleaner);
             if (recycle != null)
             {
                 // An empty queue at the recycler's station comes right before its sweep is filmed.
@@ -460,7 +485,7 @@ namespace Rallefen.Game
             }
 
             // --- r50: expedition ---
-            CatInstance? explorer = state.cats.FirstOrDefault(c => rules.Profession(c) == Profession.Explorer);
+            CatInstance? explorer = state.cats.FirstOrDefault(c => ProfessionOf(c) == Profession.Explorer);
             if (explorer != null)
             {
                 CatCrowd.Agent? a = game.Crowd.Get(explorer.id);
@@ -491,9 +516,9 @@ namespace Rallefen.Game
 
             // --- r60: every personal need, one demonstration each ---
             List<CatInstance> homebodies = state.cats.Where(CatCrowd.CanRest).ToList();
-            // The litter cat needs progress above 1; the nap cat is any other active homebody, so
-            // the two demos use different cats.
-            CatInstance? potty = homebodies.FirstOrDefault(c => !c.inactive && !c.exile && c.progress > 1);
+            // The litter cat must be grown; the nap cat is any other active homebody, so the two
+            // demos use different cats.
+            CatInstance? potty = homebodies.FirstOrDefault(c => c.moduleId != null && c.expedition == null && Breeding.Grown(state, c));
             if (potty != null)
             {
                 game.Crowd.DemoPotty(potty.id);
@@ -506,7 +531,7 @@ namespace Rallefen.Game
                 yield return Still("r61-arenero");
                 Log($"litter box: act {a!.act ?? "-"}");
             }
-            CatInstance? sleepy = homebodies.FirstOrDefault(c => c != potty && !c.inactive && !c.exile);
+            CatInstance? sleepy = homebodies.FirstOrDefault(c => c != potty && c.moduleId != null && c.expedition == null);
             if (sleepy != null)
             {
                 game.Crowd.DemoNap(sleepy.id);
@@ -518,11 +543,11 @@ namespace Rallefen.Game
                 Log($"nap: napping {a!.napping}");
             }
             var lobbyId = Navigation.Lobby(state)?.id;
-            // Prefers a cat with progress from 3 to 5 and falls back to any active cat, so the
-            // drink and meal shots still run.
-            CatInstance? thirsty = state.cats.FirstOrDefault(c => !c.inactive && !c.exile
-                                      && c.progress > 2 && c.progress < 6)
-                                   ?? state.cats.FirstOrDefault(c => !c.inactive && !c.exile);
+            // Prefers a grown cat and falls back to any active cat, so the drink and meal shots
+            // still run.
+            CatInstance? thirsty = state.cats.FirstOrDefault(c => c.moduleId != null && c.expedition == null
+                                      && Breeding.Grown(state, c))
+                                   ?? state.cats.FirstOrDefault(c => c.moduleId != null && c.expedition == null);
             if (thirsty != null)
             {
                 game.Crowd.DemoMealBreak(thirsty.id, "water");
@@ -596,7 +621,7 @@ namespace Rallefen.Game
 
             var professions = new[]
             {
-                Profession.Baker, Profession.Cook, Profession.Crafter, Profession.Recycler, Profession.Explorer,
+                Profession.Worker, Profession.Cook, Profession.Builder, Profession.Cleaner, Profession.Explorer,
             };
             var styles = new[] { "vieja", "madera", "tecno" };
             for (int level = 1; level <= 3; level++)
@@ -676,7 +701,7 @@ namespace Rallefen.Game
                     // Logs the level zero-based, so level 1 prints L0. A null state prints as
                     // "primitive".
                     Log($"L{level - 1} {p}: {game.View.StationState(station.id) ?? "primitive"}, room level {room.roomLevel}");
-                    // With level 2 and (int)p equal to 0 for Baker, this gives "s21-baker-madera".
+                    // With level 2 and (int)p equal to 0 for Worker, this gives "s21-worker-madera".
                     yield return Still($"s{level}{(int)p + 1}-{p.ToString().ToLowerInvariant()}-{styles[level - 1]}");
                 }
             }
@@ -687,6 +712,91 @@ namespace Rallefen.Game
             Log("end: frames " + frame);
             capturing = false;
             Application.Quit();
+        }
+
+        /// <summary>
+        /// A cat free to take part: in the house, not away or pregnant, not tired, stressed or
+        /// resting, and with an agent in the crowd.
+        /// </summary>
+        private bool CanMove(CatInstance c) =>
+            CatCrowd.CanRest(c) && !c.tired && !c.stressed && c.restUntil <= game.State.gameHours
+            && game.Crowd.Get(c.id) != null;
+
+        /// <summary>The module the cat is in; null for a cat in the book.</summary>
+        private ModuleInstance ModuleAt(CatInstance c) => PlotLogic.Module(game.State, c.moduleId);
+
+        /// <summary>The station the cat works at; null for a cat without one.</summary>
+        private ItemInstance StationOf(CatInstance c)
+        {
+            PlotLogic.FindItemModule(game.State, c.stationId, out ItemInstance station);
+            return station;
+        }
+
+        /// <summary>
+        /// A cat's profession is the profession of the station it works at, so a cat without a
+        /// station has none.
+        /// </summary>
+        private Profession? ProfessionOf(CatInstance c)
+        {
+            ItemInstance station = StationOf(c);
+            if (station == null) return null;
+            return game.Rules.Item(station.def)?.profession;
+        }
+
+        private bool WorksAt(CatInstance c, ItemInstance station) => c.stationId == station.id;
+
+        /// <summary>
+        /// A station of the profession; with withCat set, only one that a cat works at.
+        /// </summary>
+        private bool IsStationFor(ItemInstance item, Profession p, bool withCat) =>
+            game.Rules.Item(item.def)?.profession == p
+            && (!withCat || game.State.cats.Any(c => WorksAt(c, item)));
+
+        /// <summary>
+        /// Follows the cat up close for the frames, then takes the still when one is named.
+        /// </summary>
+        private IEnumerator CameraToBin(CatInstance cat, int frames, string still = null)
+        {
+            CatCrowd.Agent agent = game.Crowd.Get(cat.id);
+            // A cat with no agent gets no camera move and no still.
+            if (agent == null) yield break;
+            game.Interaction.ClearSelection();
+            game.Rig.FocusCat(agent.go.transform);
+            game.Rig.distance = 3.6f; game.Rig.pitch = 20f; game.Rig.yaw = 0f;
+            yield return Frames(frames);
+            if (still != null) yield return Still(still);
+        }
+
+        /// <summary>
+        /// Logs whether the cat is working, how squarely it faces its station and what it is
+        /// doing.
+        /// </summary>
+        private void Report(CatInstance c, string label)
+        {
+            CatCrowd.Agent agent = game.Crowd.Get(c.id);
+            Transform station = game.View.ItemTransform(c.stationId);
+            if (agent == null || station == null) { Log($"{label}: no agent or station"); return; }
+            // The height difference is dropped so the dot product measures only horizontal
+            // facing: 1 means facing the station, -1 means facing away.
+            Vector3 to = station.position - agent.go.transform.position; to.y = 0;
+            Log($"{label}: {c.id} working {agent.working}, facing the station {Vector3.Dot(agent.go.transform.forward, to.normalized):F2}, act {agent.act ?? "-"}");
+        }
+
+        /// <summary>
+        /// Readies every cat to work: no tiredness, stress or rest, and at least one tool of its
+        /// own trade. The zero cookies only let the view know the state changed.
+        /// </summary>
+        private void PrepareCats()
+        {
+            foreach (CatInstance cat in game.State.cats)
+            {
+                cat.tired = false;
+                cat.stressed = false;
+                cat.restUntil = 0;
+                Profession? work = ProfessionOf(cat);
+                if (work != null) cat.tools[(int)work] = Math.Max(1, cat.tools[(int)work]);
+            }
+            game.Backend.DebugAddCookies(0);
         }
     }
 }

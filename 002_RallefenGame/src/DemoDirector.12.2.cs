@@ -33,7 +33,7 @@ namespace Rallefen.Game
             // layout must contain one.
             var room = S.modules.First(m => m.def == "large" && m.level == 0);
             int bi = 0;
-            foreach (var c in S.cats.Where(c => c.role == (int)Role.Owned))
+            foreach (var c in S.cats.Where(c => c.moduleId != null))
                 if (numbers.Count > 0)
                 {
                     // Stepping by 7 through the art list spreads owned cats over different
@@ -47,7 +47,7 @@ namespace Rallefen.Game
             game.AssignIdleCats();
             S.friends.Clear();
             int f = 0;
-            foreach (var c in S.cats.Where(c => c.role == (int)Role.Owned))
+            foreach (var c in S.cats.Where(c => c.moduleId != null))
             {
                 // A 9-cat cycle gives every ninth cat one need: index 0 hungry, 3 thirsty, 6
                 // tired. Cats 9, 12 and 15 repeat the pattern.
@@ -68,8 +68,8 @@ namespace Rallefen.Game
             interaction.SelectModule(room.id);
             interaction.FocusRoom();
             yield return Frames(60);
-            var talkers = S.cats.Where(c => c.role == (int)Role.Owned).ToList();
-            var four = talkers.Where(c => c.roomId == room.id).Take(4).ToList();
+            var talkers = S.cats.Where(c => c.moduleId != null).ToList();
+            var four = talkers.Where(c => c.moduleId == room.id).Take(4).ToList();
             // Stopping work keeps the chosen cats in place so the conversation bubbles stay inside
             // the room shot.
             foreach (var c in four) game.Crowd.Get(c.id).working = false;
@@ -103,8 +103,8 @@ namespace Rallefen.Game
             // Breeding is given grilled fish here, presumably its cost, so the Breed call can go
             // through.
             Bag.Add(S, "grilled_fish", 4);
-            var mother = S.cats.FirstOrDefault(c => c.role == (int)Role.Owned && c.female);
-            var father = S.cats.FirstOrDefault(c => c.role == (int)Role.Owned && !c.female);
+            var mother = S.cats.FirstOrDefault(c => c.moduleId != null && c.sex == Sex.Female);
+            var father = S.cats.FirstOrDefault(c => c.moduleId != null && c.sex == Sex.Male);
             if (mother != null && father != null)
             {
                 backend.DebugNextBreed(false);
@@ -122,7 +122,7 @@ namespace Rallefen.Game
 
             // Take(8) limits the chorus to at most eight cats; with fewer owned cats, all of them
             // complain.
-            var complainers = S.cats.Where(c => c.role == (int)Role.Owned).Select(c => c.id).Take(8).ToList();
+            var complainers = S.cats.Where(c => c.moduleId != null).Select(c => c.id).Take(8).ToList();
             foreach (var id in complainers) game.Crowd.Stare(id, 24f);
             yield return Frames(30);
             game.Bubbles.Chorus(complainers, new[] { "ASK", "FOOD", "YOU" }, Bubbles.Kind.Complaint, 3f, 0.08f);
@@ -207,12 +207,12 @@ namespace Rallefen.Game
             game.Rig.SnapNow();
             yield return Frames(40);
 
-            var professions = new[] { Profession.Miner, Profession.Chef, Profession.Builder, Profession.Farmer, Profession.Fisher };
+            var professions = new[] { Profession.Worker, Profession.Cook, Profession.Builder, Profession.Cleaner, Profession.Explorer };
             foreach (var p in professions)
             {
                 // Only cats with a spawned 3D object can be framed. A profession with no such cat
                 // is logged and skipped.
-                var cat = S.cats.FirstOrDefault(c => c.profession == p && game.Crowd.Get(c.id)?.go != null);
+                var cat = S.cats.FirstOrDefault(c => ProfessionOf(c) == p && game.Crowd.Get(c.id)?.go != null);
                 if (cat == null)
                 {
                     Log($"no 3D {p} cat");

@@ -54,9 +54,9 @@ namespace Rallefen.Game
             game.Rig.SnapNow();
             yield return Frames(40);
 
-            // The picks below call First() on this list, so the layout needs at least two
-            // non-garden rooms, one of them one wide, or they throw.
-            var rooms = S.modules.Where(m => !m.IsGarden).ToList();
+            // The picks below call First() on this list, so the layout needs at least two rooms
+            // that are not stairs or lifts, one of them one wide, or they throw.
+            var rooms = S.modules.Where(m => !Navigation.IsConnector(R, m)).ToList();
 
             // A cat's state globe, with low hygiene and fun.
             var globeCat = S.cats.FirstOrDefault(c => game.Crowd.Get(c.id) != null);

@@ -35,7 +35,7 @@ namespace Rallefen.Game
 
             var art = Resources.Load<CatArt>("Cats/CatArt");
             System.Collections.Generic.List<int> breeds = art != null
-                ? art.cats.Select(e => e.breed).ToList() : new System.Collections.Generic.List<int>();
+                ? art.cats.Select(e => e.number).ToList() : new System.Collections.Generic.List<int>();
 
             // The room in the shot gets a spread of breeds from the art list.
             ModuleInstance room = s.modules.First(m => m.items.Count > 0);
@@ -47,7 +47,7 @@ namespace Rallefen.Game
                     // Stepping by 7 through the art list spreads the breeds; with 10 entries the
                     // picks are 0, 7, 4, 1 and so on.
                     int breed = breeds[pick++ * 7 % breeds.Count];
-                    cat.def = rules.cats.First(d => d.breed == breed).id;
+                    cat.def = rules.cats.First(d => d.number == breed).id;
                 }
             }
             game.AssignIdleCats();
@@ -59,10 +59,10 @@ namespace Rallefen.Game
             game.Rig.SnapNow();
             yield return Frames(30);
             CatInstance stressed = s.cats.FirstOrDefault(c => c.moduleId == room.id);
-            // The second parent needs at least 3 days; with no such cat, no variants are bred.
-            CatInstance joyful = s.cats.FirstOrDefault(c => c.moduleId == room.id && c.days >= 3);
+            // The second parent must be grown; with no such cat, no variants are bred.
+            CatInstance joyful = s.cats.FirstOrDefault(c => c.moduleId == room.id && Breeding.Grown(s, c));
             System.Collections.Generic.List<CatArt.BreedVariant> variants = art != null
-                ? art.breedVariants.OrderBy(v => v.breed).ToList()
+                ? art.breedVariants.ToList()
                 : new System.Collections.Generic.List<CatArt.BreedVariant>();
             Log("variants: " + string.Join(", ", variants.Select(v => v.name)));
             int frames = 0;

@@ -53,7 +53,7 @@ namespace Rallefen.Game
             yield return Frames(20);
 
             // 73: the market with its listings
-            game.Hud.DemoMarket(tab: 0, target: null, qty: 1, price: 0);
+            game.Hud.DemoMarket(tab: 0, item: null, qty: 1, price: 0);
             yield return Frames(35);
             yield return Still("73-mercado-comprar");
 
@@ -62,7 +62,7 @@ namespace Rallefen.Game
             game.Hud.Toast(b.MarketBuy(pick.id).message);
 
             // 74: list planks at the market price
-            game.Hud.DemoMarket(tab: 1, target: "plank", qty: 6, price: Market.Price(R, S, "plank"));
+            game.Hud.DemoMarket(tab: 1, item: "plank", qty: 6, price: Market.Price(R, S, "plank"));
             yield return Frames(35);
             yield return Still("74-mercado-vender");
             game.Hud.Toast(b.MarketList("plank", 6, Market.Price(R, S, "plank")).message);
@@ -76,7 +76,7 @@ namespace Rallefen.Game
                 game.Hud.Toast(e);
 
             // 75: the sold list
-            game.Hud.DemoMarket(tab: 2, target: null, qty: 1, price: 0);
+            game.Hud.DemoMarket(tab: 2, item: null, qty: 1, price: 0);
             yield return Frames(35);
             yield return Still("75-mercado-vendido");
 
@@ -119,7 +119,7 @@ namespace Rallefen.Game
             yield return Still("79-sabotaje-cartas");
 
             // 80: flipping a card
-            b.FlipSabotageCard(S.sabotage.cards.IndexOf(SabotageCard.Kf));
+            b.FlipSabotageCard(S.sabotage.cards.IndexOf(SabotageCard.Theft));
             yield return Frames(45);
             yield return Still("80-sabotaje-robo");
             // The finished round is dropped directly on the state, so the next StartSabotage
@@ -129,7 +129,7 @@ namespace Rallefen.Game
             // 81: a second sabotage, then the guards in the lobby
             FriendState other = S.friends.First(fr => fr != target && Friends.CanSabotage(R, S, fr).ok);
             b.StartSabotage(other.id);
-            b.FlipSabotageCard(S.sabotage.cards.IndexOf(SabotageCard.Ctrl));
+            b.FlipSabotageCard(S.sabotage.cards.IndexOf(SabotageCard.Defence));
             yield return Frames(30);
             S.sabotage = null;
             game.Hud.Window = HudWindow.None;
@@ -444,7 +444,7 @@ namespace Rallefen.Game
             hud.DemoDecorCategory("Decor", "sala");
             ix.DecorDefId = "cozy_three_seat_sofa";
             // It falls back to any item in the room. With an empty room no bubble is shown.
-            ItemInstance piece = room.items.FirstOrDefault(item => game.Rules.Item(item.def)?.kind == ItemKind.Furniture)
+            ItemInstance piece = room.items.FirstOrDefault(item => game.Rules.Item(item.def)?.kind == ItemKind.Decor)
                                  ?? room.items.FirstOrDefault();
             if (piece != null) ix.DemoBubble(piece.id);
             yield return Frames(30);

@@ -59,17 +59,17 @@ namespace Rallefen.Game
                 ix.FocusCat();
                 yield return Frames(80);
                 yield return Still("l-" + tag + "-1-cerca");
-                ni(tag + " cerca", c);
+                LogCatShapes(tag + " cerca", c);
                 ix.FocusRoom();
                 yield return Frames(70);
                 yield return Still("l-" + tag + "-2-sala");
-                ni(tag + " sala", c);
+                LogCatShapes(tag + " sala", c);
                 LogCatLods(cats);
                 ix.ClearSelection();
                 ix.FocusHouse();
                 yield return Frames(70);
                 yield return Still("l-" + tag + "-3-casa");
-                ni(tag + " casa", c);
+                LogCatShapes(tag + " casa", c);
                 LogCatLods(cats);
             }
 
@@ -155,7 +155,7 @@ namespace Rallefen.Game
             ix.SetMode(Mode.Play);
 
             // Prefers a sofa and falls back to any item. An empty room skips the bubble shot.
-            var item = room.items.FirstOrDefault(i => { var d = game.Rules.Item(i.def); return d != null && d.kind == ItemKind.Sofa; })
+            var item = room.items.FirstOrDefault(i => { var d = game.Rules.Item(i.def); return d != null && d.kind == ItemKind.Decor; })
                        ?? room.items.FirstOrDefault();
             if (item != null)
             {
@@ -169,8 +169,8 @@ namespace Rallefen.Game
             var grid = DecorLogic.Grid(game.Rules, room);
             // Placements are centred on the room's grid width. A failed placement is only logged
             // and the sequence carries on.
-            Log("rug: " + b.PlaceItem(room.id, "living_cloud_rug", grid.W / 2 - 3, 3).message);
-            Log("ceiling lamp: " + b.PlaceItem(room.id, "dining_chandelier", grid.W / 2 + 2, 5).message);
+            Log("rug: " + b.PlaceItem(room.id, "living_cloud_rug", grid.W / 2 - 3, 3, 0).message);
+            Log("ceiling lamp: " + b.PlaceItem(room.id, "dining_chandelier", grid.W / 2 + 2, 5, 0).message);
             yield return Frames(30);
             yield return Still("u10b-alfombra-y-lampara");
             foreach (var (topic, still) in new[] { ("bano", "u3b-tienda-bano"), ("biblioteca", "u3c-tienda-biblioteca"), ("comedor", "u3d-tienda-comedor") })

@@ -417,20 +417,20 @@ namespace Rallefen.Game
 
             // un raro y un legendario, y después varios sobres seguidos
             CatArt art = Resources.Load<CatArt>("Cats/CatArt");
-            foreach (Rarity rarity in new[] { Rarity.Raro, Rarity.Legendario })
+            foreach (Rarity rarity in new[] { Rarity.Rare, Rarity.Legendary })
             {
                 List<CatDef> pool = R.cats.Where(c => c.rarity == rarity).ToList();
                 // A cat with a 3D model is preferred, falling back to the first of that rarity. An
                 // empty pool makes pool[0] throw.
                 CatDef def = pool.FirstOrDefault(c => art != null && art.Find(c.number)?.model != null) ?? pool[0];
                 var card = new CatInstance { id = S.NewId("c"), def = def.id,
-                    sex = rarity == Rarity.Raro ? Sex.Female : Sex.Male };
+                    sex = rarity == Rarity.Rare ? Sex.Female : Sex.Male };
                 // The cat is added to the state before Show receives its instance.
                 S.cats.Add(card);
                 packs.Show(new PackResult { cat = def, sex = card.sex }, card);
                 packs.DemoTilt = Vector2.zero;
                 yield return DemoCut(null);
-                string name = rarity == Rarity.Raro ? "raro" : "legendario";
+                string name = rarity == Rarity.Rare ? "raro" : "legendario";
                 yield return Until(() => packs.Current == PackOpening.Phase.Reveal || !packs.Active, 300);
                 yield return Frames(16);
                 yield return Still("170-" + name + "-revela");

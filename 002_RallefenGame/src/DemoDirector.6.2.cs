@@ -41,7 +41,7 @@ namespace Rallefen.Game
             // ground-level "large" module.
             var room = s.modules.First(m => m.def == "large" && m.level == 0);
             var i = 0;
-            foreach (var c in s.cats.Where(c => c.regalo != true))
+            foreach (var c in s.cats.Where(c => c.stationId != null))
             {
                 if (models.Count > 0)
                 {
@@ -69,9 +69,8 @@ namespace Rallefen.Game
             yield return Frames(110);
             yield return Still("87-gatos-3d");
 
-            // The non-gifted cat with the most tags. On a tie, the one listed earliest in s.cats
-            // is kept, because the ordering is stable.
-            var star = s.cats.Where(c => c.regalo != true).OrderByDescending(c => c.tags.Count).First();
+            // The first cat with a job, in s.cats order.
+            var star = s.cats.First(c => c.stationId != null);
             intent.SelectCat(star.id);
             intent.FocusCat();
             yield return Frames(70);
@@ -84,7 +83,7 @@ namespace Rallefen.Game
 
             // Manos: agarrar, llevar y soltar
             intent.FocusRoom();
-            var held = s.cats.First(c => c.regalo == true);
+            var held = s.cats.First(c => c.stationId == null);
             intent.SelectCat(held.id);
             game.Crowd.BeginHold(held.id);
             var lift = game.View.SquareCenter(room, 14, 6) + Vector3.up * 1.6f;
@@ -109,13 +108,13 @@ namespace Rallefen.Game
             intent.ClearSelection();
 
             Bag.Add(s, "grilled_fish", 8);
-            var female = s.cats.FirstOrDefault(c => c.regalo == true && c.group == "Spayed Only Ladies");
-            var male = s.cats.FirstOrDefault(c => c.regalo == true && c.group == "Neutered Only Mans");
+            var female = s.cats.FirstOrDefault(c => c.stationId == null && c.sex == Sex.Female);
+            var male = s.cats.FirstOrDefault(c => c.stationId == null && c.sex == Sex.Male);
             if (female != null && male != null)
             {
                 // Retired cats sort before ones with a stationId, so an idle cat goes first.
-                // First() throws if no gifted Community cat exists.
-                var leaver = s.cats.Where(c => c.group == "Community" && c.regalo == true).OrderBy(c => c.stationId != null ? 1 : 0).First();
+                // First() throws if no other idle cat exists.
+                var leaver = s.cats.Where(c => c != female && c != male && c.stationId == null).OrderBy(c => c.stationId != null ? 1 : 0).First();
                 ctx.RetireCat(leaver.id); // libera un sitio: la camada entra entera
                 ctx.DebugNextBreed(false);
                 BreedingScene.NextVariant = "Basic";
@@ -147,13 +146,13 @@ namespace Rallefen.Game
                 intent.FocusRoom();
             }
 
-            // Rooms holding a gifted cat sort last (9), rooms with a "cay" cat sort first (0), and
-            // the rest sit between (1). The first room with both a non-gifted "cay" and a "mega"
+            // Rooms holding an idle cat sort last (9), rooms with a "cay" cat sort first (0), and
+            // the rest sit between (1). The first room with both a working "cay" and a "mega"
             // cat is used. If none has both, the default tuple leaves pa null and this breed is
             // skipped.
             var again = s.modules
-                .OrderBy(m => s.cats.Any(c => c.moduleId == m.id && c.regalo == true) ? 9 : (s.cats.Any(c => c.moduleId == m.id && c.def == "cay") ? 0 : 1))
-                .Select(m => (pa: s.cats.FirstOrDefault(c => c.moduleId == m.id && c.def == "cay" && c.regalo != true),
+                .OrderBy(m => s.cats.Any(c => c.moduleId == m.id && c.stationId == null) ? 9 : (s.cats.Any(c => c.moduleId == m.id && c.def == "cay") ? 0 : 1))
+                .Select(m => (pa: s.cats.FirstOrDefault(c => c.moduleId == m.id && c.def == "cay" && c.stationId != null),
                               pm: s.cats.FirstOrDefault(c => c.moduleId == m.id && c.def == "mega")))
                 .FirstOrDefault(p => p.pa != null && p.pm != null);
             if (again.pa != null)
@@ -173,7 +172,7 @@ namespace Rallefen.Game
                 intent.FocusRoom();
             }
 
-            var tired = s.cats.First(c => c.regalo == true && (c.group == "Community" || c.group == "Spayed&Neutered"));
+            var tired = s.cats.First(c => c.stationId == null && c != female && c != male);
             // Fixed here because the later birth scene runs only when the first breed really left
             // a pregnancy.
             var mother = female != null && female.pregnancy != null ? female : null;
@@ -212,9 +211,9 @@ namespace Rallefen.Game
                 yield return Frames(25);
                 yield return Still("133-embarazada-perfil");
 
-                // Looks for a target in another room below level 5 whose cat size is not "XSmall".
+                // Looks for a target in another room below level 5 that can hold cats.
                 // If none exists or the visit is refused, the walking stills are skipped.
-                var visitee = s.modules.FirstOrDefault(m => m.id != mother.moduleId && m.level < 5 && r.Module(m.def).cats.size != "XSmall");
+                var visitee = s.modules.FirstOrDefault(m => m.id != mother.moduleId && m.level < 5 && PlotLogic.CatCapacity(r, m) > 0);
                 game.Crowd.Unstage(mother.id, mother.moduleId);
                 if (visitee != null && game.Crowd.VisitRoom(mother.id, visitee.id))
                 {
@@ -232,14 +231,14 @@ namespace Rallefen.Game
                 // Waits up to 600 frames for the pregnancy to clear; if it never does, the run
                 // carries on and the birth log reports "none".
                 for (var f = 0; f < 600 && mother.pregnancy != null; f++) yield return Capture();
-                // The newest gifted cat in the mother's room is taken to be the newborn.
-                Log("born: " + (s.cats.LastOrDefault(c => c.moduleId == mother.moduleId && c.regalo == true) is { } born ? r.Cat(born.def).name + " in " + born.moduleId : "none"));
+                // The newest idle cat in the mother's room is taken to be the newborn.
+                Log("born: " + (s.cats.LastOrDefault(c => c.moduleId == mother.moduleId && c.stationId == null) is { } born ? r.Cat(born.def).name + " in " + born.moduleId : "none"));
                 yield return Frames(30);
                 yield return Still("105a-da-a-luz");
                 yield return Frames(42);
                 yield return Still("105-nace-junto-a-la-madre");
                 yield return Frames(80);
-                if (s.cats.LastOrDefault(c => c.moduleId == mother.moduleId && c.regalo == true) is { } kitten)
+                if (s.cats.LastOrDefault(c => c.moduleId == mother.moduleId && c.stationId == null) is { } kitten)
                 {
                     intent.SelectCat(kitten.id);
                     intent.FocusCat();

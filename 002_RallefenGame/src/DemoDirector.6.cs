@@ -140,38 +140,34 @@ namespace Rallefen.Game
         IEnumerator RunVariants()
         {
             var b = game.Backend;
-            Rules rules = game.Rules;
-            Pantry.Set(game.State, rules, "food.tuna", 20);
+            RulesData rules = game.Rules;
+            Pantry.Store(rules, game.State, "food.tuna", 20);
             yield return Frames(40);
             // A feeder whose hopper is empty: "Needs filling".
             var feeder = game.State.modules.SelectMany(m => m.items)
-                .First(i => Rules.Has(rules.Item(i.def), ItemTag.Feeder));
+                .First(i => Pantry.CapacityOf(rules, i) > 0);
             game.Interaction.SelectModule(null);
-            b.QueueRecipe(feeder.id, PantryPortions.RecipeFor(feeder.def));
-            b.RefillBag((int)Profession.Cook);
+            b.QueueRecipe(feeder.id, rules.recipes.First(rc => Pantry.Holds(rules, rc.output)).id);
+            b.DebugAddMaterials(20);
             yield return Frames(4);
             game.Interaction.FocusHouse();
-            game.Interaction.SelectItem(feeder.id);
+            game.Interaction.SelectStation(feeder.id);
             game.Interaction.FocusItem();
             yield return Frames(35);
             yield return Still("130-comedero-vacio");
             // Fill: eggs are their own kind.
             yield return Station("ovo.temporal", 1, "131-ovo-comida",
                 "ovo_fill_egg_tuna", "ovo_fill_egg_salmon");
-            // A leveled cat, so the activity bar reads 12/15y.
-            var pet = b.BuyCat("cat.pet.orange_tabby_cat");
-            // The level is set before the cat joins the state, so it is in place from the cat's
-            // first frame in the house.
-            pet.cat.level = 8;
-            game.State.cats.Add(pet.cat);
+            // One cat more, put straight into the house.
+            b.DebugSpawnCats(1);
             yield return Station("mugs.superventas", 0, "131-mugs-gato", "mugs_grooming_brush");
             // Destroy takes effect at the end of the frame, so the crowd objects vanish only after
             // this step has run.
             foreach (var c in game.Crowd.All.ToList())
                 if (c.go != null) UnityEngine.Object.Destroy(c.go);
-            // Every module's cat list and the state's cat list are emptied before FillHouse, so
-            // the queue still starts from a freshly filled house and not the leveled cat.
-            foreach (var m in game.State.modules) m.cats.Clear();
+            // The state's cat list is emptied before FillHouse (a module's cats are the ones whose
+            // moduleId names it), so the queue still starts from a freshly filled house and not
+            // the extra cat.
             game.State.cats.Clear();
             FillHouse();
             game.AssignIdleCats();
@@ -211,9 +207,9 @@ namespace Rallefen.Game
             // next spot.
             for (int y = 2; y < g.D - 2; y++)
                 for (int x = 2; x < g.W - 4; x++)
-                    if (DecorLogic.CanPlace(game.Rules, game.State, m, def, x, y).ok)
+                    if (DecorLogic.CanPlace(game.Rules, game.State, m, def, x, y, 0).ok)
                     {
-                        var r = game.Backend.PlaceItem(m.id, defId, x, y);
+                        var r = game.Backend.PlaceItem(m.id, defId, x, y, 0);
                         if (r.ok) return m.items.First(i => i.id == r.id);
                     }
             return null;
@@ -255,7 +251,7 @@ namespace Rallefen.Game
 
             // --- P1: selected NPC table in the RoomView. ---
             var table = game.State.modules.SelectMany(m => m.items)
-                .FirstOrDefault(i => { var d = game.Rules.Item(i.def); return d != null && d.kind == ItemKind.NpcTable; });
+                .FirstOrDefault(i => { var d = game.Rules.Item(i.def); return d != null && d.kind == ItemKind.Station; });
             // With no NPC table in the house the still is taken with nothing selected.
             if (table != null) { ix.SelectStation(table.id); ix.FocusRoom(); }
             yield return Frames(20);
@@ -414,7 +410,7 @@ namespace Rallefen.Game
                       ?? state.cats.First(c => c.moduleId != null);
             // Gloves for the cat: the equipped tools are part of the card's
             // work icons.
-            var equipped = Bag.ToolKey(Profession.Pet, 2);
+            var equipped = Bag.ToolKey(Profession.Worker, 2);
             // One tool is added to the bag before equipping. The equip result is only logged, so
             // the still is taken either way.
             Bag.Add(state, equipped, 1);
@@ -536,13 +532,13 @@ namespace Rallefen.Game
         }
 
         /// <summary>
-        /// Connector modules are skipped; placed items come before inventory ones, then ids in
-        /// order. First throws when no such item exists.
+        /// Connector modules are skipped; items come in id order (the bag keeps counts, not
+        /// items, so every item here is placed). First throws when no such item exists.
         /// </summary>
         ItemInstance Find(string def) => game.State.modules
             .Where(m => !Navigation.IsConnector(game.Rules, m)).SelectMany(m => m.items)
             .Where(i => i.def == def)
-            .OrderBy(i => i.inInventory ? 1 : 0).ThenBy(i => i.id).First();
+            .OrderBy(i => i.id).First();
 
         void LogCatShapes(string tag, CatInstance c)
         {

@@ -1,4 +1,6 @@
+using System;
 using System.Collections;
+using System.Linq;
 using UnityEngine;
 using Rallefen.Core;
 namespace Rallefen.Game
@@ -193,6 +195,21 @@ namespace Rallefen.Game
             // Capturing stops before quitting so no frame is taken during shutdown.
             capturing = false;
             Application.Quit();
+
+            // Each role leaves out the cats already cast, so every role gets a different cat.
+            bool IsClimberCandidate(CatInstance c) => c != rider;
+            bool IsDoorWalker(CatInstance c) => c != rider && c != climber;
+            bool IsDoorVictim(CatInstance c) => c != rider && c != climber && c != walker;
+            bool IsFightStarter(CatInstance c) => c != rider && c != climber && c != walker && c != victim;
+            bool IsFightTarget(CatInstance c) => c != rider && c != climber && c != walker && c != victim && c != attacker;
         }
+
+        /// <summary>
+        /// The first cat in the house, not away or pregnant and with a 3D look, that passes the
+        /// filter; null when none does.
+        /// </summary>
+        private CatInstance PickCat(Func<CatInstance, bool> when) =>
+            game.State.cats.FirstOrDefault(c => c.moduleId != null && c.expedition == null && c.pregnancy == null
+                                               && game.Crowd.Get(c.id)?.look != null && when(c));
     }
 }

@@ -10,12 +10,21 @@ namespace Rallefen.Game
     {
         private sealed partial class cc
         {
+            public DemoDirector director;
+            public GameState S;
+            public RulesData R;
+            public IGameBackend b;
+            public Tutorial tut;
+            public ModuleInstance lobby;
+            public ItemInstance table;
+            public ModuleInstance feederRoom;
+
             internal ItemInstance ItemOf(Profession p) =>
                 S.modules.SelectMany(m => m.items).FirstOrDefault(i =>
                 {
                     var d = R.Item(i.def);
-                    // Only gathering items qualify, and the first one in module order is returned.
-                    return d != null && d.kind == ItemKind.Gathering && R.Item(i.def).profession == p;
+                    // Only stations qualify, and the first one in module order is returned.
+                    return d != null && d.kind == ItemKind.Station && R.Item(i.def).profession == p;
                 });
 
             internal CatInstance LastIdleCat() =>
@@ -25,22 +34,22 @@ namespace Rallefen.Game
             {
                 // Waits until this step is current, the tutorial is no longer busy and no pack is
                 // open, then lets frames pass before the still.
-                yield return ahq.Until(() => tut.Current == step && !tut.Busy && !ahq.game.Packs.Active, 1500);
-                yield return ahq.Frames(frames);
-                yield return ahq.Still(name);
-                ahq.Log($"step {(int)step} {step}: cats {S.cats.Count}, cookies {S.cookies:0}");
+                yield return director.Until(() => tut.Current == step && !tut.Busy && !director.game.Packs.Active, 1500);
+                yield return director.Frames(frames);
+                yield return director.Still(name);
+                director.Log($"step {(int)step} {step}: cats {S.cats.Count}, cookies {S.cookies:0}");
             }
 
             internal IEnumerator StepCut(Tutorial.Step step, string name)
             {
                 // Waits for the pack to open at this step, films it, then waits for it to close so
                 // the next step does not begin while a pack is still showing.
-                yield return ahq.Until(() => tut.Current == step && ahq.game.Packs.Active, 600);
-                yield return ahq.DemoCut(name);
-                yield return ahq.Until(() => !ahq.game.Packs.Active, 900);
+                yield return director.Until(() => tut.Current == step && director.game.Packs.Active, 600);
+                yield return director.DemoCut(name);
+                yield return director.Until(() => !director.game.Packs.Active, 900);
             }
 
-            internal bool PacksIdle() => !ahq.game.Packs.Active;
+            internal bool PacksIdle() => !director.game.Packs.Active;
 
             internal ModuleInstance LastRoom() =>
                 S.modules.LastOrDefault(m => !Navigation.IsConnector(R, m) && m != lobby);
@@ -53,11 +62,11 @@ namespace Rallefen.Game
                 // cat, nothing is opened and no still is taken.
                 var cat = S.cats.LastOrDefault(c => c.moduleId == null && c.expedition == null);
                 if (cat == null) yield break;
-                ahq.game.Hud.DemoBook(-1, "", null, null);
-                ahq.game.Hud.BookGoToPage(Album.PageOf(R, cat.def));
-                yield return ahq.Frames(70);
+                director.game.Hud.DemoBook(-1, "", null, null);
+                director.game.Hud.BookGoToPage(Album.PageOf(R, cat.def));
+                yield return director.Frames(70);
 
-                var album = ahq.game.Hud.Album3D;
+                var album = director.game.Hud.Album3D;
                 bool picked = false;
                 if (album != null)
                     for (int row = 0; row < 24 && !picked; row++)
@@ -69,35 +78,35 @@ namespace Rallefen.Game
                             // first one that selects this cat's card.
                             album.Click(new Vector2(0.12f + 0.76f * (col + 0.5f) / 32f,
                                                     0.08f + 0.84f * (row + 0.5f) / 24f));
-                            picked = ahq.game.Hud.BookSelected == cat.def;
+                            picked = director.game.Hud.BookSelected == cat.def;
                         }
-                ahq.Log("book click picks the card: " + picked + (album == null ? " (no 3D album)" : ""));
+                director.Log("book click picks the card: " + picked + (album == null ? " (no 3D album)" : ""));
                 // If no click picked the card, or there is no 3D album, the card is selected
                 // directly so the still and the summon still happen.
                 if (!picked)
-                    ahq.game.Hud.DemoBook(-1, "", cat.def, cat.id);
-                yield return ahq.Frames(50);
-                if (still != null) yield return ahq.Still(still);
+                    director.game.Hud.DemoBook(-1, "", cat.def, cat.id);
+                yield return director.Frames(50);
+                if (still != null) yield return director.Still(still);
 
                 var result = b.SummonCat(cat.id, room);
                 // If summoning into the requested room fails, it retries with no room; the message
                 // is logged and toasted either way.
                 if (!result.ok)
                     result = b.SummonCat(cat.id, (string)null);
-                ahq.Log("summon: " + result.message);
-                ahq.game.Hud.Toast(result.message, null);
-                yield return ahq.Frames(30);
-                ahq.game.Hud.Window = HudWindow.None;
-                yield return ahq.Frames(20);
+                director.Log("summon: " + result.message);
+                director.game.Hud.Toast(result.message, null);
+                yield return director.Frames(30);
+                director.game.Hud.Window = HudWindow.None;
+                yield return director.Frames(20);
             }
 
             internal ItemInstance Place(string def)
             {
-                // Rooms are tried in this order, and the first room that takes the item wins.
-                // Returns null if no room has space.
-                foreach (var m in S.modules.Where(IsRoom).OrderByDescending(bo.tt.abf).ThenByDescending(bo.tt.abg))
+                // Rooms are tried from the top floor down and right to left, and the first room
+                // that takes the item wins. Returns null if no room has space.
+                foreach (var m in S.modules.Where(IsRoom).OrderByDescending(r => r.level).ThenByDescending(r => r.x))
                 {
-                    var item = ahq.PlaceSomewhere(m, def, DecorLogic.Grid(R, m));
+                    var item = director.PlaceSomewhere(m, def, DecorLogic.Grid(R, m));
                     if (item != null)
                         return item;
                 }
@@ -124,9 +133,9 @@ namespace Rallefen.Game
 
             internal bool AtTable(CatInstance c) => c.stationId == table?.id;
 
-            internal bool PacksActive() => ahq.game.Packs.Active;
+            internal bool PacksActive() => director.game.Packs.Active;
 
-            internal bool PacksDone() => !ahq.game.Packs.Active;
+            internal bool PacksDone() => !director.game.Packs.Active;
 
             internal bool NotConnector(ModuleInstance m) => !Navigation.IsConnector(R, m);
         }
@@ -215,9 +224,9 @@ namespace Rallefen.Game
 
             internal bool IsCleaner(CatInstance c) => StationProfession(c) == Profession.Cleaner;
 
-            internal bool IsGreeter(CatInstance c) => StationProfession(c) == Profession.Greeter;
+            internal bool IsGreeter(CatInstance c) => StationProfession(c) == Profession.Worker;
 
-            internal bool IsGroomer(CatInstance c) => StationProfession(c) == Profession.Groomer;
+            internal bool IsGroomer(CatInstance c) => StationProfession(c) == Profession.Cleaner;
 
             /// <summary>
             /// Grown means growingUntil has already passed in game hours.
@@ -257,12 +266,12 @@ namespace Rallefen.Game
                 var d = R.Item(i.def);
                 if (d == null)
                     return false;
-                return d.need == NeedKind.Food;
+                return d.capacity > 0;
             }
 
             internal bool LobbyWorker(CatInstance c) =>
                 c.moduleId == lobbyId && StationProfession(c).HasValue
-                && StationProfession(c) != Profession.Greeter;
+                && StationProfession(c) != Profession.Worker;
 
             internal bool OtherExplorer(CatInstance c) =>
                 StationProfession(c) == Profession.Explorer && c != explorer;

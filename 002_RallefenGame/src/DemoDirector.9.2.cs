@@ -49,10 +49,11 @@ namespace Rallefen.Game
             // before cats and rooms are read.
             for (int settle = 0; settle < 3; settle++) yield return null;
             var cats = st.cats.Where(c => PlotLogic.Module(st, c.moduleId) != null).ToList();
-            // Picks the widest room holding a cat that has a decor grid. If no cat's room has one,
-            // it falls back to the first "large" module, and First throws if none exists.
+            // Picks the widest room holding a cat that takes furniture (not stairs or a lift). If no
+            // cat's room does, it falls back to the first "large" module, and First throws if none
+            // exists.
             ModuleInstance room = cats.Select(c => PlotLogic.Module(st, c.moduleId))
-                .Where(m => m != null && DecorLogic.Grid(rules, m) != null)
+                .Where(m => m != null && !Navigation.IsConnector(rules, m))
                 .OrderByDescending(m => m.width)
                 .FirstOrDefault()
                 ?? st.modules.First(m => m.def == "large");
@@ -168,10 +169,10 @@ namespace Rallefen.Game
             yield return Frames(40);
             yield return Still("p10-libro-bocadillo");
             game.Hud.Window = HudWindow.None;
-            // Falls back to the state's scratching-post def when no item is literally
+            // Falls back to the room's other fun item when no item is literally
             // "scratching_post".
             ItemInstance station = room.items.FirstOrDefault(i => i.def == "scratching_post")
-                ?? room.items.FirstOrDefault(i => i.def == st.scratchingPostDef);
+                ?? Wellbeing.FunItem(rules, room);
             if (station != null)
             {
                 game.Rig.follow = null;
@@ -190,7 +191,7 @@ namespace Rallefen.Game
             }
             var endCat = cats.FirstOrDefault(c => c.moduleId == room.id) ?? cats.First();
             interaction.SelectCat(endCat.id);
-            var glowItem = room.items.FirstOrDefault(i => i.def == st.scratchingPostDef);
+            var glowItem = Wellbeing.FunItem(rules, room);
             if (glowItem != null) interaction.DemoGlow(glowItem.id);
             yield return Enter(endCat, 5f);
             yield return Frames(40);
@@ -213,6 +214,19 @@ namespace Rallefen.Game
             Log("end: frames " + frame);
             capturing = false;
             Application.Quit();
+        }
+
+        /// <summary>
+        /// The camera follows the cat at the distance; the selection is left as it is.
+        /// </summary>
+        private IEnumerator Enter(CatInstance cat, float distance)
+        {
+            var agent = game.Crowd.Get(cat.id);
+            // A cat with no agent leaves the camera where it is.
+            if (agent == null) yield break;
+            game.Rig.FocusCat(agent.go.transform);
+            game.Rig.distance = distance;
+            yield return Capture();
         }
     }
 }

@@ -112,12 +112,12 @@ namespace Rallefen.Game
                 if (c.moduleId == null || c.stationId == null) return false;
                 PlotLogic.FindItemModule(state, c.stationId, out ItemInstance st2);
                 // A station with no item leaves st2 null. The null-conditional chain then compares
-                // null with Bakery, which is false, so that cat is skipped.
-                return game.Rules.Item(st2?.def)?.profession == Profession.Bakery;
+                // null with Worker, which is false, so that cat is skipped.
+                return game.Rules.Item(st2?.def)?.profession == Profession.Worker;
             });
             // Falls back to any cat placed in a module. This throws if no cat is placed.
             comp ??= state.cats.First(c => c.moduleId != null);
-            string g2 = Bag.ToolKey(Profession.Bakery, 2);
+            string g2 = Bag.ToolKey(Profession.Worker, 2);
             // The tool goes into the bag first so that EquipTool has a copy to take.
             Bag.Add(state, g2, 1);
             Log("gloves: " + b.EquipTool(comp.id, g2).message);
@@ -485,8 +485,8 @@ namespace Rallefen.Game
             }
 
             // 10. Bolso y consumibles.
-            Bag.Add(game.State, Bag.ToolKey(Profession.Bakery, 3), 1);
-            Bag.Add(game.State, Bag.ToolKey(Profession.Despacho, 2), 1);
+            Bag.Add(game.State, Bag.ToolKey(Profession.Worker, 3), 1);
+            Bag.Add(game.State, Bag.ToolKey(Profession.Explorer, 2), 1);
             game.Hud.DemoBag(-1, "coffee");
             yield return Frames(30);
             yield return Still("12-bolso");

@@ -45,6 +45,9 @@ namespace Rallefen.Game
             get { return System.IO.Path.Combine(Application.persistentDataPath, "rallefen-save.json"); }
         }
 
+        /// <summary>The rooms' trim objects (HouseView) are named starting with this.</summary>
+        public const string TrimPrefix = "Molduras";
+
         /// <summary>Which quality step the game opens on. `-demoQuality &lt;name&gt;`
         /// picks any step by name; otherwise a mobile build opens on `Mobile`
         /// when the list has it, and everything else on the last row.</summary>
@@ -580,9 +583,9 @@ namespace Rallefen.Game
             }
             // The painting and lamps ignore the result; if a spot is taken they are simply not
             // placed.
-            Backend.PlaceItem(m.id, "painting", g.W / 2 - 1, 4);
-            Backend.PlaceItem(m.id, "lamp", 2, 3);
-            Backend.PlaceItem(m.id, "lamp", g.W - 3, 3);
+            Backend.PlaceItem(m.id, "painting", g.W / 2 - 1, 4, 0);
+            Backend.PlaceItem(m.id, "lamp", 2, 3, 0);
+            Backend.PlaceItem(m.id, "lamp", g.W - 3, 3, 0);
         }
 
         bool TryPlace(ModuleInstance m, string defId, DecorLogic.GridSize g, bool back)
@@ -597,8 +600,8 @@ namespace Rallefen.Game
                 // Two columns are left free at each side wall.
                 for (int x = 2; x < g.W - 2; x++)
                 {
-                    if (!DecorLogic.CanPlace(Rules, State, m, def, x, y).ok) continue;
-                    if (Backend.PlaceItem(m.id, defId, x, y).ok) return true;
+                    if (!DecorLogic.CanPlace(Rules, State, m, def, x, y, 0).ok) continue;
+                    if (Backend.PlaceItem(m.id, defId, x, y, 0).ok) return true;
                 }
             }
             return false;

@@ -549,7 +549,7 @@ namespace Rallefen.Game
             var below = PlotLogic.Cell(R, S, x, level + 1);
             // A stairs or ruin cell one level up leaves a 0.2 gap under it; any other cell leaves
             // 0.01.
-            var notch = below == CellState.Stairs || below == CellState.Ruin ? 0.2f : 0.01f;
+            var notch = below == CellState.Built || below == CellState.Ruin ? 0.2f : 0.01f;
             // The lowest level reaches 0.19 below its floor line, meeting the bedrock top 0.2
             // below the plot bottom.
             var bottom = level * LevelH + (level == R.plot.minLevel ? -0.19f : 0.01f);
@@ -1675,7 +1675,7 @@ namespace Rallefen.Game
                     // size.
                     Palette.Box("Top", box.transform, new Vector3(0, 0.55f, 0), new Vector3(1.02f, 0.1f, 1.02f),
                         Color.Lerp(color, Color.white, 0.55f), false);
-                    if (def.profession == Profession.Baker) BuildCookiePile(root, box, item, m.id, null);
+                    if (def.profession == Profession.Worker) BuildCookiePile(root, box, item, m.id, null);
                 }
                 return box;
             }
@@ -1731,7 +1731,7 @@ namespace Rallefen.Game
                             new Vector3(fw * Sq * 0.9f, fd * Sq * 0.9f, 0.1f), color, true);
                     break;
                 }
-                case Placement.Surface:
+                case Placement.Tabletop:
                 {
                     // Stands on its host item
                     var hostH = 0f;
@@ -1832,8 +1832,8 @@ namespace Rallefen.Game
                         var at = FootprintCenter(m, item.gx, item.gy, fw, fd);
                         go = BuildStationModel(root, StationLook(def.profession.Value, item.level), def.profession.Value,
                             at, fw, fd, item, out _);
-                        if (def.profession == Profession.Baker)
-                            BuildCookiePile(root, go, item, m.id, StationLook(Profession.Baker, item.level));
+                        if (def.profession == Profession.Worker)
+                            BuildCookiePile(root, go, item, m.id, StationLook(Profession.Worker, item.level));
                     }
                     else if (PropModel(def.id) != null)
                     {
@@ -2043,12 +2043,12 @@ namespace Rallefen.Game
                 if (c.stationId != item.id) continue;
                 // A trainer counts as working while its cat is away on an expedition, even with no
                 // crowd entry.
-                if (p == Profession.Trainer && c.expedition != null) return true;
+                if (p == Profession.Explorer && c.expedition != null) return true;
                 var a = game.Crowd != null ? game.Crowd.Get(c.id) : null;
                 if (a == null || !a.working) continue;
                 if (p == Profession.Builder && a.siteId != null) continue; // a builder out at a site is not at the station
                 // A baker works whenever its cat works; other stations also need a queued job.
-                if (p == Profession.Baker || item.queue.Count > 0) return true;
+                if (p == Profession.Worker || item.queue.Count > 0) return true;
                 // A builder also works while any module is being built or upgraded.
                 if (p == Profession.Builder
                     && S.modules.Exists(mm => mm.buildHoursLeft > 0 || mm.upgradeHoursLeft > 0)) return true;
@@ -2096,7 +2096,7 @@ namespace Rallefen.Game
             }
             // While working, bakers get a Spark or a PrintCookie every 7–14 s. The first comes 3–8
             // s after the model is built.
-            if (working && now >= s.nextOneShot && s.profession == Profession.Baker)
+            if (working && now >= s.nextOneShot && s.profession == Profession.Worker)
             {
                 s.nextOneShot = now + UnityEngine.Random.Range(7f, 14f);
                 var pick = UnityEngine.Random.value < 0.5f ? "Spark" : "PrintCookie";

@@ -372,7 +372,7 @@ namespace Rallefen.Game
         /// </summary>
         static string StationProfession(Profession profession) =>
             profession == Profession.Worker ? "Trabajador" : profession == Profession.Builder ? "Constructor" :
-            profession == Profession.Cook ? "Cocinero" : profession == Profession.Recycler ? "Reciclador" : "Explorador";
+            profession == Profession.Cook ? "Cocinero" : profession == Profession.Cleaner ? "Reciclador" : "Explorador";
 
         void UpgradeLabel(Rect r, string text, int size, Font font = null, Color? color = null, TextAnchor align = TextAnchor.MiddleLeft)
         {

@@ -113,10 +113,10 @@ namespace Rallefen.Game
             UpgradeBox(UpgradeRect(48, 254, 330, 250), Cream, AccentColors[4]);
             var stationIcon = HasIcon("item_" + station.def)
                 ? "item_" + station.def
-                : def.profession == Profession.Cooking ? "cookie"
-                    : def.profession == Profession.Architecture ? "hammer"
-                    : def.profession == Profession.Cuisine ? "bowl"
-                    : def.profession == Profession.Hygiene ? "broom" : "map";
+                : def.profession == Profession.Worker ? "cookie"
+                    : def.profession == Profession.Builder ? "hammer"
+                    : def.profession == Profession.Cook ? "bowl"
+                    : def.profession == Profession.Cleaner ? "broom" : "map";
             var demonstration = stationIcon;
             DrawIcon(UpgradeRect(77, 272, 272, 210), demonstration);
             // The sticker appears only when the next level changes the station's look.
@@ -146,7 +146,7 @@ namespace Rallefen.Game
             }
             UpgradeGain(328f, "clock", Accent.Mint, "Velocidad", "×" + StationLevels.Speed(station.level).ToString("0.00", StationSpanish), "×" + StationLevels.Speed(nextLevel).ToString("0.00", StationSpanish));
             UpgradeGain(398f, "queue", Accent.Lilac, "Cola de trabajos", StationLevels.QueueSize(R, station.level).ToString(), StationLevels.QueueSize(R, nextLevel).ToString());
-            if (def.profession == Profession.Cooking)
+            if (def.profession == Profession.Worker)
             {
                 var current = StationLevels.JarCapacity(R, S, station);
                 // Each level above 1 adds 10 % of the level-1 capacity, so the current value is
@@ -160,7 +160,7 @@ namespace Rallefen.Game
                 UpgradeLabel(UpgradeRect(48, 576, 724, 60), "¡Nivel máximo!", 38, TitleFont, UpgradeGreen, TextAnchor.MiddleCenter);
                 UpgradeLabel(UpgradeRect(58, 654, 704, DockToggle),
                     "Velocidad ×1,72 · " + StationLevels.QueueSize(R, station.level) + " trabajos en cola\n" +
-                    (def.profession == Profession.Cooking ? "Torre +90 % · Aspecto final" : "Aspecto final"),
+                    (def.profession == Profession.Worker ? "Torre +90 % · Aspecto final" : "Aspecto final"),
                     26, BoldFont, null, TextAnchor.MiddleCenter);
                 // At the top level the investment controls, materials and button are skipped.
                 return;
@@ -320,7 +320,7 @@ namespace Rallefen.Game
                 var effect = "×" + StationLevels.Speed(level).ToString("0.00", StationSpanish) + " velocidad";
                 if (level == 4 || level == 8) effect += " · +1 cola";
                 if (level == 4 || level == 7) effect += " · Nuevo aspecto";
-                if (def.profession == Profession.Cooking && level > 1) effect += " · Torre +10 %";
+                if (def.profession == Profession.Worker && level > 1) effect += " · Torre +10 %";
                 UpgradeLabel(UpgradeRect(82, y + 10, 570, 32), effect, 18, TitleFont);
                 var cost = StationLevels.Cost(R, level);
                 // A null cost marks the starting level, which has nothing to pay.
@@ -364,10 +364,10 @@ namespace Rallefen.Game
         /// </summary>
         private static string MainUse(Profession p) => p switch
         {
-            Profession.Cooking => "Principal: produce galletas que se apilan en la mesa. Secundario: mapas y planos (mientras fabrica no produce cookies).",
-            Profession.Architecture => "Principal: construye los módulos en obra. Secundario: piezas, muebles y herramientas con plano.",
-            Profession.Cuisine => "Principal: comida y bebida con buff. Secundario: platos grandes para encargos y la casa.",
-            Profession.Hygiene => "Principal: limpia la casa y gana cookies. Secundario: recicla los desechos que trae el explorador.",
+            Profession.Worker => "Principal: produce galletas que se apilan en la mesa. Secundario: mapas y planos (mientras fabrica no produce cookies).",
+            Profession.Builder => "Principal: construye los módulos en obra. Secundario: piezas, muebles y herramientas con plano.",
+            Profession.Cook => "Principal: comida y bebida con buff. Secundario: platos grandes para encargos y la casa.",
+            Profession.Cleaner => "Principal: limpia la casa y gana cookies. Secundario: recicla los desechos que trae el explorador.",
             _ => "Principal: expediciones por recursos. Secundario: equipo de viaje.",
         };
     }

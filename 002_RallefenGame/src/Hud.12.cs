@@ -13,7 +13,7 @@ namespace Rallefen.Game
         void StationPanel(ModuleInstance m, ItemInstance station)
         {
             var def = R.Item(station.def);
-            var prof = def.profession ?? Profession.Storage;
+            var prof = def.profession ?? Profession.Worker;
             var cat = Crafting.CatAt(S, station);
             float w = 460f;
             // The panel starts below the tracker and gets shorter by the tracker's height.
@@ -28,7 +28,7 @@ namespace Rallefen.Game
             float px = box.x + 26f, pw = box.width - 52f, py = box.y + 38f;
             StationLevelBadge(new Rect(px, py + 2f, 52f, 60f), station.level, 26);
             GUI.Label(new Rect(px + 64f, py, pw - 118, 30f), def.name, KitLabel(24, TitleFont, TextAnchor.MiddleLeft, true));
-            if (IconButton(new Rect(px + pw - 48f, py, 46f, 46f), "upgrade", "Mejorar esta mesa", ink: Accent.Butter))
+            if (IconButton(new Rect(px + pw - 48f, py, 46f, 46f), "upgrade", "Mejorar esta mesa", accent: Accent.Butter))
                 OpenStationUpgrade(station.id);
             GUI.Label(new Rect(px + 64f, py + 30f, pw - 118, 22f), "Nv. " + station.level + " · " + RoomName(m),
                 KitLabel(16, BoldFont, TextAnchor.MiddleLeft, true));
@@ -50,7 +50,7 @@ namespace Rallefen.Game
             // lo específico de cada mesa
             switch (prof)
             {
-                case Profession.Storage:
+                case Profession.Worker:
                     GUI.Label(new Rect(px, py + 4f, pw - 130f, 22f),
                         $"Galletas: {(int)station.jar} / {(int)StationLevels.JarCapacity(R, S, station)}" +
                         (Crafting.WorkerBusy(station) ? " · pausado": ""), small);
@@ -61,7 +61,7 @@ namespace Rallefen.Game
                       Toast(game.Backend.CollectJar(station.id).message); }
                     py += 34f;
                     break;
-                case Profession.Carpentry:
+                case Profession.Builder:
                     // This shows the first module under construction anywhere in the house, not
                     // only work tied to this bench.
                     var work = S.modules.FirstOrDefault(mm => mm.buildHoursLeft > 0);
@@ -70,7 +70,7 @@ namespace Rallefen.Game
                                        (station.queue.Count > 0 ? " (este banco está fabricando)" : "") : "Sin obras en curso", small);
                     py += 26f;
                     break;
-                case Profession.Kitchen:
+                case Profession.Cook:
                     var bake = Crafting.CanCookByHand(R, S, station);
                     GUI.enabled = bake.ok;
                     if (GUI.Button(new Rect(px, py, pw, 30f),
@@ -79,11 +79,11 @@ namespace Rallefen.Game
                     GUI.enabled = true;
                     py += 36f;
                     break;
-                case Profession.Garden:
+                case Profession.Cleaner:
                     GUI.Label(new Rect(px, py, pw, 22f), $"Manchas en la casa: {S.dirt.Count} · limpieza {Economy.Cleanliness(R, S):P0}", small);
                     py += 26f;
                     break;
-                case Profession.ExpeditionPlanning:
+                case Profession.Explorer:
                     py = ExpeditionPlanner(px, py, pw, cat);
                     break;
             }
@@ -183,7 +183,7 @@ namespace Rallefen.Game
             return;
 
             // los planos determinan la oferta: una herramienta sin su plano no se fabrica
-            bool Plans(RecipeDef rcp) => HasToolPlan(rcp);
+            bool Plans(RecipeDef rcp) => HasBlueprint(rcp);
         }
 
         /// <summary>La expedición en curso del gato, o el planificador para mandarlo.</summary>
@@ -228,7 +228,7 @@ namespace Rallefen.Game
             // still in the bag. For example, risk factors of 0.8 and 0.5 give 0.4.
             foreach (var id in expeditionGear) { var g = Expeditions.Gear(R, id); if (g != null && Bag.Count(S, id) > 0) { riskMul *= g.riskMultiplier; lootMul *= g.lootMultiplier; } }
             // With no cat, the risk is estimated at skill 1.
-            int skill = cat == null ? 1 : Economy.SkillForTool(R, cat.tools[(int)Profession.ExpeditionPlanning]);
+            int skill = cat == null ? 1 : Economy.SkillForTool(R, cat.tools[(int)Profession.Explorer]);
             double risk = Expeditions.Risk(R, expeditionLevel, skill, riskMul);
             var map = Expeditions.MapFor(R, expeditionLevel);
             string need = map == null ? "sin mapa" : $"necesita {Bag.Name(R, map).ToLowerInvariant()} (tienes {Bag.Count(S, map)})";
@@ -432,7 +432,7 @@ namespace Rallefen.Game
             uiRects.Add(rect);
             // Falls back to other icons when "menu_back" is missing.
             string face = HasIcon("menu_back") ? "menu_back" : HasIcon("act_close") ? "act_close" : "cross";
-            if (IconButton(rect, face, "Atrás", ink: Accent.Cream)) game.Interaction.Back();
+            if (IconButton(rect, face, "Atrás", accent: Accent.Cream)) game.Interaction.Back();
         }
 
         // ---------------- Tutorial (solo la primera vez) ----------------
@@ -483,6 +483,88 @@ namespace Rallefen.Game
             yy += hasLapse ? 30f : 0f;
             if (hasBtn && GUI.Button(new Rect(box.x + padX + 86f, yy, 180f, TailHalf), tut.Button, button)) tut.Next();
             if (GUI.Button(new Rect(box.xMax - 160f, box.yMax - 34f, 146f, 26f), "Saltar tutorial", smallButton)) tut.Skip();
+        }
+
+        // ---------------- La guía ----------------
+
+        /// <summary>El nombre de la guía del tutorial, para su retrato.</summary>
+        string GuideName => GuideNames["miga"];
+
+        /// <summary>
+        /// El icono del retrato de un gato guía: mientras habla pasa por las bocas de GuideTalkFrames
+        /// (ocho por segundo); callado, la cara pedida o la 1. Sin ese dibujo, el gato de siempre.
+        /// </summary>
+        string GuideFace(string guide, bool talking, string variant = null)
+        {
+            string frame = talking ? GuideTalkFrames[(int)(Time.unscaledTime * 8f) % GuideTalkFrames.Length] : variant ?? "1";
+            string id = "guide_" + guide + "_" + frame;
+            return HasIcon(id) ? id : "cat";
+        }
+
+        void OpenGuide(GuideTopic topic, int page)
+        {
+            guidePicker = false;
+            guideTopic = topic;
+            guidePage = topic == null ? 0 : Mathf.Clamp(page, 0, topic.pages.Length - 1);
+            guidePageAt = Time.unscaledTime;
+        }
+
+        /// <summary>Para el modo demo: abre la guía en un tema y una página; null la cierra.</summary>
+        public void DemoGuide(string topic, int page = 0) =>
+            OpenGuide(topic == null ? null : GuideTopics.FirstOrDefault(t => t.id == topic), page);
+
+        /// <summary>Los segundos que tarda en escribirse la página abierta.</summary>
+        public float DemoGuideDuration() =>
+            guideTopic == null ? 0f : guideTopic.pages[guidePage].text.Length / GuideLettersPerSecond;
+
+        /// <summary>
+        /// La guía: su retrato arriba abre la lista de temas; un tema abierto es la tarjeta de su gato,
+        /// que escribe la página letra a letra, con un aro en lo que explica.
+        /// </summary>
+        void GuideGUI()
+        {
+            var face = new Rect(vw - 478f, 8f, 60f, 60f);
+            if (IconButton(face, GuideFace("miga", false), "La guía: " + GuideName, guidePicker || guideTopic != null, true, Accent.Mint))
+            {
+                if (guideTopic != null) OpenGuide(null, 0);
+                else guidePicker = !guidePicker;
+            }
+            if (guidePicker)
+            {
+                var list = Panel(new Rect(face.x - 4f, face.yMax + 8f, 68f, GuideTopics.Length * 60f + 8f));
+                for (int i = 0; i < GuideTopics.Length; i++)
+                    if (IconButton(new Rect(list.x + 8f, list.y + 8f + i * 60f, 52f, 52f), GuideTopics[i].icon, GuideTopics[i].tip))
+                        OpenGuide(GuideTopics[i], 0);
+            }
+            var topic = guideTopic;
+            if (topic == null) return;
+            var (icon, text) = topic.pages[guidePage];
+            // The letters typed so far; the mouth moves until the page is whole.
+            int shown = Mathf.Clamp((int)((Time.unscaledTime - guidePageAt) * GuideLettersPerSecond), 0, text.Length);
+            // The ring goes round the part of the screen this page explains, when it is drawn.
+            if (anchors.TryGetValue(topic.anchors[guidePage], out var at) && Event.current.type == EventType.Repaint)
+                GUI.DrawTexture(new Rect(at.x - 6f, at.y - 6f, at.width + 12f, at.height + 12f), Texture2D.whiteTexture,
+                    ScaleMode.StretchToFill, true, 0, GlowMint, 4f, 14f);
+            var body = WrapLabel(17, BodyFont, TextAnchor.UpperLeft);
+            guideTextContent.text = text;
+            float bodyH = body.CalcHeight(guideTextContent, 452f);
+            float h = Mathf.Max(120f, 42f + bodyH + 48f);
+            bool inWindow = Window != HudWindow.None;
+            // Where the tutorial card goes: low beside a window, at the top otherwise.
+            var box = Panel(new Rect(inWindow ? 16f : DockToggle, inWindow ? ContentBottom - h - 8f : DockS, 560f, h));
+            DrawIcon(new Rect(box.x + 8f, box.y + 8f, 78f, 78f), GuideFace(topic.who, shown < text.Length, topic.mood));
+            DrawIcon(new Rect(box.x + 30f, box.y + 88f, 34f, 34f), icon);
+            guideNameContent.text = GuideNames[topic.who];
+            GUI.Label(new Rect(box.x + 94f, box.y + 6f, 360f, 30f), guideNameContent, KitLabel(22, TitleFont, TextAnchor.MiddleLeft, true));
+            guideShownContent.text = text.Substring(0, shown);
+            GUI.Label(new Rect(box.x + 94f, box.y + 40f, 452f, bodyH), guideShownContent, body);
+            if (CloseButton(new Rect(box.xMax - 40f, box.y + 6f, 32f, 32f), "Cerrar la guía")) { OpenGuide(null, 0); return; }
+            GUI.Label(new Rect(box.x + 94f, box.yMax - 40f, 120f, 32f), (guidePage + 1) + " de " + topic.pages.Length,
+                KitLabel(15, BoldFont, TextAnchor.MiddleLeft, true));
+            if (KitButton(new Rect(box.xMax - 250f, box.yMax - 42f, 116f, 34f), null, "Anterior", null, guidePage > 0))
+                OpenGuide(topic, guidePage - 1);
+            if (KitButton(new Rect(box.xMax - 126f, box.yMax - 42f, 116f, 34f), null, "Siguiente", null, guidePage < topic.pages.Length - 1, "ui_button_primary"))
+                OpenGuide(topic, guidePage + 1);
         }
 
         // ---------------- Ventanas (bolso, tienda, encargos) ----------------

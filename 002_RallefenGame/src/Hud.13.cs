@@ -264,7 +264,7 @@ namespace Rallefen.Game
                 string buff = def.speed > 0 ? $"+{def.speed:P0}" : "sin buff";
                 GUI.Box(new Rect(0, i * 38, board.width - 24f, 34f), GUIContent.none);
                 GUI.Label(new Rect(8, i * 38 + 6, 420f, 24f),
-                    $"{def.name} ×{kv.Value} · {(def.kind == ConsumableKind.Food ? "comida" : "bebida")} {buff}", label);
+                    $"{def.name} ×{kv.Value} · {(def.kind == ConsumableKind.Meal ? "comida" : "bebida")} {buff}", label);
                 if (GUI.Button(new Rect(board.width - 150f, i * 38 + 3, 120f, 28f), "Al bolso", smallButton))
                     Toast(game.Backend.TakeFromPantry(kv.Key, kv.Value).message);
             }

@@ -61,8 +61,8 @@ namespace Rallefen.Game
                 // For example, i = 7 with 5 columns lands at column 2 and row 1, which is (244,
                 // 122).
                 var celda = new Rect(i % columnasKit * celdaPequeña, i / columnasKit * celdaPequeña, 112, 112);
-                var grupo = Bag.Category(R, kv.Key) == BagCategory.Consumible ? "consumible"
-                    : Bag.Category(R, kv.Key) == BagCategory.Herramienta ? "herramienta" : "utilidad";
+                var grupo = Bag.Category(R, kv.Key) == BagCategory.Consumable ? "consumible"
+                    : Bag.Category(R, kv.Key) == BagCategory.Tool ? "herramienta" : "utilidad";
                 // This check runs before the cell's button or toggle is drawn, because those IMGUI
                 // controls consume the mouse-down event. After them the event type would no longer
                 // be MouseDown.
@@ -136,9 +136,9 @@ namespace Rallefen.Game
             var con = R.Consumable(bagItem);
             if (con != null)
             {
-                var desc = con.kind == ConsumableKind.Plato ? $"+{con.speed:P0} para toda la casa, {con.hours} h"
-                    : con.kind == ConsumableKind.Pocion ? "Para la próxima expedición: menos riesgo"
-                    : con.speed > 0 ? $"{(con.kind == ConsumableKind.Comida ? "Comida" : "Bebida")}: +{con.speed:P0} de velocidad, {con.hours} h" : "Comida sin buff";
+                var desc = con.kind == ConsumableKind.House ? $"+{con.speed:P0} para toda la casa, {con.hours} h"
+                    : con.kind == ConsumableKind.Explorer ? "Para la próxima expedición: menos riesgo"
+                    : con.speed > 0 ? $"{(con.kind == ConsumableKind.Meal ? "Comida" : "Bebida")}: +{con.speed:P0} de velocidad, {con.hours} h" : "Comida sin buff";
                 GUI.Label(new Rect(der.x, y, der.width, DockLabelH), desc, label); y += 34;
                 if (GUI.Button(new Rect(der.x, y, der.width, 32), "Poner en la barra (o arrástralo)", button))
                 {
@@ -157,9 +157,9 @@ namespace Rallefen.Game
                     if (GUI.Button(new Rect(der.x, y, der.width, 32), "Llenar los comederos", button)) Toast(game.Backend.MoveToPantry(bagItem, Bag.Count(S, bagItem)).message);
                     y += 40;
                 }
-                if (con.kind == ConsumableKind.Plato)
+                if (con.kind == ConsumableKind.House)
                 {
-                    if (GUI.Button(new Rect(der.x, y, der.width, 32), "Servir en la casa", button)) Toast(game.Backend.UseConsumable(bagItem).message);
+                    if (GUI.Button(new Rect(der.x, y, der.width, 32), "Servir en la casa", button)) Toast(game.Backend.UseConsumable(bagItem, null).message);
                 }
                 else
                 {
@@ -247,7 +247,7 @@ namespace Rallefen.Game
                     foreach (var item in R.items.Where(i => i.kind == ItemKind.Decor && i.cookies > 0))
                     {
                         GUI.Label(new Rect(r.x, ys + 6, 400, 26), $"{item.name}  —  {item.cookies} cookies   (en el bolso: {Bag.Count(S, item.id)})", label);
-                        if (GUI.Button(new Rect(r.x + 520, ys, 160, 34), "Comprar", button)) Toast(game.Backend.BuyItem(item.id).message);
+                        if (GUI.Button(new Rect(r.x + 520, ys, 160, 34), "Comprar", button)) Toast(game.Backend.BuyItem(item.id, 1).message);
                         ys += 44;
                     }
                     GUI.Label(new Rect(r.x, ys + 10, r.width, TailHalf), "Lo comprado va al bolso; desde ahí se coloca. Los packs de temporada llegarán aquí.", small);

@@ -152,14 +152,14 @@ namespace Rallefen.Game
                 else if (!hasIcon)
                     GUI.Label(cell, text, KitLabel(17, BoldFont, TextAnchor.MiddleCenter, true, false));
 
-                // With no stock this only toasts; Global consumables are used at once with no cat;
+                // With no stock this only toasts; House consumables are used at once with no cat;
                 // any other item toggles as the armed one.
                 if (GUI.Button(cell, GUIContent.none, GUIStyle.none) && !empty)
                 {
                     ConsumableDef def = R.Consumable(id);
                     if (count == 0)
                         Toast("No te quedan: " + Bag.Name(R, id), null);
-                    else if (def != null && def.kind == ConsumableKind.Global)
+                    else if (def != null && def.kind == ConsumableKind.House)
                         Toast(game.Backend.UseConsumable(id, null).message, null);
                     else
                         ArmedConsumable = armed ? null : id;
@@ -199,8 +199,12 @@ namespace Rallefen.Game
         bool foodBarOpen = true;
         float foodSlide = 1f;
         int foodSlideFrame = -1;
+        float foodSlideAt;
         public int MenuChangedFrame { get; private set; } = -1;
         MenuScreen creditsReturn = MenuScreen.Pause;
+        MenuScreen accountReturn;
+        // Startup waits on the account screen while the online sign-in is still running.
+        bool startupWaiting;
         float introStart = -1f;
         MenuScreen introNext = MenuScreen.Title;
         MenuScreen optionsReturn = MenuScreen.Title;
@@ -222,6 +226,8 @@ namespace Rallefen.Game
         Rect cookieCounter = new(18, 12, 44, 44);
         double lastCookies = double.NaN;
         string accountUser = "", accountPin = "";
+        string accountError;
+        bool accountRegister;
 
         readonly List<string> cookUnits = new();
         readonly HashSet<int> cookAdded = new();
@@ -241,6 +247,7 @@ namespace Rallefen.Game
         int guideShownCount = -1;
         readonly VideoClip[] splashClips = new VideoClip[3];
         int splashIndex = -1;
+        VideoPlayer splashPlayer;
         readonly Dictionary<(int px, Font f, TextAnchor anchor, bool clip, bool outline), GUIStyle> kitLabels = new();
 
         int sellQty = 1;
@@ -252,6 +259,26 @@ namespace Rallefen.Game
         readonly HashSet<string> expeditionGear = new();
         int touchScrollFrame = -1;
         int touchScrollStartFrame = -1;
+        Rect? touchScrollArea;
+        bool touchScrolling;
+        Vector2 demoScroll;
         int tutSpokenStep = -1;
+
+        // Where the HUD's GUI origin lies in GUIToScreenPoint space; set at the top of OnGUI.
+        Vector2 hudScreenOrigin;
+        Vector2? demoMouse;
+        Rect? closeClip;
+        Rect? dockBadgeRect;
+        int dockBadgeCount;
+        float bannerBottom;
+        GUIStyle dockLabel, bannerTitle, hintFailure, missingCost, genderStyle, formField;
+        int decorSurface;
+        Vector2 surfaceScroll, friendsListScroll, levelScroll;
+        Listing marketPurchase;
+        bool buying;
+        string upgradeStationId;
+        int upgradeTab;
+        Vector2 upgradeOrigin;
+        AlbumArt portraitAlbum; bool portraitAlbumTried;
     }
 }

@@ -22,6 +22,9 @@ namespace Rallefen.Game
             SlowTips = MakeSlowTips();
         }
 
+        /// <summary>The tooltip of each SlowCause mask, indexed by its value.</summary>
+        private static readonly string[] SlowTips;
+
         // ==== Decoration and rooms ==============================================
 
         private static readonly string[] WallSwatches =
@@ -166,6 +169,9 @@ namespace Rallefen.Game
         /// Must keep the same length and order as TabIcons.
         /// </summary>
         private static readonly string[] TabNames = { "Sonido", "Pantalla y efectos", "Controles", "Contenido", "Juego" };
+
+        /// <summary>The settings tabs, in the order of TabNames.</summary>
+        private enum OptionsTab { Sound, Display, Controls, Content, Game }
 
         // ==== Guide ==============================================================
 

@@ -14,6 +14,9 @@ namespace Rallefen.Game
 
         private sealed partial class hp
         {
+            public List<(ConsumableDef food, int n)> food;
+            public Hud brz;
+
             /// <summary>
             /// Returns (price in cookies, button label, whether the tile can be bought). The entry
             /// pairs a food with a bundle size n.

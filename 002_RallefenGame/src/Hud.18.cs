@@ -34,6 +34,7 @@ namespace Rallefen.Game
         public Vector2 AlbumButtonScreen { get; private set; }
 
         const float DockS = 78f, DockGap = 8f, DockToggle = 88f; // the dock's card, gap, and the toggle's payload, in resolution pixels
+        const float DockLabelH = 24f;     // the label under a dock card
         bool dockOpen;                    // the shortcut panel's toggle
         Rect dockRect, gearRect;
         string breedCat;
@@ -169,6 +170,9 @@ namespace Rallefen.Game
 
 
         GUIStyle kitTextStyle;
+        /// <summary>The kit's plain lettering: the body font in ink, on one line.</summary>
+        GUIStyle kitText => kitTextStyle ??= new GUIStyle(label)
+        { font = BodyFont, fontSize = 17, fontStyle = FontStyle.Normal, alignment = TextAnchor.MiddleLeft, wordWrap = false };
 
         string orderSel;
         AlbumArt albumArt; bool albumArtTried;
@@ -300,6 +304,17 @@ namespace Rallefen.Game
             return r;
         }
 
+        /// <summary>A window: the kit's window with its ears, as the cat panel draws it. The content
+        /// starts below the ear strip.</summary>
+        Rect WindowPanel(Rect r) => EarWindow(r, EarScale(1f));
+
+        /// <summary>The right-hand info panel: the kit's card, or the paper card where it hasn't shipped.</summary>
+        Rect InfoPanel(Rect r)
+        {
+            uiRects.Add(r); if (!KitFrame(r, "ui_card")) GUI.Box(r, GUIContent.none, paperCard);
+            return r;
+        }
+
         // ------------------------------------------------------------
 
         void OnGUI()
@@ -318,6 +333,7 @@ namespace Rallefen.Game
             scale = Screen.height / 1080f * GameSettings.UiScale;
             vw = Screen.width / scale; vh = Screen.height / scale;
             GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1));
+            hudScreenOrigin = GUIUtility.GUIToScreenPoint(Vector2.zero);
             // The UI and anchor lists are cleared only on Layout, the first event of each GUI
             // pass. Later events in the same frame add their rects on top, so hit tests read the
             // full set for that frame.
@@ -340,11 +356,11 @@ namespace Rallefen.Game
             BottomBar();
             // Normally the consumables bar draws under the windows. With the bag open it draws
             // after DrawWindow instead, so it sits on top of that window.
-            if (game.Interaction.Mode == InteractMode.Normal && Window != HudWindow.Bag) ConsumablesBar();
+            if (game.Interaction.Mode == Mode.Play && Window != HudWindow.Bag) ConsumablesBar();
             DrawWindow();
             if (Window == HudWindow.Bag) ConsumablesBar();
             if (!gathering) Toasts();
-            if (game.Interaction.HoverText != null && game.Interaction.Mode != InteractMode.Normal)
+            if (game.Interaction.HoverText != null && game.Interaction.Mode != Mode.Play)
             {
                 // The box fits the wrapped hover text at a width of 640 with 8 pixels of padding,
                 // and it is never shorter than 34. It grows upward from 60 above the dock, so
@@ -352,7 +368,7 @@ namespace Rallefen.Game
                 float fh = Mathf.Max(34f, toast.CalcHeight(new GUIContent(game.Interaction.HoverText), 640f) + 8f);
                 GUI.Box(new Rect(vw * 0.5f - 320f, DockTop - 60f - fh, 640f, fh), game.Interaction.HoverText, toast);
             }
-            if (ArmedConsumable != null && game.Interaction.Mode == InteractMode.Normal)
+            if (ArmedConsumable != null && game.Interaction.Mode == Mode.Play)
                 GUI.Box(new Rect(vw * 0.5f - 320f, DockTop - 100f, 640f, 34f), "Haz clic en un gato para darle: " + Bag.Name(R, ArmedConsumable) + " (clic derecho cancela)", toast);
             if (!gathering) TutorialPanel();
             GuideGUI();

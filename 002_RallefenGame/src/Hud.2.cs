@@ -207,8 +207,8 @@ namespace Rallefen.Game
         bool DockButton(Rect r, string icon, string tooltip, string text, bool on = false)
         {
             var act = icon == "hammer" || icon == "bag" || icon == "market"
-                ? Accent.Blue : (icon == "roller" || icon == "shop" ? Accent.Strawberry
-                : (icon == "orders" ? Accent.Wisteria : Accent.Banana));
+                ? Accent.Sky : (icon == "roller" || icon == "shop" ? Accent.Strawberry
+                : (icon == "orders" ? Accent.Lilac : Accent.Butter));
             var clicked = IconButton(r, icon, tooltip, on, true, act);
             DockLabel(r, text);
             return clicked;

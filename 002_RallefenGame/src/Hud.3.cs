@@ -39,7 +39,7 @@ namespace Rallefen.Game
                 var g = new Vector2(s.x / scale, (Screen.height - s.y) / scale);
                 // The check runs over every item in the house, so a builder present anywhere
                 // clears the warning for all sites, not just this room.
-                bool manned = S.modules.SelectMany(mm => mm.items).Any(i => R.Item(i.def) is { profession: Profession.Construction } && Crafting.Present(S, Crafting.CatAt(S, i)));
+                bool manned = S.modules.SelectMany(mm => mm.items).Any(i => R.Item(i.def) is { profession: Profession.Builder } && Crafting.Present(S, Crafting.CatAt(S, i)));
                 GUI.Box(new Rect(g.x - 110f, g.y - 14f, 220f, 26f), "En obra: " + m.buildHoursLeft.ToString("0.0") + " h" + (manned ? "" : " · falta constructor"), bubble);
             }
             // Rótulo con burbuja encima de los gatos (solo de los que caben en pantalla).
@@ -80,17 +80,17 @@ namespace Rallefen.Game
                 foreach (var m in S.modules) foreach (var it in m.items)
                     {
                         var itemDef = R.Item(it.def);
-                        if (itemDef?.kind != ItemKind.Counter) continue;   // solo el muestrario tiene cola de pasteles
+                        if (itemDef?.kind != ItemKind.Station) continue;   // solo el muestrario tiene cola de pasteles
                         // Cooking counters always get a label (showing the jar). Other counters
                         // get one only while they have a queue or an active hyper boost.
-                        if (itemDef.profession != Profession.Cooking && it.queue.Count == 0 && it.hyperSeconds <= 0) continue;
+                        if (itemDef.profession != Profession.Worker && it.queue.Count == 0 && it.hyperSeconds <= 0) continue;
                         var t = game.View.ItemTransform(it.id);
                         if (t == null) continue;
                         var s = cam.WorldToScreenPoint(t.position + Vector3.up * 1.1f);
                         if (s.z <= 0f) continue;
                         var g = new Vector2(s.x / scale, (Screen.height - s.y) / scale);
                         if (g.x + 110f > limit) continue;
-                        string text = itemDef.profession == Profession.Cooking && it.queue.Count == 0 ? "Galletas " + (int)it.jar : "";
+                        string text = itemDef.profession == Profession.Worker && it.queue.Count == 0 ? "Galletas " + (int)it.jar : "";
                         // Progress is clamped to 0..1 and formatted as a whole percent. For
                         // example, 1.5 h into a 6 h job shows 25%, with "+2" added when two more
                         // jobs are queued. An unknown recipe leaves the text empty.
@@ -122,6 +122,43 @@ namespace Rallefen.Game
                     GUI.Box(rr, text, bubble);
                 }
             }
+        }
+
+        /// <summary>El bocadillo sobre el comedero o el arenero abierto: las raciones y el botón de
+        /// llenarlo desde el bolso, o el botón de limpiarlo.</summary>
+        void ItemBubble(Camera cam)
+        {
+            string id = game.Interaction.BubbleItemId;
+            if (id == null) return;
+            var m = PlotLogic.FindItemModule(S, id, out var item);
+            var t = game.View.ItemTransform(id);
+            if (item == null || t == null) return;
+            var s = cam.WorldToScreenPoint(t.position + Vector3.up * 1.2f);
+            if (s.z <= 0f) return;
+            var g = ToGui(s);
+            var box = new Rect(g.x - 130f, g.y - 104f, 260f, 88f);
+            uiRects.Add(box);
+            labelRects.Add(box);
+            if (!KitFrame(box, "ui_tooltip")) GUI.Box(box, GUIContent.none, paperTag);
+            BubbleTail(box, g);
+            GUI.Label(new Rect(box.x + 12f, box.y + 6f, box.width - 24f, 28f), R.Item(item.def)?.name ?? item.def,
+                KitLabel(17, BoldFont, TextAnchor.MiddleCenter, true));
+            var act = new Rect(box.x + 12f, box.y + 40f, box.width - 24f, 40f);
+            if (Litter.IsBox(R, item))
+            {
+                bool full = Litter.IsFull(R, item);
+                if (KitButton(act, "broom", full ? "Limpiar" : "Está limpio", "Vaciar el arenero", full, "ui_button_primary"))
+                    Toast(game.Backend.CleanLitter(item.id).message, "broom");
+                return;
+            }
+            int cap = Pantry.CapacityOf(R, item);
+            // It is topped up with what it holds, or with the first meal in the bag.
+            string food = item.servings > 0 ? item.food
+                : S.inventory.Where(kv => kv.Value > 0 && Pantry.Holds(R, kv.Key)).Select(kv => kv.Key).FirstOrDefault();
+            if (KitButton(act, "feed", item.servings + "/" + cap,
+                    food != null ? "Llenar con " + Bag.Name(R, food) : "No hay comida en el bolso",
+                    food != null && item.servings < cap && Bag.Count(S, food) > 0, "ui_button_primary"))
+                Toast(game.Backend.FillFeeder(m.id, item.id, food).message, "pot");
         }
 
         void DebugWindow()
@@ -357,6 +394,10 @@ namespace Rallefen.Game
             }
             GUI.EndScrollView();
         }
+
+        /// <summary>Un punto de la pantalla (píxeles desde abajo) en unidades del HUD: la y se da la
+        /// vuelta y todo se divide por la escala.</summary>
+        public Vector2 ToGui(Vector3 screen) => new Vector2(screen.x / scale, (Screen.height - screen.y) / scale);
 
         /// <summary>Cookies que salen de un punto del mundo hacia el monedero de la interfaz.</summary>
         public void CoinsFrom(Vector3 world)

@@ -233,9 +233,22 @@ namespace Rallefen.Game
         // ---- where the cursor is: real mouse, or the demo's driven one -----
         Vector2 HudMouse => GUIUtility.ScreenToGUIPoint(game.demo && demoMouse.HasValue ? demoMouseScreen : pointerScreen);
 
+        // Both in GUIToScreenPoint space: the HUD origin plus pixels from the top left. The
+        // pointer's y is flipped, and the demo's point is in HUD units, so it is scaled.
+        Vector2 pointerScreen => hudScreenOrigin + new Vector2(TouchInput.Position.x, Screen.height - TouchInput.Position.y);
+        Vector2 demoMouseScreen => hudScreenOrigin + demoMouse.GetValueOrDefault() * scale;
+
         public void DemoMouse(Vector2? position)
         {
             if (game.demo) demoMouse = position;
+        }
+
+        /// <summary>Names a rect for the demo and the guide, in HUD units even when drawn inside a
+        /// group or a scroll view.</summary>
+        void Anchor(string key, Rect r)
+        {
+            var min = GUIUtility.GUIToScreenPoint(r.position);
+            anchors[key] = new Rect((min - hudScreenOrigin) / scale, r.size);
         }
 
         public Vector2? DemoAnchor(string key)
@@ -283,8 +296,11 @@ namespace Rallefen.Game
                 DrawCloseX(r);
                 if (r.Contains(HudMouse)) tip = closeTip;
             }
+            // Each frame queues its own ✕s and its own badge again.
+            closes.Clear();
             // The dock badge is drawn here so it also sits above the windows.
             if (dockBadgeRect.HasValue) Badge(dockBadgeRect.Value, dockBadgeCount, Good);
+            dockBadgeRect = null;
         }
 
         void DrawCloseX(Rect r)
@@ -592,6 +608,9 @@ namespace Rallefen.Game
             }
         }
 
+        /// <summary>Only consumables and tools go on the bar.</summary>
+        bool CanGoOnBar(string key) => R.Consumable(key) != null || Bag.TryParseTool(key, out _, out _);
+
         void Drop(Vector2 screen)
         {
             // Screen y grows upward but GUI y grows downward, and both are divided by the HUD
@@ -630,12 +649,30 @@ namespace Rallefen.Game
                 Profession profession = default;
                 int level = 0;
                 // Tools are equipped. Anything else is used as a consumable on the cat.
-                if (Bag.TryParseTool(dragKey, ref profession, ref level)) Toast(game.Backend.EquipTool(cat.catId, dragKey).message);
+                if (Bag.TryParseTool(dragKey, out profession, out level)) Toast(game.Backend.EquipTool(cat.catId, dragKey).message);
                 else Toast(game.Backend.UseConsumable(dragKey, cat.catId).message);
             }
         }
 
         // The demo sets what its cursor carries and where.
         public void DemoCarry(string key, Vector2 at) { demoKey = key; demoAt = at; }
+
+        /// <summary>Where the demo's carried item leaves from: its slot on the food bar, or the menu
+        /// chip when the bar doesn't hold it.</summary>
+        public Vector2 DemoSlotCentre(string key)
+        {
+            int slot = S.hotbar.IndexOf(key);
+            return slot >= 0 && slot < barSlots.Count ? barSlots[slot].center : gearRect.center;
+        }
+
+        /// <summary>The dragged item under the pointer, or the demo's carried one where it is.</summary>
+        void DrawDrag()
+        {
+            if (Event.current.type != EventType.Repaint) return;
+            string key = dragging ? dragKey : demoKey;
+            if (key == null) return;
+            var at = dragging ? HudMouse : demoAt;
+            DrawIcon(new Rect(at.x - 36f, at.y - 36f, 72f, 72f), ItemIconId(key));
+        }
     }
 }

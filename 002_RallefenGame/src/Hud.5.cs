@@ -13,7 +13,7 @@ namespace Rallefen.Game
         Texture2D KitSmall(string piece, int height, out RectOffset border)
         {
             border = null;
-            var tex = Kit(piece);
+            var tex = Icon(piece);
             if (tex == null) return null;
             // Keeps the aspect ratio, with a floor of 8 pixels. The float cast avoids integer
             // division: a 300x120 piece at height 40 becomes 100 wide.
@@ -38,6 +38,9 @@ namespace Rallefen.Game
             border = new RectOffset(Mathf.RoundToInt(n.x * w), Mathf.RoundToInt(n.z * w), Mathf.RoundToInt(n.y * height), Mathf.RoundToInt(n.w * height));
             return smallTex;
         }
+
+        /// <summary>The UI kit's art is there (its card stands for the whole kit).</summary>
+        bool HasKit => HasIcon("ui_card");
 
         /// <summary>Reskins the stock GUI styles with kit art (button, primary, card, tooltip, slot, search).</summary>
         void KitStyles()

@@ -34,8 +34,8 @@ namespace Rallefen.Game
                 case 0: // sobres: probabilidades por rareza y lotes a la venta
                     (Rarity rarity, string chance)[] odds =
                     {
-                        (Rarity.Common, "88%"), (Rarity.Archaic, "10%"), (Rarity.Artisan, "1,9%"),
-                        (Rarity.Inefable, "0,1%"),
+                        (Rarity.Common, "88%"), (Rarity.Uncommon, "10%"), (Rarity.Rare, "1,9%"),
+                        (Rarity.Legendary, "0,1%"),
                     };
                     float ox = content.x;
                     foreach (var (rarity, chance) in odds)
@@ -104,7 +104,8 @@ namespace Rallefen.Game
                     break;
                 case 4: // fondos de pago
                     var backgrounds = R.wallpapers.Where(w => w.cookies > 0).ToList();
-                    ShopGrid(content, backgrounds.Count, (i, t) => WallpaperCard(t, backgrounds[i]), i => BuyWallpaper(backgrounds[i]));
+                    var wallpapers = new WallpaperShop { packs = backgrounds, hud = this };
+                    ShopGrid(content, backgrounds.Count, wallpapers.DrawTile, wallpapers.Buy);
                     break;
             }
         }
@@ -151,10 +152,10 @@ namespace Rallefen.Game
         /// <summary>Icono de cada necesidad de una habitación.</summary>
         static string NeedIcon(NeedKind n) => n switch
         {
-            NeedKind.Play => "item_scratching_post",
-            NeedKind.Clean => "item_bath",
-            NeedKind.Litter => "item_litter_box",
-            NeedKind.Sleep => "item_cat_bed",
+            NeedKind.Fun => "item_scratching_post",
+            NeedKind.Hygiene => "item_bath",
+            NeedKind.Toilet => "item_litter_box",
+            NeedKind.Energy => "item_cat_bed",
             _ => "item_first_aid_kit",
         };
 
@@ -286,7 +287,7 @@ namespace Rallefen.Game
                     IconRow(ref y, col, "house", $"+{cons.speed:P0} de velocidad para toda la casa");
                     IconRow(ref y, col, "clock", $"{cons.hours} horas");
                 }
-                else if (cons.kind == ConsumableKind.Nap)
+                else if (cons.kind == ConsumableKind.Explorer)
                 {
                     IconRow(ref y, col, "map", "Menos riesgo en la próxima expedición");
                 }

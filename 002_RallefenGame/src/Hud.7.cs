@@ -12,6 +12,8 @@ namespace Rallefen.Game
     /// </summary>
     public sealed partial class Hud : MonoBehaviour
     {
+        static Font bodyFont, boldFont, titleFont, genderFont;
+
         /// <summary>
         /// Unity's overloaded != also treats a destroyed font as missing. A failed load stays null
         /// and is retried on every access.
@@ -299,18 +301,47 @@ namespace Rallefen.Game
         /// <summary>Draws a kit piece stretched over a rect; false when the kit lacks it.</summary>
         bool KitImage(Rect r, string piece)
         {
-            var t = Kit(piece);
+            var t = Icon(piece);
             // As in StatusFrame, the return value does not depend on the event type.
             if (t != null && Event.current.type == EventType.Repaint)
                 GUI.DrawTexture(r, t, ScaleMode.StretchToFill, true);
             return t != null;
         }
 
+        /// <summary>Draws a kit piece nine-sliced over a rect: the borders keep the piece's scale
+        /// (KitScales, or the one given) while the middle stretches; false when the kit lacks it,
+        /// so callers draw their fallback.</summary>
+        bool KitFrame(Rect r, string piece, Color? tint = null, float scale = 0f)
+        {
+            var t = Icon(piece);
+            // As in KitImage, the return value does not depend on the event type.
+            if (t == null || Event.current.type != EventType.Repaint) return t != null;
+            if (scale <= 0f) scale = KitScales.GetValueOrDefault(piece, 0.3f);
+            var b = KitBorders.GetValueOrDefault(piece, new Vector4(0.2f, 0.2f, 0.2f, 0.2f));
+            float tw = t.width, th = t.height;
+            // Borders in texels: x and z are fractions of the width, y and w of the height. The
+            // scale shrinks when the rect is smaller than its two borders.
+            float left = b.x * tw, right = b.z * tw, top = b.y * th, bottom = b.w * th;
+            float k = Mathf.Min(scale, r.width / Mathf.Max(1f, left + right), r.height / Mathf.Max(1f, top + bottom));
+            float[] xs = { r.x, r.x + left * k, r.xMax - right * k, r.xMax };
+            float[] us = { 0f, left, tw - right, tw };
+            float[] ys = { r.y, r.y + top * k, r.yMax - bottom * k, r.yMax };
+            float[] vs = { 0f, top, th - bottom, th };
+            // The tint multiplies GUI.color, which is restored for whatever draws next.
+            var prior = GUI.color;
+            if (tint.HasValue) GUI.color = prior * tint.Value;
+            for (int col = 0; col < 3; col++)
+                for (int row = 0; row < 3; row++)
+                    Slice(t, xs[col], xs[col + 1], ys[row], ys[row + 1], us[col], us[col + 1], vs[row], vs[row + 1], col < 2, row < 2);
+            GUI.color = prior;
+            return true;
+        }
+
         /// <summary>Need bubble panel: the kit picture nine-sliced at a fixed scale, with the
         /// tail kept at the centre of the bottom edge.</summary>
         bool StatusFrame(Rect r)
         {
-            var t = Kit("ui_status_panel");
+            var t = Icon("ui_status_panel");
             // Drawing happens only on Repaint, but the result reports whether the piece exists for
             // every event type, so callers take the same branch in layout and repaint.
             if (t == null || Event.current.type != EventType.Repaint) return t != null;
@@ -373,6 +404,27 @@ namespace Rallefen.Game
             GUI.color = v > 0.6f ? Palette.Hex("#6cc04a") : (v > 0.3f ? Palette.Hex("#e8b830") : Palette.Hex("#d9503a"));
             GUI.DrawTexture(new Rect(bar.x, bar.y, bar.width * v, bar.height), Texture2D.whiteTexture);
             GUI.color = prior;
+        }
+
+        /// <summary>A kit progress bar filled 0..1, its fill tinted when a colour is given; a paper
+        /// bar where the kit lacks the pieces.</summary>
+        void KitBar(Rect r, float fill, Color? colour = null)
+        {
+            float v = Mathf.Clamp01(fill);
+            if (KitFrame(r, "ui_bar"))
+            {
+                // As in NeedBar, the fill is never narrower than its height.
+                if (v > 0.02f) KitFrame(new Rect(r.x, r.y, Mathf.Max(r.height, r.width * v), r.height), "ui_bar_fill", colour);
+                return;
+            }
+            PaperBar(r, v, colour ?? Good);
+        }
+
+        /// <summary>A short count on the kit's badge piece, or on a cream pill with an ink rim.</summary>
+        void KitBadge(Rect r, string text)
+        {
+            if (!KitFrame(r, "ui_badge")) MockBox(r, Cream, Ink, 2f, r.height * 0.5f);
+            CentredText(r, text, KitLabel(Mathf.Max(11, Mathf.RoundToInt(r.height * 0.55f)), BoldFont, TextAnchor.MiddleCenter, true));
         }
 
         /// <summary>Icon texture from Resources/HUD, cached by id (a missing one is cached as

@@ -176,6 +176,53 @@ namespace Rallefen.Game
             return pressed && enabled;
         }
 
+        /// <summary>Botón del kit: su pieza (o la deshabilitada) bajo el icono y el rótulo; el botón
+        /// de papel donde el kit no la tiene.</summary>
+        bool KitButton(Rect r, string icon, string text, string tooltip = null, bool enabled = true,
+            string piece = "ui_button")
+        {
+            uiRects.Add(r);
+            if (!KitFrame(r, enabled ? piece : "ui_button_disabled"))
+                GUI.Box(r, GUIContent.none, enabled && piece == "ui_button_primary" ? paperOn : paperButton);
+            // The icon is at most 40px and 12px shorter than the button; with no text it sits
+            // alone in the centre.
+            float size = Mathf.Min(40f, r.height - 12f);
+            PillContent(r, icon, text ?? "", KitLabel(Mathf.Clamp(Mathf.RoundToInt(r.height * 0.4f), 13, 22),
+                BoldFont, TextAnchor.MiddleLeft, true), size, 8f);
+            if (tooltip != null && r.Contains(HudMouse)) tip = tooltip;
+            // The invisible button is still called when disabled. Its result is then masked by
+            // enabled.
+            return GUI.Button(r, GUIContent.none, GUIStyle.none) & enabled;
+        }
+
+        /// <summary>Pestaña del kit con icono y rótulo; true al pulsarla.</summary>
+        bool KitTab(Rect r, bool on, string icon, string label)
+        {
+            uiRects.Add(r);
+            if (!KitFrame(r, on ? "ui_tab_on" : "ui_tab_off"))
+                GUI.Box(r, GUIContent.none, on ? paperOn : paperButton);
+            PillContent(r, icon, label, KitLabel(17, BoldFont, TextAnchor.MiddleLeft, true),
+                r.height * 0.7f, 6f);
+            return GUI.Button(r, GUIContent.none, GUIStyle.none);
+        }
+
+        /// <summary>Pestaña de arriba de la tienda y el mercado: su imagen lleva el rótulo, y el
+        /// número va en la esquina.</summary>
+        bool TopTab(Rect r, string icon, string tooltip, bool on, int badge = 0)
+        {
+            uiRects.Add(r);
+            if (!KitFrame(r, on ? "ui_top_tab_on" : "ui_top_tab"))
+                MockTab(r, on ? AccentColors[(int)Accent.Butter] : LightLilac, 1f);
+            DrawIcon(new Rect(r.x + 4f, r.y + 4f, r.width - 8f, r.height - 8f), icon);
+            Badge(r, badge, Good);
+            if (r.Contains(HudMouse)) tip = tooltip;
+            return GUI.Button(r, GUIContent.none, GUIStyle.none);
+        }
+
+        /// <summary>Pestaña redonda: el disco de IconButton, encendido cuando está elegida.</summary>
+        bool RoundTab(Rect r, string icon, string tooltip, bool on, Accent accent = Accent.Auto) =>
+            IconButton(r, icon, tooltip, on, true, accent);
+
         /// <summary>Celda icono+valor de la barra: la medalla no va encerrada y flota a la
         /// izquierda del texto.</summary>
         bool IconValue(Rect r, string id, string text, string tooltip,
@@ -240,6 +287,26 @@ namespace Rallefen.Game
                 KitLabel(13, BoldFont, TextAnchor.MiddleCenter, true, true));
         }
 
+        /// <summary>A round count that fills its rect, butter with an ink rim; nothing for zero.</summary>
+        void NumberBadge(Rect r, int n)
+        {
+            if (n <= 0) return;
+            GUI.DrawTexture(r, Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0,
+                AccentColors[(int)Accent.Butter], 0, r.height * 0.5f);
+            GUI.DrawTexture(r, Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0,
+                Ink, 2f, r.height * 0.5f);
+            GUI.Label(r, n > 99 ? "99" : n.ToString(),
+                KitLabel(Mathf.Max(11, Mathf.RoundToInt(r.height * 0.5f)), BoldFont, TextAnchor.MiddleCenter, true));
+        }
+
+        /// <summary>The "×n" mark of a lot or a pack on its tile.</summary>
+        void CountMark(Rect r, int count)
+        {
+            if (!KitFrame(r, "ui_price")) MockBox(r, Cream, Ink, 2f, r.height * 0.5f);
+            CentredText(r, "×" + Mathf.Abs(count),
+                KitLabel(Mathf.Max(11, Mathf.RoundToInt(r.height * 0.6f)), BoldFont, TextAnchor.MiddleCenter, true));
+        }
+
         void PaperBar(Rect r, float fill, Color colour)
         {
             if (r.Contains(HudMouse)) tip = $"Progreso: {Mathf.Clamp01(fill):P0}";
@@ -282,6 +349,10 @@ namespace Rallefen.Game
         /// </summary>
         float TrayK => Mathf.Min(MockToCanvas, vw / 1672f, vh / 941f);
         /// <summary>
+        /// The mock-ups are 1672 wide and the canvas 1920 design units.
+        /// </summary>
+        const float MockToCanvas = 1920f / 1672f;
+        /// <summary>
         /// The tray is anchored to the bottom of the view.
         /// </summary>
         Mock TrayMock => new Mock(new Vector2(0, vh - 941f * TrayK), TrayK);
@@ -306,7 +377,7 @@ namespace Rallefen.Game
         void CatEar(Rect r, bool right)
         {
             if (Event.current.type != EventType.Repaint) return;
-            var ear = Kit("ui_window");
+            var ear = Icon("ui_window");
             if (ear == null) { RedesignEar(r); return; }
             // The ears are cut from the ui_window texture, which is 510x910. Each ear is 92px
             // wide: 58 to 150 for the left one and 360 to 452 for the right one.
@@ -330,6 +401,12 @@ namespace Rallefen.Game
             if (line != null)
                 GUI.DrawTexture(r, Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0,
                     line.Value, width, radius);
+        }
+
+        static void DrawSolid(Rect r, Color c)
+        {
+            if (Event.current.type != EventType.Repaint) return;
+            GUI.DrawTexture(r, Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, c, 0, 0);
         }
 
         static void GlowHalo(Rect r, float radius, float k)
@@ -361,6 +438,24 @@ namespace Rallefen.Game
         }
 
         float TextWidth(string text, GUIStyle style) { measured.text = text; return style.CalcSize(measured).x; }
+
+        /// <summary>Rótulo del kit, guardado por tamaño, letra y alineado: tinta, o blanco para el
+        /// texto que va sobre un contorno o un tinte.</summary>
+        GUIStyle KitLabel(int px, Font font, TextAnchor anchor, bool clip = false, bool outline = false)
+        {
+            var key = (px, font, anchor, clip, outline);
+            if (!kitLabels.TryGetValue(key, out var style))
+            {
+                kitLabels[key] = style = new GUIStyle(GUI.skin.label)
+                {
+                    fontSize = px, font = font, fontStyle = FontStyle.Normal, alignment = anchor,
+                    wordWrap = false, richText = true, padding = new RectOffset(0, 0, 0, 0),
+                    clipping = clip ? TextClipping.Clip : TextClipping.Overflow,
+                };
+                style.normal.textColor = outline ? Color.white : Ink;
+            }
+            return style;
+        }
 
         /// <summary>Encaje de un texto a un ancho dado, medido. Cache por cadena y ancho
         /// entero, pagado una vez.</summary>
@@ -518,6 +613,80 @@ namespace Rallefen.Game
                     AccentColors[(int)accent], 0, r.height * 0.5f);
             CentredText(r, text, KitLabel(size, BoldFont, TextAnchor.MiddleCenter, true));
         }
+        /// <summary>Fondo de la casilla de una pieza: elegida, bloqueada o normal.</summary>
+        void PieceTile(Rect r, bool selected = false, bool locked = false)
+        {
+            if (!KitFrame(r, selected ? "ui_tile_on" : locked ? "ui_tile_locked" : "ui_tile"))
+                MockBox(r, locked ? WellCream : CardCream, selected ? GlowMint : Ink, selected ? 3f : 2f, 14f);
+        }
+
+        /// <summary>La píldora del precio con su moneda; trend -1 o 1 añade la flecha de más barato
+        /// o más caro que el mercado, y sin enabled se apaga.</summary>
+        void PriceChip(Rect r, string icon, string text, int trend = 0, bool enabled = true)
+        {
+            var prior = GUI.color;
+            if (!enabled) GUI.color = new Color(prior.r, prior.g, prior.b, prior.a * 0.55f);
+            if (!KitFrame(r, "ui_price")) MockBox(r, Cream, Ink, 2f, r.height * 0.5f);
+            float size = r.height * 0.74f;
+            float arrow = trend != 0 ? size : 0f;
+            PillContent(new Rect(r.x, r.y, r.width - arrow, r.height), icon, text,
+                KitLabel(Mathf.Max(11, Mathf.RoundToInt(r.height * 0.5f)), BoldFont, TextAnchor.MiddleLeft, true), size, 4f);
+            if (trend != 0)
+            {
+                var a = new Rect(r.xMax - size - 4f, r.center.y - size * 0.5f, size, size);
+                string id = trend < 0 ? "arrow_cheaper" : "arrow_dearer";
+                if (HasIcon(id)) DrawIcon(a, id);
+                else
+                {
+                    // Green points down for cheaper, red up for dearer.
+                    GUI.color = trend < 0 ? Good : Bad;
+                    GUI.Label(a, trend < 0 ? "▼" : "▲", KitLabel(Mathf.RoundToInt(size), BoldFont, TextAnchor.MiddleCenter, true, true));
+                }
+            }
+            GUI.color = prior;
+        }
+
+        /// <summary>El carrito pequeño junto al precio.</summary>
+        bool CartButton(Rect r, string tooltip, bool enabled) =>
+            KitButton(r, "act_cart", null, tooltip, enabled, "ui_button_primary");
+
+        /// <summary>El carrito ancho con el total.</summary>
+        bool CartWide(Rect r, string price, string tooltip, bool enabled) =>
+            KitButton(r, "act_cart", price, tooltip, enabled, "ui_cart_wide");
+
+        /// <summary>Barra horizontal del kit bajo una tira: devuelve el desplazamiento tras pulsarla
+        /// o arrastrarla.</summary>
+        float KitScrollbar(Rect r, float value, float content, float view)
+        {
+            float max = Mathf.Max(0f, content - view);
+            // The thumb shows the visible share, never shorter than twice the bar's height.
+            float thumbW = Mathf.Min(r.width, Mathf.Max(r.height * 2f, r.width * view / Mathf.Max(1f, content)));
+            int id = GUIUtility.GetControlID(FocusType.Passive);
+            var e = Event.current;
+            uiRects.Add(r);
+            switch (e.GetTypeForControl(id))
+            {
+                case EventType.MouseDown:
+                    if (e.button == 0 && r.Contains(e.mousePosition)) GUIUtility.hotControl = id;
+                    break;
+                case EventType.MouseUp:
+                    if (GUIUtility.hotControl == id) { GUIUtility.hotControl = 0; e.Use(); }
+                    break;
+                case EventType.Repaint:
+                    var thumb = new Rect(r.x + (r.width - thumbW) * (max > 0f ? value / max : 0f), r.y, thumbW, r.height);
+                    if (!KitFrame(r, "ui_scroll_track")) MockBox(r, WellCream, null, 0f, r.height * 0.5f);
+                    if (!KitFrame(thumb, "ui_scroll_thumb")) MockBox(thumb, AccentColors[4], Ink, 1.5f, r.height * 0.5f);
+                    break;
+            }
+            // While held, the thumb's centre follows the pointer.
+            if (GUIUtility.hotControl == id && (e.type == EventType.MouseDown || e.type == EventType.MouseDrag))
+            {
+                value = max * Mathf.Clamp01((e.mousePosition.x - r.x - thumbW * 0.5f) / Mathf.Max(1f, r.width - thumbW));
+                e.Use();
+            }
+            return value;
+        }
+
         void RedesignCheck(Rect r)
         {
             RoundDisc(r, Accent.Mint, false, false, true);

@@ -578,7 +578,7 @@ namespace Rallefen.Game
             ItemDef def = R.Item(it.DecorDefId);
             // Rotation is enabled only with an item selected and either touch input active or a
             // Floor or Surface placement.
-            bool can = def != null && (TouchInput.Active || def.placement == Placement.Floor || def.placement == Placement.Surface);
+            bool can = def != null && (TouchInput.Active || def.placement == Placement.Floor || def.placement == Placement.Tabletop);
             Rect disc = TrayRight(1451f, 630f, 183f, 183f);
             if (BigDisc(disc, Accent.Butter, null, 0f, TouchInput.Active ? "Girar" : "Girar (la rueda)", can))
             {

@@ -32,7 +32,7 @@ public sealed partial class Hud
         {
             // Free builders (no queue at their bench, cat present) work on the first room still under construction.
             int builders = S.modules.SelectMany(mm => mm.items)
-                .Count(i => R.Item(i.def)?.profession == Profession.Construction
+                .Count(i => R.Item(i.def)?.profession == Profession.Builder
                     && i.queue.Count == 0 && Crafting.Present(S, Crafting.CatAt(S, i)));
             // Only the first module in the list with build hours left is worked on. Every other
             // room under construction shows the waiting text.
@@ -321,12 +321,12 @@ public sealed partial class Hud
             genderStyle = new GUIStyle(kitText) { font = GenderFont, alignment = TextAnchor.MiddleCenter };
         }
         genderStyle.fontSize = mp.Font(34f);
-        genderStyle.normal.textColor = cat.sex == Sex.Macho ? MaleBlue : FemalePink;
+        genderStyle.normal.textColor = cat.sex == Sex.Male ? MaleBlue : FemalePink;
         Rect sex = new(x, nameRect.y, sexSize, nameRect.height);
-        CentredText(sex, cat.sex == Sex.Macho ? "♂" : "♀", genderStyle);
+        CentredText(sex, cat.sex == Sex.Male ? "♂" : "♀", genderStyle);
         if (sex.Contains(HudMouse))
         {
-            tip = cat.sex == Sex.Macho ? "Macho" : "Hembra";
+            tip = cat.sex == Sex.Male ? "Macho" : "Hembra";
         }
         Rect nameBox = new(x + sexSize + gap, nameRect.y, width + 2, nameRect.height);
         CentredText(nameBox, displayName, nameStyle);

@@ -6,6 +6,7 @@ namespace Rallefen.Game
     using Rallefen.Core;
     using UnityEngine;
     using UnityEngine.InputSystem;
+    using UnityEngine.Video;
 
     /// <summary>
     /// Order cards and the paper menus: pause, options, credits and the age gate.
@@ -147,7 +148,87 @@ namespace Rallefen.Game
                     // Back does nothing while startup is still waiting.
                     if (!startupWaiting) { Menu = accountReturn; MenuChangedFrame = Time.frameCount; }
                     return;
+                case MenuScreen.ConfirmNew:
+                    Menu = MenuScreen.Title;
+                    MenuChangedFrame = Time.frameCount;
+                    return;
             }
+        }
+
+        // -----------------------------------------------------------------
+        // Intro and startup.
+        // -----------------------------------------------------------------
+        /// <summary>The splashes are on screen.</summary>
+        public bool IntroPlaying => introStart >= 0f;
+
+        /// <summary>Which splash is showing, for the demo's stills.</summary>
+        public int DemoSplashIndex => splashIndex;
+
+        /// <summary>Plays the splashes, then opens next; with None, the startup goes on by itself.</summary>
+        public void StartIntro(MenuScreen next)
+        {
+            introNext = next;
+            introStart = Time.unscaledTime;
+            splashIndex = -1;
+            OpenMenu(MenuScreen.Intro);
+            StepIntro();
+        }
+
+        /// <summary>Each splash holds IntroLength seconds over its paper, with its video when the clip
+        /// is there.</summary>
+        private void StepIntro()
+        {
+            int shown = (int)((Time.unscaledTime - introStart) / IntroLength);
+            if (shown >= SplashNames.Length) { SkipIntro(); return; }
+            if (shown == splashIndex) return;
+            splashIndex = shown;
+            // A clip is looked up when its splash comes; without one the splash shows its picture.
+            if (splashClips[shown] == null) splashClips[shown] = Resources.Load<VideoClip>("HUD/" + SplashNames[shown]);
+            if (splashClips[shown] == null) { if (splashPlayer != null) splashPlayer.Stop(); return; }
+            if (splashPlayer == null)
+            {
+                splashPlayer = gameObject.AddComponent<VideoPlayer>();
+                splashPlayer.playOnAwake = false;
+                splashPlayer.renderMode = VideoRenderMode.RenderTexture;
+                splashPlayer.targetTexture = new RenderTexture(1920, 1080, 0);
+            }
+            splashPlayer.clip = splashClips[shown];
+            splashPlayer.Play();
+        }
+
+        /// <summary>Ends the splashes: after the last one, or on any skip input.</summary>
+        private void SkipIntro()
+        {
+            introStart = -1f;
+            if (splashPlayer != null) splashPlayer.Stop();
+            if (introNext == MenuScreen.None) ContinueStartup(); else OpenMenu(introNext);
+        }
+
+        private void IntroScreen()
+        {
+            if (splashIndex < 0 || splashIndex >= SplashNames.Length) return;
+            GUI.DrawTexture(new Rect(0, 0, vw, vh), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, SplashPaper[splashIndex], 0, 0);
+            if (splashPlayer != null && splashPlayer.isPlaying)
+                GUI.DrawTexture(new Rect(0, 0, vw, vh), splashPlayer.targetTexture, ScaleMode.ScaleToFit);
+            else if (HasIcon(SplashNames[splashIndex]))
+                DrawIcon(new Rect(vw * 0.2f, vh * 0.2f, vw * 0.6f, vh * 0.6f), SplashNames[splashIndex]);
+        }
+
+        /// <summary>
+        /// Where the startup goes after the intro and after each of its screens. While the online
+        /// sign-in runs it waits on the account screen (MenuUpdate comes back here once the login is
+        /// idle); then the age gate if it was never answered; a house of its own (or a demo) opens
+        /// straight onto the house; a device without one offers the account first, then the title.
+        /// </summary>
+        public void ContinueStartup()
+        {
+            var line = game.Online;
+            startupWaiting = line != null && line.Busy;
+            if (startupWaiting) OpenMenu(MenuScreen.Account);
+            else if (!GameSettings.AgeAsked) OpenMenu(MenuScreen.AgeGate);
+            else if (game.HouseLoaded || game.demo) CloseMenu();
+            else if (line != null && !line.SignedIn) { OpenMenu(MenuScreen.Account); accountReturn = MenuScreen.Title; }
+            else OpenMenu(MenuScreen.Title);
         }
 
         /// <summary>
@@ -263,6 +344,16 @@ namespace Rallefen.Game
             menuTab = new GUIStyle(menuButton) { fontSize = 19, padding = new RectOffset(66, 10, 4, 4) };
             keyCap = new GUIStyle(paperButton) { fontSize = 18, font = BoldFont,
                 fontStyle = FontStyle.Normal, alignment = TextAnchor.MiddleCenter, wordWrap = false };
+            // one-pixel-high gradient for the title's left-side dimmer
+            shade = new Texture2D(64, 1, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp };
+            for (int i = 0; i < 64; i++)
+            {
+                float t = i / 63f;
+                // Alpha falls from 0.62 at the left edge to 0 at the right along a smoothstep
+                // curve. At the middle pixel, t≈0.5 and alpha≈0.31.
+                shade.SetPixel(i, 0, new Color(Ink.r * 0.6f, Ink.g * 0.6f, Ink.b * 0.6f, 0.62f * (1f - t * t * (3f - 2f * t))));
+            }
+            shade.Apply();
         }
 
         private void MenuGUI()
@@ -272,6 +363,8 @@ namespace Rallefen.Game
             {
                 case MenuScreen.Intro: IntroScreen(); break;
                 case MenuScreen.AgeGate: AgeGate(); break;
+                case MenuScreen.Title: TitleScreen(); break;
+                case MenuScreen.ConfirmNew: TitleShade(); Dim(PanelScale); ConfirmNewScreen(); break;
                 case MenuScreen.Options: Dim(PanelScale); OptionsScreen(); break;
                 case MenuScreen.Credits: Dim(0.3f); CreditsScreen(); break;
                 // Toasts are drawn here because pause covers play. The "Pronto" toast from
@@ -290,6 +383,16 @@ namespace Rallefen.Game
         private void TitleShade()
         {
             GUI.DrawTexture(new Rect(0, 0, Mathf.Min(vw * 0.6f, 1100f), vh), shade, ScaleMode.StretchToFill);
+        }
+
+        /// <summary>The wordmark over a share of the view (TitleLogoRect), fading in over the first
+        /// second of t.</summary>
+        private void DrawLogo(Rect share, float t)
+        {
+            var was = GUI.color;
+            GUI.color = new Color(was.r, was.g, was.b, was.a * Mathf.Clamp01(t));
+            Logo(new Rect(share.x * vw, share.y * vh, share.width * vw, share.height * vh));
+            GUI.color = was;
         }
 
         /// <summary>Centred paper card the logo can hang over, not pasted onto a plate.</summary>

@@ -116,7 +116,7 @@ namespace Rallefen.Game
             List<string> needLines = new();
             foreach (ModuleInstance m in S.modules)
                 foreach (NeedStatus n in Needs.Room(R, S, m).needs.Where(n => n.uncovered > 0))
-                    if (n.need == NeedKind.Sleep) bedless += n.uncovered;
+                    if (n.need == NeedKind.Energy) bedless += n.uncovered;
                     else { unmet += n.uncovered; needLines.Add(RoomName(m) + ": " + n.uncovered + " sin " + Needs.Label(n.need)); }
             if (bedless > 0) alerts.Add(("bed", bedless, bedless + " gato(s) sin cama", null));
             // The tooltip lists at most six rooms, but the badge still counts every uncovered

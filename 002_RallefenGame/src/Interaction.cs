@@ -296,6 +296,9 @@ namespace Rallefen.Game
         /// <summary>Frames the selected cat.</summary>
         public void FocusCat()
         { if (game.Crowd.Get(SelectedCatId) is { } a) game.Rig.FocusCat(a.go.transform); }
+        /// <summary>Frames the selected station up close, as a cat is framed.</summary>
+        public void FocusItem()
+        { if (SelectedStationId != null && game.View.ItemTransform(SelectedStationId) is { } t) game.Rig.FocusCat(t); }
 
         /// <summary>
         /// &amp;&amp; binds tighter than ||, so the "menu closed" test guards only the window,
@@ -471,7 +474,7 @@ namespace Rallefen.Game
                 var def = R.Item(it?.def);
                 if (def == null || def.kind != ItemKind.Need || def.placement != Placement.Floor) continue;
                 // A shower only counts while the cats can bathe.
-                if (def.need == NeedKind.Shower && !Wellbeing.CanBathe(S))
+                if (def.need == NeedKind.Hygiene && !Wellbeing.CanBathe(S))
                     continue;
                 return tag;
             }
@@ -506,8 +509,8 @@ namespace Rallefen.Game
                 if (def.kind == ItemKind.Station) return tag.itemId;
                 if (def.kind == ItemKind.Need && def.placement == Placement.Floor)
                 {
-                    if (def.need == NeedKind.Sleep && game.Crowd.BedBusy(tag.itemId, cat?.id)) return null;
-                    if (def.need == NeedKind.Shower && !Wellbeing.CanBathe(S)) return null;
+                    if (def.need == NeedKind.Energy && game.Crowd.BedBusy(tag.itemId, cat?.id)) return null;
+                    if (def.need == NeedKind.Hygiene && !Wellbeing.CanBathe(S)) return null;
                     return tag.itemId;
                 }
             }
@@ -581,7 +584,7 @@ namespace Rallefen.Game
                 t != null && R.Item(PlotLogic.FindItemModule(S, t.itemId, out var it) != null ? it.def : null)?.kind == ItemKind.Station);
             var roomHit = dropHits.Select(h => h.collider.GetComponent<ModuleTag>()).FirstOrDefault(t => t != null);
             var bed = dropHits.Select(h => h.collider.GetComponent<ItemTag>()).FirstOrDefault(t =>
-                t != null && R.Item(PlotLogic.FindItemModule(S, t.itemId, out var it) != null ? it.def : null)?.need == NeedKind.Sleep);
+                t != null && R.Item(PlotLogic.FindItemModule(S, t.itemId, out var it) != null ? it.def : null)?.need == NeedKind.Energy);
             // At 7 units/s or more the release is a throw and no bed, need, station or room target
             // applies. A tired cat on a bed is moved to the bed's room first, then rested.
             if (!cancel && bed != null && cat.tired && throwVelocity.magnitude < 7f)
@@ -685,8 +688,8 @@ namespace Rallefen.Game
                 var lowState = PlotLogic.Cell(R, S, x, level); var highState = PlotLogic.Cell(R, S, x, pair);
                 // A pair takes as long as its slower cell, each counted as one dirt cell or one
                 // ground cell.
-                hours = Math.Max(PlotLogic.BuildHours(R, S, def, lowState == CellState.Dirt ? 1 : 0, lowState == CellState.Ground ? 1 : 0),
-                    PlotLogic.BuildHours(R, S, def, highState == CellState.Dirt ? 1 : 0, highState == CellState.Ground ? 1 : 0));
+                hours = Math.Max(PlotLogic.BuildHours(R, S, def, lowState == CellState.Earth ? 1 : 0, lowState == CellState.Ruin ? 1 : 0),
+                    PlotLogic.BuildHours(R, S, def, highState == CellState.Earth ? 1 : 0, highState == CellState.Ruin ? 1 : 0));
             }
             label += $" · {hours:0.###} h de obra";
             HoverText = placement.check.ok ? (affordable ? label + ": " + cost : Costs.Missing(S, cost)) : placement.check.reason;
@@ -765,7 +768,7 @@ namespace Rallefen.Game
                 ghostCenter = game.View.WallCenter(mod, gx, gy, w, d);
                 ghostSize = new Vector3(w * cell, d * cell, .15f);
             }
-            else if (def.placement == Placement.OnItem)
+            else if (def.placement == Placement.Tabletop)
             {
                 var surface = Physics.RaycastAll(ray, 600f, Physics.AllLayers, QueryTriggerInteraction.Collide).OrderBy(h => h.distance)
                     .FirstOrDefault(h => h.collider.GetComponent<ItemTag>() is ItemTag t && t.moduleId == mod.id

@@ -476,10 +476,10 @@ namespace Rallefen.Game
             int serverVersion = code == 200 ? (int)json["version"] : 0;
             switch (Accounts.Choose(serverVersion, Version))
             {
-                case Accounts.Pick.Load:
+                case Accounts.Pick.UseServer:
                     Load((string)json["data"], (int)json["version"]);
                     break;
-                case Accounts.Pick.Push:
+                case Accounts.Pick.UploadLocal:
                     yield return Push(true);
                     // The toast needs a version returned by a successful push.
                     if (SignedIn && Version > 0) game.Hud.Toast("Tu casa se guardó en tu cuenta", "house");

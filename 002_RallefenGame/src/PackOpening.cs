@@ -67,6 +67,8 @@ namespace Rallefen.Game
 
         /// Demo runs only: a pointer position used instead of the mouse.
         public Vector2? DemoMouse;
+        /// Demo runs only: a tilt for the saved card (x turns it, y tips it); null leaves it be.
+        public Vector2? DemoTilt;
 
         public bool Active => running;
         public Phase Current { get; private set; }
@@ -157,7 +159,7 @@ namespace Rallefen.Game
             rolled = cat;
             skipOne = false;
             progress = 0f;
-            var full = result.cat.rarity == Rarity.Coleccion;
+            var full = result.cat.rarity == Rarity.Legendary;
             var portrait = Portrait(result.cat, full);
 
             Current = Phase.Enter;
@@ -258,7 +260,7 @@ namespace Rallefen.Game
             var catDef = cats != null ? cats.Find(result.cat.number) : null;
             // The close-up dress applies only to a female below collection rarity, and only when
             // the dress model exists; otherwise female stays null and the cat's own model is used.
-            var female = cat != null && cat.sex == Sex.Female && result.cat.rarity != Rarity.Coleccion
+            var female = cat != null && cat.sex == Sex.Female && result.cat.rarity != Rarity.Legendary
                 && cats?.femaleCloseUp?.model != null ? cats.femaleCloseUp.Card(result.cat.number) : null;
             if ((catDef?.model != null || female != null) && !skipOne)
             {
@@ -491,6 +493,9 @@ namespace Rallefen.Game
                     rays.transform.position = card.transform.position + Vector3.forward * 0.25f;
             }
 
+            if (DemoTilt is Vector2 tilt && card != null && Current == Phase.Saved)
+                card.transform.localRotation = Quaternion.Euler(tilt.y * 25f, 180f + tilt.x * 25f, 0f);
+
             // Sparks pop in, twinkle and fade out.
             var now = Time.unscaledTime;
             for (var i = sparkles.Count - 1; i >= 0; i--)
@@ -700,7 +705,7 @@ namespace Rallefen.Game
                 {
                     rend.GetPropertyBlock(block);
                     block.SetColor("_BaseColor", FrameColour(r.cat.rarity));
-                    if (r.cat.rarity == Rarity.Coleccion)
+                    if (r.cat.rarity == Rarity.Legendary)
                     {
                         block.SetFloat("_Metallic", 0.9f);
                         block.SetFloat("_Smoothness", 0.75f);
@@ -785,9 +790,9 @@ namespace Rallefen.Game
 
         static Color FrameColour(Rarity r) => r switch
         {
-            Rarity.Usual => Palette.Hex("#bfe6cf"),
-            Rarity.Rara => Palette.Hex("#d7c6f0"),
-            Rarity.Coleccion => Palette.Hex("#e8c25a"),
+            Rarity.Uncommon => Palette.Hex("#bfe6cf"),
+            Rarity.Rare => Palette.Hex("#d7c6f0"),
+            Rarity.Legendary => Palette.Hex("#e8c25a"),
             _ => Palette.Hex("#f3ead8"),
         };
 
@@ -1108,9 +1113,9 @@ namespace Rallefen.Game
         {
             var colour = rarity switch
             {
-                Rarity.Coleccion => Palette.Hex("#ffd45a"),
-                Rarity.Rara => Palette.Hex("#b99cff"),
-                Rarity.Usual => Palette.Hex("#8fe0b0"),
+                Rarity.Legendary => Palette.Hex("#ffd45a"),
+                Rarity.Rare => Palette.Hex("#b99cff"),
+                Rarity.Uncommon => Palette.Hex("#8fe0b0"),
                 _ => Palette.Hex("#fff3d6"),
             };
             // A turning sunburst behind the card...
@@ -1119,18 +1124,18 @@ namespace Rallefen.Game
             rays.name = "Rays";
             rays.layer = Layer;
             rays.transform.SetParent(stage, false);
-            // Basica cards get a smaller and fainter burst.
-            rays.transform.localScale = Vector3.one * (rarity == Rarity.Basica ? 3.2f : 4.6f);
+            // Common cards get a smaller and fainter burst.
+            rays.transform.localScale = Vector3.one * (rarity == Rarity.Common ? 3.2f : 4.6f);
             if (raysMat == null)
                 raysMat = new Material(Shader.Find("Sprites/Default")) { mainTexture = raysTex };
-            var raysColour = rarity == Rarity.Basica ? 0.35f : 0.75f;
+            var raysColour = rarity == Rarity.Common ? 0.35f : 0.75f;
             var facade = new Material(raysMat) { color = new Color(colour.r, colour.g, colour.b, raysColour) };
             garbage.Add(facade);
             rays.GetComponent<Renderer>().sharedMaterial = facade;
             rays.transform.position = card.transform.position + Vector3.forward * 0.25f;
 
             // ...and sparks floating off the card.
-            var count = rarity == Rarity.Coleccion ? 30 : rarity == Rarity.Rara ? 18 : rarity == Rarity.Usual ? 11 : 6;
+            var count = rarity == Rarity.Legendary ? 30 : rarity == Rarity.Rare ? 18 : rarity == Rarity.Uncommon ? 11 : 6;
             var starMat = new Material(Shader.Find("Sprites/Default"))
             {
                 mainTexture = starTex,

@@ -50,10 +50,10 @@ namespace Rallefen.Game
         {
             return p switch
             {
-                Profession.Engineer => Hex("#3d7bd9"),
+                Profession.Worker => Hex("#3d7bd9"),
                 Profession.Builder => Hex("#e8892b"),
-                Profession.Alchemist => Hex("#d63c3c"),
-                Profession.Herbalist => Hex("#3fae4f"),
+                Profession.Cook => Hex("#d63c3c"),
+                Profession.Cleaner => Hex("#3fae4f"),
                 _ => Hex("#8b4fc9"),
             };
         }
@@ -61,8 +61,8 @@ namespace Rallefen.Game
         public static Color ForRarity(Rarity r) => r switch
         {
             Rarity.Common => Hex("#9a9a9a"),
-            Rarity.Rare => Hex("#3fbf6a"),
-            Rarity.Epic => Hex("#3a7bff"),
+            Rarity.Uncommon => Hex("#3fbf6a"),
+            Rarity.Rare => Hex("#3a7bff"),
             _ => Hex("#ffb400"),
         };
 

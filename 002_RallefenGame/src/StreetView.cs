@@ -259,7 +259,7 @@ namespace Rallefen.Game
                     else if (!moving && v.phase == 4) { Destroy(v.go); visitor = null; return; }
                     break;
                 case 1: // climbing
-                    if (now >= v.until) { PlayProp(v.stool, "Idle"); v.look.SetTool(art.tools, Profession.Taxidermist, 1); v.look.ShowTool(true); v.phase = 2; v.until = now + Mathf.Max(1f, CatLook.ActLength("BoardUpdate")) + 0.15f; }
+                    if (now >= v.until) { PlayProp(v.stool, "Idle"); v.look.SetTool(art.tools, Profession.Builder, 1); v.look.ShowTool(true); v.phase = 2; v.until = now + Mathf.Max(1f, CatLook.ActLength("BoardUpdate")) + 0.15f; }
                     break;
                 case 2: // reaching, and the board changing before he has got it down
                     // The notes change once, partway through the reach, rather than when the act
@@ -282,7 +282,7 @@ namespace Rallefen.Game
             }
             // the board act plays only while he is up on the stool reaching
             v.look.SetAct(v.phase == 2 ? "BoardUpdate" : null, true);
-            v.look.Update(dt, moving);
+            v.look.Update(dt, moving, false, false, false, false, false, false);
             // Movement baked into the act is applied in the cat's own facing.
             Vector3 carry = v.look.TakeRootCarry(); if (carry != Vector3.zero) t.position += t.rotation * carry;
         }

@@ -278,7 +278,7 @@ namespace Rallefen.Game
                     // The jar must first be seen full and then below 1, so only a collection
                     // passes. A jar that is already empty at entry does not count.
                     return sawFull && desk.jar < 1;
-                case Step.AssignRecycler: return Working(Profession.Recycler);
+                case Step.AssignRecycler: return Working(Profession.Cleaner);
                 case Step.CleanDirt: return !S.dirt.Any();
                 // Rooms includes the lobby, so 2 means one new room and 3 in SecondRoom means two.
                 case Step.Expand: return Rooms >= 2;
@@ -290,12 +290,12 @@ namespace Rallefen.Game
                     if (Stations(Profession.Builder).FirstOrDefault(i => i.queue.Count > 0) != null && !busy)
                         StartCoroutine(FastForward(1.3, 3f, "Adelantamos el tiempo mientras el constructor trabaja…"));
                     return false;
-                case Step.PlaceKitchen: return Working(Profession.Chef);
+                case Step.PlaceKitchen: return Working(Profession.Cook);
                 case Step.BuyFood: return Pantry.Total(S) > baseline;
                 case Step.CookBuff:
                     // The dish goes in the bag (not at the jar), so watch the queue instead: it empties
                     // when the meal is ready.
-                    if (Stations(Profession.Chef).FirstOrDefault(i => i.queue.Count > 0) != null)
+                    if (Stations(Profession.Cook).FirstOrDefault(i => i.queue.Count > 0) != null)
                     {
                         sawQueue = true;
                         if (!busy)
