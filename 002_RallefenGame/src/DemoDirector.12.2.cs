@@ -242,7 +242,7 @@ namespace Rallefen.Game
                 }
                 yield return Frames(70);
                 yield return Still($"t{(int)p + 1}6-{p.ToString().ToLowerInvariant()}-trabajando");
-                Log($"{p}: {cat.id}, tool shown {agent.look.HasTool}, level {cat.tools[(int)p]}");
+                Log($"{p}: {cat.id}, tool shown {agent.look?.HasTool == true}, level {cat.tools[(int)p]}");
             }
             // Clearing solo mode and the follow target returns the camera and crowd to normal
             // before quitting.

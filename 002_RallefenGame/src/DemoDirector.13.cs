@@ -182,11 +182,11 @@ namespace Rallefen.Game
                 yield return Frames(30);
                 yield return Still("q5d-inundacion");
                 Log("after the pipe: act " + (agent.act ?? "-") + ", flooded " + Breakdowns.Flooded(S, biterRoom));
-                for (var i = 0; i < 400 && agent.look.Act != "Wade"; i++)
+                for (var i = 0; i < 400 && agent.look?.Act != "Wade"; i++)
                     yield return Capture();
                 yield return Frames(10);
                 yield return Still("q5e-gato-vadea");
-                Log("wading: " + (agent.look.Act ?? "-"));
+                Log("wading: " + (agent.look?.Act ?? "-"));
                 if (S.breakdowns.Count > 0)
                     Log("click: " + backend.RepairBreakdown(S.breakdowns[0].id).message);
                 yield return Frames(60);

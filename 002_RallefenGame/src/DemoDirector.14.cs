@@ -68,7 +68,7 @@ namespace Rallefen.Game
             yield return Say(null);
             yield return At(Tutorial.Step.PlaceKitchen, "203-tut-cocina", 50);
             var kitchen = Holder("kitchen");
-            if (kitchen != null) B.AssignCatToStation(Pick().id, kitchen.id);
+            if (kitchen != null) B.AssignCatToStation(Pick()?.id, kitchen.id);
             yield return At(Tutorial.Step.BuyFood, "204-tut-comida", 50);
             Log("food: " + B.BuyItem("kibble", 20).message);
             var auto = S.modules.SelectMany(mm => mm.items).FirstOrDefault(it => Pantry.CapacityOf(R, it) > 0);
@@ -128,7 +128,7 @@ namespace Rallefen.Game
             yield return Still("207-tut-obra");
             yield return At(Tutorial.Step.PlaceExplorer, "208-tut-explorador", 50);
             var table = Holder("explorer_table");
-            if (table != null) B.AssignCatToStation(Pick().id, table.id);
+            if (table != null) B.AssignCatToStation(Pick()?.id, table.id);
             yield return At(Tutorial.Step.Expedition, "209-tut-expedicion", 50);
             var scout = S.cats.FirstOrDefault(c => c.moduleId != null && c.stationId == null && c.expedition == null);
             if (scout != null) Log("expedition: " + B.StartExpedition(scout.id, 1, new string[0]).message);

@@ -74,6 +74,11 @@ namespace Rallefen.Game
             if (Bag.Count(S, "travel_ration") < 1) Bag.Add(S, "travel_ration", 1);
             if (Bag.Count(S, "torch") < 1) Bag.Add(S, "torch", 1);
             var table = Find("explorer_table");
+            // The sample house can leave the table without a cat: one from its room, else from the
+            // house, sits at it.
+            var tableRoom = PlotLogic.FindItemModule(S, table.id, out _);
+            if (Crafting.CatAt(S, table) == null)
+                b.AssignCatToStation((S.cats.FirstOrDefault(c => c.moduleId == tableRoom.id) ?? S.cats.First(c => c.moduleId != null)).id, table.id);
             ix.SelectStation(table.id);
             ix.FocusRoom();
             game.Hud.DemoExpedition(3, "travel_ration", "torch");

@@ -323,8 +323,9 @@ namespace Rallefen.Game
         {
             PackOpening packs = game.Packs;
             // The cut stroke only makes sense once the pack is in its Cut phase. The wait gives up
-            // after 120 frames.
+            // after 120 frames, and then there is no pack to cut.
             yield return Until(() => packs.Current == PackOpening.Phase.Cut, 120);
+            if (packs.Current != PackOpening.Phase.Cut) yield break;
             yield return Frames(20);
             (Vector2 a, Vector2 b) = packs.DemoCutLine();
             const int steps = 42;

@@ -141,7 +141,7 @@ namespace Rallefen.Game
         {
             var b = game.Backend;
             RulesData rules = game.Rules;
-            Pantry.Store(rules, game.State, "food.tuna", 20);
+            Pantry.Store(rules, game.State, "paper", 20);
             yield return Frames(40);
             // A feeder whose hopper is empty: "Needs filling".
             var feeder = game.State.modules.SelectMany(m => m.items)
@@ -155,12 +155,12 @@ namespace Rallefen.Game
             game.Interaction.FocusItem();
             yield return Frames(35);
             yield return Still("130-comedero-vacio");
-            // Fill: eggs are their own kind.
-            yield return Station("ovo.temporal", 1, "131-ovo-comida",
-                "ovo_fill_egg_tuna", "ovo_fill_egg_salmon");
+            // One recipe the station can make and one above its level.
+            yield return Station("worker_desk", 1, "131-ovo-comida",
+                "r_map", "r_blueprint_cook_1");
             // One cat more, put straight into the house.
             b.DebugSpawnCats(1);
-            yield return Station("mugs.superventas", 0, "131-mugs-gato", "mugs_grooming_brush");
+            yield return Station("worker_desk", 0, "131-mugs-gato", "r_tool_worker_1");
             // Destroy takes effect at the end of the frame, so the crowd objects vanish only after
             // this step has run.
             foreach (var c in game.Crowd.All.ToList())
@@ -171,7 +171,7 @@ namespace Rallefen.Game
             game.State.cats.Clear();
             FillHouse();
             game.AssignIdleCats();
-            yield return Station("mugs.superventas", 0, "132-mugs-cola", "mugs_grooming_brush");
+            yield return Station("worker_desk", 0, "132-mugs-cola", "r_tool_worker_1");
             Log($"end: frames {frame}");
             capturing = false;
             Application.Quit();

@@ -397,8 +397,10 @@ namespace Rallefen.Game
                 awayEvents.Clear();
             }
             // No autosave while visiting, so a friend's house is never written to the player's
-            // save. Unscaled time keeps the 30 second rhythm regardless of Time.timeScale.
-            if (!demo && VisitingFriend == null)
+            // save; nor while a menu is open, where nothing ticks and a house not yet opened from
+            // the title would be saved as the player's own. Unscaled time keeps the 30 second
+            // rhythm regardless of Time.timeScale.
+            if (!demo && VisitingFriend == null && !Hud.MenuOpen)
             {
                 autosave -= Time.unscaledDeltaTime;
                 if (autosave <= 0) { autosave = 30f; Save(); }

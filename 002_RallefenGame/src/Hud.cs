@@ -249,10 +249,10 @@ namespace Rallefen.Game
             ModuleInstance module = PlotLogic.Module(S, game.Interaction.SelectedModuleId);
             if (cat == null && game.Interaction.SelectedStationId != null)
             {
-                PlotLogic.FindItemModule(S, game.Interaction.SelectedStationId, out ItemInstance station);
-                // When no cat is selected and the selected station id resolves, this panel stays
-                // hidden. A stale station id falls through to the room.
-                if (station != null) return;
+                ModuleInstance stationModule = PlotLogic.FindItemModule(S, game.Interaction.SelectedStationId, out ItemInstance station);
+                // When no cat is selected and the selected station id resolves, the station's panel
+                // is drawn instead. A stale station id falls through to the room.
+                if (station != null) { StationPanel(stationModule, station); return; }
             }
             if (cat == null && module == null) return;
             if (cat != null) { CatPanel(cat); return; }

@@ -272,7 +272,8 @@ namespace Rallefen.Game
             if (GameSettings.Pressed(GameAction.Decor)) SetMode(Mode == Mode.Decor ? Mode.Play : Mode.Decor);
             if (GameSettings.Pressed(GameAction.Rotate)) Rotate();
             // The frame check keeps one Escape press from both changing a menu and running Back.
-            if (keys.escapeKey.wasPressedThisFrame && game.Hud.MenuChangedFrame != Time.frameCount) Back();
+            // During a drag the press is left to Drag, which cancels it.
+            if (keys.escapeKey.wasPressedThisFrame && game.Hud.MenuChangedFrame != Time.frameCount && !dragging) Back();
             if (GameSettings.Pressed(GameAction.Debug)) game.Hud.showDebug = !game.Hud.showDebug;
             if (GameSettings.Pressed(GameAction.Album)) game.Hud.Open(HudWindow.Book);
             if (GameSettings.Pressed(GameAction.Bag)) game.Hud.Open(HudWindow.Bag);
@@ -441,7 +442,7 @@ namespace Rallefen.Game
                 // Selecting a station doesn't stop the jar check below.
                 if (fixture != null && R.Item(fixture.def)?.kind == ItemKind.Station) { SelectedStationId = fixture.id; SelectedCatId = null; }
                 // A full jar is collected with a tap.
-                if (fixture != null && R.Item(fixture.def)?.profession == Profession.Cook && fixture.jar >= 1)
+                if (fixture != null && R.Item(fixture.def)?.profession == Profession.Worker && fixture.jar >= 1)
                 {
                     game.Hud.CoinsFrom(item.collider.bounds.center + Vector3.up * item.collider.bounds.extents.y);
                     var y = game.Backend.CollectJar(tag.itemId); game.Hud.Toast(y.message);

@@ -119,9 +119,12 @@ namespace Rallefen.Game
             return true;
         }
 
-        /// Queues an opening that was already resolved elsewhere.
+        /// Queues an opening that was already resolved elsewhere. Nothing
+        /// shows when the pack art is missing, as with Buy.
         public void Show(PackResult result, CatInstance cat)
         {
+            if (art == null || art.pack == null || art.card == null)
+                return;
             queue.Enqueue((result, cat));
             if (!running)
                 StartCoroutine(Run());

@@ -4,11 +4,13 @@
 // The game reads its own arguments (-freshStart, -servidor URL, -rallefenDemo ...) from the
 // command line; --frames N stops after N frames, as if the player closed the window. What the
 // player does comes on standard input, a line each, in order:
-//   click TEXT   clicks the control showing TEXT (waiting for it up to 30 s)
+//   click TEXT   clicks the control showing TEXT, or named TEXT (waiting for it up to 30 s)
+//   at X Y       clicks the GUI point X,Y (origin top left, as the printed rectangles)
 //   type TEXT    types TEXT
 //   key KEY      presses a key (an Input System Key name: B, Escape, F1...)
 //   wait N       lets N frames pass
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Rallefen.Game;
@@ -34,7 +36,7 @@ static class Program
         if (!Host.RunUntilQuit(Math.Max(0, frames - Host.Frame)))
         {
             Application.Quit();     // the window closes: OnApplicationQuit runs and the game saves
-            Host.RunFrame();
+            Host.RunUntilQuit(600); // (signed in, the house goes to the account first)
         }
 
         Console.WriteLine($"-- frame {Host.Frame}: what the screen shows --");
@@ -49,8 +51,13 @@ static class Program
         switch (verb)
         {
             case "click":
-                if (!Host.RunUntil(() => Host.Gui.Any(i => i.Text == rest && i.Enabled), 1800)) return false;
-                Host.ClickGui(Host.Gui.Last(i => i.Text == rest && i.Enabled));
+                if (!Host.RunUntil(() => Host.Gui.Any(i => (i.Text == rest || i.Name == rest) && i.Enabled), 1800)) return false;
+                Host.ClickGui(Host.Gui.Last(i => (i.Text == rest || i.Name == rest) && i.Enabled));
+                Host.RunFrames(2);
+                return true;
+            case "at":
+                string[] xy = rest.Split(' ');
+                Host.ClickGui(new Vector2(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture)));
                 Host.RunFrames(2);
                 return true;
             case "type": Host.TypeText(rest); Host.RunFrames(2); return true;

@@ -2,6 +2,7 @@
 // textures, screen captures (a blank image of the screen's size) and PNG/JPEG encoding of a
 // texture's pixels.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 
@@ -349,7 +350,19 @@ namespace UnityEngine
             public void Flush() { while (n != 0) Put(1, 1); }
         }
 
+        // A capture here is one colour all over: its JPEG is encoded once per size, colour and quality.
+        static readonly Dictionary<(int, int, int, int), byte[]> uniformJpegs = new Dictionary<(int, int, int, int), byte[]>();
+
         internal static byte[] Jpeg(int w, int h, Color32[] px, int quality)
+        {
+            Color32 first = px.Length > 0 ? px[0] : default;
+            if (!Array.TrueForAll(px, c => c.r == first.r && c.g == first.g && c.b == first.b && c.a == first.a)) return EncodeJpeg(w, h, px, quality);
+            var key = (w, h, first.r | first.g << 8 | first.b << 16 | first.a << 24, quality);
+            if (!uniformJpegs.TryGetValue(key, out byte[] bytes)) uniformJpegs[key] = bytes = EncodeJpeg(w, h, px, quality);
+            return (byte[])bytes.Clone();
+        }
+
+        static byte[] EncodeJpeg(int w, int h, Color32[] px, int quality)
         {
             quality = Mathf.Clamp(quality, 1, 100);
             int scale = quality < 50 ? 5000 / quality : 200 - quality * 2;

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Rallefen.Game;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -50,5 +51,38 @@ namespace Rallefen.Tests.Game
         }
 
         public static bool Shows(string text) => Host.Gui.Any(i => i.Text != null && i.Text.Contains(text));
+
+        /// <summary>Boots and goes on to the house as a new player does: account → "Volver" → title → "Empezar".</summary>
+        public static GameBootstrap ToHouse()
+        {
+            GameBootstrap game = Boot();
+            Click("Volver");
+            Click("Empezar");
+            Host.RunFrames(30);
+            Assert.Equal(MenuScreen.None, game.Hud.Menu);
+            return game;
+        }
+
+        /// <summary>Clicks a point of the world through the main camera, then lets three frames run.</summary>
+        public static void ClickWorld(Vector3 point)
+        {
+            Vector3 s = Camera.main.WorldToScreenPoint(point);
+            Host.Click(new Vector2(s.x, s.y));
+            Host.RunFrames(3);
+        }
+
+        /// <summary>A house past the tutorial, built and furnished from the debug window (F1): "Casa de muestra".</summary>
+        public static GameBootstrap ToSampleHouse()
+        {
+            GameBootstrap game = ToHouse();
+            Click("Saltar tutorial");
+            Host.PressKey(Key.F1); Host.RunFrames(2);
+            Click("Casa de muestra");
+            Host.PressKey(Key.F1); Host.RunFrames(5);
+            return game;
+        }
+
+        /// <summary>Clicks the middle of the collider on this object (or under it).</summary>
+        public static void ClickOn(Component c) => ClickWorld((c.GetComponent<Collider>() ?? c.GetComponentInChildren<Collider>()).bounds.center);
     }
 }
