@@ -47,9 +47,9 @@ namespace Rallefen.Tests.Game
             AttackState attack = game.State.attack;
             for (int i = 0; i < 30 && game.State.powerCut; i++) Playing.ClickOn(Tag<FuseTag>(f => true));
             Assert.False(game.State.powerCut);
-            string hidden = attack.hidden[0];
-            Playing.ClickOn(Tag<CatTag>(t => t.catId == hidden));
-            Assert.Contains(hidden, attack.fedIds);
+            // The hidden cats sit anywhere in the house; one the HUD covers or out of view is tried after the next.
+            string hidden = attack.hidden.FirstOrDefault(id => { Playing.ClickOn(Tag<CatTag>(t => t.catId == id)); return attack.fedIds.Contains(id); });
+            Assert.NotNull(hidden);
             Assert.Null(game.Interaction.SelectedCatId);              // fed, not selected
         }
 

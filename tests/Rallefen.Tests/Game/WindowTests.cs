@@ -97,11 +97,11 @@ namespace Rallefen.Tests.Game
         }
 
         [Fact]
-        public void TheBagEquipsAToolMadeAtTheDeskOnTheCatPickedInTheHouse()
+        public void TheBagEquipsAToolMadeAtTheBenchOnTheCatPickedInTheHouse()
         {
             GameBootstrap game = Furnished();
             Host.RunFrames(30);                                            // the cats take the free stations
-            ItemInstance desk = ClickStation(game, Profession.Worker, staffed: true);
+            ItemInstance bench = ClickStation(game, Profession.Builder, staffed: true);
             ClickBeside("Guantes nivel 1", "Fabricar");
             Press(Key.F1);
             Playing.Click("×3600");
@@ -208,12 +208,13 @@ namespace Rallefen.Tests.Game
         /// <summary>A station of this profession in the house, clicked in the world.</summary>
         static ItemInstance ClickStation(GameBootstrap game, Profession profession, bool staffed = false)
         {
-            ItemInstance station = game.State.modules.SelectMany(m => m.items)
-                .First(i => game.Rules.Item(i.def)?.kind == ItemKind.Station && game.Rules.Item(i.def).profession == profession
-                            && game.View.ItemTransform(i.id) != null && (!staffed || Crafting.CatAt(game.State, i) != null));
             game.Interaction.SetMode(Mode.Play);
-            Playing.ClickOn(game.View.ItemTransform(station.id));
-            Assert.Equal(station.id, game.Interaction.SelectedStationId);
+            // The first such station in view and not under the HUD is the one a player clicks.
+            ItemInstance station = game.State.modules.SelectMany(m => m.items)
+                .Where(i => game.Rules.Item(i.def)?.kind == ItemKind.Station && game.Rules.Item(i.def).profession == profession
+                            && game.View.ItemTransform(i.id) != null && (!staffed || Crafting.CatAt(game.State, i) != null))
+                .FirstOrDefault(i => { Playing.ClickOn(game.View.ItemTransform(i.id)); return game.Interaction.SelectedStationId == i.id; });
+            Assert.NotNull(station);
             return station;
         }
 
