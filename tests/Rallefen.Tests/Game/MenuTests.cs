@@ -13,15 +13,6 @@ namespace Rallefen.Tests.Game
     [Collection("Game")]
     public class MenuTests
     {
-        /// <summary>Presses the button or toggle showing this text (labels of the same text are passed over).</summary>
-        static void Press(string text)
-        {
-            GuiItem item = Host.Gui.LastOrDefault(i => i.Text == text && i.Enabled && (i.Kind == "Button" || i.Kind == "Toggle"));
-            Assert.True(item != null, $"no \"{text}\" button on screen");
-            Host.ClickGui(item);
-            Host.RunFrames(2);
-        }
-
         static void Key1(Key key, int frames = 2) { Host.PressKey(key); Host.RunFrames(frames); }
 
         /// <summary>Escape peels off the selection first; the pause opens once nothing is left.</summary>
@@ -71,7 +62,7 @@ namespace Rallefen.Tests.Game
             Type(0, "15");
             Type(1, "6");
             Type(2, (DateTime.Today.Year - 30).ToString());
-            Press("Continuar");
+            Playing.Press("Continuar");
             Assert.True(GameSettings.AgeAsked);
             Assert.True(GameSettings.Adult);
             Assert.Equal(1, PlayerPrefs.GetInt("gk.age.asked"));
@@ -86,7 +77,7 @@ namespace Rallefen.Tests.Game
             Type(0, born.Day.ToString());
             Type(1, born.Month.ToString());
             Type(2, born.Year.ToString());
-            Press("Continuar");
+            Playing.Press("Continuar");
             Assert.False(GameSettings.Adult);
             Assert.True(game.State.safeBreeding);
         }
@@ -110,7 +101,7 @@ namespace Rallefen.Tests.Game
             Playing.Click("Volver");
             Assert.Equal(MenuScreen.Title, game.Hud.Menu);
             Assert.False(Playing.Shows("Nueva partida"));                  // no save yet
-            Press("Empezar");
+            Playing.Press("Empezar");
             Assert.Equal(MenuScreen.None, game.Hud.Menu);
             Assert.True(game.Tutorial.Active);
         }
@@ -123,7 +114,7 @@ namespace Rallefen.Tests.Game
             Host.FrameStep = 0.5f;                                          // past the 30 s autosave
             Host.RunFrames(64);
             Host.FrameStep = 1f / 60f;
-            Press("Empezar");
+            Playing.Press("Empezar");
             Assert.True(game.Tutorial.Active);
         }
 
@@ -132,10 +123,10 @@ namespace Rallefen.Tests.Game
         {
             GameBootstrap game = Playing.Boot();
             Playing.Click("Volver");
-            Press("Créditos");
+            Playing.Press("Créditos");
             Assert.Equal(MenuScreen.Credits, game.Hud.Menu);
             Assert.True(Playing.Shows("Estudio Ejemplo"));
-            Press("Volver");
+            Playing.Press("Volver");
             Assert.Equal(MenuScreen.Title, game.Hud.Menu);
         }
 
@@ -149,12 +140,12 @@ namespace Rallefen.Tests.Game
             Assert.Equal(MenuScreen.Account, game.Hud.Menu);              // not taken as a house of its own
             Playing.Click("Volver");
             Assert.True(Playing.Shows("Continuar"));
-            Press("Nueva partida");
+            Playing.Press("Nueva partida");
             Assert.Equal(MenuScreen.ConfirmNew, game.Hud.Menu);
-            Press("Volver");
+            Playing.Press("Volver");
             Assert.Equal(MenuScreen.Title, game.Hud.Menu);
-            Press("Nueva partida");
-            Press("Empezar de cero");
+            Playing.Press("Nueva partida");
+            Playing.Press("Empezar de cero");
             Assert.Equal(MenuScreen.None, game.Hud.Menu);
             Assert.True(game.Tutorial.Active);
             Assert.NotNull(Rallefen.Core.LocalBackend.Deserialize(File.ReadAllText(GameBootstrap.SavePath)));
@@ -171,13 +162,13 @@ namespace Rallefen.Tests.Game
             double hours = game.State.gameHours;
             Host.RunFrames(60);
             Assert.Equal(hours, game.State.gameHours);                    // the house waits under the menu
-            Press("Seguir jugando");
+            Playing.Press("Seguir jugando");
             Assert.Equal(MenuScreen.None, game.Hud.Menu);
             Key1(Key.Escape);
-            Press("Wiki");
+            Playing.Press("Wiki");
             Assert.True(Playing.Shows("Pronto"));                          // the rules carry no wiki link yet
             Assert.Empty(Host.OpenedUrls);
-            Press("Salir del juego");
+            Playing.Press("Salir del juego");
             Assert.True(Host.HasQuit);
             Assert.True(File.Exists(GameBootstrap.SavePath));
         }
@@ -187,17 +178,17 @@ namespace Rallefen.Tests.Game
         {
             GameBootstrap game = Playing.Boot();
             Assert.Equal(MenuScreen.Account, game.Hud.Menu);
-            Press("Crear cuenta");
+            Playing.Press("Crear cuenta");
             Assert.True(Playing.Shows("Crear la cuenta"));
             Type(0, "ab");
             Type(1, "12x3");
-            Press("Crear la cuenta");
+            Playing.Press("Crear la cuenta");
             Assert.True(Playing.Shows("El usuario necesita de 3 a 16 letras o números"));
             Type(0, "c");
-            Press("Crear la cuenta");
+            Playing.Press("Crear la cuenta");
             Assert.True(Playing.Shows("El PIN son 4 números"));           // "12x3" was kept as "123"
             Assert.False(game.Online.SignedIn);
-            Press("Volver");
+            Playing.Press("Volver");
             Assert.Equal(MenuScreen.Title, game.Hud.Menu);
         }
 
@@ -208,9 +199,9 @@ namespace Rallefen.Tests.Game
             {
                 GameBootstrap game = Playing.Boot();
                 Playing.Click("Volver");
-                Press("Opciones");
+                Playing.Press("Opciones");
                 Assert.Equal(MenuScreen.Options, game.Hud.Menu);
-                Press("Sonido");
+                Playing.Press("Sonido");
                 GuiItem general = Host.Gui.Last(i => i.Text == "General");
                 GuiItem percent = Host.Gui.First(i => i.Text != null && i.Text.EndsWith(" %") && Math.Abs(i.Rect.center.y - general.Rect.center.y) < 5);
                 Host.ClickGui(new Vector2(percent.Rect.x - 26f, general.Rect.center.y));
@@ -234,15 +225,15 @@ namespace Rallefen.Tests.Game
             {
                 GameBootstrap game = Playing.ToHouse();
                 EscapeToPause(game);
-                Press("Opciones");
-                Press("Pantalla y efectos");
-                Press("60");
+                Playing.Press("Opciones");
+                Playing.Press("Pantalla y efectos");
+                Playing.Press("60");
                 Assert.Equal(60, GameSettings.FpsLimit);
                 Assert.Equal(60, Application.targetFrameRate);
                 Playing.Click("Sombras");
                 Assert.False(GameSettings.Shadows);
                 Assert.Equal(0, PlayerPrefs.GetInt("gk.fx.shadows", 1));
-                Press("Restablecer");
+                Playing.Press("Restablecer");
                 Assert.Equal(120, GameSettings.FpsLimit);
                 Assert.True(GameSettings.Shadows);
                 Key1(Key.Escape);
@@ -259,8 +250,8 @@ namespace Rallefen.Tests.Game
                 GameBootstrap game = Playing.ToHouse();
                 Playing.Click("Saltar tutorial");
                 EscapeToPause(game);
-                Press("Opciones");
-                Press("Controles");
+                Playing.Press("Opciones");
+                Playing.Press("Controles");
                 Host.ClickGui(KeyCap("Construir"));
                 Host.RunFrames(2);
                 Assert.True(Playing.Shows("Pulsa una tecla"));
@@ -285,8 +276,8 @@ namespace Rallefen.Tests.Game
             {
                 GameBootstrap game = Playing.Boot();
                 Playing.Click("Volver");
-                Press("Opciones");
-                Press("Controles");
+                Playing.Press("Opciones");
+                Playing.Press("Controles");
                 Host.ClickGui(KeyCap("Construir"));
                 Host.RunFrames(2);
                 Key1(Key.Escape);
@@ -307,8 +298,8 @@ namespace Rallefen.Tests.Game
         {
             GameBootstrap game = Playing.ToHouse();
             EscapeToPause(game);
-            Press("Opciones");
-            Press("Juego");
+            Playing.Press("Opciones");
+            Playing.Press("Juego");
             bool auto = game.State.autoAssign;
             Playing.Click("Trabajo automático");
             Assert.Equal(!auto, game.State.autoAssign);
@@ -319,8 +310,8 @@ namespace Rallefen.Tests.Game
         {
             GameBootstrap game = Playing.ToHouse();
             EscapeToPause(game);
-            Press("Opciones");
-            Press("Contenido");
+            Playing.Press("Opciones");
+            Playing.Press("Contenido");
             bool safe = game.State.safeBreeding;
             Playing.Click("Escenas de cría pícaras");
             Assert.Equal(!safe, game.State.safeBreeding);
@@ -334,10 +325,10 @@ namespace Rallefen.Tests.Game
                 string dir = Playing.NewDataDir();
                 Playing.Boot(dir);
                 Playing.Click("Volver");
-                Press("Opciones");
-                Press("Pantalla y efectos");
-                Press("30");
-                Press("Sonido");
+                Playing.Press("Opciones");
+                Playing.Press("Pantalla y efectos");
+                Playing.Press("30");
+                Playing.Press("Sonido");
                 Playing.Click("Silenciar todo");
                 // A new process starts from the built-in values.
                 GameSettings.FpsLimit = 120; GameSettings.Mute = false; GameSettings.Apply();
@@ -358,15 +349,15 @@ namespace Rallefen.Tests.Game
             Key1(Key.F1);
             Assert.True(Playing.Shows("Debug del greybox"));
             double cookies = game.State.cookies;
-            Press("+1.000 cookies");
+            Playing.Press("+1.000 cookies");
             Assert.Equal(cookies + 1000, game.State.cookies);
-            Press("×60");
+            Playing.Press("×60");
             Assert.Equal(60f, game.timeScale);
-            Press("Pausa");
+            Playing.Press("Pausa");
             Assert.True(game.paused);
-            Press("+100 gatos (hasta llenar)");
+            Playing.Press("+100 gatos (hasta llenar)");
             Assert.NotEmpty(game.State.cats);
-            Press("Repetir la verificación de edad (pruebas)");
+            Playing.Press("Repetir la verificación de edad (pruebas)");
             Assert.Equal(MenuScreen.AgeGate, game.Hud.Menu);
             Assert.False(GameSettings.AgeAsked);
             Assert.False(Playing.Shows("Debug del greybox"));

@@ -14,14 +14,6 @@ namespace Rallefen.Tests.Game
     [Collection("Game")]
     public class PanelTests
     {
-        static void Press(string text)
-        {
-            GuiItem item = Host.Gui.LastOrDefault(i => i.Text == text && i.Enabled && (i.Kind == "Button" || i.Kind == "Toggle"));
-            Assert.True(item != null, $"no \"{text}\" button on screen");
-            Host.ClickGui(item);
-            Host.RunFrames(2);
-        }
-
         static void Key1(Key key) { Host.PressKey(key); Host.RunFrames(2); }
 
         static void ClickAt(Vector2 guiPoint, int button = 0) { Host.ClickGui(guiPoint, button); Host.RunFrames(2); }
@@ -52,7 +44,7 @@ namespace Rallefen.Tests.Game
         {
             GameBootstrap game = Playing.ToSampleHouse();
             Key1(Key.F1);
-            Press("+100 gatos (hasta llenar)");
+            Playing.Press("+100 gatos (hasta llenar)");
             Key1(Key.F1);
             Host.RunFrames(3);
             return game;
@@ -119,7 +111,7 @@ namespace Rallefen.Tests.Game
             GameBootstrap game = Playing.ToHouse();
             Playing.Click("Saltar tutorial");
             Key1(Key.F1);
-            Press("+50 de cada material");
+            Playing.Press("+50 de cada material");
             Key1(Key.F1);
             Key1(Key.Escape);
             ModuleInstance lobby = Navigation.Lobby(game.State);
@@ -130,7 +122,7 @@ namespace Rallefen.Tests.Game
             Host.ClickGui(upgrade);
             Host.RunFrames(2);
             Assert.True(lobby.upgradeHoursLeft > 0 || lobby.roomLevel == 2, "the lobby is not being upgraded");
-            Press("Decorar (V)");
+            Playing.Press("Decorar (V)");
             Assert.Equal(Mode.Decor, game.Interaction.Mode);
         }
 
@@ -295,14 +287,14 @@ namespace Rallefen.Tests.Game
             GameBootstrap game = ToFilledHouse();
             ItemInstance desk = game.State.modules.SelectMany(m => m.items).First(i => i.def == "worker_desk" && game.State.cats.Any(c => c.stationId == i.id));
             Key1(Key.F1);
-            Press("×3600");
+            Playing.Press("×3600");
             Key1(Key.F1);
             Assert.True(Host.RunUntil(() => desk.jar >= 1, 600), "the desk made nothing");
             Key1(Key.Escape);
             Playing.ClickOn(UnityEngine.Object.FindObjectsOfType<ItemTag>().First(t => t.itemId == desk.id));
             Assert.Equal(desk.id, game.Interaction.SelectedStationId);
             double cookies = game.State.cookies;
-            Press("Recoger");
+            Playing.Press("Recoger");
             Assert.True(game.State.cookies > cookies);
             Playing.Click("Mejorar");
             Assert.Equal(HudWindow.StationUpgrade, game.Hud.Window);
@@ -313,13 +305,13 @@ namespace Rallefen.Tests.Game
         {
             GameBootstrap game = ToFilledHouse();
             Key1(Key.F1);
-            Press("+50 de cada material");
+            Playing.Press("+50 de cada material");
             Key1(Key.F1);
             Key1(Key.Escape);
             ItemInstance kitchen = game.State.modules.SelectMany(m => m.items).First(i => i.def == "kitchen");
             Playing.ClickOn(UnityEngine.Object.FindObjectsOfType<ItemTag>().First(t => t.itemId == kitchen.id));
             Assert.True(Playing.Shows("Cola (0/"));
-            Press("Fabricar");
+            Playing.Press("Fabricar");
             Assert.Single(kitchen.queue);
             Assert.True(Playing.Shows("Cola (1/"));
             GuiItem queue = Host.Gui.Last(i => i.Text != null && i.Text.StartsWith("Cola ("));
@@ -347,8 +339,8 @@ namespace Rallefen.Tests.Game
             }
             Key1(Key.Escape);
             Playing.ClickOn(UnityEngine.Object.FindObjectsOfType<ItemTag>().First(t => t.itemId == table.id));
-            Press("Nv 1");
-            Press("Salir de expedición");
+            Playing.Press("Nv 1");
+            Playing.Press("Salir de expedición");
             Assert.NotNull(cat.expedition);
             Assert.Equal(1, cat.expedition.level);
             Assert.True(Playing.Shows("De expedición: nivel 1"));

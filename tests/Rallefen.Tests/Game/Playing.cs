@@ -50,6 +50,15 @@ namespace Rallefen.Tests.Game
             Host.RunFrames(2);
         }
 
+        /// <summary>Presses the button or toggle showing this text (labels of the same text are passed over).</summary>
+        public static void Press(string text)
+        {
+            GuiItem item = Host.Gui.LastOrDefault(i => i.Text == text && i.Enabled && (i.Kind == "Button" || i.Kind == "Toggle"));
+            Assert.True(item != null, $"no \"{text}\" button on screen");
+            Host.ClickGui(item);
+            Host.RunFrames(2);
+        }
+
         public static bool Shows(string text) => Host.Gui.Any(i => i.Text != null && i.Text.Contains(text));
 
         /// <summary>Boots and goes on to the house as a new player does: account → "Volver" → title → "Empezar".</summary>
