@@ -119,12 +119,9 @@ namespace Rallefen.Game
             return true;
         }
 
-        /// Queues an opening that was already resolved elsewhere. Nothing
-        /// shows when the pack art is missing, as with Buy.
+        /// Queues an opening that was already resolved elsewhere.
         public void Show(PackResult result, CatInstance cat)
         {
-            if (art == null || art.pack == null || art.card == null)
-                return;
             queue.Enqueue((result, cat));
             if (!running)
                 StartCoroutine(Run());

@@ -654,6 +654,8 @@ namespace UnityEngine
 
     public class TextMesh : Component
     {
+        // As in the engine, a TextMesh brings the MeshRenderer that draws it.
+        internal override void StandInAdded() { if (gameObject.GetComponent<MeshRenderer>() == null) gameObject.AddComponent<MeshRenderer>(); }
         public string text { get; set; } = "";
         public Font font { get; set; }
         public int fontSize { get; set; }

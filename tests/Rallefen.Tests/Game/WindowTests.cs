@@ -130,7 +130,9 @@ namespace Rallefen.Tests.Game
             ClickBeside("1 sobre ", "Comprar");
             Host.RunUntil(() => game.State.cats.Count > cats, 600);
             Assert.Equal(cats + 1, game.State.cats.Count);
-            Host.RunUntil(() => !game.Packs.Active, 2000);
+            Press(Key.Escape);
+            Assert.True(Host.RunUntil(() => !game.Packs.Active, 2000), "the opening never ended");
+            Press(Key.T);
 
             Playing.Click("Consumibles");
             int kibble = Bag.Count(game.State, "kibble");
@@ -153,6 +155,39 @@ namespace Rallefen.Tests.Game
             Playing.Click("Comprar");
             Assert.Equal(cookies, game.State.cookies);
             Assert.True(Playing.Shows("Steam"));
+        }
+
+        [Fact]
+        public void PacksOpenByCuttingAndRevealAndAreSkippedOneOrAll()
+        {
+            GameBootstrap game = Furnished(cats: false);
+            int cats = game.State.cats.Count;
+            Press(Key.T);
+            ClickBeside("10 sobres ", "Comprar");
+            Assert.Equal(cats + 10, game.State.cats.Count);
+
+            // The first pack is cut along its line, left to right, and its card closed with X.
+            Assert.True(Host.RunUntil(() => game.Packs.Current == Rallefen.Game.PackOpening.Phase.Cut, 300), "the pack never came to be cut");
+            Assert.True(Playing.Shows("Sobre 1 de 10"));
+            (Vector2 a, Vector2 b) = game.Packs.DemoCutLine();
+            for (float t = 0f; t <= 1.001f; t += 0.1f)
+            {
+                Host.MoveMouse(Vector2.Lerp(a, b, t));
+                Host.RunFrames(1);
+            }
+            Assert.True(Host.RunUntil(() => Host.Gui.Any(i => i.Text == "X"), 600), "the card was never shown");
+            Assert.Equal(Rallefen.Game.PackOpening.Phase.Reveal, game.Packs.Current);
+            Assert.True(Playing.Shows("carta "));
+            Playing.Click("X");
+            Assert.True(Host.RunUntil(() => Playing.Shows("Sobre 2 de 10"), 300), "the second pack never came");
+
+            // Esc skips the second; "Abrir todos" puts the rest in the book as toasts.
+            Press(Key.Escape);
+            Assert.True(Host.RunUntil(() => Playing.Shows("Sobre 3 de 10"), 300), "Esc did not skip the pack");
+            Playing.Click("Abrir todos (7)");
+            Assert.True(Host.RunUntil(() => !game.Packs.Active, 300), "the packs never ended");
+            Assert.Equal(HudWindow.None, game.Hud.Window);
+            Assert.True(Playing.Shows("carta guardada en el libro"));
         }
 
         [Fact]
