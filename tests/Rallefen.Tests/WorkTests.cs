@@ -25,7 +25,7 @@ namespace Rallefen.Tests
             LocalBackend b = Shipped.NewHouse();
             GameState s = b.State;
             ItemInstance kitchen = Kitchen(b);
-            Bag.Add(s, "fish", 4);
+            Bag.Add(s, "fish", 2);                     // the house starts with 2
             Assert.StartsWith("En cola: Pescado a la plancha", b.QueueRecipe(kitchen.id, "r_grilled_fish").message);
             Assert.True(b.QueueRecipe(kitchen.id, "r_grilled_fish").ok);
             Assert.Equal(0, Bag.Count(s, "fish"));
@@ -48,6 +48,7 @@ namespace Rallefen.Tests
             ItemInstance desk = Navigation.Lobby(s).items.Single(i => i.def == "worker_desk");
             Assert.Equal("Esta estación no hace eso", b.QueueRecipe(desk.id, "r_grilled_fish").message);
             Assert.Equal("Receta por descubrir en expediciones", b.QueueRecipe(kitchen.id, "r_coffee").message);
+            s.inventory.Remove("fish");
             Assert.Equal("Falta Pescado", b.QueueRecipe(kitchen.id, "r_grilled_fish").message);
             Bag.Add(s, "fish", 20);
             for (int i = 0; i < 3; i++) Assert.True(b.QueueRecipe(kitchen.id, "r_grilled_fish").ok);

@@ -99,7 +99,7 @@ namespace Rallefen.Tests.Game
         {
             string ana = NewUser(), bea = NewUser(), pcA = Playing.NewDataDir(), pcB = Playing.NewDataDir();
             Play(pcA, AgeGate + Form("Crear cuenta", ana, "Crear la cuenta") + "click Guardar ahora en mi cuenta\nclick Volver\nclick Continuar\n"
-                + "key M\nwait 10\nat 960 199\nat 621 379\nat 1493 503\nat 1493 503\nat 1493 503\nat 1375 628\nwait 600\n"); // Vender, planks, ×4, publish
+                + "key M\nwait 10\nat 960 199\nat 787 379\nat 1493 503\nat 1493 503\nat 1493 503\nat 1375 628\nwait 600\n"); // Vender, planks, ×4, publish
             JObject listing = (JObject)Save(pcA)["market"]["mine"].Single();
             Assert.True((int)listing["serverId"] > 0);
             int units = (int)listing["qty"], price = units * (int)listing["unitPrice"];

@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
+using Step = Rallefen.Game.Tutorial.Step;
 
 namespace Rallefen.Tests.Game
 {
@@ -147,6 +148,233 @@ namespace Rallefen.Tests.Game
             GameState saved = LocalBackend.Deserialize(File.ReadAllText(GameBootstrap.SavePath));
             Assert.Equal(home.modules.Select(m => m.id), saved.modules.Select(m => m.id));
             Assert.Equal(home.cats.Count, saved.cats.Count);
+        }
+
+        [Fact]
+        public void TheTutorialIsPlayedFromAFreshHouseToItsLastStep()
+        {
+            GameBootstrap game = Playing.ToHouse();
+            RulesData R = game.Rules;
+            Assert.Equal(Step.Welcome, game.Tutorial.Current);
+            CatInstance worker = null;
+            var seen = new System.Collections.Generic.List<Step>();            // every step, in order
+            for (Step step = game.Tutorial.Current; step != Step.Done; step = game.Tutorial.Current)
+            {
+                seen.Add(step);
+                switch (step)
+                {
+                    case Step.Welcome: Playing.Press("Empezar"); break;
+                    case Step.Gift1: case Step.Gift2: case Step.Gift3: case Step.Gift4: case Step.Gift5:
+                        Assert.True(Host.RunUntil(() => game.Packs.Active, 300), $"no pack at {step}");
+                        Host.PressKey(Key.Escape);                                 // skips the opening; the cat goes to the book
+                        break;
+                    case Step.Summon: worker = Summon(game); break;
+                    case Step.AssignWorker: Drag(game, worker, Station(game, Profession.Worker)); break;
+                    case Step.Exploit:
+                        // A click on the desk only selects it: the boost comes from clicks on the cat working there.
+                        for (int i = 0; i < 5 && game.Tutorial.Current == step; i++)
+                            Playing.ClickOn(UnityEngine.Object.FindObjectsOfType<CatTag>().First(t => t.catId == worker.id));
+                        break;
+                    case Step.CollectJar:
+                    {
+                        ItemInstance jar = game.State.modules.SelectMany(m => m.items).First(i => i.def == "worker_desk");
+                        Assert.True(Host.RunUntil(() => !game.Tutorial.Busy && jar.jar >= 1, 900), "the jar never filled");
+                        Host.RunFrames(2);                                         // the step sees it full
+                        for (int i = 0; i < 5 && jar.jar >= 1; i++) Playing.ClickWorld(Station(game, Profession.Worker));
+                        break;
+                    }
+                    case Step.AssignRecycler: Drag(game, Summon(game), Station(game, Profession.Cleaner)); break;
+                    case Step.CleanDirt:
+                    {
+                        Deselect(game);                                            // the lobby's panel closes
+                        Host.MoveMouse(new Vector2(960f, 540f)); Host.RunFrame();  // a right drag tilts the view down over the floor
+                        Host.MouseDown(1); Host.RunFrame();
+                        Host.MoveMouse(new Vector2(960f, 290f)); Host.RunFrame();
+                        Host.MouseUp(1); Host.RunFrame();
+                        foreach (Vector3 pile in UnityEngine.Object.FindObjectsOfType<DirtTag>().Select(t => t.GetComponent<Collider>().bounds.center).ToList())
+                        {
+                            Center(pile);
+                            // A cat at work there stays: it is carried aside (it walks back later) and the pile clicked at once.
+                            if (!Host.RunUntil(() => CatsOver(pile).Length == 0, 120))
+                                foreach (CatTag cat in CatsOver(pile))
+                                {
+                                    Vector2 from = Screen(cat.GetComponent<Collider>().bounds.center);
+                                    Carry(from, new[] { 400f, -400f, 700f, -700f }.Select(dx => from + new Vector2(dx, 0f))
+                                        .First(p => Physics.RaycastAll(Camera.main.ScreenPointToRay(p), 600f, Physics.AllLayers, QueryTriggerInteraction.Collide)
+                                            .All(h => h.collider.GetComponent<ItemTag>() == null && h.collider.GetComponent<CatTag>() == null)));
+                                }
+                            Playing.ClickWorld(pile);
+                            Deselect(game);
+                        }
+                        break;
+                    }
+                    case Step.Expand: case Step.SecondRoom:
+                    {
+                        Host.PressKey(Key.B); Host.RunFrames(2); Settle();
+                        Vector3 spot = Enumerable.Range(-4, 10).SelectMany(l => Enumerable.Range(0, 12).Select(x => (x, l)))
+                            .Where(c => PlotLogic.CanPlaceModule(R, game.State, R.Module("small"), c.x, c.l).check.ok)
+                            .Select(c => new Vector3((c.x + .5f) * R.plot.cellWidth, (c.l + .5f) * R.plot.levelHeight, 0f))
+                            .OrderBy(p => (Screen(p) - new Vector2(960f, 760f)).sqrMagnitude).First();
+                        Center(spot);
+                        Host.MoveMouse(Screen(spot)); Host.RunFrames(3);
+                        Assert.True(game.Interaction.HoverOk, game.Interaction.HoverText);
+                        Playing.ClickWorld(spot);
+                        Host.PressKey(Key.B); Host.RunFrames(2);
+                        break;
+                    }
+                    case Step.PlaceBench: case Step.PlaceKitchen: case Step.PlaceExplorer:
+                    {
+                        ItemDef piece = R.Item(step == Step.PlaceBench ? "builder_bench" : step == Step.PlaceKitchen ? "kitchen" : "explorer_table");
+                        Host.PressKey(Key.I); Host.RunFrames(2);
+                        Playing.Click(piece.name);
+                        Playing.Click("Colocar");                                  // decor mode, in the room the step shows
+                        Settle();
+                        ModuleInstance room = PlotLogic.Module(game.State, game.Interaction.SelectedModuleId);
+                        DecorLogic.Footprint(piece, 0, out int w, out int d);
+                        Vector3 floor = Enumerable.Range(0, 40).SelectMany(gx => Enumerable.Range(0, 20).Select(gy => (gx, gy)))
+                            .Where(g => DecorLogic.CanPlace(R, game.State, room, piece, g.gx, g.gy, 0, null).ok)
+                            .Select(g => game.View.FloorOrigin(room) + new Vector3(g.gx + w * .5f, 0f, g.gy + d * .5f) * R.plot.gridSquare)
+                            .OrderBy(p => (Screen(p) - new Vector2(960f, 540f)).sqrMagnitude).First();
+                        Center(floor);
+                        Host.MoveMouse(Screen(floor)); Host.RunFrames(3);
+                        Assert.True(game.Interaction.HoverOk, game.Interaction.HoverText);
+                        Playing.ClickWorld(floor);
+                        Host.PressKey(Key.V); Host.RunFrames(2);
+                        Drag(game, Summon(game), Station(game, piece.profession.Value));
+                        break;
+                    }
+                    case Step.CraftTool:
+                        Playing.ClickWorld(Station(game, Profession.Builder));
+                        ClickBeside("Guantes nivel 1", "Fabricar");
+                        break;
+                    case Step.BuyFood:
+                        Host.PressKey(Key.T); Host.RunFrames(2);
+                        Playing.Click("Consumibles");
+                        ClickBeside("Croquetas ×10", "Comprar");
+                        Host.PressKey(Key.I); Host.RunFrames(2);
+                        Playing.Click("Croquetas");
+                        Playing.Click("Llenar los comederos");
+                        Host.PressKey(Key.Escape); Host.RunFrames(2);
+                        break;
+                    case Step.CookBuff:
+                        Playing.ClickWorld(Station(game, Profession.Cook));
+                        ClickBeside("Pescado a la plancha", "Fabricar");           // it takes 2 fish from the bag
+                        break;
+                    case Step.Expedition:
+                        Playing.ClickWorld(Station(game, Profession.Explorer));
+                        Playing.Press("Nv 1");
+                        Playing.Press("Salir de expedición");
+                        break;
+                    case Step.BuyPack:
+                        Host.PressKey(Key.T); Host.RunFrames(2);
+                        Playing.Click("Sobres");                                   // the shop opens on the tab left last
+                        ClickBeside("1 sobre ", "Comprar");
+                        Assert.True(Host.RunUntil(() => game.Packs.Active, 300), "the pack never opened");
+                        Host.PressKey(Key.Escape);
+                        break;
+                }
+                Assert.True(Host.RunUntil(() => game.Tutorial.Current != step, 900), $"the tutorial stayed at {step}");
+                Settle();                                                          // on what the next step shows
+            }
+            Assert.Equal(Enum.GetValues<Step>().Where(s => s != Step.Done), seen);
+            Assert.True(Playing.Shows("Primeros pasos · 23 de 23"));
+            Playing.Press("¡A jugar!");
+            Assert.False(game.Tutorial.Active);
+            Assert.Equal(-1, game.State.tutorial);
+            Assert.True(game.State.autoAssign && game.State.autoKibble);             // handed back to the player
+            Assert.True(Playing.Shows("¡A jugar!"));                                 // the toast
+            Assert.False(Playing.Shows("Primeros pasos"));
+        }
+
+        static Vector2 Screen(Vector3 world) { Vector3 s = Camera.main.WorldToScreenPoint(world); return new Vector2(s.x, s.y); }
+
+        /// <summary>Runs frames until the camera stops moving.</summary>
+        static void Settle()
+        {
+            Vector3 last = new Vector3(float.NaN, 0f, 0f);
+            Host.RunUntil(() => { Vector3 now = Camera.main.transform.position; bool still = (now - last).sqrMagnitude < 1e-6f; last = now; return still; }, 600);
+        }
+
+        /// <summary>Pans the view (WASD) until the point shows in the middle of the screen, above the trays and clear of the HUD.</summary>
+        static void Center(Vector3 point)
+        {
+            Host.MoveMouse(new Vector2(960f, 640f)); Host.RunFrame();     // the keys pan only while the pointer is over the world
+            Key[] keys = { Key.A, Key.D, Key.S, Key.W };
+            bool[] held = new bool[4];
+            Host.RunUntil(() =>
+            {
+                Vector2 at = Screen(point);
+                bool[] want = { at.x < 760f, at.x > 1160f, at.y < 560f, at.y > 720f };
+                for (int i = 0; i < 4; i++)
+                    if (want[i] != held[i]) { if (want[i]) Host.KeyDown(keys[i]); else Host.KeyUp(keys[i]); held[i] = want[i]; }
+                return !want.Any(w => w);
+            }, 600);
+            for (int i = 0; i < 4; i++) if (held[i]) Host.KeyUp(keys[i]);
+            Settle();
+        }
+
+        /// <summary>The cats under the pointer at this point, nearest first: any of them takes a click there.</summary>
+        static CatTag[] CatsOver(Vector3 point) => Physics.RaycastAll(Camera.main.ScreenPointToRay(Screen(point)), 600f, Physics.AllLayers, QueryTriggerInteraction.Collide)
+            .OrderBy(h => h.distance).Select(h => h.collider.GetComponent<CatTag>()).Where(t => t != null).ToArray();
+
+        /// <summary>A point of the first station of this profession in the house, where no cat (at work there) stands in front.</summary>
+        static Vector3 Station(GameBootstrap game, Profession job)
+        {
+            Bounds b = UnityEngine.Object.FindObjectsOfType<ItemTag>().First(t => PlotLogic.FindItemModule(game.State, t.itemId, out ItemInstance i) != null
+                && game.Rules.Item(i.def) is { kind: ItemKind.Station } d && d.profession == job).GetComponent<Collider>().bounds;
+            return new[] { 0f, .6f, -.6f }.SelectMany(x => new[] { 0f, .6f, -.6f }.Select(y => b.center + Vector3.Scale(b.extents, new Vector3(x, y, 0f))))
+                .Where(p => CatsOver(p).Length == 0).DefaultIfEmpty(b.center).First();
+        }
+
+        /// <summary>Opens the book (C), picks the card of the cat waiting there (its 3D art is missing) and summons it.</summary>
+        static CatInstance Summon(GameBootstrap game)
+        {
+            CatInstance cat = game.State.cats.First(c => c.moduleId == null);
+            Host.PressKey(Key.C); Host.RunFrames(2);
+            game.Hud.BookSelectAt(cat.def, new Vector2(0.5f, 0.5f)); Host.RunFrames(2);
+            Playing.Click("Invocar a la casa");
+            Host.PressKey(Key.Escape); Host.RunFrames(60);                 // the book closes; the cat comes in
+            Assert.NotNull(cat.moduleId);
+            return cat;
+        }
+
+        /// <summary>With the whole house in view (1), carries the cat onto the station to work there.</summary>
+        static void Drag(GameBootstrap game, CatInstance cat, Vector3 station)
+        {
+            Host.PressKey(Key.Digit1); Host.RunFrames(2); Settle();
+            Collider body = UnityEngine.Object.FindObjectsOfType<CatTag>().First(t => t.catId == cat.id).GetComponent<Collider>();
+            Assert.True(Host.RunUntil(() => CatsOver(body.bounds.center)[0].catId == cat.id, 600), "another cat stays in front");
+            Carry(Screen(body.bounds.center), Screen(station));
+            Deselect(game);
+        }
+
+        /// <summary>Holds what is under the pointer, carries it slowly over the screen and lets go.</summary>
+        static void Carry(Vector2 from, Vector2 to)
+        {
+            Host.MoveMouse(from); Host.RunFrame();
+            Host.MouseDown(); Host.RunFrames(2);
+            for (int i = 1; i <= 40; i++) { Host.MoveMouse(Vector2.Lerp(from, to, i / 40f)); Host.RunFrame(); }
+            Host.RunFrames(10);
+            Host.MouseUp(); Host.RunFrames(3);
+        }
+
+        /// <summary>Esc drops the selection and its panel, when there is one (with nothing left to close, Esc pauses).</summary>
+        static void Deselect(GameBootstrap game)
+        {
+            if (game.Interaction.SelectedCatId == null && game.Interaction.SelectedModuleId == null && game.Interaction.SelectedStationId == null) return;
+            Host.PressKey(Key.Escape); Host.RunFrames(2);
+            Settle();
+        }
+
+        /// <summary>Clicks the control with this text on the row of the label that holds the given words.</summary>
+        static void ClickBeside(string words, string text)
+        {
+            GuiItem row = Host.Gui.First(i => i.Text != null && i.Text.Contains(words));
+            GuiItem item = Host.Gui.Where(i => i.Text == text && i.Enabled && Mathf.Abs(i.Rect.center.y - row.Rect.center.y) < 24f)
+                .OrderBy(i => Mathf.Abs(i.Rect.center.y - row.Rect.center.y)).FirstOrDefault();
+            Assert.True(item != null, $"no \"{text}\" to press beside \"{row.Text}\"");
+            Host.ClickGui(item);
+            Host.RunFrames(2);
         }
     }
 }
