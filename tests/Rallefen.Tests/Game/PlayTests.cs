@@ -191,6 +191,8 @@ namespace Rallefen.Tests.Game
                         Host.MouseDown(1); Host.RunFrame();
                         Host.MoveMouse(new Vector2(960f, 290f)); Host.RunFrame();
                         Host.MouseUp(1); Host.RunFrame();
+                        // Cats may leave new mess meanwhile: the piles are gone over again while any is left.
+                        for (int round = 0; round < 3 && game.State.dirt.Any(); round++)
                         foreach (Vector3 pile in UnityEngine.Object.FindObjectsOfType<DirtTag>().Select(t => t.GetComponent<Collider>().bounds.center).ToList())
                         {
                             Center(pile);
