@@ -247,12 +247,12 @@ namespace Rallefen.Tests.Game
                     }
                     case Step.CraftTool:
                         Playing.ClickWorld(Station(game, Profession.Builder));
-                        ClickBeside("Guantes nivel 1", "Fabricar");
+                        Playing.ClickBeside("Guantes nivel 1", "Fabricar");
                         break;
                     case Step.BuyFood:
                         Host.PressKey(Key.T); Host.RunFrames(2);
                         Playing.Click("Consumibles");
-                        ClickBeside("Croquetas ×10", "Comprar");
+                        Playing.ClickBeside("Croquetas ×10", "Comprar");
                         Host.PressKey(Key.I); Host.RunFrames(2);
                         Playing.Click("Croquetas");
                         Playing.Click("Llenar los comederos");
@@ -260,7 +260,7 @@ namespace Rallefen.Tests.Game
                         break;
                     case Step.CookBuff:
                         Playing.ClickWorld(Station(game, Profession.Cook));
-                        ClickBeside("Pescado a la plancha", "Fabricar");           // it takes 2 fish from the bag
+                        Playing.ClickBeside("Pescado a la plancha", "Fabricar");           // it takes 2 fish from the bag
                         break;
                     case Step.Expedition:
                         Playing.ClickWorld(Station(game, Profession.Explorer));
@@ -270,7 +270,7 @@ namespace Rallefen.Tests.Game
                     case Step.BuyPack:
                         Host.PressKey(Key.T); Host.RunFrames(2);
                         Playing.Click("Sobres");                                   // the shop opens on the tab left last
-                        ClickBeside("1 sobre ", "Comprar");
+                        Playing.ClickBeside("1 sobre ", "Comprar");
                         Assert.True(Host.RunUntil(() => game.Packs.Active, 300), "the pack never opened");
                         Host.PressKey(Key.Escape);
                         break;
@@ -366,17 +366,6 @@ namespace Rallefen.Tests.Game
             if (game.Interaction.SelectedCatId == null && game.Interaction.SelectedModuleId == null && game.Interaction.SelectedStationId == null) return;
             Host.PressKey(Key.Escape); Host.RunFrames(2);
             Settle();
-        }
-
-        /// <summary>Clicks the control with this text on the row of the label that holds the given words.</summary>
-        static void ClickBeside(string words, string text)
-        {
-            GuiItem row = Host.Gui.First(i => i.Text != null && i.Text.Contains(words));
-            GuiItem item = Host.Gui.Where(i => i.Text == text && i.Enabled && Mathf.Abs(i.Rect.center.y - row.Rect.center.y) < 24f)
-                .OrderBy(i => Mathf.Abs(i.Rect.center.y - row.Rect.center.y)).FirstOrDefault();
-            Assert.True(item != null, $"no \"{text}\" to press beside \"{row.Text}\"");
-            Host.ClickGui(item);
-            Host.RunFrames(2);
         }
     }
 }

@@ -59,6 +59,17 @@ namespace Rallefen.Tests.Game
             Host.RunFrames(2);
         }
 
+        /// <summary>Clicks the control with this text on the row of the label that holds the given words.</summary>
+        public static void ClickBeside(string words, string text)
+        {
+            GuiItem row = Host.Gui.First(i => i.Text != null && i.Text.Contains(words));
+            GuiItem item = Host.Gui.Where(i => i.Text == text && i.Enabled && Mathf.Abs(i.Rect.center.y - row.Rect.center.y) < 24f)
+                .OrderBy(i => Mathf.Abs(i.Rect.center.y - row.Rect.center.y)).FirstOrDefault();
+            Assert.True(item != null, $"no \"{text}\" to press beside \"{row.Text}\"");
+            Host.ClickGui(item);
+            Host.RunFrames(2);
+        }
+
         public static bool Shows(string text) => Host.Gui.Any(i => i.Text != null && i.Text.Contains(text));
 
         /// <summary>Boots and goes on to the house as a new player does: account → "Volver" → title → "Empezar".</summary>

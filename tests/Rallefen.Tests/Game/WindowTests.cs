@@ -30,16 +30,6 @@ namespace Rallefen.Tests.Game
             Host.RunFrames(2);
         }
 
-        /// <summary>Clicks the control with this text on the row of the label that holds the given words.</summary>
-        static void ClickBeside(string words, string text)
-        {
-            GuiItem row = Host.Gui.First(i => i.Text != null && i.Text.Contains(words));
-            GuiItem item = Host.Gui.Where(i => i.Text == text && i.Enabled && Mathf.Abs(i.Rect.center.y - row.Rect.center.y) < 24f)
-                .OrderBy(i => Mathf.Abs(i.Rect.center.y - row.Rect.center.y)).First();
-            Host.ClickGui(item);
-            Host.RunFrames(2);
-        }
-
         /// <summary>The empty (icon) buttons inside an area, in the order drawn.</summary>
         static GuiItem[] IconButtons(Rect area) =>
             Host.Gui.Where(i => i.Kind == "Button" && string.IsNullOrEmpty(i.Text) && area.Contains(i.Rect.center)).ToArray();
@@ -102,7 +92,7 @@ namespace Rallefen.Tests.Game
             GameBootstrap game = Furnished();
             Host.RunFrames(30);                                            // the cats take the free stations
             ItemInstance bench = ClickStation(game, Profession.Builder, staffed: true);
-            ClickBeside("Guantes nivel 1", "Fabricar");
+            Playing.ClickBeside("Guantes nivel 1", "Fabricar");
             Press(Key.F1);
             Playing.Click("×3600");
             Press(Key.F1);
@@ -127,7 +117,7 @@ namespace Rallefen.Tests.Game
             Press(Key.T);
             Assert.Equal(HudWindow.Shop, game.Hud.Window);
             int cats = game.State.cats.Count;
-            ClickBeside("1 sobre ", "Comprar");
+            Playing.ClickBeside("1 sobre ", "Comprar");
             Host.RunUntil(() => game.State.cats.Count > cats, 600);
             Assert.Equal(cats + 1, game.State.cats.Count);
             Press(Key.Escape);
@@ -136,17 +126,17 @@ namespace Rallefen.Tests.Game
 
             Playing.Click("Consumibles");
             int kibble = Bag.Count(game.State, "kibble");
-            ClickBeside("Croquetas ×10", "Comprar");
+            Playing.ClickBeside("Croquetas ×10", "Comprar");
             Assert.Equal(kibble + 10, Bag.Count(game.State, "kibble"));
 
             Playing.Click("Decoración");
             ItemDef decor = game.Rules.items.First(i => i.kind == ItemKind.Decor && i.cookies > 0);
-            ClickBeside(decor.name + "  —", "Comprar");
+            Playing.ClickBeside(decor.name + "  —", "Comprar");
             Assert.Equal(1, Bag.Count(game.State, decor.id));
 
             Playing.Click("Papel tapiz");
             WallpaperDef pack = game.Rules.wallpapers.First(w => w.cookies > 0);
-            ClickBeside("Pack " + pack.name, "Comprar");
+            Playing.ClickBeside("Pack " + pack.name, "Comprar");
             Assert.Contains(pack.id, game.State.wallpapers);
             Assert.Contains(Host.Gui, i => i.Text == "Comprado" && !i.Enabled);
 
@@ -163,7 +153,7 @@ namespace Rallefen.Tests.Game
             GameBootstrap game = Furnished(cats: false);
             int cats = game.State.cats.Count;
             Press(Key.T);
-            ClickBeside("10 sobres ", "Comprar");
+            Playing.ClickBeside("10 sobres ", "Comprar");
             Assert.Equal(cats + 10, game.State.cats.Count);
 
             // The first pack is cut along its line, left to right, and its card closed with X.
@@ -197,7 +187,7 @@ namespace Rallefen.Tests.Game
             ItemDef decor = game.Rules.items.First(i => i.kind == ItemKind.Decor && i.cookies > 0);
             Press(Key.T);
             Playing.Click("Decoración");
-            ClickBeside(decor.name + "  —", "Comprar");
+            Playing.ClickBeside(decor.name + "  —", "Comprar");
             Press(Key.I);                                                  // the shop gives way to the bag
             Playing.Click(decor.name);
             Playing.Click("Colocar");
@@ -283,7 +273,7 @@ namespace Rallefen.Tests.Game
             Host.RunFrames(30);                                            // the cats take the free stations
             ItemInstance kitchen = ClickStation(game, Profession.Cook, staffed: true);
             RecipeDef recipe = Crafting.ForStation(game.Rules, Profession.Cook).First(r => Crafting.CanQueue(game.Rules, game.State, kitchen, r).ok);
-            ClickBeside(recipe.name, "Fabricar");
+            Playing.ClickBeside(recipe.name, "Fabricar");
             Assert.Single(kitchen.queue);
             Playing.Click("Cocinar a mano el primer plato (listo al instante)");
             Assert.Equal(HudWindow.Cooking, game.Hud.Window);
