@@ -48,6 +48,16 @@ namespace UnityEngine.Networking
         Dictionary<string, string> responseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         volatile bool finished;
         CancellationTokenSource cancel;
+        static readonly List<Task> inFlight = new List<Task>();
+
+        /// <summary>The stand-in's network answers within a frame: the player loop waits here for the requests sent
+        /// before it, so what a run shows doesn't hang on the machine's load.</summary>
+        internal static void AwaitInFlight()
+        {
+            Task[] sent;
+            lock (inFlight) { sent = inFlight.ToArray(); inFlight.Clear(); }
+            if (sent.Length > 0) Task.WaitAll(sent, TimeSpan.FromSeconds(30));
+        }
 
         public UnityWebRequest() { }
         public UnityWebRequest(string url) { this.url = url; }
@@ -97,7 +107,8 @@ namespace UnityEngine.Networking
             var op = new UnityWebRequestAsyncOperation { webRequest = this };
             op.doneCheck = () => finished;
             cancel = timeout > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeout)) : new CancellationTokenSource();
-            Task.Run(() => Send(cancel.Token));
+            Task sending = Task.Run(() => Send(cancel.Token));
+            lock (inFlight) inFlight.Add(sending);
             return op;
         }
 

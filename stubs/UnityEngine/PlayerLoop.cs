@@ -381,6 +381,7 @@ namespace UnityEngine
             if (hasQuit) return;
             frame++;
             Time.Advance(frame);
+            Networking.UnityWebRequest.AwaitInFlight();
             InputSystem.InputRuntime.BeginFrame(frame);
 
             // Start runs before a behaviour's first Update (also for behaviours added by a Start).

@@ -73,7 +73,7 @@ namespace Rallefen.Tests.Game
 
             Play(pcB, AgeGate + Form("Entrar", ana, "Entrar") + "click Guardar ahora en mi cuenta\n");
             Assert.Equal(ana, (string)Prefs(pcB)["gk.online.user"]);
-            Assert.Equal(version + 1, (int)Prefs(pcB)["gk.online.version"]);   // took the account's house, then saved it once
+            Assert.Equal(version + 2, (int)Prefs(pcB)["gk.online.version"]);   // took the account's house, saved it once, and once more on quit
             Delete(ana);
         }
 
