@@ -105,6 +105,81 @@ namespace Rallefen.Game
                 e.Use();
             }
 
+            if (album3D == null)
+            {
+                // Without the 3D album (its art is missing) the page is drawn flat, on a paper
+                // panel the size of the spread.
+                Panel(view);
+                r = new Rect(view.x + 16, view.y + 16, view.width - 32, view.height - 32);
+                float bx = r.y, x = r.x;
+                foreach (var rarity in Album.Sections)
+                {
+                    int page = Album.FirstPage(R, rarity);
+                    bool cur = Album.SectionOf(R, BookPage) == rarity;
+                    if ((HasKit ? KitTab(new Rect(x, bx - 4, 170, 40), cur, "store_album", Packs.RarityLabel(rarity))
+                         : GUI.Toggle(new Rect(x, bx, 136, 28), cur, Packs.RarityLabel(rarity), smallButton)) && !cur)
+                    { bookBubble = false; BookGoToPage(page); }
+                    x += HasKit ? 176 : 140;
+                }
+
+                var search = new Rect(r.xMax - 300, bx - 2, 300, 36);
+                GUI.SetNextControlName("bookSearch");
+                string typed = GUI.TextField(search, BookFilter.search, 30);
+                if (typed != BookFilter.search) { bookBubble = false; BookSearch(typed); }
+                // The placeholder is drawn only while the field is empty and unfocused, so it never
+                // covers typed text or the caret.
+                if (BookFilter.search.Length == 0 && GUI.GetNameOfFocusedControl() != "bookSearch")
+                    GUI.Label(new Rect(search.x + 10, search.y, search.width - 20, search.height),
+                        "Buscar nombre o número…",
+                        new GUIStyle(small) { alignment = TextAnchor.MiddleLeft, normal = { textColor = new Color(Ink.r, Ink.g, Ink.b, 0.45f) } });
+
+                GUI.Label(new Rect(x + 8, bx + 2, search.x - x - 16, 32),
+                    $"{Collection.DistinctOwned(S)}/{R.cats.Count}",
+                    new GUIStyle(bold) { alignment = TextAnchor.MiddleRight });
+
+                float gridH = r.height - 100;
+                // Keep the page at a 4:3 aspect ratio: take the full width unless that would exceed
+                // the available height, e.g. gridH 600 limits w to 800.
+                float w = Mathf.Min(r.width, gridH / 0.75f), h = w * 0.75f;
+                var grid = new Rect(r.x + (r.width - w) * 0.5f, bx + 44, w, h);
+
+                // Three columns and rows with 8-unit gaps, two gaps per axis accounting for the 16
+                // subtracted.
+                float cw = (w - 16) / 3, ch = (h - 16) / 3;
+                var pslots = BookPageSlots();
+                // The bubble lies over the cards: while the pointer is on it, the cards are drawn
+                // but take no input, so its clicks reach its own buttons.
+                GUI.enabled = !overBubble || e.type == EventType.Repaint;
+                for (int i = 0; i < 9; i++)
+                {
+                    var cell = new Rect(grid.x + i % 3 * (cw + 8), grid.y + i / 3 * (ch + 8), cw, ch);
+                    var slot = pslots.FirstOrDefault(s => s.slot == i);
+                    if (slot == null) { GUI.Box(cell, GUIContent.none); continue; }
+                    var d = slot.def;
+                    Color bg = GUI.backgroundColor, col = GUI.color;
+                    GUI.backgroundColor = slot.copies > 0 ? Color.Lerp(Color.white, RarityColor(d.rarity), 0.75f) : new Color(0.35f, 0.35f, 0.35f);
+                    if (!slot.matches) GUI.color = new Color(1, 1, 1, 0.28f);
+                    string text = $"<b>#{d.number:000}</b>\n\n" + (slot.copies > 0 ? d.name : "?")
+                                  + (slot.copies > 1 ? $"\n×{slot.copies}" : "") + (slot.isNew ? "\n<color=#a8780c>NUEVO</color>" : "");
+                    // The toggle is drawn on while this card's bubble is open; only a click that turns
+                    // it on reopens the bubble, so clicking the open card does not reselect it.
+                    if (GUI.Toggle(cell, bookCard == d.id && bookBubble, text, card)
+                        && !(bookCard == d.id && bookBubble))
+                        BookSelectAt(d.id, new Vector2((cell.center.x - grid.x) / grid.width,
+                                                       (cell.y + 10 - grid.y) / grid.height));
+                    GUI.color = col; GUI.backgroundColor = bg;
+                }
+                float by2 = grid.yMax + 8;
+                GUI.enabled = BookPage > 0;
+                if (GUI.Button(new Rect(grid.x, by2, 120, 34), "◀ Anterior", button)) { bookBubble = false; BookPrevPage(); }
+                GUI.enabled = BookPage < BookPageCount - 1;
+                if (GUI.Button(new Rect(grid.xMax - 120, by2, 120, 34), "Siguiente ▶", button)) { bookBubble = false; BookNextPage(); }
+                GUI.enabled = true;
+
+                if (bookBubble) BookBubble(grid);
+                return;
+            }
+
             if (album3D != null)
             {
                 GUI.DrawTexture(view, album3D.View, ScaleMode.StretchToFill, true);

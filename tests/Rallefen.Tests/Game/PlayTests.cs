@@ -328,12 +328,14 @@ namespace Rallefen.Tests.Game
                 .Where(p => CatsOver(p).Length == 0).DefaultIfEmpty(b.center).First();
         }
 
-        /// <summary>Opens the book (C), picks the card of the cat waiting there (its 3D art is missing) and summons it.</summary>
+        /// <summary>Opens the book (C) at the section of the cat waiting there, clicks its card and summons it.</summary>
         static CatInstance Summon(GameBootstrap game)
         {
             CatInstance cat = game.State.cats.First(c => c.moduleId == null);
+            CatDef def = game.Rules.Cat(cat.def);
             Host.PressKey(Key.C); Host.RunFrames(2);
-            game.Hud.BookSelectAt(cat.def, new Vector2(0.5f, 0.5f)); Host.RunFrames(2);
+            Playing.Press(Packs.RarityLabel(def.rarity));
+            Host.ClickGui(Host.Gui.First(i => i.Kind == "Toggle" && i.Text.StartsWith($"#{def.number:000}\n"))); Host.RunFrames(2);
             Playing.Click("Invocar a la casa");
             Host.PressKey(Key.Escape); Host.RunFrames(60);                 // the book closes; the cat comes in
             Assert.NotNull(cat.moduleId);

@@ -57,10 +57,18 @@ namespace Rallefen.Tests.Game
             Host.Scroll(-1f);
             Host.RunFrames(2);
             Assert.Equal(1, game.Hud.BookPage);
-            // The card the album passes on when clicked (its 3D model is art the tree lacks).
+            Playing.Press("Legendario");                                  // a section tab
+            Assert.Equal(Album.FirstPage(game.Rules, Rarity.Legendary), game.Hud.BookPage);
+            // The search turns to the card of a cat waiting in the book and dims the others on its page.
             CatInstance cat = game.State.cats.First(c => c.moduleId == null);
-            game.Hud.BookSelectAt(cat.def, new Vector2(0.5f, 0.5f));
+            CatDef def = game.Rules.Cat(cat.def);
+            Host.ClickGui(Host.Gui.First(i => i.Name == "bookSearch"));
+            Host.TypeText(def.name);
             Host.RunFrames(2);
+            GuiItem[] cards = Host.Gui.Where(i => i.Kind == "Toggle" && i.Text.StartsWith("#")).ToArray();
+            GuiItem card = cards.Single(i => i.Text.StartsWith($"#{def.number:000}\n"));
+            Assert.Contains(cards, i => i != card && i.Color.a < 1f);
+            ClickAt(card.Rect.center);
             Playing.Click("Invocar a la casa");
             Assert.NotNull(cat.moduleId);
             ClickAt(new Vector2(5f, 5f));                                 // outside the book
