@@ -124,8 +124,9 @@ namespace Rallefen.Game
             }
         }
 
-        /// <summary>El bocadillo sobre el comedero o el arenero abierto: las raciones y el botón de
-        /// llenarlo desde el bolso, o el botón de limpiarlo.</summary>
+        /// <summary>El bocadillo sobre el mueble abierto: girarlo, moverlo, guardarlo o venderlo; en el
+        /// comedero, además, las raciones y el botón de llenarlo desde el bolso, y en el arenero el de
+        /// limpiarlo.</summary>
         void ItemBubble(Camera cam)
         {
             string id = game.Interaction.BubbleItemId;
@@ -136,7 +137,10 @@ namespace Rallefen.Game
             var s = cam.WorldToScreenPoint(t.position + Vector3.up * 1.2f);
             if (s.z <= 0f) return;
             var g = ToGui(s);
-            var box = new Rect(g.x - 130f, g.y - 104f, 260f, 88f);
+            int cap = Pantry.CapacityOf(R, item);
+            // The fill or clean row of a feeder or litter box goes over the four piece buttons.
+            float h = cap > 0 || Litter.IsBox(R, item) ? 176f : 132f;
+            var box = new Rect(g.x - 130f, g.y - 16f - h, 260f, h);
             uiRects.Add(box);
             labelRects.Add(box);
             if (!KitFrame(box, "ui_tooltip")) GUI.Box(box, GUIContent.none, paperTag);
@@ -144,6 +148,27 @@ namespace Rallefen.Game
             GUI.Label(new Rect(box.x + 12f, box.y + 6f, box.width - 24f, 28f), R.Item(item.def)?.name ?? item.def,
                 KitLabel(17, BoldFont, TextAnchor.MiddleCenter, true));
             var act = new Rect(box.x + 12f, box.y + 40f, box.width - 24f, 40f);
+            // Two rows of two at the foot: turn and move, store and sell.
+            Rect Cell(int i) => new Rect(act.x + i % 2 * 120f, box.yMax - 88f + i / 2 * 42f, 116f, 38f);
+            if (KitButton(Cell(0), RedesignIcon("icon_rotate", "act_sort"), "Girar"))
+                Toast(game.Backend.RotateItem(id).message);
+            if (KitButton(Cell(1), "btn_move", "Mover", "Guardarlo y ponerlo en otro sitio"))
+            {
+                var stored = game.Backend.StoreItem(id);
+                Toast(stored.message, "bag");
+                // As the bag's "Colocar", with the room still to choose; the first placement
+                // goes back to play.
+                if (stored.ok)
+                {
+                    decorCategory = R.Item(item.def)?.kind.ToString() ?? decorCategory;
+                    game.Interaction.DecorDefId = item.def; game.Interaction.DecorRot = item.rot;
+                    game.Interaction.SelectModule(null); game.Interaction.SetMode(Mode.Decor); game.Interaction.MoveOnce = true;
+                }
+            }
+            if (KitButton(Cell(2), "bag", "Guardar", "Al bolso (no devuelve las cookies)"))
+                Toast(game.Backend.StoreItem(id).message, "bag");
+            if (KitButton(Cell(3), "sell", "Vender", "+" + LocalBackend.SellCookies(R.Item(item.def)) + " cookies"))
+                Toast(game.Backend.SellItem(id).message, "sell");
             if (Litter.IsBox(R, item))
             {
                 bool full = Litter.IsFull(R, item);
@@ -151,7 +176,7 @@ namespace Rallefen.Game
                     Toast(game.Backend.CleanLitter(item.id).message, "broom");
                 return;
             }
-            int cap = Pantry.CapacityOf(R, item);
+            if (cap <= 0) return;
             // It is topped up with what it holds, or with the first meal in the bag.
             string food = item.servings > 0 ? item.food
                 : S.inventory.Where(kv => kv.Value > 0 && Pantry.Holds(R, kv.Key)).Select(kv => kv.Key).FirstOrDefault();

@@ -294,6 +294,55 @@ namespace Rallefen.Tests.Game
             Assert.DoesNotContain(room.items, i => i.id == piece.itemId);
         }
 
+        [Fact]
+        public void AHeldPieceIsMovedFromItsBubbleToAnotherRoomAndATakenSpotIsRefused()
+        {
+            GameBootstrap game = Playing.ToSampleHouse();
+            RulesData R = game.Rules;
+            Host.PressKey(Key.Digit1); Host.RunFrames(90);                // the whole house in view
+            // A floor piece in sight that is no feeder, litter box or station, with nothing in front of it.
+            ItemTag piece = Object.FindObjectsOfType<ItemTag>().Where(t => t.GetComponent<Collider>() != null).First(t =>
+            {
+                PlotLogic.FindItemModule(game.State, t.itemId, out ItemInstance i);
+                if (i == null || R.Item(i.def) is not { placement: Placement.Floor } pd || pd.kind == ItemKind.Station || Pantry.CapacityOf(R, i) > 0 || Litter.IsBox(R, i)) return false;
+                Vector2 sp = Screen(t.GetComponent<Collider>().bounds.center);
+                if (sp.y < 300 || sp.y > 950 || sp.x < 100 || sp.x > 1500) return false;
+                RaycastHit near = Physics.RaycastAll(Camera.main.ScreenPointToRay(sp), 600f, Physics.AllLayers, QueryTriggerInteraction.Collide)
+                    .Where(h => h.collider.GetComponent<ItemTag>() != null || h.collider.GetComponent<CatTag>() != null).OrderBy(h => h.distance).FirstOrDefault();
+                return near.collider != null && near.collider.GetComponent<ItemTag>() == t;
+            });
+            ModuleInstance from = PlotLogic.Module(game.State, piece.moduleId);
+            ItemDef def = R.Item(from.items.First(i => i.id == piece.itemId).def);
+            Host.MoveMouse(Screen(piece.GetComponent<Collider>().bounds.center)); Host.RunFrame();
+            Host.MouseDown(); Host.RunFrames(40);
+            Host.MouseUp(); Host.RunFrames(2);
+            Assert.Equal(piece.itemId, game.Interaction.BubbleItemId);
+            Playing.Click("Mover");
+            Assert.Equal(Mode.Decor, game.Interaction.Mode);
+            Assert.Equal(1, Bag.Count(game.State, def.id));
+            // Another room with a free spot for it, in sight above the tray.
+            float cell = R.plot.gridSquare;
+            int rot = game.Interaction.DecorRot;
+            DecorLogic.Footprint(def, rot, out int w, out int d);
+            var spots = game.State.modules.Where(m => m.id != from.id && !Navigation.IsConnector(R, m)).SelectMany(m =>
+                Enumerable.Range(0, 40).SelectMany(gx => Enumerable.Range(0, 20).Select(gy => (m, gx, gy))))
+                .Select(g => (g.m, g.gx, g.gy, ok: DecorLogic.CanPlace(R, game.State, g.m, def, g.gx, g.gy, rot, null),
+                    at: game.View.FloorOrigin(g.m) + new Vector3((g.gx + w * .5f) * cell, 0f, (g.gy + d * .5f) * cell)))
+                .Where(g => Screen(g.at).y > 560 && Screen(g.at).y < 1000 && Screen(g.at).x > 100 && Screen(g.at).x < 1500).ToList();
+            var free = spots.First(g => g.ok.ok);
+            var taken = spots.First(g => g.m == free.m && g.ok.reason == "Ahí ya hay algo");
+            Playing.ClickWorld(Inside(game, free.m.id));
+            Assert.Equal(free.m.id, game.Interaction.SelectedModuleId);
+            Playing.ClickWorld(taken.at);
+            Assert.True(Playing.Shows("Ahí ya hay algo"));
+            Assert.Equal(Mode.Decor, game.Interaction.Mode);
+            Playing.ClickWorld(free.at);
+            Assert.Equal(Mode.Play, game.Interaction.Mode);
+            Assert.Contains(free.m.items, i => i.def == def.id && i.gx == free.gx && i.gy == free.gy);
+            Assert.DoesNotContain(from.items, i => i.id == piece.itemId);
+            Assert.Equal(0, Bag.Count(game.State, def.id));
+        }
+
         // ── the branches a drop rests on ──
 
         [Fact]
