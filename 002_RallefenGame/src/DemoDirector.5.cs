@@ -398,10 +398,13 @@ namespace Rallefen.Game
                 // Tilt is zeroed before the wait for Saved, so the card is already still when
                 // photographed.
                 if (phase == PackOpening.Phase.Saved) packs.DemoTilt = Vector2.zero; // quieta para fotografiarla
-                yield return Until(() => packs.Current == phase || !packs.Active, 300);
+                yield return Until(() => packs.Current >= phase || !packs.Active, 300);
                 // If the pack closes early, tilt is cleared and the remaining phases are skipped.
                 if (!packs.Active) { packs.DemoTilt = null; Log("ended before " + phase); break; }
-                yield return Frames(wait);
+                // A phase the art gives no frames (a pack without its clips, a cat without its
+                // model) is passed at once; its still shows the phase after it.
+                if (packs.Current == phase) yield return Frames(wait);
+                else Log("no " + phase + ", still at " + packs.Current);
                 yield return Still(name);
                 if (phase == PackOpening.Phase.Saved)
                 {

@@ -67,7 +67,8 @@ namespace Rallefen.Game
 
         /// Demo runs only: a pointer position used instead of the mouse.
         public Vector2? DemoMouse;
-        /// Demo runs only: a tilt for the saved card (x turns it, y tips it); null leaves it be.
+        /// Demo runs only: a tilt for the saved card (x turns it, y tips it), which holds the
+        /// card saved until it is cleared; null leaves it be.
         public Vector2? DemoTilt;
 
         public bool Active => running;
@@ -287,6 +288,7 @@ namespace Rallefen.Game
 
             Current = Phase.Saved;
             yield return Wait(0.5f);
+            while (DemoTilt != null && !skipOne) yield return null;
 
             // The card slips into its book: shrinks and flies to the album.
             Current = Phase.Fly;
