@@ -45,10 +45,9 @@ namespace Rallefen.Game
             // choice is the same on every run for the same layout.
             var father = S.cats.Where(c => c.moduleId == home.id && c.sex != mother.sex)
                 .OrderByDescending(c => R.Cat(c.def).number).First();
-            // Retiring a cat from the next room, or failing that any cat outside the home room,
-            // frees a place in the house for the kitten.
-            var retiree = S.cats.FirstOrDefault(c => c.moduleId == next.id)
-                ?? S.cats.First(c => c.moduleId != home.id);
+            // The kitten is born in its mother's room when it has space, so retiring another cat
+            // of the home room frees its place.
+            var retiree = S.cats.First(c => c.moduleId == home.id && c != mother && c != father);
             backend.RetireCat(retiree.id);
             ix.SelectCat(mother.id);
             ix.SelectModule(home.id);
@@ -128,8 +127,10 @@ namespace Rallefen.Game
             ix.ClearSelection();
             game.Hud.Toast(backend.SetSafeBreeding(true).message, null);
             var room2 = S.modules.First(m => m.def == "long" && m.level == -1);
-            var mother2 = S.cats.First(c => c.moduleId == room2.id && c.sex == Sex.Female);
-            var father2 = S.cats.First(c => c.moduleId == room2.id && c.sex == Sex.Male);
+            // The long jump above may have let a pair of this room breed by chance, so the two
+            // are taken among the cats still free to breed.
+            var mother2 = S.cats.First(c => c.moduleId == room2.id && c.sex == Sex.Female && Breeding.Blocker(R, S, c) == null);
+            var father2 = S.cats.First(c => c.moduleId == room2.id && c.sex == Sex.Male && Breeding.Blocker(R, S, c) == null);
             // The debug flag here is the opposite of the first breed, and safe breeding is turned
             // on first, so this pairing is expected to give a warning and no kitten.
             backend.DebugNextBreed(true);
