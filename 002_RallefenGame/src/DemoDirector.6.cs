@@ -141,7 +141,13 @@ namespace Rallefen.Game
         {
             var b = game.Backend;
             RulesData rules = game.Rules;
-            Pantry.Store(rules, game.State, "paper", 20);
+            yield return null;
+            yield return null;
+            game.BuildSampleHouse();
+            b.DebugAddCookies(20000);
+            FillHouse();
+            game.AssignIdleCats();
+            capturing = true;
             yield return Frames(40);
             // A feeder whose hopper is empty: "Needs filling".
             var feeder = game.State.modules.SelectMany(m => m.items)
@@ -149,18 +155,20 @@ namespace Rallefen.Game
             game.Interaction.SelectModule(null);
             b.QueueRecipe(feeder.id, rules.recipes.First(rc => Pantry.Holds(rules, rc.output)).id);
             b.DebugAddMaterials(20);
+            // The builder's bench makes the gloves below from their plan, one for each queue.
+            Bag.Add(game.State, "blueprint_worker_1", 2);
             yield return Frames(4);
             game.Interaction.FocusHouse();
             game.Interaction.SelectStation(feeder.id);
             game.Interaction.FocusItem();
             yield return Frames(35);
             yield return Still("130-comedero-vacio");
-            // One recipe the station can make and one above its level.
-            yield return Station("worker_desk", 1, "131-ovo-comida",
-                "r_map", "r_blueprint_cook_1");
+            // Food: two dishes of the kitchen, from the materials added above.
+            yield return Station("kitchen", 1, "131-ovo-comida",
+                "r_grilled_fish", "r_berry_juice");
             // One cat more, put straight into the house.
             b.DebugSpawnCats(1);
-            yield return Station("worker_desk", 0, "131-mugs-gato", "r_tool_worker_1");
+            yield return Station("builder_bench", 0, "131-mugs-gato", "r_tool_worker_1");
             // Destroy takes effect at the end of the frame, so the crowd objects vanish only after
             // this step has run.
             foreach (var c in game.Crowd.All.ToList())
@@ -171,7 +179,7 @@ namespace Rallefen.Game
             game.State.cats.Clear();
             FillHouse();
             game.AssignIdleCats();
-            yield return Station("worker_desk", 0, "132-mugs-cola", "r_tool_worker_1");
+            yield return Station("builder_bench", 0, "132-mugs-cola", "r_tool_worker_1");
             Log($"end: frames {frame}");
             capturing = false;
             Application.Quit();
