@@ -148,12 +148,12 @@ namespace Rallefen.Game
 
             // Rooms holding an idle cat sort last (9), rooms with a "cay" cat sort first (0), and
             // the rest sit between (1). The first room with both a working "cay" and a "mega"
-            // cat is used. If none has both, the default tuple leaves pa null and this breed is
-            // skipped.
+            // cat of the other sex is used. If none has both, the default tuple leaves pa null
+            // and this breed is skipped.
             var again = s.modules
                 .OrderBy(m => s.cats.Any(c => c.moduleId == m.id && c.stationId == null) ? 9 : (s.cats.Any(c => c.moduleId == m.id && c.def == "cay") ? 0 : 1))
-                .Select(m => (pa: s.cats.FirstOrDefault(c => c.moduleId == m.id && c.def == "cay" && c.stationId != null),
-                              pm: s.cats.FirstOrDefault(c => c.moduleId == m.id && c.def == "mega")))
+                .SelectMany(m => s.cats.Where(c => c.moduleId == m.id && c.def == "cay" && c.stationId != null)
+                    .Select(pa => (pa, pm: s.cats.FirstOrDefault(c => c.moduleId == m.id && c.def == "mega" && c.sex != pa.sex))))
                 .FirstOrDefault(p => p.pa != null && p.pm != null);
             if (again.pa != null)
             {
