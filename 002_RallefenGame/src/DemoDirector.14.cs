@@ -130,7 +130,8 @@ namespace Rallefen.Game
             var table = Holder("explorer_table");
             if (table != null) B.AssignCatToStation(Pick()?.id, table.id);
             yield return At(Tutorial.Step.Expedition, "209-tut-expedicion", 50);
-            var scout = S.cats.FirstOrDefault(c => c.moduleId != null && c.stationId == null && c.expedition == null);
+            // The explorer goes out from its table.
+            var scout = table != null ? Crafting.CatAt(S, table) : null;
             if (scout != null) Log("expedition: " + B.StartExpedition(scout.id, 1, new string[0]).message);
             yield return At(Tutorial.Step.BuyPack, "209b-tut-sobres", 50);
             game.Hud.DemoShop(0);
@@ -159,14 +160,17 @@ namespace Rallefen.Game
 
         /// <summary>
         /// Waits until the tutorial stands at the step, idle and with no pack open, lets the
-        /// frames pass and takes the still when one is named.
+        /// frames pass and takes the still when one is named. A gift step is busy until its pack
+        /// is opened, so there the wait is for the pack's cut, which the tour then makes.
         /// </summary>
         IEnumerator At(Tutorial.Step step, string still = null, int frames = 50)
         {
             var tut = game.Tutorial;
-            yield return Until(() => tut.Current == step && !tut.Busy && !game.Packs.Active, 1500);
+            bool gift = step is Tutorial.Step.Gift1 or Tutorial.Step.Gift2 or Tutorial.Step.Gift3 or Tutorial.Step.Gift4 or Tutorial.Step.Gift5;
+            yield return Until(() => tut.Current == step && (gift ? game.Packs.Current == PackOpening.Phase.Cut : !tut.Busy && !game.Packs.Active), 1500);
             yield return Frames(frames);
             if (still != null) yield return Still(still);
+            if (gift) yield return DemoCut(null);
             Log($"step {(int)step} {step}: cats {game.State.cats.Count}, cookies {game.State.cookies:0}");
         }
 
