@@ -77,11 +77,13 @@ namespace UnityEngine.StandIn
             return seen.Where(a => a.GetReferencedAssemblies().Any(r => r.Name == engine)).ToArray();
         }
 
-        /// <summary>Clears the scene, time, input, GUI state and log (between tests).</summary>
+        /// <summary>Clears the scene, time, input, GUI state and log, and starts Random from its fixed
+        /// seed, as a new player does (between tests).</summary>
         public static void Reset()
         {
             PlayerLoop.Reset();
             Time.Reset();
+            Random.InitState(0x5EED);
             InputRuntime.Reset();
             GUI.lastFrame = new GuiItem[0];
             GUIUtility.hotControl = 0; GUI.keyboardFocus = 0;

@@ -116,10 +116,18 @@ namespace Rallefen.Tests.Game
             Assert.NotEqual(before, Camera.main.transform.position);
         }
 
+        /// <summary>Where a press takes the cat, once no other cat stands in front of it.</summary>
+        static Vector2 Grip(CatInstance cat)
+        {
+            Vector2 at = default;
+            Assert.True(Host.RunUntil(() => Playing.Reaches(Tag<CatTag>(t => t.catId == cat.id).GetComponent<Collider>(), out at), 600), "another cat stays in front");
+            return at;
+        }
+
         /// <summary>Holds the cat, carries it over the room in steps of the given count, lets go.</summary>
         static void Drag(CatInstance cat, Vector3 to, int steps, int hold)
         {
-            Vector2 from = Screen(Tag<CatTag>(t => t.catId == cat.id).GetComponent<Collider>().bounds.center), end = Screen(to);
+            Vector2 from = Grip(cat), end = Screen(to);
             Host.MoveMouse(from); Host.RunFrame();
             Host.MouseDown(); Host.RunFrames(2);
             for (int i = 1; i <= steps; i++) { Host.MoveMouse(Vector2.Lerp(from, end, i / (float)steps)); Host.RunFrame(); }
@@ -145,7 +153,8 @@ namespace Rallefen.Tests.Game
             ItemTag kitchen = Tag<ItemTag>(t => t.moduleId != cat.moduleId && PlotLogic.FindItemModule(game.State, t.itemId, out ItemInstance i) != null && i.def == "kitchen");
             Drag(cat, kitchen.GetComponent<Collider>().bounds.center, 2, 0);
             Assert.NotEqual(kitchen.itemId, cat.stationId);
-            Assert.True(game.Crowd.Get(cat.id).flying);
+            CatCrowd.Agent agent = game.Crowd.Get(cat.id);
+            Assert.True(agent.flying || agent.act == "Land", agent.act);         // let go in the air (a short fall lands at once)
         }
 
         /// <summary>The first cell of the plot where the rules let this be built.</summary>
@@ -313,7 +322,7 @@ namespace Rallefen.Tests.Game
             CatInstance cat = Summoned(game);
             string home = cat.moduleId;
             ModuleInstance room = game.State.modules.First(m => m.def == "large" && m.id != home);
-            Vector2 from = Screen(Tag<CatTag>(t => t.catId == cat.id).GetComponent<Collider>().bounds.center), end = Screen(Inside(game, room.id));
+            Vector2 from = Grip(cat), end = Screen(Inside(game, room.id));
             Host.MoveMouse(from); Host.RunFrame();
             Host.MouseDown(); Host.RunFrames(2);
             for (int i = 1; i <= 30; i++) { Host.MoveMouse(Vector2.Lerp(from, end, i / 30f)); Host.RunFrame(); }
@@ -332,7 +341,7 @@ namespace Rallefen.Tests.Game
             Playing.Click("+100 gatos (hasta llenar)");
             Host.PressKey(Key.F1); Host.RunFrames(30);
             CatInstance cat = game.State.cats.First(c => c.moduleId == Navigation.Lobby(game.State).id);
-            ModuleInstance full = game.State.modules.First(m => m.def == "large");
+            ModuleInstance full = game.State.modules.First(m => m.def == "large" && PlotLogic.CatsIn(game.State, m.id) >= PlotLogic.CatCapacity(game.Rules, m));
             Drag(cat, Inside(game, full.id), 40, 10);
             Assert.Equal(Navigation.Lobby(game.State).id, cat.moduleId);
         }

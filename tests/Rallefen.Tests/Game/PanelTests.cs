@@ -285,7 +285,7 @@ namespace Rallefen.Tests.Game
         public void TheStationPanelCollectsTheJar()
         {
             GameBootstrap game = ToFilledHouse();
-            ItemInstance desk = game.State.modules.SelectMany(m => m.items).First(i => i.def == "worker_desk" && game.State.cats.Any(c => c.stationId == i.id));
+            ItemInstance desk = game.State.modules.SelectMany(m => m.items).First(i => i.def == "worker_desk" && Crafting.Present(game.State, Crafting.CatAt(game.State, i)));
             Key1(Key.F1);
             Playing.Press("×3600");
             Key1(Key.F1);

@@ -114,7 +114,9 @@ namespace Rallefen.Tests.Game
             Host.PressKey(Key.F1); Host.RunFrames(2);
             Playing.Click("Construcción gratis: NO");                     // no meals or cookies asked
             Host.PressKey(Key.F1); Host.RunFrames(2);
-            // A pair from the book, summoned into one room of a house with space for the kitten.
+            // A pair from the book, summoned into one room of a house with space for the kitten. The cats are
+            // drawn by chance: packs (free now) are opened until there are both sexes.
+            while (game.State.cats.Select(c => c.sex).Distinct().Count() < 2) game.Backend.OpenPack();
             var pair = (mother: game.State.cats.First(c => c.sex == Sex.Female), father: game.State.cats.First(c => c.sex == Sex.Male));
             game.Backend.SummonCat(pair.mother.id);
             game.Backend.SummonCat(pair.father.id);

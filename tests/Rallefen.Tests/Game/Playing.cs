@@ -102,7 +102,40 @@ namespace Rallefen.Tests.Game
             return game;
         }
 
-        /// <summary>Clicks the middle of the collider on this object (or under it).</summary>
-        public static void ClickOn(Component c) => ClickWorld((c.GetComponent<Collider>() ?? c.GetComponentInChildren<Collider>()).bounds.center);
+        /// <summary>Clicks the collider on this object (or under it) at a point where the click takes it. Cats walk
+        /// in front of one another and of the furniture: up to five seconds go by until such a point shows, else
+        /// the middle is clicked.</summary>
+        public static void ClickOn(Component c)
+        {
+            Collider body = c.GetComponent<Collider>() ?? c.GetComponentInChildren<Collider>();
+            Vector2 at = default;
+            if (!Host.RunUntil(() => Reaches(body, out at), 300)) at = Camera.main.WorldToScreenPoint(body.bounds.center);
+            Host.Click(at);
+            Host.RunFrames(3);
+        }
+
+        /// <summary>What a click in the world takes first, as Interaction goes through the ray's hits: a door, a sign,
+        /// the fuse box, a cat, a dirt spot, a piece of the house, the room.</summary>
+        static readonly Type[] Takes = { typeof(DoorTag), typeof(EnvTag), typeof(FuseTag), typeof(CatTag), typeof(DirtTag), typeof(ItemTag), typeof(ModuleTag) };
+
+        static int Rank(Collider c) => Array.FindIndex(Takes, t => c.GetComponent(t) != null);
+
+        /// <summary>A point of the screen where a click takes this collider: the nearest of its kind on the ray,
+        /// with nothing there of a kind taken before it.</summary>
+        public static bool Reaches(Collider body, out Vector2 at)
+        {
+            Bounds b = body.bounds;
+            int rank = Rank(body);
+            foreach (Vector3 p in new[] { 0f, .5f, -.5f }.SelectMany(x => new[] { 0f, .5f, -.5f }.Select(y => b.center + Vector3.Scale(b.extents, new Vector3(x, y, 0f)))))
+            {
+                Vector3 s = Camera.main.WorldToScreenPoint(p);
+                at = new Vector2(s.x, s.y);
+                RaycastHit[] hits = Physics.RaycastAll(Camera.main.ScreenPointToRay(at), 600f, Physics.AllLayers, QueryTriggerInteraction.Collide)
+                    .Where(h => Rank(h.collider) >= 0 && Rank(h.collider) <= rank).OrderBy(h => h.distance).ToArray();
+                if (s.z > 0f && hits.Length > 0 && hits[0].collider == body && hits.All(h => Rank(h.collider) == rank)) return true;
+            }
+            at = default;
+            return false;
+        }
     }
 }

@@ -33,6 +33,7 @@ namespace Rallefen.Tests.Game
             Press(Key.C);
             Press(Key.F1);
             Playing.Click("+100 gatos (hasta llenar)");
+            Playing.Click("+100 gatos (hasta llenar)");                    // the sample house takes more than a hundred
             Press(Key.F1);
             Press(Key.C);
             CatInstance waiting = game.State.cats.First(c => c.moduleId == null);
@@ -48,9 +49,11 @@ namespace Rallefen.Tests.Game
         {
             GameBootstrap game = Playing.ToSampleHouse();
             Press(Key.O);
-            OrderInstance order = game.State.orders.First(o => o.lines.Count > 0 && !Orders.CanDeliver(game.State, o)
-                && game.State.orders.Count(x => x.reward == o.reward) == 1);
-            GuiItem row = Host.Gui.First(i => i.Text != null && i.Text.Contains($"Recompensa: {order.reward} cookies"));
+            // The cards follow the orders drawn; the one taken is the first the bag cannot cover.
+            OrderInstance[] open = game.State.orders.Where(o => o.lines.Count > 0).ToArray();
+            int card = open.TakeWhile(o => Orders.CanDeliver(game.State, o)).Count();
+            Assert.True(card < open.Length, "the bag covers every order");
+            GuiItem row = Host.Gui.Where(i => i.Text != null && i.Text.Contains("Recompensa: ")).ElementAt(card);
             GuiItem deliver = Host.Gui.First(i => i.Text == "Entregar" && Mathf.Abs(i.Rect.x + i.Rect.width - row.Rect.x - row.Rect.width) < 2f
                 && i.Rect.y > row.Rect.y && i.Rect.y < row.Rect.y + 40f);
             Assert.False(deliver.Enabled);

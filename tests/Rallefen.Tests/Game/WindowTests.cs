@@ -100,8 +100,9 @@ namespace Rallefen.Tests.Game
             Press(Key.F1);
             Playing.Click("×1");
             Press(Key.F1);
+            // A cat in view that no other stands in front of (they walk about).
             CatInstance cat = game.State.cats.First(c => c.moduleId != null && c.tools[(int)Profession.Worker] == 0 && game.Crowd.Get(c.id) != null
-                && OnScreen(game.Crowd.Get(c.id).go.transform.position));
+                && OnScreen(game.Crowd.Get(c.id).go.transform.position) && Playing.Reaches(game.Crowd.Get(c.id).go.GetComponent<Collider>(), out _));
             Playing.ClickOn(game.Crowd.Get(cat.id).go.transform);
             Assert.Equal(cat.id, game.Interaction.SelectedCatId);
             Press(Key.I);
@@ -200,6 +201,9 @@ namespace Rallefen.Tests.Game
         public void OrdersAreDeliveredAndDiscarded()
         {
             GameBootstrap game = Furnished(cats: false);
+            // The orders are drawn by chance and may ask for dishes: the bag gets what the first one asks.
+            OrderInstance asked = game.State.orders.First(o => o.lines.Count > 0);
+            game.Backend.GiveItems(asked.lines.ToDictionary(l => l.item, l => l.qty), false);
             Press(Key.O);
             Assert.Equal(HudWindow.Orders, game.Hud.Window);
             double cookies = game.State.cookies;
@@ -230,14 +234,18 @@ namespace Rallefen.Tests.Game
             Assert.Equal(!auto, game.State.autoKibble);
         }
 
-        /// <summary>A station of this profession in the house, clicked in the world.</summary>
+        /// <summary>A station of this profession in the house, clicked in the world; staffed, one with its cat there at work.</summary>
         static ItemInstance ClickStation(GameBootstrap game, Profession profession, bool staffed = false)
         {
             game.Interaction.SetMode(Mode.Play);
-            // The first such station in view and not under the HUD is the one a player clicks.
-            ItemInstance station = game.State.modules.SelectMany(m => m.items)
+            ItemInstance[] stations = game.State.modules.SelectMany(m => m.items)
                 .Where(i => game.Rules.Item(i.def)?.kind == ItemKind.Station && game.Rules.Item(i.def).profession == profession
-                            && game.View.ItemTransform(i.id) != null && (!staffed || Crafting.CatAt(game.State, i) != null))
+                            && game.View.ItemTransform(i.id) != null).ToArray();
+            // A cat assigned to a station may be away from it (resting, say): it works once it is present.
+            bool Works(ItemInstance i) => Crafting.Present(game.State, Crafting.CatAt(game.State, i));
+            if (staffed) Assert.True(Host.RunUntil(() => stations.Any(Works), 600), $"no cat came to work at a {profession} station");
+            // The first such station in view and not under the HUD is the one a player clicks.
+            ItemInstance station = stations.Where(i => !staffed || Works(i))
                 .FirstOrDefault(i => { Playing.ClickOn(game.View.ItemTransform(i.id)); return game.Interaction.SelectedStationId == i.id; });
             Assert.NotNull(station);
             return station;
