@@ -145,7 +145,7 @@ namespace UnityEngine
             if (type == typeof(TextAsset)) asset = image || audio || model ? null : new TextAsset(File.ReadAllBytes(file));
             else if (typeof(Texture).IsAssignableFrom(type) && type.IsAssignableFrom(typeof(Texture2D))) asset = image ? Texture2D.FromImageFile(file) : null;
             else if (type == typeof(AudioClip)) asset = audio ? AudioClip.FromFile(file) : null;
-            else if (type == typeof(GameObject)) asset = model || json ? GameObject.Prefab(name) : null;
+            else if (type == typeof(GameObject)) asset = model || json ? Model(file, name) : null;
             else if (type == typeof(Font)) asset = ext == ".ttf" || ext == ".otf" ? new Font(name) : null;
             else if (type == typeof(Material)) asset = ext == ".mat" || json ? Material.FromFile(file) : null;
             else if (type == typeof(Shader)) asset = ext == ".shader" ? Shader.Find(name) : null;
@@ -157,13 +157,19 @@ namespace UnityEngine
             {
                 if (image) asset = Texture2D.FromImageFile(file);
                 else if (audio) asset = AudioClip.FromFile(file);
-                else if (model) asset = GameObject.Prefab(name);
+                else if (model) asset = Model(file, name);
                 else if (json && ScriptableTypeFor(file, name) is Type so) asset = ScriptableFromJson(File.ReadAllText(file), so);
                 else asset = new TextAsset(File.ReadAllBytes(file));
             }
             else if (type.IsAssignableFrom(typeof(TextAsset))) asset = new TextAsset(File.ReadAllBytes(file));
             if (asset != null && string.IsNullOrEmpty(asset.name)) asset.name = name;
             return asset;
+        }
+
+        /// <summary>A model file as a prefab: an .obj brings its parts; other files are taken as empty.</summary>
+        static GameObject Model(string file, string name)
+        {
+            return Path.GetExtension(file).ToLowerInvariant() == ".obj" ? Models.ReadObj(file, name) : GameObject.Prefab(name);
         }
 
         /// <summary>The ScriptableObject type of an untyped JSON asset: its "$type" entry, else the
