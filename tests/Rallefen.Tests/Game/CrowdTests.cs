@@ -2,6 +2,7 @@ using System.Linq;
 using Rallefen.Core;
 using Rallefen.Game;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -69,6 +70,31 @@ namespace Rallefen.Tests.Game
             Assert.True(Host.RunUntil(() => !agent.flying, 600), "it never landed");
             Vector3 p = agent.go.transform.position;
             Assert.True(InRoom(game, p, over) && p.y < over.level * h + .6f, p.ToString());
+        }
+
+        [Fact]
+        public void ACatOffOnATripRidesATaxiFromTheKerbAndIsBroughtBackByIt()
+        {
+            GameBootstrap game = Playing.ToSampleHouse();
+            ItemInstance table = game.State.modules.SelectMany(m => m.items).First(i => i.def == "explorer_table");
+            CatInstance cat = game.State.cats.First(c => c.moduleId == null);
+            game.Backend.SummonCat(cat.id);
+            game.Backend.AssignCatToStation(cat.id, table.id);
+            Host.RunFrames(30);
+            Assert.True(game.Backend.StartExpedition(cat.id, 1, new string[0]).ok);
+            Assert.True(Host.RunUntil(() => game.Crowd.Hailing(cat.id), 6000), "it never hailed a taxi");
+            Assert.True(game.Crowd.Get(cat.id).go.transform.position.z > game.View.Road.Value.min.z - 1f);   // at the kerb
+            Assert.True(Host.RunUntil(() => game.Crowd.Get(cat.id) == null, 3000), "no taxi took it away");
+            Host.PressKey(Key.F1); Host.RunFrames(2);
+            Playing.Click("×3600");
+            Assert.True(Host.RunUntil(() => game.Street.Riding(cat.id), 3000), "no taxi brought it back");
+            Playing.Click("×1");
+            Host.PressKey(Key.F1); Host.RunFrames(2);
+            Assert.Null(cat.expedition);
+            Assert.Contains(" volvió del nivel 1", game.State.expeditionLog[0]);
+            CatCrowd.Agent agent = null;
+            Assert.True(Host.RunUntil(() => (agent = game.Crowd.Get(cat.id)) != null && agent.leaving == (int)CatCrowd.Dep.No, 3000), "it never walked back in");
+            Assert.Equal(Navigation.Lobby(game.State).id, agent.room);
         }
     }
 }

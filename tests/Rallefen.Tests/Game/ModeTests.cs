@@ -116,6 +116,40 @@ namespace Rallefen.Tests.Game
             Assert.NotEqual(before, Camera.main.transform.position);
         }
 
+        [Fact]
+        public void ADoorClickShutsItUnderItsLockAndASecondOpensIt()
+        {
+            GameBootstrap game = Playing.ToSampleHouse();
+            DoorTag door = Object.FindObjectsOfType<DoorTag>().OrderBy(d => Mathf.Abs(Screen(d.transform.position).x - 700f)).First();
+            Vector3 at = door.GetComponent<Collider>().bounds.center;
+            Key pan = Screen(at).x > 700 ? Key.D : Key.A;                 // the camera moves over to it
+            Host.KeyDown(pan);
+            Assert.True(Host.RunUntil(() => PanelTests.OnScreen(at), 1200), "the door never came into view");
+            Host.KeyUp(pan);
+            Host.RunFrames(2);
+            Playing.ClickOn(door);
+            Assert.Contains(door.key, game.State.closedDoors);
+            Assert.NotNull(GameObject.Find("Door lock " + door.key)?.transform.Find("Prop_DoorLock"));
+            Playing.ClickOn(door);
+            Assert.DoesNotContain(door.key, game.State.closedDoors);
+            Assert.Null(GameObject.Find("Door lock " + door.key));
+        }
+
+        [Fact]
+        public void TheStreetsOrderBoardOpensOrdersAndItsMailboxAnswers()
+        {
+            GameBootstrap game = Playing.ToSampleHouse();
+            Host.KeyDown(Key.A);
+            Assert.True(Host.RunUntil(() => PanelTests.OnScreen(game.View.EnvMailbox.position), 1200), "the street never came into view");
+            Host.KeyUp(Key.A);
+            Host.RunFrames(2);
+            Playing.ClickOn(game.View.EnvOrderBoard);
+            Assert.Equal(HudWindow.Orders, game.Hud.Window);
+            Host.PressKey(Key.Escape); Host.RunFrames(2);
+            Playing.ClickOn(game.View.EnvMailbox);
+            Assert.True(Playing.Shows("El buzón está vacío por ahora"));
+        }
+
         /// <summary>Holds the cat, carries it over the room in steps of the given count, lets go.</summary>
         static void Drag(CatInstance cat, Vector3 to, int steps, int hold)
         {

@@ -51,7 +51,7 @@ namespace Rallefen.Tests.Game
         }
 
         /// <summary>In view, clear of the right panel and the bars.</summary>
-        static bool OnScreen(Vector3 world)
+        internal static bool OnScreen(Vector3 world)
         {
             Vector3 s = Camera.main.WorldToScreenPoint(world);
             return s.z > 0 && s.x > 150 && s.x < 1300 && s.y > 200 && s.y < 900;
