@@ -55,8 +55,8 @@ namespace Rallefen.Game
             yield return Frames(40);
 
             // The picks below call First() on this list, so the layout needs at least two rooms
-            // that are not stairs or lifts, one of them one wide, or they throw.
-            var rooms = S.modules.Where(m => !Navigation.IsConnector(R, m)).ToList();
+            // that are not stairs, lifts or the lobby, one of them one wide, or they throw.
+            var rooms = S.modules.Where(m => !Navigation.IsConnector(R, m) && m.def != "lobby").ToList();
 
             // A cat's state globe, with low hygiene and fun.
             var globeCat = S.cats.FirstOrDefault(c => game.Crowd.Get(c.id) != null);
@@ -213,6 +213,16 @@ namespace Rallefen.Game
             R.breeding.chancePerHour = 0.03; // breeding by chance again, for the timelapse
             var small = rooms.Where(m => m.width == 1).FirstOrDefault(m => m != darkRoom && m != wetRoom) ??
                         rooms.First(m => m.width == 1);
+            // The tour's house leaves its one-wide rooms empty: a pair moves in and gets there
+            // before the doors close, and one more cat is sent after them to push at the door.
+            var pool = S.cats.Where(c => c.moduleId != null && c.moduleId != small.id && c.expedition == null
+                && game.Crowd.Get(c.id) != null).ToList();
+            var movers = new[] { pool.FirstOrDefault(c => c.sex == Sex.Female), pool.FirstOrDefault(c => c.sex == Sex.Male) }
+                .Where(c => c != null).ToList();
+            var latecomer = pool.FirstOrDefault(c => !movers.Contains(c));
+            foreach (var c in movers) backend.MoveCat(c.id, small.id);
+            for (var i = 0; i < 1500 && movers.Any(c => game.Crowd.Get(c.id)?.room != small.id); i++)
+                yield return Capture();
             // Closes every open door on both sides over each row the room spans. The left door
             // sits at small.x and the right at small.x + width, so x 4 and width 1 give columns 4
             // and 5. ToggleDoor flips the state, so doors that are already closed are skipped.
@@ -222,6 +232,7 @@ namespace Rallefen.Game
                         !Navigation.DoorClosed(S, small, side, y))
                         backend.ToggleDoor(side < 0 ? small.x : small.x + small.width, y);
             Log("locked: " + Navigation.Locked(R, S, small));
+            if (latecomer != null) backend.MoveCat(latecomer.id, small.id);
             yield return Shot(small, "q7-puerta-cerrada-candado", 60);
 
             // A cat pushing at the locked door.
