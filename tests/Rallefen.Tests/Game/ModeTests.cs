@@ -167,6 +167,7 @@ namespace Rallefen.Tests.Game
             GameBootstrap game = Playing.ToSampleHouse();
             CatInstance cat = Summoned(game);
             ModuleInstance room = game.State.modules.First(m => m.def == "large" && m.id != cat.moduleId);
+            Host.PressKey(Key.Digit1); Host.RunFrames(90);      // the whole house in view: the drop's ray meets no far room's pieces
             Drag(cat, Inside(game, room.id), 40, 10);
             Assert.Equal(room.id, cat.moduleId);
         }
@@ -336,6 +337,7 @@ namespace Rallefen.Tests.Game
             GameBootstrap game = Playing.ToSampleHouse();
             CatInstance cat = Summoned(game);
             ItemTag kitchen = Tag<ItemTag>(t => t.moduleId != cat.moduleId && PlotLogic.FindItemModule(game.State, t.itemId, out ItemInstance i) != null && i.def == "kitchen");
+            Host.PressKey(Key.Digit1); Host.RunFrames(90);
             Drag(cat, kitchen.GetComponent<Collider>().bounds.center, 40, 10);
             Assert.Equal(kitchen.itemId, cat.stationId);
         }
