@@ -349,6 +349,7 @@ namespace Rallefen.Tests.Game
             CatInstance cat = Summoned(game);
             string home = cat.moduleId;
             ModuleInstance room = game.State.modules.First(m => m.def == "large" && m.id != home);
+            Host.PressKey(Key.Digit1); Host.RunFrames(90);      // the whole house in view: no door of a far room before the cat
             Vector2 from = Screen(Tag<CatTag>(t => t.catId == cat.id).GetComponent<Collider>().bounds.center), end = Screen(Inside(game, room.id));
             Host.MoveMouse(from); Host.RunFrame();
             Host.MouseDown(); Host.RunFrames(2);
