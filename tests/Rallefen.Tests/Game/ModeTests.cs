@@ -150,10 +150,21 @@ namespace Rallefen.Tests.Game
             Assert.True(Playing.Shows("El buzón está vacío por ahora"));
         }
 
+        /// <summary>The cat's screen point, once it stands where a press there is taken for it: no door,
+        /// piece or street sculpture before it on the ray, nor a street sculpture behind.</summary>
+        static Vector2 CatPoint(CatInstance cat)
+        {
+            Collider body = Tag<CatTag>(t => t.catId == cat.id).GetComponent<Collider>();
+            RaycastHit[] Hits() => Physics.RaycastAll(Camera.main.ScreenPointToRay(Screen(body.bounds.center)), 600f, Physics.AllLayers, QueryTriggerInteraction.Collide)
+                .Where(h => h.collider.GetComponent<ModuleTag>() == null).OrderBy(h => h.distance).ToArray();
+            Host.RunUntil(() => Hits() is var hits && hits.Length > 0 && hits[0].collider == body && hits.All(h => h.collider.GetComponent<EnvTag>() == null), 600);
+            return Screen(body.bounds.center);
+        }
+
         /// <summary>Holds the cat, carries it over the room in steps of the given count, lets go.</summary>
         static void Drag(CatInstance cat, Vector3 to, int steps, int hold)
         {
-            Vector2 from = Screen(Tag<CatTag>(t => t.catId == cat.id).GetComponent<Collider>().bounds.center), end = Screen(to);
+            Vector2 from = CatPoint(cat), end = Screen(to);
             Host.MoveMouse(from); Host.RunFrame();
             Host.MouseDown(); Host.RunFrames(2);
             for (int i = 1; i <= steps; i++) { Host.MoveMouse(Vector2.Lerp(from, end, i / (float)steps)); Host.RunFrame(); }
@@ -350,7 +361,7 @@ namespace Rallefen.Tests.Game
             string home = cat.moduleId;
             ModuleInstance room = game.State.modules.First(m => m.def == "large" && m.id != home);
             Host.PressKey(Key.Digit1); Host.RunFrames(90);      // the whole house in view: no door of a far room before the cat
-            Vector2 from = Screen(Tag<CatTag>(t => t.catId == cat.id).GetComponent<Collider>().bounds.center), end = Screen(Inside(game, room.id));
+            Vector2 from = CatPoint(cat), end = Screen(Inside(game, room.id));
             Host.MoveMouse(from); Host.RunFrame();
             Host.MouseDown(); Host.RunFrames(2);
             for (int i = 1; i <= 30; i++) { Host.MoveMouse(Vector2.Lerp(from, end, i / 30f)); Host.RunFrame(); }
