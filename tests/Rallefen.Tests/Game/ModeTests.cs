@@ -150,14 +150,15 @@ namespace Rallefen.Tests.Game
             Assert.True(Playing.Shows("El buzón está vacío por ahora"));
         }
 
-        /// <summary>The cat's screen point, once it stands where a press there is taken for it: no door,
-        /// piece or street sculpture before it on the ray, nor a street sculpture behind.</summary>
-        static Vector2 CatPoint(CatInstance cat)
+        /// <summary>The cat's screen point, once it stands where a press there is taken for it: no door
+        /// or other cat before it on the ray, no fuse box or street sculpture anywhere on it.</summary>
+        internal static Vector2 CatPoint(CatInstance cat)
         {
             Collider body = Tag<CatTag>(t => t.catId == cat.id).GetComponent<Collider>();
             RaycastHit[] Hits() => Physics.RaycastAll(Camera.main.ScreenPointToRay(Screen(body.bounds.center)), 600f, Physics.AllLayers, QueryTriggerInteraction.Collide)
-                .Where(h => h.collider.GetComponent<ModuleTag>() == null).OrderBy(h => h.distance).ToArray();
-            Host.RunUntil(() => Hits() is var hits && hits.Length > 0 && hits[0].collider == body && hits.All(h => h.collider.GetComponent<EnvTag>() == null), 600);
+                .OrderBy(h => h.distance).ToArray();
+            Host.RunUntil(() => Hits() is var hits && hits.All(h => h.collider.GetComponent<EnvTag>() == null && h.collider.GetComponent<FuseTag>() == null)
+                && hits.First(h => h.collider.GetComponent<DoorTag>() != null || h.collider.GetComponent<CatTag>() != null).collider == body, 600);
             return Screen(body.bounds.center);
         }
 

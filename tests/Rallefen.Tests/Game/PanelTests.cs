@@ -269,7 +269,7 @@ namespace Rallefen.Tests.Game
             ClickAt(Host.Gui.Last(i => i.Text == "×3\nCroquetas").Rect.center);
             Assert.Equal("kibble", game.Hud.ArmedConsumable);
             CatInstance cat = game.State.cats.First(c => c.moduleId != null);
-            Playing.ClickOn(UnityEngine.Object.FindObjectsOfType<CatTag>().First(t => t.catId == cat.id));
+            Host.Click(ModeTests.CatPoint(cat)); Host.RunFrames(3);
             Assert.Equal(2, Bag.Count(game.State, "kibble"));
             Assert.Null(game.Interaction.SelectedCatId);                    // fed, not selected
             ClickAt(Host.Gui.Last(i => i.Text == "×2\nCroquetas").Rect.center, 1);
