@@ -116,6 +116,40 @@ namespace Rallefen.Tests.Game
             Assert.NotEqual(before, Camera.main.transform.position);
         }
 
+        [Fact]
+        public void ADoorClickShutsItUnderItsLockAndASecondOpensIt()
+        {
+            GameBootstrap game = Playing.ToSampleHouse();
+            DoorTag door = Object.FindObjectsOfType<DoorTag>().OrderBy(d => Mathf.Abs(Screen(d.transform.position).x - 700f)).First();
+            Vector3 at = door.GetComponent<Collider>().bounds.center;
+            Key pan = Screen(at).x > 700 ? Key.D : Key.A;                 // the camera moves over to it
+            Host.KeyDown(pan);
+            Assert.True(Host.RunUntil(() => PanelTests.OnScreen(at), 1200), "the door never came into view");
+            Host.KeyUp(pan);
+            Host.RunFrames(2);
+            Playing.ClickOn(door);
+            Assert.Contains(door.key, game.State.closedDoors);
+            Assert.NotNull(GameObject.Find("Door lock " + door.key)?.transform.Find("Prop_DoorLock"));
+            Playing.ClickOn(door);
+            Assert.DoesNotContain(door.key, game.State.closedDoors);
+            Assert.Null(GameObject.Find("Door lock " + door.key));
+        }
+
+        [Fact]
+        public void TheStreetsOrderBoardOpensOrdersAndItsMailboxAnswers()
+        {
+            GameBootstrap game = Playing.ToSampleHouse();
+            Host.KeyDown(Key.A);
+            Assert.True(Host.RunUntil(() => PanelTests.OnScreen(game.View.EnvMailbox.position), 1200), "the street never came into view");
+            Host.KeyUp(Key.A);
+            Host.RunFrames(2);
+            Playing.ClickOn(game.View.EnvOrderBoard);
+            Assert.Equal(HudWindow.Orders, game.Hud.Window);
+            Host.PressKey(Key.Escape); Host.RunFrames(2);
+            Playing.ClickOn(game.View.EnvMailbox);
+            Assert.True(Playing.Shows("El buzón está vacío por ahora"));
+        }
+
         /// <summary>Where a press takes the cat, once no other cat stands in front of it.</summary>
         static Vector2 Grip(CatInstance cat)
         {
@@ -141,6 +175,7 @@ namespace Rallefen.Tests.Game
             GameBootstrap game = Playing.ToSampleHouse();
             CatInstance cat = Summoned(game);
             ModuleInstance room = game.State.modules.First(m => m.def == "large" && m.id != cat.moduleId);
+            Host.PressKey(Key.Digit1); Host.RunFrames(90);      // the whole house in view: the drop's ray meets no far room's pieces
             Drag(cat, Inside(game, room.id), 40, 10);
             Assert.Equal(room.id, cat.moduleId);
         }
@@ -360,6 +395,7 @@ namespace Rallefen.Tests.Game
             GameBootstrap game = Playing.ToSampleHouse();
             CatInstance cat = Summoned(game);
             ItemTag kitchen = Tag<ItemTag>(t => t.moduleId != cat.moduleId && PlotLogic.FindItemModule(game.State, t.itemId, out ItemInstance i) != null && i.def == "kitchen");
+            Host.PressKey(Key.Digit1); Host.RunFrames(90);
             Drag(cat, kitchen.GetComponent<Collider>().bounds.center, 40, 10);
             Assert.Equal(kitchen.itemId, cat.stationId);
         }
@@ -371,6 +407,7 @@ namespace Rallefen.Tests.Game
             CatInstance cat = Summoned(game);
             string home = cat.moduleId;
             ModuleInstance room = game.State.modules.First(m => m.def == "large" && m.id != home);
+            Host.PressKey(Key.Digit1); Host.RunFrames(90);      // the whole house in view: no door of a far room before the cat
             Vector2 from = Grip(cat), end = Screen(Inside(game, room.id));
             Host.MoveMouse(from); Host.RunFrame();
             Host.MouseDown(); Host.RunFrames(2);
