@@ -15,12 +15,7 @@ namespace UnityEngine
     public sealed class AnimationClip : Object
     {
         public float length { get; set; } = 1f;
-        public float frameRate { get; set; } = 30f;
-        public bool legacy { get; set; }
         public bool isLooping { get; set; }
-        public WrapMode wrapMode { get; set; }
-        public bool empty => false;
-        public void SampleAnimation(GameObject go, float time) { }
     }
 
     public class RuntimeAnimatorController : Object
@@ -41,44 +36,16 @@ namespace UnityEngine
         }
     }
 
-    public class AnimatorOverrideController : RuntimeAnimatorController
-    {
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public AnimatorOverrideController() { }
-        public AnimatorOverrideController(RuntimeAnimatorController controller) { runtimeAnimatorController = controller; animationClips = controller?.animationClips ?? new AnimationClip[0]; }
-    }
-
-    public sealed class Avatar : Object { public bool isValid => true; public bool isHuman => false; }
+    public sealed class Avatar : Object { }
 
     public struct AnimatorStateInfo
     {
         internal int hash; internal float normalized, len, spd; internal bool looping;
         public int fullPathHash => Animator.StringToHash("Base Layer." + Animator.NameOf(hash));
-        public int shortNameHash => hash;
-        public int nameHash => fullPathHash;
-        public int tagHash => 0;
         public float normalizedTime => normalized;
         public float length => len;
-        public float speed => spd;
-        public float speedMultiplier => 1f;
         public bool loop => looping;
         public bool IsName(string name) { int h = Animator.StringToHash(name); return h == hash || h == fullPathHash; }
-        public bool IsTag(string tag) { return false; }
-    }
-
-    public struct AnimatorTransitionInfo
-    {
-        internal float normalized;
-        public float normalizedTime => normalized;
-        public float duration { get; internal set; }
-    }
-
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
-    public sealed class AnimatorControllerParameter
-    {
-        public string name { get; set; }
-        public AnimatorControllerParameterType type { get; set; }
-        public int nameHash => Animator.StringToHash(name);
     }
 
     public class Animator : Behaviour
@@ -94,16 +61,6 @@ namespace UnityEngine
         public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
         public AnimatorUpdateMode updateMode { get; set; }
-        public bool keepAnimatorStateOnDisable { get; set; }
-        public bool writeDefaultValuesOnDisable { get; set; }
-        public bool fireEvents { get; set; } = true;
-        public bool logWarnings { get; set; } = true;
-        public bool isInitialized => runtimeAnimatorController != null;
-        public bool hasBoundPlayables => false;
-        public bool isHuman => false;
-        public int layerCount => 1;
-        public bool hasRootMotion => false;
-        public int parameterCount => parameters.Count;
 
         /// <summary>A CRC-32 of the name, as the state and parameter hashes are.</summary>
         public static int StringToHash(string name)
@@ -133,32 +90,12 @@ namespace UnityEngine
             if (next != null && next.FadeDone(Now, speed)) { current = next; next = null; }
         }
 
-        public void Play(string stateName) { Play(StringToHash(stateName), -1, float.NegativeInfinity); }
-        public void Play(string stateName, int layer) { Play(StringToHash(stateName), layer, float.NegativeInfinity); }
         public void Play(string stateName, int layer, float normalizedTime) { Play(StringToHash(stateName), layer, normalizedTime); }
-        public void Play(int stateNameHash) { Play(stateNameHash, -1, float.NegativeInfinity); }
-        public void Play(int stateNameHash, int layer) { Play(stateNameHash, layer, float.NegativeInfinity); }
         public void Play(int stateNameHash, int layer, float normalizedTime)
         {
             if (current != null && current.hash == stateNameHash && float.IsNegativeInfinity(normalizedTime)) return;
             current = Clock(stateNameHash, float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime);
             next = null;
-        }
-        public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = float.NegativeInfinity) { PlayInFixedTime(StringToHash(stateName), layer, fixedTime); }
-        public void PlayInFixedTime(int stateNameHash, int layer = -1, float fixedTime = float.NegativeInfinity)
-        {
-            current = Clock(stateNameHash, 0f);
-            if (!float.IsNegativeInfinity(fixedTime)) current.Offset(fixedTime);
-            next = null;
-        }
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
-        {
-            CrossFade(StringToHash(stateName), normalizedTransitionDuration, layer, normalizedTimeOffset);
-        }
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
-        {
-            float from = current != null ? current.length : 1f;
-            Fade(stateHashName, normalizedTransitionDuration * from, float.IsNegativeInfinity(normalizedTimeOffset) ? 0f : normalizedTimeOffset, false);
         }
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
         {
@@ -188,11 +125,6 @@ namespace UnityEngine
             return next != null ? next.Info(Now, speed) : default;
         }
         public bool IsInTransition(int layerIndex) { Settle(); return next != null; }
-        public AnimatorTransitionInfo GetAnimatorTransitionInfo(int layerIndex)
-        {
-            Settle();
-            return next != null ? new AnimatorTransitionInfo { normalized = next.FadeFraction(Now, speed), duration = next.fade } : default;
-        }
         public bool HasState(int layerIndex, int stateID) { return runtimeAnimatorController != null && runtimeAnimatorController.Has(stateID); }
         /// <summary>Moves the animator on by deltaTime seconds (as when the game drives it).</summary>
         public void Update(float deltaTime)
@@ -201,34 +133,12 @@ namespace UnityEngine
             next?.Offset(deltaTime);
             if (next != null) next.fadeRun += deltaTime;
         }
-        public void Rebind() { current = next = null; }
-        public void WriteDefaultValues() { }
-        public void StopPlayback() { }
 
-        T Param<T>(int id, T fallback) { return parameters.TryGetValue(id, out var v) && v is T t ? t : fallback; }
         public void SetBool(string name, bool value) { parameters[StringToHash(name)] = value; }
-        public void SetBool(int id, bool value) { parameters[id] = value; }
-        public bool GetBool(string name) { return Param(StringToHash(name), false); }
-        public bool GetBool(int id) { return Param(id, false); }
         public void SetFloat(string name, float value) { parameters[StringToHash(name)] = value; }
-        public void SetFloat(int id, float value) { parameters[id] = value; }
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) { parameters[StringToHash(name)] = value; }
-        public void SetFloat(int id, float value, float dampTime, float deltaTime) { parameters[id] = value; }
-        public float GetFloat(string name) { return Param(StringToHash(name), 0f); }
-        public float GetFloat(int id) { return Param(id, 0f); }
         public void SetInteger(string name, int value) { parameters[StringToHash(name)] = value; }
-        public void SetInteger(int id, int value) { parameters[id] = value; }
-        public int GetInteger(string name) { return Param(StringToHash(name), 0); }
-        public int GetInteger(int id) { return Param(id, 0); }
-        public void SetTrigger(string name) { parameters[StringToHash(name)] = true; }
-        public void SetTrigger(int id) { parameters[id] = true; }
-        public void ResetTrigger(string name) { parameters.Remove(StringToHash(name)); }
-        public void ResetTrigger(int id) { parameters.Remove(id); }
-        public float GetLayerWeight(int layerIndex) { return layerWeights.TryGetValue(layerIndex, out float w) ? w : layerIndex == 0 ? 1f : 0f; }
         public void SetLayerWeight(int layerIndex, float weight) { layerWeights[layerIndex] = weight; }
         public int GetLayerIndex(string layerName) { return layerName == "Base Layer" ? 0 : -1; }
-        public string GetLayerName(int layerIndex) { return layerIndex == 0 ? "Base Layer" : ""; }
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId) { return null; }
         internal override Object StandInClone()
         {
             var a = (Animator)base.StandInClone();
@@ -238,8 +148,6 @@ namespace UnityEngine
             return a;
         }
     }
-
-    public enum HumanBodyBones { Hips = 0, Spine = 7, Chest = 8, Neck = 9, Head = 10, LeftHand = 17, RightHand = 18, LastBone = 55 }
 }
 
 namespace UnityEngine.Animations

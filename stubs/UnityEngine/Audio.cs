@@ -5,25 +5,12 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
-
     public sealed class AudioClip : Object
     {
         public float length { get; private set; }
         public int samples { get; private set; }
         public int channels { get; private set; } = 2;
         public int frequency { get; private set; } = 44100;
-        public bool loadInBackground => false;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool LoadAudioData() { return true; }
-        public bool UnloadAudioData() { return true; }
-        public bool GetData(float[] data, int offsetSamples) { Array.Clear(data, 0, data.Length); return true; }
-        public bool SetData(float[] data, int offsetSamples) { return true; }
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-        {
-            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, length = frequency > 0 ? (float)lengthSamples / frequency : 0f };
-        }
 
         /// <summary>A clip for a sound file: a WAV file's length is read from its header; other
         /// formats are taken to last two minutes.</summary>
@@ -54,7 +41,6 @@ namespace UnityEngine
             catch (IOException) { }
             return clip;
         }
-        internal static AudioClip Named(string name, float seconds) { return new AudioClip { name = name, length = seconds, samples = (int)(seconds * 44100) }; }
     }
 
     public class AudioSource : Behaviour
@@ -70,15 +56,6 @@ namespace UnityEngine
         public float spatialBlend { get; set; }
         public float panStereo { get; set; }
         public int priority { get; set; } = 128;
-        public float dopplerLevel { get; set; } = 1f;
-        public float spread { get; set; }
-        public float minDistance { get; set; } = 1f;
-        public float maxDistance { get; set; } = 500f;
-        public float reverbZoneMix { get; set; } = 1f;
-        public AudioRolloffMode rolloffMode { get; set; }
-        public bool ignoreListenerPause { get; set; }
-        public bool ignoreListenerVolume { get; set; }
-        public bool bypassEffects { get; set; }
 
         float Elapsed => startedAt < 0 ? 0f : (float)(Time.unscaledTimeAsDouble - startedAt) * Mathf.Abs(pitch);
         public bool isPlaying => startedAt >= 0 && pausedAt < 0f && clip != null && (loop || Elapsed < clip.length);
@@ -92,29 +69,13 @@ namespace UnityEngine
             }
             set { if (startedAt >= 0) startedAt = Time.unscaledTimeAsDouble - value / Mathf.Max(0.01f, Mathf.Abs(pitch)); }
         }
-        public int timeSamples { get { return clip != null ? (int)(time * clip.frequency) : 0; } set { if (clip != null) time = (float)value / clip.frequency; } }
         public void Play() { startedAt = Time.unscaledTimeAsDouble; pausedAt = -1f; }
-        public void Play(ulong delay) { Play(); }
-        public void PlayDelayed(float delay) { Play(); startedAt += delay; }
-        public void PlayScheduled(double time) { Play(); }
         public void Stop() { startedAt = -1; pausedAt = -1f; }
-        public void Pause() { if (isPlaying) pausedAt = Elapsed; }
-        public void UnPause() { if (pausedAt >= 0f) { startedAt = Time.unscaledTimeAsDouble - pausedAt; pausedAt = -1f; } }
-        public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
     }
 
     public class AudioListener : Behaviour
     {
         public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
-    }
-
-    public static class AudioSettings
-    {
-        public static double dspTime => Time.unscaledTimeAsDouble;
-        public static int outputSampleRate => 48000;
     }
 }

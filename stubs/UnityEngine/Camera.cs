@@ -6,10 +6,6 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-    public enum OpaqueSortMode { Default, FrontToBack, NoDistanceSort }
-    public enum TransparencySortMode { Default, Perspective, Orthographic, CustomAxis }
-    public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
 
     /// <summary>A camera: looks along its transform's forward; screen points have (0,0) at the
     /// bottom left of its pixel rectangle and z the distance along forward.</summary>
@@ -24,26 +20,12 @@ namespace UnityEngine
         public float orthographicSize { get; set; } = 5f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public int eventMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
-        public int targetDisplay { get; set; }
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
-        public bool allowDynamicResolution { get; set; }
-        public bool useOcclusionCulling { get; set; } = true;
-        public DepthTextureMode depthTextureMode { get; set; }
-        public OpaqueSortMode opaqueSortMode { get; set; }
-        public TransparencySortMode transparencySortMode { get; set; }
-        public Vector3 transparencySortAxis { get; set; } = Vector3.forward;
-        public float[] layerCullDistances { get; set; } = new float[32];
-        public bool layerCullSpherical { get; set; }
-        public CameraType cameraType { get; set; } = CameraType.Game;
-        public bool usePhysicalProperties { get; set; }
         public Vector2 sensorSize { get; set; } = new Vector2(36f, 24f);
-        public float focalLength { get; set; } = 50f;
 
         static readonly List<Camera> cameras = new List<Camera>();
         internal override void StandInAdded() { cameras.Add(this); }
@@ -60,7 +42,6 @@ namespace UnityEngine
         }
         public static Camera current { get; internal set; }
         public static Camera[] allCameras { get { cameras.RemoveAll(c => c.destroyed); return cameras.Where(c => c.isActiveAndEnabled && c.gameObject.inScene).ToArray(); } }
-        public static int allCamerasCount => allCameras.Length;
 
         public Rect pixelRect
         {
@@ -78,31 +59,11 @@ namespace UnityEngine
         }
         public int pixelWidth => Mathf.RoundToInt(pixelRect.width);
         public int pixelHeight => Mathf.RoundToInt(pixelRect.height);
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
         public float aspect
         {
             get { var p = pixelRect; return aspectOverride ?? (p.height > 0f ? p.width / p.height : 1f); }
             set { aspectOverride = value; }
         }
-        public void ResetAspect() { aspectOverride = null; }
-
-        public Matrix4x4 projectionMatrix
-        {
-            get
-            {
-                if (projectionOverride.HasValue) return projectionOverride.Value;
-                if (!orthographic) return Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
-                float h = orthographicSize, w = h * aspect;
-                return Matrix4x4.Ortho(-w, w, -h, h, nearClipPlane, farClipPlane);
-            }
-            set { projectionOverride = value; }
-        }
-        public void ResetProjectionMatrix() { projectionOverride = null; }
-        /// <summary>World to camera space, where the camera looks down -z (as OpenGL).</summary>
-        public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
-        public Matrix4x4 previousViewProjectionMatrix => projectionMatrix * worldToCameraMatrix;
 
         // Camera-local space: x right, y up, z forward.
         Vector3 ToLocal(Vector3 world) { return Quaternion.Inverse(transform.rotation) * (world - transform.position); }
@@ -153,15 +114,5 @@ namespace UnityEngine
         public Ray ScreenPointToRay(Vector2 position) { return ScreenPointToRay((Vector3)position); }
 
         public void Render() { Rendering.RenderPipelineManager.RenderCamera(this); }
-        public void CopyFrom(Camera other)
-        {
-            fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane;
-            orthographic = other.orthographic; orthographicSize = other.orthographicSize; depth = other.depth;
-            cullingMask = other.cullingMask; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor;
-            rect = other.rect; allowHDR = other.allowHDR; allowMSAA = other.allowMSAA; targetTexture = other.targetTexture;
-            transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
-        }
-        public static float FieldOfViewToFocalLength(float fieldOfView, float sensorSize) { return sensorSize * 0.5f / Mathf.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f); }
-        public static float FocalLengthToFieldOfView(float focalLength, float sensorSize) { return 2f * Mathf.Atan(sensorSize * 0.5f / focalLength) * Mathf.Rad2Deg; }
     }
 }

@@ -20,7 +20,6 @@ namespace UnityEngine
 
     [Flags]
     public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32, FunctionKey = 64 }
-    public enum PointerType { Mouse, Touch, Pen }
     public enum FocusType { Keyboard = 1, Passive = 2 }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
     public enum ImagePosition { ImageLeft, ImageAbove, ImageOnly, TextOnly }
@@ -48,11 +47,6 @@ namespace UnityEngine
         internal Vector2 screenMouse;
         EventType typeValue;
         public Event() { }
-        public Event(Event other)
-        {
-            typeValue = other.typeValue; rawType = other.rawType; screenMouse = other.screenMouse; delta = other.delta; button = other.button;
-            modifiers = other.modifiers; keyCode = other.keyCode; character = other.character; clickCount = other.clickCount; pointerType = other.pointerType;
-        }
         internal Event(EventType type, Vector2 screenMouse) { typeValue = rawType = type; this.screenMouse = screenMouse; }
 
         public static Event current { get; set; }
@@ -66,32 +60,16 @@ namespace UnityEngine
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
         public int clickCount { get; set; }
-        public string commandName { get; set; } = "";
-        public PointerType pointerType { get; set; }
-        public float pressure { get; set; }
-        public int displayIndex { get; set; }
         public bool shift { get { return (modifiers & EventModifiers.Shift) != 0; } set { modifiers = value ? modifiers | EventModifiers.Shift : modifiers & ~EventModifiers.Shift; } }
-        public bool control { get { return (modifiers & EventModifiers.Control) != 0; } set { modifiers = value ? modifiers | EventModifiers.Control : modifiers & ~EventModifiers.Control; } }
         public bool alt { get { return (modifiers & EventModifiers.Alt) != 0; } set { modifiers = value ? modifiers | EventModifiers.Alt : modifiers & ~EventModifiers.Alt; } }
-        public bool command { get { return (modifiers & EventModifiers.Command) != 0; } set { modifiers = value ? modifiers | EventModifiers.Command : modifiers & ~EventModifiers.Command; } }
-        public bool capsLock => (modifiers & EventModifiers.CapsLock) != 0;
-        public bool numeric => (modifiers & EventModifiers.Numeric) != 0;
-        public bool functionKey => (modifiers & EventModifiers.FunctionKey) != 0;
         public bool isMouse => typeValue == EventType.MouseDown || typeValue == EventType.MouseUp || typeValue == EventType.MouseMove || typeValue == EventType.MouseDrag || typeValue == EventType.ContextClick;
         public bool isKey => typeValue == EventType.KeyDown || typeValue == EventType.KeyUp;
-        public bool isScrollWheel => typeValue == EventType.ScrollWheel;
         public void Use()
         {
             if (typeValue == EventType.Repaint || typeValue == EventType.Layout) { Debug.LogWarning("Event.Use() should not be called for events of type " + typeValue); return; }
             typeValue = EventType.Used;
         }
         public EventType GetTypeForControl(int controlID) { return typeValue; }
-        public static Event KeyboardEvent(string key)
-        {
-            var e = new Event { typeValue = EventType.KeyDown, rawType = EventType.KeyDown };
-            if (Enum.TryParse(key.TrimStart('^', '#', '&', '%'), true, out KeyCode k)) e.keyCode = k;
-            return e;
-        }
         public override string ToString() { return "Event:" + typeValue + " " + screenMouse; }
     }
 
@@ -101,17 +79,9 @@ namespace UnityEngine
         public static readonly GUIContent none = new GUIContent("");
         public string text { get; set; } = "";
         public Texture image { get; set; }
-        public string tooltip { get; set; } = "";
         public GUIContent() { }
         public GUIContent(string text) { this.text = text ?? ""; }
         public GUIContent(Texture image) { this.image = image; }
-        public GUIContent(string text, Texture image) { this.text = text ?? ""; this.image = image; }
-        public GUIContent(string text, string tooltip) { this.text = text ?? ""; this.tooltip = tooltip ?? ""; }
-        public GUIContent(Texture image, string tooltip) { this.image = image; this.tooltip = tooltip ?? ""; }
-        public GUIContent(string text, Texture image, string tooltip) { this.text = text ?? ""; this.image = image; this.tooltip = tooltip ?? ""; }
-        public GUIContent(GUIContent src) { text = src.text; image = src.image; tooltip = src.tooltip; }
-        internal static GUIContent Temp(string t) { return new GUIContent(t); }
-        internal static GUIContent Temp(Texture i) { return new GUIContent(i); }
     }
 
     [Serializable]
@@ -125,8 +95,6 @@ namespace UnityEngine
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
         public int horizontal => left + right;
         public int vertical => top + bottom;
-        public Rect Add(Rect r) { return new Rect(r.x - left, r.y - top, r.width + horizontal, r.height + vertical); }
-        public Rect Remove(Rect r) { return new Rect(r.x + left, r.y + top, r.width - horizontal, r.height - vertical); }
         internal RectOffset Copy() { return new RectOffset(left, right, top, bottom); }
         public override string ToString() { return "RectOffset (l:" + left + " r:" + right + " t:" + top + " b:" + bottom + ")"; }
     }
@@ -183,7 +151,6 @@ namespace UnityEngine
             onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
             border = other.border.Copy(); margin = other.margin.Copy(); padding = other.padding.Copy(); overflow = other.overflow.Copy();
         }
-        public static implicit operator GUIStyle(string str) { return GUI.skin.GetStyle(str); }
 
         // Text is measured as if every character were half the font size wide and a line 1.2 font
         // sizes high.
@@ -233,36 +200,18 @@ namespace UnityEngine
             if (content?.image != null) th = Mathf.Max(th, content.image.height);
             return th + padding.vertical;
         }
-        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth)
-        {
-            maxWidth = CalcSize(content).x;
-            minWidth = wordWrap ? Plain(content?.text).Split(' ', '\n').Select(w => TextWidth(w)).DefaultIfEmpty(0f).Max() + padding.horizontal : maxWidth;
-        }
-        public Vector2 CalcScreenSize(Vector2 contentSize) { return new Vector2(contentSize.x + padding.horizontal, contentSize.y + padding.vertical); }
-        public Vector2 GetCursorPixelPosition(Rect position, GUIContent content, int cursorStringIndex) { return new Vector2(position.x + padding.left + cursorStringIndex * CharWidth, position.y + padding.top); }
 
-        public void Draw(Rect position, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { GUI.Record(position, "Style", "", null, on); }
-        public void Draw(Rect position, string text, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { GUI.Record(position, "Style", text, null, on); }
-        public void Draw(Rect position, Texture image, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { GUI.Record(position, "Style", "", image, on); }
-        public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { GUI.Record(position, "Style", content?.text, content?.image, on); }
-        public void Draw(Rect position, GUIContent content, int controlID) { GUI.Record(position, "Style", content?.text, content?.image, false); }
-        public void Draw(Rect position, GUIContent content, int controlID, bool on) { GUI.Record(position, "Style", content?.text, content?.image, on); }
         public override string ToString() { return "GUIStyle '" + name + "'"; }
     }
 
     [Serializable]
     public sealed class GUISettings
     {
-        public bool doubleClickSelectsWord { get; set; } = true;
-        public bool tripleClickSelectsLine { get; set; } = true;
-        public Color cursorColor { get; set; } = Color.white;
-        public float cursorFlashSpeed { get; set; } = -1f;
         public Color selectionColor { get; set; } = new Color(0.5f, 0.5f, 1f, 1f);
     }
 
     public sealed class GUISkin : ScriptableObject
     {
-        public Font font { get; set; }
         public GUIStyle box { get; set; } = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter, padding = new RectOffset(4, 4, 4, 4), margin = new RectOffset(4, 4, 4, 4), border = new RectOffset(6, 6, 6, 6) };
         public GUIStyle label { get; set; } = new GUIStyle { name = "label", wordWrap = true, padding = new RectOffset(3, 3, 3, 3), margin = new RectOffset(4, 4, 4, 4) };
         public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3), margin = new RectOffset(4, 4, 4, 4), border = new RectOffset(6, 6, 6, 4) };
@@ -279,47 +228,21 @@ namespace UnityEngine
         public GUIStyle horizontalSliderThumb { get; set; } = new GUIStyle { name = "horizontalsliderthumb", fixedWidth = 10f, fixedHeight = 12f };
         public GUIStyle verticalSlider { get; set; } = new GUIStyle { name = "verticalslider", fixedWidth = 12f };
         public GUIStyle verticalSliderThumb { get; set; } = new GUIStyle { name = "verticalsliderthumb", fixedWidth = 12f, fixedHeight = 10f };
-        public GUIStyle[] customStyles { get; set; } = new GUIStyle[0];
         public GUISettings settings { get; } = new GUISettings();
-        public GUIStyle FindStyle(string styleName)
-        {
-            foreach (var s in new[] { box, label, button, toggle, textField, textArea, window, scrollView, horizontalScrollbar, verticalScrollbar, horizontalSlider, verticalSlider }.Concat(customStyles))
-                if (s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) return s;
-            return null;
-        }
-        public GUIStyle GetStyle(string styleName) { return FindStyle(styleName) ?? GUIStyle.none; }
     }
 
     public static class GUIUtility
     {
         public static int hotControl { get; set; }
         public static int keyboardControl { get { return GUI.keyboardFocus; } set { GUI.keyboardFocus = value; GUI.focusClaimed = true; } }
-        public static string systemCopyBuffer { get; set; } = "";
-        public static bool hasModalWindow => false;
         public static int GetControlID(FocusType focus) { return GUI.NextId(); }
-        public static int GetControlID(FocusType focus, Rect position) { return GUI.NextId(); }
-        public static int GetControlID(int hint, FocusType focus) { return GUI.NextId(); }
-        public static int GetControlID(int hint, FocusType focus, Rect position) { return GUI.NextId(); }
-        public static int GetControlID(GUIContent contents, FocusType focus) { return GUI.NextId(); }
         public static Vector2 GUIToScreenPoint(Vector2 guiPoint) { return GUI.matrix.MultiplyPoint3x4(guiPoint + GUI.Offset); }
         public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) { return (Vector2)GUI.matrix.inverse.MultiplyPoint3x4(screenPoint) - GUI.Offset; }
-        public static Rect GUIToScreenRect(Rect guiRect) { return GUI.ToScreen(guiRect); }
-        public static Rect ScreenToGUIRect(Rect screenRect)
-        {
-            var a = ScreenToGUIPoint(screenRect.min); var b = ScreenToGUIPoint(screenRect.max);
-            return Rect.MinMaxRect(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y));
-        }
         public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
         {
             var p = GUIToScreenPoint(pivotPoint);
             GUI.matrix = Matrix4x4.TRS(p, Quaternion.Euler(0f, 0f, angle), Vector3.one) * Matrix4x4.TRS(-p, Quaternion.identity, Vector3.one) * GUI.matrix;
         }
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivotPoint)
-        {
-            var p = GUIToScreenPoint(pivotPoint);
-            GUI.matrix = Matrix4x4.TRS(p, Quaternion.identity, new Vector3(scale.x, scale.y, 1f)) * Matrix4x4.TRS(-p, Quaternion.identity, Vector3.one) * GUI.matrix;
-        }
-        public static void ExitGUI() { throw new ExitGUIException(); }
     }
 
     public sealed class ExitGUIException : Exception { }
@@ -349,7 +272,6 @@ namespace UnityEngine
         public static bool enabled { get; set; } = true;
         public static bool changed { get; set; }
         public static int depth { get; set; }
-        public static string tooltip { get; set; } = "";
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         static GUISkin skinValue;
         public static GUISkin skin { get { return skinValue ??= DefaultSkin; } set { skinValue = value ?? DefaultSkin; } }
@@ -445,36 +367,23 @@ namespace UnityEngine
             foreach (var p in names) if (p.Value == keyboardFocus && keyboardFocus != 0) return p.Key;
             return "";
         }
-        public static void FocusControl(string name) { keyboardFocus = name != null && names.TryGetValue(name, out int id) ? id : 0; focusClaimed = true; }
-        public static void UnfocusWindow() { }
 
         // Labels, boxes and textures: drawn, no input.
         public static void Label(Rect position, string text) { Label(position, new GUIContent(text), skin.label); }
-        public static void Label(Rect position, Texture image) { Label(position, new GUIContent(image), skin.label); }
-        public static void Label(Rect position, GUIContent content) { Label(position, content, skin.label); }
         public static void Label(Rect position, string text, GUIStyle style) { Label(position, new GUIContent(text), style); }
-        public static void Label(Rect position, Texture image, GUIStyle style) { Label(position, new GUIContent(image), style); }
         public static void Label(Rect position, GUIContent content, GUIStyle style) { Record(position, "Label", style?.Plain(content?.text) ?? content?.text, content?.image, false); EndControl(); }
-        public static void Box(Rect position, string text) { Box(position, new GUIContent(text), skin.box); }
-        public static void Box(Rect position, Texture image) { Box(position, new GUIContent(image), skin.box); }
         public static void Box(Rect position, GUIContent content) { Box(position, content, skin.box); }
         public static void Box(Rect position, string text, GUIStyle style) { Box(position, new GUIContent(text), style); }
-        public static void Box(Rect position, Texture image, GUIStyle style) { Box(position, new GUIContent(image), style); }
         public static void Box(Rect position, GUIContent content, GUIStyle style) { NextId(); Record(position, "Box", style?.Plain(content?.text) ?? content?.text, content?.image, false); EndControl(); }
         public static void DrawTexture(Rect position, Texture image) { DrawTexture(position, image, ScaleMode.StretchToFill, true, 0f); }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { DrawTexture(position, image, scaleMode, true, 0f); }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { DrawTexture(position, image, scaleMode, alphaBlend, 0f); }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { Record(position, "Texture", "", image, false); }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) { Record(position, "Texture", "", image, false); }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, Vector4 borderWidths, float borderRadius) { Record(position, "Texture", "", image, false); }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, Vector4 borderWidths, Vector4 borderRadiuses) { Record(position, "Texture", "", image, false); }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { Record(position, "Texture", "", image, false); }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { Record(position, "Texture", "", image, false); }
 
-        // Buttons: clicked when the mouse goes down and then up inside.
-        public static bool Button(Rect position, string text) { return Button(position, new GUIContent(text), skin.button); }
-        public static bool Button(Rect position, Texture image) { return Button(position, new GUIContent(image), skin.button); }
-        public static bool Button(Rect position, GUIContent content) { return Button(position, content, skin.button); }
         public static bool Button(Rect position, string text, GUIStyle style) { return Button(position, new GUIContent(text), style); }
         public static bool Button(Rect position, Texture image, GUIStyle style) { return Button(position, new GUIContent(image), style); }
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
@@ -484,15 +393,6 @@ namespace UnityEngine
             Record(position, "Button", style?.Plain(content?.text) ?? content?.text, content?.image, false);
             EndControl();
             return clicked;
-        }
-        public static bool RepeatButton(Rect position, string text) { return RepeatButton(position, new GUIContent(text), skin.button); }
-        public static bool RepeatButton(Rect position, GUIContent content, GUIStyle style)
-        {
-            int id = ControlId(false);
-            Press(id, position);
-            Record(position, "RepeatButton", style?.Plain(content?.text) ?? content?.text, content?.image, false);
-            EndControl();
-            return GUIUtility.hotControl == id && Hit(position, Event.current);
         }
         static bool Press(int id, Rect position)
         {
@@ -518,12 +418,7 @@ namespace UnityEngine
             }
         }
 
-        // Toggles: flip on a click.
-        public static bool Toggle(Rect position, bool value, string text) { return Toggle(position, value, new GUIContent(text), skin.toggle); }
-        public static bool Toggle(Rect position, bool value, Texture image) { return Toggle(position, value, new GUIContent(image), skin.toggle); }
-        public static bool Toggle(Rect position, bool value, GUIContent content) { return Toggle(position, value, content, skin.toggle); }
         public static bool Toggle(Rect position, bool value, string text, GUIStyle style) { return Toggle(position, value, new GUIContent(text), style); }
-        public static bool Toggle(Rect position, bool value, Texture image, GUIStyle style) { return Toggle(position, value, new GUIContent(image), style); }
         public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style)
         {
             int id = ControlId(false);
@@ -533,19 +428,9 @@ namespace UnityEngine
             return value;
         }
 
-        // Text fields: a click gives the keyboard focus; typed characters go in, backspace takes out.
-        public static string TextField(Rect position, string text) { return TextField(position, text, -1, skin.textField); }
         public static string TextField(Rect position, string text, int maxLength) { return TextField(position, text, maxLength, skin.textField); }
-        public static string TextField(Rect position, string text, GUIStyle style) { return TextField(position, text, -1, style); }
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style) { return Field(position, text, maxLength, style, "TextField", null, false); }
-        public static string PasswordField(Rect position, string password, char maskChar) { return PasswordField(position, password, maskChar, -1, skin.textField); }
-        public static string PasswordField(Rect position, string password, char maskChar, int maxLength) { return PasswordField(position, password, maskChar, maxLength, skin.textField); }
-        public static string PasswordField(Rect position, string password, char maskChar, GUIStyle style) { return PasswordField(position, password, maskChar, -1, style); }
         public static string PasswordField(Rect position, string password, char maskChar, int maxLength, GUIStyle style) { return Field(position, password, maxLength, style, "PasswordField", maskChar, false); }
-        public static string TextArea(Rect position, string text) { return TextArea(position, text, -1, skin.textArea); }
-        public static string TextArea(Rect position, string text, int maxLength) { return TextArea(position, text, maxLength, skin.textArea); }
-        public static string TextArea(Rect position, string text, GUIStyle style) { return TextArea(position, text, -1, style); }
-        public static string TextArea(Rect position, string text, int maxLength, GUIStyle style) { return Field(position, text, maxLength, style, "TextArea", null, true); }
         static string Field(Rect position, string text, int maxLength, GUIStyle style, string kind, char? mask, bool multiline)
         {
             text = text ?? "";
@@ -570,38 +455,8 @@ namespace UnityEngine
             return text;
         }
 
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) { return Slider(position, value, leftValue, rightValue, true); }
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb) { return Slider(position, value, leftValue, rightValue, true); }
-        public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue) { return Slider(position, value, topValue, bottomValue, false); }
-        public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue, GUIStyle slider, GUIStyle thumb) { return Slider(position, value, topValue, bottomValue, false); }
-        static float Slider(Rect position, float value, float start, float end, bool horizontal)
-        {
-            int id = ControlId(false);
-            var e = Event.current;
-            if (e != null && enabled)
-            {
-                bool take = e.type == EventType.MouseDown && Hit(position, e);
-                if (take) GUIUtility.hotControl = id;
-                if (take || e.type == EventType.MouseDrag && GUIUtility.hotControl == id)
-                {
-                    var p = e.mousePosition;
-                    float f = horizontal ? Mathf.InverseLerp(position.xMin, position.xMax, p.x) : Mathf.InverseLerp(position.yMin, position.yMax, p.y);
-                    float v = Mathf.Lerp(start, end, f);
-                    if (v != value) changed = true;
-                    value = v;
-                    e.Use();
-                }
-                else if (e.type == EventType.MouseUp && GUIUtility.hotControl == id) { GUIUtility.hotControl = 0; e.Use(); }
-            }
-            Record(position, horizontal ? "HorizontalSlider" : "VerticalSlider", value.ToString(System.Globalization.CultureInfo.InvariantCulture), null, false);
-            EndControl();
-            return value;
-        }
-
         // Groups and scroll views move and clip what they hold.
         public static void BeginGroup(Rect position) { BeginGroup(position, GUIContent.none, GUIStyle.none); }
-        public static void BeginGroup(Rect position, string text) { BeginGroup(position, new GUIContent(text), GUIStyle.none); }
-        public static void BeginGroup(Rect position, GUIStyle style) { BeginGroup(position, GUIContent.none, style); }
         public static void BeginGroup(Rect position, GUIContent content, GUIStyle style)
         {
             NextId();
@@ -655,19 +510,6 @@ namespace UnityEngine
                 if (next != s.scroll) { pendingScroll[s.id] = next; e.Use(); }
             }
         }
-        public static void ScrollTo(Rect position) { }
-
-        public delegate void WindowFunction(int id);
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) { return Window(id, clientRect, func, new GUIContent(text), skin.window); }
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content, GUIStyle style)
-        {
-            Record(clientRect, "Window", content?.text, content?.image, false);
-            Push(clientRect, clientRect.position);
-            try { func(id); } finally { if (clips.Count > 0) clips.Pop(); }
-            return clientRect;
-        }
-        public static void DragWindow() { }
-        public static void DragWindow(Rect position) { }
     }
 }
 

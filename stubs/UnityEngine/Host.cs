@@ -33,15 +33,8 @@ namespace UnityEngine.StandIn
         public static float FrameStep { get { return Time.frameStep; } set { Time.frameStep = value; } }
         /// <summary>Application.persistentDataPath (saves, PlayerPrefs.json).</summary>
         public static string DataPath { get { return Application.persistentDataPath; } set { Application.SetPersistentDataPath(value); } }
-        /// <summary>The Resources folder (default: Resources beside the app).</summary>
-        public static string ResourcesPath { get { return Resources.Root; } set { Resources.Root = value; } }
-        public static bool MobilePlatform { get { return Application.isMobilePlatform; } set { Application.isMobilePlatform = value; } }
         /// <summary>The screen's size in pixels (default 1920 x 1080); the safe area becomes the whole screen.</summary>
         public static void SetScreenSize(int width, int height) { Screen.SetSize(width, height); }
-        /// <summary>Screen.safeArea, as a phone with a notch has it (set after the size).</summary>
-        public static void SetSafeArea(Rect area) { Screen.safeArea = area; }
-        /// <summary>The names of the quality levels (default "Mobile", "PC").</summary>
-        public static string[] QualityNames { get { return QualitySettings.names; } set { QualitySettings.names = value; } }
 
         /// <summary>Frames run so far (Time.frameCount).</summary>
         public static int Frame => PlayerLoop.frame;
@@ -108,13 +101,6 @@ namespace UnityEngine.StandIn
             return condition();
         }
         public static void Pause(bool paused) { PlayerLoop.SendPause(paused); }
-        public static void Focus(bool focused) { Application.RaiseFocus(focused); PlayerLoop.SendFocus(focused); }
-
-        // Devices present (a keyboard and a mouse by default; a touchscreen when asked or with
-        // touch simulation).
-        public static void UseKeyboard(bool present) { if (present) { if (Keyboard.current == null) InputSystem.InputSystem.AddDevice<Keyboard>(); } else if (Keyboard.current != null) InputSystem.InputSystem.RemoveDevice(Keyboard.current); }
-        public static void UseMouse(bool present) { if (present) { if (Mouse.current == null) InputSystem.InputSystem.AddDevice<Mouse>(); } else if (Mouse.current != null) InputSystem.InputSystem.RemoveDevice(Mouse.current); }
-        public static void UseTouchscreen(bool present) { if (present) { if (Touchscreen.current == null) InputSystem.InputSystem.AddDevice<Touchscreen>(); } else if (Touchscreen.current != null) InputSystem.InputSystem.RemoveDevice(Touchscreen.current); }
 
         // Keyboard.
         public static void KeyDown(Key key) { InputRuntime.KeyEvent(key, true); }
@@ -143,26 +129,9 @@ namespace UnityEngine.StandIn
         public static void Scroll(float notches) { InputRuntime.Scroll(new Vector2(0f, notches)); }
         public static Vector2 GuiToScreen(Vector2 guiPoint) { return new Vector2(guiPoint.x, Screen.height - guiPoint.y); }
 
-        // Touches, in screen points; ids from 1.
-        public static void TouchDown(int id, Vector2 screenPoint) { InputRuntime.Touch(id, screenPoint, 0); }
-        public static void TouchMove(int id, Vector2 screenPoint) { InputRuntime.Touch(id, screenPoint, 1); }
-        public static void TouchUp(int id, Vector2 screenPoint) { InputRuntime.Touch(id, screenPoint, 2); }
-        public static void TouchCancel(int id) { InputRuntime.Touch(id, Vector2.zero, 3); }
-        /// <summary>Touch down on the next frame, up on the one after.</summary>
-        public static void Tap(Vector2 screenPoint, int id = 1) { InputRuntime.Touch(id, screenPoint, 0); InputRuntime.Touch(id, screenPoint, 2, 1); }
-
         /// <summary>What the GUI drew in the last frame, in drawing order.</summary>
         public static IReadOnlyList<GuiItem> Gui => GUI.lastFrame;
-        /// <summary>The items of the last frame whose text contains this (ignoring case).</summary>
-        public static IEnumerable<GuiItem> GuiWithText(string text)
-        {
-            return GUI.lastFrame.Where(i => i.Text != null && i.Text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
-        }
 
-        /// <summary>The lines logged through Debug (and uncaught exceptions of scripts).</summary>
-        public static IReadOnlyList<(LogType type, string text)> Log => log;
-        public static IEnumerable<string> Errors => log.Where(l => l.type == LogType.Error || l.type == LogType.Exception || l.type == LogType.Assert).Select(l => l.text);
-        public static void ClearLog() { log.Clear(); }
         /// <summary>URLs the game asked to open.</summary>
         public static IReadOnlyList<string> OpenedUrls => Application.openedUrls;
 

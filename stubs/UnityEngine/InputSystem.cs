@@ -27,12 +27,6 @@ namespace UnityEngine.InputSystem
 
     public class InputDevice : InputControl
     {
-        public bool added => true;
-        public bool enabled => true;
-        public int deviceId { get; } = ++lastId;
-        static int lastId;
-        public double lastUpdateTime { get; internal set; }
-        public void MakeCurrent() { }
     }
 
     public class Keyboard : InputDevice
@@ -59,10 +53,7 @@ namespace UnityEngine.InputSystem
         public KeyControl spaceKey => keys[Key.Space];
         public KeyControl enterKey => keys[Key.Enter];
         public KeyControl numpadEnterKey => keys[Key.NumpadEnter];
-        public KeyControl tabKey => keys[Key.Tab];
         public KeyControl escapeKey => keys[Key.Escape];
-        public KeyControl backspaceKey => keys[Key.Backspace];
-        public KeyControl deleteKey => keys[Key.Delete];
         public KeyControl leftShiftKey => keys[Key.LeftShift];
         public KeyControl rightShiftKey => keys[Key.RightShift];
         public KeyControl leftCtrlKey => keys[Key.LeftCtrl];
@@ -73,18 +64,6 @@ namespace UnityEngine.InputSystem
         public KeyControl downArrowKey => keys[Key.DownArrow];
         public KeyControl leftArrowKey => keys[Key.LeftArrow];
         public KeyControl rightArrowKey => keys[Key.RightArrow];
-        public KeyControl homeKey => keys[Key.Home];
-        public KeyControl endKey => keys[Key.End];
-        public KeyControl pageUpKey => keys[Key.PageUp];
-        public KeyControl pageDownKey => keys[Key.PageDown];
-        public KeyControl aKey => keys[Key.A];
-        public KeyControl dKey => keys[Key.D];
-        public KeyControl eKey => keys[Key.E];
-        public KeyControl qKey => keys[Key.Q];
-        public KeyControl sKey => keys[Key.S];
-        public KeyControl wKey => keys[Key.W];
-        public KeyControl f1Key => keys[Key.F1];
-        public KeyControl f12Key => keys[Key.F12];
 
         internal void Set(Key key, bool down, int frame)
         {
@@ -126,7 +105,6 @@ namespace UnityEngine.InputSystem
             forwardButton = new ButtonControl("forwardButton", this); backButton = new ButtonControl("backButton", this);
         }
         internal ButtonControl Button(int i) { return i == 0 ? leftButton : i == 1 ? rightButton : i == 2 ? middleButton : i == 3 ? forwardButton : backButton; }
-        public void WarpCursorPosition(Vector2 position) { InputRuntime.MoveMouse(position); }
     }
 
     public class Touchscreen : Pointer
@@ -146,9 +124,6 @@ namespace UnityEngine.InputSystem
 
     public static class InputSystem
     {
-        public static string version => "stand-in";
-        public static IReadOnlyList<InputDevice> devices => new InputDevice[] { Keyboard.current, Mouse.current, Touchscreen.current }.Where(d => d != null).ToArray();
-        public static void Update() { }
         public static T AddDevice<T>() where T : InputDevice, new()
         {
             var d = new T();
@@ -157,13 +132,6 @@ namespace UnityEngine.InputSystem
             if (d is Touchscreen t) Touchscreen.current = t;
             if (d is Pointer p) Pointer.current = p;
             return d;
-        }
-        public static void RemoveDevice(InputDevice device)
-        {
-            if (device == Keyboard.current) Keyboard.current = null;
-            if (device == Mouse.current) Mouse.current = null;
-            if (device == Touchscreen.current) Touchscreen.current = null;
-            if (device == Pointer.current) Pointer.current = (Pointer)Mouse.current ?? Touchscreen.current;
         }
     }
 
@@ -193,10 +161,6 @@ namespace UnityEngine.InputSystem
         internal static void MoveMouse(Vector2 p, int delay = 0) { Add(new Pending { kind = Kind.MouseMove, v = p, delay = delay }); }
         internal static void MouseButton(int button, bool down, int delay = 0) { Add(new Pending { kind = Kind.MouseButton, id = button, down = down, delay = delay }); }
         internal static void Scroll(Vector2 notches) { Add(new Pending { kind = Kind.Scroll, v = notches }); }
-        internal static void Touch(int id, Vector2 p, int phase, int delay = 0)
-        {
-            Add(new Pending { kind = phase == 0 ? Kind.TouchDown : phase == 1 ? Kind.TouchMove : phase == 2 ? Kind.TouchUp : Kind.TouchCancel, id = id, v = p, delay = delay });
-        }
 
         internal static List<Event> TakeGuiEvents() { var list = guiEvents.ToList(); guiEvents.Clear(); return list; }
 
@@ -367,8 +331,6 @@ namespace UnityEngine.InputSystem.Controls
     public abstract class InputControl<TValue> : InputControl where TValue : struct
     {
         public abstract TValue ReadValue();
-        public TValue value => ReadValue();
-        public TValue ReadValueFromPreviousFrame() { return ReadValue(); }
     }
 
     public class AxisControl : InputControl<float>
@@ -385,7 +347,6 @@ namespace UnityEngine.InputSystem.Controls
         internal int pressFrame = -1, releaseFrame = -1;
         public ButtonControl() { }
         internal ButtonControl(string name, InputDevice device) : base(name, device) { }
-        public float pressPoint { get; set; } = 0.5f;
         public bool isPressed => down;
         public bool wasPressedThisFrame => pressFrame == InputRuntime.frame && pressFrame > 0;
         public bool wasReleasedThisFrame => releaseFrame == InputRuntime.frame && releaseFrame > 0;
@@ -402,7 +363,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         internal KeyControl(Key key, InputDevice device) : base(key.ToString(), device) { keyCode = key; displayName = key.ToString(); }
         public Key keyCode { get; }
-        public int scanCode => (int)keyCode;
     }
 
     public class AnyKeyControl : ButtonControl
@@ -459,7 +419,6 @@ namespace UnityEngine.InputSystem.Controls
         public Vector2Control delta { get; }
         public Vector2Control startPosition { get; }
         public IntegerControl tapCount { get; }
-        public bool isInProgress => phaseValue == TouchPhase.Began || phaseValue == TouchPhase.Moved || phaseValue == TouchPhase.Stationary;
         public override TouchState ReadValue()
         {
             return new TouchState { touchId = id.v, phase = phaseValue, position = position.v, delta = delta.v, startPosition = startPosition.v, tapCount = (byte)tapCount.v };
@@ -490,19 +449,11 @@ namespace UnityEngine.InputSystem.LowLevel
         public Vector2 delta;
         public Vector2 startPosition;
         public byte tapCount;
-        public bool isInProgress => phase == TouchPhase.Began || phase == TouchPhase.Moved || phase == TouchPhase.Stationary;
     }
 }
 
 namespace UnityEngine.InputSystem.EnhancedTouch
 {
-    public static class EnhancedTouchSupport
-    {
-        public static bool enabled { get; private set; }
-        public static void Enable() { enabled = true; }
-        public static void Disable() { enabled = false; }
-    }
-
     /// <summary>Touches made from the mouse: the left button and its moves drive touch 1.</summary>
     public static class TouchSimulation
     {
@@ -510,45 +461,6 @@ namespace UnityEngine.InputSystem.EnhancedTouch
         {
             if (Touchscreen.current == null) InputSystem.AddDevice<Touchscreen>();
             InputRuntime.simulateTouch = true;
-        }
-        public static void Disable() { InputRuntime.simulateTouch = false; }
-    }
-
-    public sealed class Finger
-    {
-        internal Finger(int index, Touchscreen screen) { this.index = index; this.screen = screen; }
-        public int index { get; }
-        public Touchscreen screen { get; }
-        public bool isActive => screen.touches[index].isInProgress;
-        public Vector2 screenPosition => screen.touches[index].position.ReadValue();
-        public Touch currentTouch => new Touch(this);
-    }
-
-    public readonly struct Touch
-    {
-        readonly Finger fingerValue;
-        internal Touch(Finger finger) { fingerValue = finger; }
-        TouchControl Control => fingerValue.screen.touches[fingerValue.index];
-        public Finger finger => fingerValue;
-        public bool valid => fingerValue != null;
-        public int touchId => Control.touchId.ReadValue();
-        public TouchPhase phase => Control.phase.ReadValue();
-        public Vector2 screenPosition => Control.position.ReadValue();
-        public Vector2 startScreenPosition => Control.startPosition.ReadValue();
-        public Vector2 delta => Control.delta.ReadValue();
-        public int tapCount => Control.tapCount.ReadValue();
-        public bool began => phase == TouchPhase.Began;
-        public bool ended => phase == TouchPhase.Ended || phase == TouchPhase.Canceled;
-        public bool isInProgress => Control.isInProgress;
-        /// <summary>The touches under way or changed this frame.</summary>
-        public static IReadOnlyList<Touch> activeTouches
-        {
-            get
-            {
-                var screen = Touchscreen.current;
-                if (screen == null || !EnhancedTouchSupport.enabled) return new Touch[0];
-                return screen.touches.Select((t, i) => (t, i)).Where(p => p.t.phase.ReadValue() != TouchPhase.None).Select(p => new Touch(new Finger(p.i, screen))).ToArray();
-            }
         }
     }
 }
@@ -558,7 +470,6 @@ namespace UnityEngine.InputSystem.UI
     /// <summary>The Input System's module for the event system (a holder; this stand-in has no uGUI).</summary>
     public class InputSystemUIInputModule : MonoBehaviour
     {
-        public bool deselectOnBackgroundClick { get; set; } = true;
     }
 }
 
@@ -572,16 +483,6 @@ namespace UnityEngine
             var kb = InputSystem.Keyboard.current; var k = InputSystem.InputRuntime.KeyOf(key);
             return kb != null && k != InputSystem.Key.None ? kb[k] : null;
         }
-        public static bool GetKey(KeyCode key) { return Control(key)?.isPressed ?? false; }
         public static bool GetKeyDown(KeyCode key) { return Control(key)?.wasPressedThisFrame ?? false; }
-        public static bool GetKeyUp(KeyCode key) { return Control(key)?.wasReleasedThisFrame ?? false; }
-        public static bool GetMouseButton(int button) { return InputSystem.Mouse.current?.Button(button).isPressed ?? false; }
-        public static bool GetMouseButtonDown(int button) { return InputSystem.Mouse.current?.Button(button).wasPressedThisFrame ?? false; }
-        public static bool GetMouseButtonUp(int button) { return InputSystem.Mouse.current?.Button(button).wasReleasedThisFrame ?? false; }
-        public static Vector3 mousePosition => InputSystem.Mouse.current != null ? (Vector3)InputSystem.Mouse.current.position.ReadValue() : Vector3.zero;
-        public static bool anyKeyDown => InputSystem.Keyboard.current?.anyKey.wasPressedThisFrame ?? false;
-        public static bool anyKey => InputSystem.Keyboard.current?.anyKey.isPressed ?? false;
-        public static int touchCount => InputSystem.Touchscreen.current?.touches.Count(t => t.isInProgress) ?? 0;
-        public static bool touchSupported => InputSystem.Touchscreen.current != null;
     }
 }

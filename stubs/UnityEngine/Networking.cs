@@ -42,7 +42,7 @@ namespace UnityEngine.Networking
     public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
-        public const string kHttpVerbGET = "GET", kHttpVerbPOST = "POST", kHttpVerbPUT = "PUT", kHttpVerbDELETE = "DELETE", kHttpVerbHEAD = "HEAD";
+        public const string kHttpVerbGET = "GET";
         static readonly HttpClient client = new HttpClient(new SocketsHttpHandler { UseCookies = false }) { Timeout = Timeout.InfiniteTimeSpan };
         readonly Dictionary<string, string> headers = new Dictionary<string, string>();
         Dictionary<string, string> responseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -60,24 +60,9 @@ namespace UnityEngine.Networking
         }
 
         public UnityWebRequest() { }
-        public UnityWebRequest(string url) { this.url = url; }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
-        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
-        {
-            this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler;
-        }
-        public static UnityWebRequest Get(string uri) { return new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null); }
-        public static UnityWebRequest Delete(string uri) { return new UnityWebRequest(uri, kHttpVerbDELETE); }
-        public static UnityWebRequest Put(string uri, string bodyData) { return new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(bodyData))); }
-        public static UnityWebRequest Post(string uri, string postData, string contentType)
-        {
-            var r = new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData)) { contentType = contentType });
-            r.SetRequestHeader("Content-Type", contentType);
-            return r;
-        }
 
         public string url { get; set; }
-        public Uri uri { get { return new Uri(url); } set { url = value.ToString(); } }
         public string method { get; set; } = kHttpVerbGET;
         public UploadHandler uploadHandler { get; set; }
         public DownloadHandler downloadHandler { get; set; }
@@ -85,22 +70,11 @@ namespace UnityEngine.Networking
         public bool disposeUploadHandlerOnDispose { get; set; } = true;
         /// <summary>Seconds; 0 waits without end.</summary>
         public int timeout { get; set; }
-        public int redirectLimit { get; set; } = 32;
-        public bool useHttpContinue { get; set; } = true;
         public long responseCode { get; private set; }
         public string error { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
-        public bool isDone => finished;
-        public bool isNetworkError => result == Result.ConnectionError;
-        public bool isHttpError => result == Result.ProtocolError;
-        public float downloadProgress => finished ? 1f : 0f;
-        public float uploadProgress => finished ? 1f : 0f;
-        public ulong downloadedBytes => (ulong)(downloadHandler?.data?.Length ?? 0);
 
         public void SetRequestHeader(string name, string value) { headers[name] = value; }
-        public string GetRequestHeader(string name) { return headers.TryGetValue(name, out var v) ? v : null; }
-        public string GetResponseHeader(string name) { return responseHeaders.TryGetValue(name, out var v) ? v : null; }
-        public Dictionary<string, string> GetResponseHeaders() { return new Dictionary<string, string>(responseHeaders); }
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -142,7 +116,6 @@ namespace UnityEngine.Networking
             finally { finished = true; }
         }
 
-        public void Abort() { cancel?.Cancel(); }
         public void Dispose()
         {
             cancel?.Dispose();

@@ -14,11 +14,8 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => colliderValue;
-        public Transform transform => colliderValue != null ? colliderValue.transform : null;
-        public Rigidbody rigidbody => colliderValue != null ? colliderValue.attachedRigidbody : null;
         public int triangleIndex => -1;
         public Vector2 textureCoord => Vector2.zero;
-        public Vector3 barycentricCoordinate => Vector3.zero;
     }
 
     public class Collider : Component
@@ -28,11 +25,6 @@ namespace UnityEngine
         internal override void StandInCloned() { all.Add(this); }
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
-        public PhysicsMaterial sharedMaterial { get; set; }
-        public PhysicsMaterial material { get { return sharedMaterial; } set { sharedMaterial = value; } }
-        public int layerOverridePriority { get; set; }
 
         /// <summary>The shape in the collider's local space, as bounds (boxes and meshes).</summary>
         internal virtual Bounds? StandInBox => null;
@@ -74,9 +66,6 @@ namespace UnityEngine
             t = tmin;
             return true;
         }
-
-        public Vector3 ClosestPointOnBounds(Vector3 position) { return bounds.ClosestPoint(position); }
-        public Vector3 ClosestPoint(Vector3 position) { return bounds.ClosestPoint(position); }
     }
 
     public class BoxCollider : Collider
@@ -96,8 +85,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
-        public MeshColliderCookingOptions cookingOptions { get; set; }
         internal override Bounds? StandInBox => sharedMesh != null ? sharedMesh.bounds : (Bounds?)null;
         internal override void StandInAdded()
         {
@@ -106,9 +93,6 @@ namespace UnityEngine
             if (f != null) sharedMesh = f.sharedMesh;
         }
     }
-
-    [System.Flags]
-    public enum MeshColliderCookingOptions { None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16 }
 
     public class SphereCollider : Collider
     {
@@ -186,43 +170,6 @@ namespace UnityEngine
         }
     }
 
-    public class CharacterController : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-    }
-
-    public class PhysicsMaterial : Object
-    {
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
-    }
-
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    [System.Flags]
-    public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
-
-    public class Rigidbody : Component
-    {
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
-        public Vector3 velocity { get; set; }
-        public Vector3 linearVelocity { get { return velocity; } set { velocity = value; } }
-        public Vector3 angularVelocity { get; set; }
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public RigidbodyConstraints constraints { get; set; }
-        public void MovePosition(Vector3 position) { transform.position = position; }
-        public void MoveRotation(Quaternion rotation) { transform.rotation = rotation; }
-        public void AddForce(Vector3 force) { }
-        public void Sleep() { }
-        public void WakeUp() { }
-    }
-
     public static class GeometryUtility
     {
         /// <summary>The bounds of the points moved by the matrix.</summary>
@@ -241,10 +188,7 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
         public const int AllLayers = ~0;
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSyncTransforms { get; set; }
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-        public static void SyncTransforms() { }
 
         internal static Bounds WorldBounds(Bounds local, Matrix4x4 m)
         {
@@ -287,31 +231,9 @@ namespace UnityEngine
                 if (!any || h.distance < hitInfo.distance) { hitInfo = h; any = true; }
             return any;
         }
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Raycast(ray, out _, maxDistance, layerMask, queryTriggerInteraction);
-        }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Raycast(new Ray(origin, direction), out _, maxDistance, layerMask, queryTriggerInteraction);
-        }
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return Cast(ray, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return RaycastAll(new Ray(origin, direction), maxDistance, layerMask, queryTriggerInteraction);
-        }
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            int n = 0;
-            foreach (var h in Cast(ray, maxDistance, layerMask, queryTriggerInteraction)) { if (n >= results.Length) break; results[n++] = h; }
-            return n;
         }
     }
 }

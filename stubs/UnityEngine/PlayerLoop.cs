@@ -18,47 +18,6 @@ namespace UnityEngine
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() { return keepWaiting; }
-        public virtual void Reset() { }
-    }
-
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        double until = -1;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (until < 0) until = Time.realtimeSinceStartupAsDouble + waitTime;
-                if (Time.realtimeSinceStartupAsDouble < until) return true;
-                until = -1;
-                return false;
-            }
-        }
-        public override void Reset() { until = -1; }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
 
     public class AsyncOperation : YieldInstruction
     {
@@ -66,13 +25,6 @@ namespace UnityEngine
         internal bool finished;
         public bool isDone { get { if (!finished && doneCheck != null && doneCheck()) Finish(); return finished; } }
         public float progress => isDone ? 1f : 0f;
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed
-        {
-            add { if (isDone) value(this); else completedHandlers += value; }
-            remove { completedHandlers -= value; }
-        }
         Action<AsyncOperation> completedHandlers;
         internal void Finish()
         {
@@ -91,7 +43,6 @@ namespace UnityEngine
         internal readonly MonoBehaviour owner;
         readonly List<IEnumerator> stack = new List<IEnumerator>();
         internal bool done;
-        internal string invokeName;
         Wait wait;
         int waitFrame;
         double until;
@@ -99,7 +50,6 @@ namespace UnityEngine
         AsyncOperation waitAsync;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; stack.Add(routine); }
-        internal bool Runs(IEnumerator routine) { return stack.Count > 0 && ReferenceEquals(stack[0], routine); }
         internal bool WaitsForEndOfFrame => !done && wait == Wait.EndOfFrame;
 
         internal void Stop()
@@ -179,7 +129,6 @@ namespace UnityEngine
         static readonly string[] messageNames = { "Awake", "OnEnable", "OnDisable", "Start", "Update", "LateUpdate", "FixedUpdate", "OnGUI", "OnDestroy", "OnApplicationQuit", "OnApplicationPause", "OnApplicationFocus" };
 
         internal static IReadOnlyList<GameObject> GameObjects => gameObjects.ToArray();
-        internal static IEnumerable<MonoBehaviour> Behaviours => behaviours.ToArray();
 
         internal static void Reset()
         {
@@ -202,12 +151,6 @@ namespace UnityEngine
             int i = behaviours.Count;
             while (i > 0 && orderOf[behaviours[i - 1]].order > key.Item1) i--;
             behaviours.Insert(i, mb);
-        }
-        internal static int RootIndex(Transform t)
-        {
-            int i = 0;
-            foreach (var go in gameObjects) { if (go.transform == t) return i; if (go.transform.parent == null) i++; }
-            return -1;
         }
 
         static Messages BuildMessages(MonoBehaviour mb)
@@ -306,17 +249,6 @@ namespace UnityEngine
             running.Add(c);
             c.Step();
             return c;
-        }
-
-        internal static IEnumerator InvokeLater(MonoBehaviour owner, string method, float delay, float repeat)
-        {
-            var m = owner.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            if (delay > 0f) yield return new WaitForSeconds(delay);
-            do
-            {
-                if (m != null && owner.isActiveAndEnabled) Call(() => m.Invoke(owner, null));
-                if (repeat >= 0f) yield return new WaitForSeconds(repeat);
-            } while (repeat >= 0f);
         }
 
         internal static void ScheduleDestroy(Object target, float delay)
@@ -434,7 +366,6 @@ namespace UnityEngine
         }
 
         internal static void SendPause(bool paused) { foreach (var b in behaviours.ToArray()) if (!b.destroyed && b.standInAwoken && b.standInMessages.OnApplicationPause != null) Call(() => b.standInMessages.OnApplicationPause(paused)); }
-        internal static void SendFocus(bool focus) { foreach (var b in behaviours.ToArray()) if (!b.destroyed && b.standInAwoken && b.standInMessages.OnApplicationFocus != null) Call(() => b.standInMessages.OnApplicationFocus(focus)); }
 
         /// <summary>Runs the methods marked [RuntimeInitializeOnLoadMethod] of the given load type.</summary>
         internal static void RunInitializers(IEnumerable<Assembly> assemblies, bool beforeScene)

@@ -14,7 +14,6 @@ namespace UnityEngine
         static readonly Dictionary<string, Shader> byName = new Dictionary<string, Shader>();
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
         static readonly List<string> idNames = new List<string>();
-        internal static readonly Dictionary<string, object> globals = new Dictionary<string, object>();
         Shader(string name) { this.name = name; }
         public static Shader Find(string name)
         {
@@ -28,25 +27,6 @@ namespace UnityEngine
             return id;
         }
         internal static string NameOf(int id) { return id >= 0 && id < idNames.Count ? idNames[id] : "#" + id; }
-        public bool isSupported => true;
-        public int maximumLOD { get; set; } = -1;
-        public int renderQueue => 2000;
-        public static int globalMaximumLOD { get; set; } = int.MaxValue;
-        public static void SetGlobalFloat(string name, float value) { globals[name] = value; }
-        public static void SetGlobalFloat(int nameID, float value) { globals[NameOf(nameID)] = value; }
-        public static void SetGlobalColor(string name, Color value) { globals[name] = value; }
-        public static void SetGlobalColor(int nameID, Color value) { globals[NameOf(nameID)] = value; }
-        public static void SetGlobalVector(string name, Vector4 value) { globals[name] = value; }
-        public static void SetGlobalVector(int nameID, Vector4 value) { globals[NameOf(nameID)] = value; }
-        public static void SetGlobalTexture(string name, Texture value) { globals[name] = value; }
-        public static void SetGlobalTexture(int nameID, Texture value) { globals[NameOf(nameID)] = value; }
-        public static void SetGlobalInt(string name, int value) { globals[name] = value; }
-        public static float GetGlobalFloat(string name) { return globals.TryGetValue(name, out var v) && v is float f ? f : 0f; }
-        public static Color GetGlobalColor(string name) { return globals.TryGetValue(name, out var v) && v is Color c ? c : Color.clear; }
-        public static Vector4 GetGlobalVector(string name) { return globals.TryGetValue(name, out var v) && v is Vector4 c ? c : Vector4.zero; }
-        public static void EnableKeyword(string keyword) { globals["keyword:" + keyword] = true; }
-        public static void DisableKeyword(string keyword) { globals.Remove("keyword:" + keyword); }
-        public static bool IsKeywordEnabled(string keyword) { return globals.ContainsKey("keyword:" + keyword); }
     }
 
     /// <summary>A material: a shader and named properties.</summary>
@@ -76,114 +56,43 @@ namespace UnityEngine
         int renderQueueValue = -1;
         public int renderQueue { get { return renderQueueValue < 0 ? 2000 : renderQueueValue; } set { renderQueueValue = value; } }
         public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
-        public int passCount => 1;
-        public string[] shaderKeywords { get { return keywords.ToArray(); } set { keywords = new HashSet<string>(value ?? new string[0]); } }
 
         string MainColorName => props.ContainsKey("_BaseColor") || !props.ContainsKey("_Color") ? "_BaseColor" : "_Color";
         string MainTexName => props.ContainsKey("_BaseMap") || !props.ContainsKey("_MainTex") ? "_BaseMap" : "_MainTex";
         public Color color { get { return GetColor(MainColorName); } set { SetColor("_BaseColor", value); SetColor("_Color", value); } }
         public Texture mainTexture { get { return GetTexture(MainTexName); } set { SetTexture("_BaseMap", value); SetTexture("_MainTex", value); } }
-        public Vector2 mainTextureScale { get { return GetTextureScale(MainTexName); } set { SetTextureScale("_BaseMap", value); SetTextureScale("_MainTex", value); } }
-        public Vector2 mainTextureOffset { get { return GetTextureOffset(MainTexName); } set { SetTextureOffset("_BaseMap", value); SetTextureOffset("_MainTex", value); } }
 
         T Get<T>(string key, T fallback) { return props.TryGetValue(key, out var v) && v is T t ? t : fallback; }
         public bool HasProperty(string name) { return true; }
         public bool HasProperty(int nameID) { return true; }
-        public bool HasFloat(string name) { return true; }
-        public bool HasColor(string name) { return true; }
-        public bool HasTexture(string name) { return true; }
-        public bool HasVector(string name) { return true; }
-        public bool HasInt(string name) { return true; }
         public void SetFloat(string name, float value) { props[name] = value; }
         public void SetFloat(int nameID, float value) { props[Shader.NameOf(nameID)] = value; }
         public float GetFloat(string name) { return props.TryGetValue(name, out var v) ? v is float f ? f : v is int i ? i : 0f : 0f; }
         public float GetFloat(int nameID) { return GetFloat(Shader.NameOf(nameID)); }
         public void SetInt(string name, int value) { props[name] = (float)value; }
-        public void SetInt(int nameID, int value) { props[Shader.NameOf(nameID)] = (float)value; }
-        public void SetInteger(string name, int value) { props[name] = (float)value; }
-        public int GetInt(string name) { return (int)GetFloat(name); }
-        public int GetInteger(string name) { return (int)GetFloat(name); }
         public void SetColor(string name, Color value) { props[name] = value; }
         public void SetColor(int nameID, Color value) { props[Shader.NameOf(nameID)] = value; }
         public Color GetColor(string name) { return props.TryGetValue(name, out var v) ? v is Color c ? c : v is Vector4 w ? (Color)w : Color.white : Color.white; }
         public Color GetColor(int nameID) { return GetColor(Shader.NameOf(nameID)); }
-        public void SetVector(string name, Vector4 value) { props[name] = value; }
         public void SetVector(int nameID, Vector4 value) { props[Shader.NameOf(nameID)] = value; }
-        public Vector4 GetVector(string name) { return props.TryGetValue(name, out var v) ? v is Vector4 w ? w : v is Color c ? (Vector4)c : Vector4.zero : Vector4.zero; }
-        public Vector4 GetVector(int nameID) { return GetVector(Shader.NameOf(nameID)); }
-        public void SetMatrix(string name, Matrix4x4 value) { props[name] = value; }
-        public Matrix4x4 GetMatrix(string name) { return Get(name, Matrix4x4.identity); }
-        public void SetFloatArray(string name, float[] values) { props[name] = values; }
-        public void SetFloatArray(int nameID, float[] values) { props[Shader.NameOf(nameID)] = values; }
-        public void SetFloatArray(string name, List<float> values) { props[name] = values.ToArray(); }
-        public float[] GetFloatArray(string name) { return Get<float[]>(name, null); }
-        public void SetColorArray(string name, Color[] values) { props[name] = values; }
-        public void SetVectorArray(string name, Vector4[] values) { props[name] = values; }
-        public void SetVectorArray(int nameID, Vector4[] values) { props[Shader.NameOf(nameID)] = values; }
         public void SetTexture(string name, Texture value) { props[name] = value; }
         public void SetTexture(int nameID, Texture value) { props[Shader.NameOf(nameID)] = value; }
         public Texture GetTexture(string name) { return Get<Texture>(name, null); }
-        public Texture GetTexture(int nameID) { return GetTexture(Shader.NameOf(nameID)); }
         public void SetTextureScale(string name, Vector2 value) { props[name + "_ST.scale"] = value; }
-        public Vector2 GetTextureScale(string name) { return Get(name + "_ST.scale", Vector2.one); }
-        public void SetTextureOffset(string name, Vector2 value) { props[name + "_ST.offset"] = value; }
-        public Vector2 GetTextureOffset(string name) { return Get(name + "_ST.offset", Vector2.zero); }
-        public string[] GetTexturePropertyNames() { return props.Where(p => p.Value is Texture).Select(p => p.Key).ToArray(); }
         public void EnableKeyword(string keyword) { keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return keywords.Contains(keyword); }
-        public void SetKeyword(string keyword, bool value) { if (value) keywords.Add(keyword); else keywords.Remove(keyword); }
         public void SetOverrideTag(string tag, string value) { props["tag:" + tag] = value; }
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") { return Get("tag:" + tag, defaultValue); }
-        public void SetShaderPassEnabled(string passName, bool enabled) { props["pass:" + passName] = enabled; }
-        public bool SetPass(int pass) { return true; }
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            foreach (var p in mat.props) props[p.Key] = p.Value;
-            keywords = new HashSet<string>(mat.keywords);
-        }
-        public void Lerp(Material start, Material end, float t)
-        {
-            foreach (var p in start.props)
-            {
-                if (p.Value is float a && end.props.TryGetValue(p.Key, out var b) && b is float fb) props[p.Key] = Mathf.Lerp(a, fb, t);
-                else if (p.Value is Color ca && end.props.TryGetValue(p.Key, out var cb) && cb is Color ccb) props[p.Key] = Color.Lerp(ca, ccb, t);
-                else props[p.Key] = p.Value;
-            }
-        }
     }
-
-    [Flags]
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
 
     public sealed class MaterialPropertyBlock
     {
         readonly Dictionary<string, object> props = new Dictionary<string, object>();
-        public bool isEmpty => props.Count == 0;
         public void Clear() { props.Clear(); }
         public void SetFloat(string name, float value) { props[name] = value; }
         public void SetFloat(int nameID, float value) { props[Shader.NameOf(nameID)] = value; }
-        public float GetFloat(string name) { return props.TryGetValue(name, out var v) && v is float f ? f : 0f; }
-        public float GetFloat(int nameID) { return GetFloat(Shader.NameOf(nameID)); }
-        public void SetInt(string name, int value) { props[name] = (float)value; }
         public void SetColor(string name, Color value) { props[name] = value; }
         public void SetColor(int nameID, Color value) { props[Shader.NameOf(nameID)] = value; }
-        public Color GetColor(string name) { return props.TryGetValue(name, out var v) && v is Color c ? c : Color.clear; }
-        public Color GetColor(int nameID) { return GetColor(Shader.NameOf(nameID)); }
-        public void SetVector(string name, Vector4 value) { props[name] = value; }
-        public void SetVector(int nameID, Vector4 value) { props[Shader.NameOf(nameID)] = value; }
-        public Vector4 GetVector(string name) { return props.TryGetValue(name, out var v) && v is Vector4 c ? c : Vector4.zero; }
-        public Vector4 GetVector(int nameID) { return GetVector(Shader.NameOf(nameID)); }
         public void SetTexture(string name, Texture value) { props[name] = value; }
-        public void SetTexture(int nameID, Texture value) { props[Shader.NameOf(nameID)] = value; }
-        public Texture GetTexture(string name) { return props.TryGetValue(name, out var v) ? v as Texture : null; }
-        public void SetFloatArray(string name, float[] values) { props[name] = values; }
-        public void SetFloatArray(int nameID, float[] values) { props[Shader.NameOf(nameID)] = values; }
-        public void SetVectorArray(string name, Vector4[] values) { props[name] = values; }
-        public void SetMatrix(string name, Matrix4x4 value) { props[name] = value; }
-        public bool HasProperty(string name) { return props.ContainsKey(name); }
         internal MaterialPropertyBlock Copy() { var b = new MaterialPropertyBlock(); foreach (var p in props) b.props[p.Key] = p.Value; return b; }
         internal void CopyTo(MaterialPropertyBlock b) { b.props.Clear(); foreach (var p in props) b.props[p.Key] = p.Value; }
     }
@@ -198,19 +107,6 @@ namespace UnityEngine
         public bool isVisible => enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public bool staticShadowCaster { get; set; }
-        public bool forceRenderingOff { get; set; }
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
-        public uint renderingLayerMask { get; set; } = 1;
-        public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public int rendererPriority { get; set; }
-        public int lightmapIndex { get; set; } = -1;
-        public Transform probeAnchor { get; set; }
 
         public Material sharedMaterial
         {
@@ -221,12 +117,6 @@ namespace UnityEngine
         {
             get { return (Material[])shared.Clone(); }
             set { shared = value != null ? (Material[])value.Clone() : new Material[0]; instanced = new bool[shared.Length]; }
-        }
-        /// <summary>The renderer's own copy of its first material, made on first use.</summary>
-        public Material material
-        {
-            get { Instance(0); return shared.Length > 0 ? shared[0] : null; }
-            set { sharedMaterial = value; if (instanced.Length > 0) instanced[0] = true; }
         }
         public Material[] materials
         {
@@ -240,10 +130,6 @@ namespace UnityEngine
             shared = (Material[])shared.Clone(); shared[i] = copy;
             instanced = (bool[])instanced.Clone(); instanced[i] = true;
         }
-        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(shared); }
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
-        public void SetSharedMaterials(List<Material> m) { sharedMaterials = m.ToArray(); }
-        public void SetMaterials(List<Material> m) { materials = m.ToArray(); }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) { SetPropertyBlock(properties, -1); }
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
@@ -255,19 +141,16 @@ namespace UnityEngine
         {
             if (blocks.TryGetValue(materialIndex, out var b)) b.CopyTo(dest); else dest.Clear();
         }
-        public bool HasPropertyBlock() { return blocks.Count > 0; }
 
         internal virtual Bounds StandInLocalBounds() { return new Bounds(Vector3.zero, Vector3.zero); }
         public Bounds localBounds { get { return localOverride ?? StandInLocalBounds(); } set { localOverride = value; } }
         Bounds? localOverride;
-        public void ResetLocalBounds() { localOverride = null; }
         public Bounds bounds
         {
             get { return boundsOverride ?? Physics.WorldBounds(localBounds, transform.localToWorldMatrix); }
             set { boundsOverride = value; }
         }
         Bounds? boundsOverride;
-        public void ResetBounds() { boundsOverride = null; }
         internal override Object StandInClone()
         {
             var r = (Renderer)base.StandInClone();
@@ -278,15 +161,12 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
         internal override Bounds StandInLocalBounds()
         {
             var f = GetComponent<MeshFilter>();
             return f != null && f.sharedMesh != null ? f.sharedMesh.bounds : base.StandInLocalBounds();
         }
     }
-
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
 
     public class SkinnedMeshRenderer : Renderer
     {
@@ -295,8 +175,6 @@ namespace UnityEngine
         public Transform[] bones { get; set; } = new Transform[0];
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
-        public bool skinnedMotionVectors { get; set; } = true;
-        public SkinQuality quality { get; set; }
         public float GetBlendShapeWeight(int index) { return weights.TryGetValue(index, out float w) ? w : 0f; }
         public void SetBlendShapeWeight(int index, float value) { weights[index] = value; }
         public void BakeMesh(Mesh mesh) { BakeMesh(mesh, false); }
@@ -315,34 +193,17 @@ namespace UnityEngine
         Mesh meshValue;
         bool ownMesh;
         public Mesh sharedMesh { get { return meshValue; } set { meshValue = value; ownMesh = false; } }
-        /// <summary>The filter's own copy of its mesh, made on first use.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (!ownMesh && meshValue != null) { var m = new Mesh(); m.CopyFrom(meshValue); m.name = meshValue.name + " Instance"; meshValue = m; ownMesh = true; }
-                else if (meshValue == null) { meshValue = new Mesh(); ownMesh = true; }
-                return meshValue;
-            }
-            set { meshValue = value; ownMesh = true; }
-        }
     }
 
     namespace Rendering
     {
         public enum IndexFormat { UInt16, UInt32 }
         public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-        public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 2, CustomProvided = 4 }
-        public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
         public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-        public enum DefaultReflectionMode { Skybox, Custom }
         public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-        public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-        public enum CullMode { Off, Front, Back }
         public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
     }
 
-    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
 
     public struct BoneWeight
@@ -375,13 +236,7 @@ namespace UnityEngine
         public Bounds bounds { get { return boundsValue; } set { boundsValue = value; } }
         public Vector3[] vertices { get { return (Vector3[])verts.Clone(); } set { verts = (Vector3[])(value ?? new Vector3[0]).Clone(); RecalculateBounds(); } }
         public Vector3[] normals { get { return (Vector3[])norms.Clone(); } set { norms = (Vector3[])(value ?? new Vector3[0]).Clone(); } }
-        public Vector4[] tangents { get { return (Vector4[])tangentsValue.Clone(); } set { tangentsValue = (Vector4[])(value ?? new Vector4[0]).Clone(); } }
-        public Color[] colors { get { return (Color[])cols.Clone(); } set { cols = (Color[])(value ?? new Color[0]).Clone(); } }
-        public Color32[] colors32 { get { return cols.Select(c => (Color32)c).ToArray(); } set { cols = (value ?? new Color32[0]).Select(c => (Color)c).ToArray(); } }
         public Vector2[] uv { get { return UV(0); } set { uvs[0] = Copy(value); } }
-        public Vector2[] uv2 { get { return UV(1); } set { uvs[1] = Copy(value); } }
-        public Vector2[] uv3 { get { return UV(2); } set { uvs[2] = Copy(value); } }
-        public Vector2[] uv4 { get { return UV(3); } set { uvs[3] = Copy(value); } }
         Vector2[] UV(int c) { return uvs[c] != null ? (Vector2[])uvs[c].Clone() : new Vector2[0]; }
         static Vector2[] Copy(Vector2[] v) { return v != null ? (Vector2[])v.Clone() : null; }
         public int[] triangles
@@ -394,18 +249,8 @@ namespace UnityEngine
         public int blendShapeCount => shapes.Count;
         public string GetBlendShapeName(int index) { return shapes[index].name; }
         public int GetBlendShapeIndex(string blendShapeName) { return shapes.FindIndex(s => s.name == blendShapeName); }
-        public int GetBlendShapeFrameCount(int shapeIndex) { return 1; }
-        public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents) { shapes.Add((shapeName, deltaVertices)); }
-        public void GetBlendShapeFrameVertices(int shapeIndex, int frameIndex, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
-        {
-            var d = shapes[shapeIndex].delta;
-            if (deltaVertices != null && d != null) Array.Copy(d, deltaVertices, Math.Min(d.Length, deltaVertices.Length));
-        }
-        public void ClearBlendShapes() { shapes.Clear(); }
 
         public int[] GetTriangles(int submesh) { return (int[])subs[submesh].Clone(); }
-        public int[] GetIndices(int submesh) { return (int[])subs[submesh].Clone(); }
-        public MeshTopology GetTopology(int submesh) { return topo[submesh]; }
         public uint GetIndexCount(int submesh) { return (uint)subs[submesh].Length; }
         public void SetTriangles(int[] tris, int submesh) { SetTriangles(tris, submesh, true); }
         public void SetTriangles(int[] tris, int submesh, bool calculateBounds)
@@ -413,29 +258,6 @@ namespace UnityEngine
             if (submesh >= subMeshCount) subMeshCount = submesh + 1;
             subs[submesh] = (int[])tris.Clone(); topo[submesh] = MeshTopology.Triangles;
         }
-        public void SetTriangles(List<int> tris, int submesh) { SetTriangles(tris.ToArray(), submesh); }
-        public void SetTriangles(List<int> tris, int submesh, bool calculateBounds) { SetTriangles(tris.ToArray(), submesh); }
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) { SetIndices(indices, topology, submesh, true); }
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds)
-        {
-            if (submesh >= subMeshCount) subMeshCount = submesh + 1;
-            subs[submesh] = (int[])indices.Clone(); topo[submesh] = topology;
-        }
-        public void SetVertices(List<Vector3> v) { vertices = v.ToArray(); }
-        public void SetVertices(Vector3[] v) { vertices = v; }
-        public void SetNormals(List<Vector3> n) { normals = n.ToArray(); }
-        public void SetNormals(Vector3[] n) { normals = n; }
-        public void SetTangents(List<Vector4> t) { tangents = t.ToArray(); }
-        public void SetColors(List<Color> c) { colors = c.ToArray(); }
-        public void SetColors(Color[] c) { colors = c; }
-        public void SetColors(List<Color32> c) { colors32 = c.ToArray(); }
-        public void SetUVs(int channel, List<Vector2> u) { uvs[channel] = u.ToArray(); }
-        public void SetUVs(int channel, Vector2[] u) { uvs[channel] = Copy(u); }
-        public void GetVertices(List<Vector3> v) { v.Clear(); v.AddRange(verts); }
-        public void GetNormals(List<Vector3> n) { n.Clear(); n.AddRange(norms); }
-        public void GetUVs(int channel, List<Vector2> u) { u.Clear(); if (uvs[channel] != null) u.AddRange(uvs[channel]); }
-        public void GetColors(List<Color> c) { c.Clear(); c.AddRange(cols); }
-        public void GetTriangles(List<int> t, int submesh) { t.Clear(); t.AddRange(subs[submesh]); }
 
         public void Clear() { Clear(true); }
         public void Clear(bool keepVertexLayout)
@@ -466,10 +288,6 @@ namespace UnityEngine
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
             norms = n;
         }
-        public void RecalculateTangents() { tangentsValue = new Vector4[verts.Length]; for (int i = 0; i < tangentsValue.Length; i++) tangentsValue[i] = new Vector4(1f, 0f, 0f, 1f); }
-        public void Optimize() { }
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
         internal void CopyFrom(Mesh m)
         {
             verts = (Vector3[])m.verts.Clone(); norms = (Vector3[])m.norms.Clone(); tangentsValue = (Vector4[])m.tangentsValue.Clone();
@@ -479,7 +297,6 @@ namespace UnityEngine
             boneWeights = (BoneWeight[])m.boneWeights.Clone(); bindposes = (Matrix4x4[])m.bindposes.Clone(); indexFormat = m.indexFormat;
         }
         internal override Object StandInClone() { var c = new Mesh(); c.CopyFrom(this); return c; }
-        public void CombineMeshes(CombineInstance[] combine) { CombineMeshes(combine, true, true); }
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
         {
             var v = new List<Vector3>(); var n = new List<Vector3>(); var u = new List<Vector2>(); var subsOut = new List<List<int>>();
@@ -574,8 +391,6 @@ namespace UnityEngine
 
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
     public enum LightShadows { None, Hard, Soft }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
-    public enum LightmapBakeType { Realtime = 4, Baked = 2, Mixed = 1 }
 
     public class Light : Behaviour
     {
@@ -583,31 +398,14 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.8f;
-        public float bounceIntensity { get; set; } = 1f;
-        public float colorTemperature { get; set; } = 6570f;
-        public bool useColorTemperature { get; set; }
         public LightShadows shadows { get; set; }
         public float shadowStrength { get; set; } = 1f;
-        public float shadowBias { get; set; } = 0.05f;
-        public float shadowNormalBias { get; set; } = 0.4f;
-        public float shadowNearPlane { get; set; } = 0.2f;
-        public Rendering.LightShadowResolution shadowResolution { get; set; } = Rendering.LightShadowResolution.FromQualitySettings;
         public int cullingMask { get; set; } = -1;
-        public uint renderingLayerMask { get; set; } = 1;
-        public LightRenderMode renderMode { get; set; }
-        public LightmapBakeType lightmapBakeType { get; set; } = LightmapBakeType.Realtime;
         public Texture cookie { get; set; }
-        public float cookieSize { get; set; } = 10f;
-        public Flare flare { get; set; }
     }
-
-    public sealed class Flare : Object { }
 
     namespace Rendering
     {
-        public enum LightShadowResolution { FromQualitySettings = -1, Low = 0, Medium = 1, High = 2, VeryHigh = 3 }
     }
 
     public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
@@ -617,21 +415,14 @@ namespace UnityEngine
         public static bool fog { get; set; }
         public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
         public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
-        public static float fogDensity { get; set; } = 0.01f;
         public static float fogStartDistance { get; set; }
         public static float fogEndDistance { get; set; } = 300f;
         public static Material skybox { get; set; }
         public static Light sun { get; set; }
         public static AmbientMode ambientMode { get; set; } = AmbientMode.Skybox;
-        public static Color ambientLight { get { return ambientSkyColor; } set { ambientSkyColor = value; } }
         public static Color ambientSkyColor { get; set; } = new Color(0.212f, 0.227f, 0.259f, 1f);
         public static Color ambientEquatorColor { get; set; } = new Color(0.114f, 0.125f, 0.133f, 1f);
         public static Color ambientGroundColor { get; set; } = new Color(0.047f, 0.043f, 0.035f, 1f);
-        public static float ambientIntensity { get; set; } = 1f;
-        public static float reflectionIntensity { get; set; } = 1f;
-        public static int reflectionBounces { get; set; } = 1;
-        public static DefaultReflectionMode defaultReflectionMode { get; set; }
-        public static Texture customReflectionTexture { get; set; }
         public static Color subtractiveShadowColor { get; set; } = new Color(0.42f, 0.478f, 0.627f, 1f);
     }
 
@@ -645,11 +436,7 @@ namespace UnityEngine
         public Font(string name) { this.name = name; }
         public int fontSize { get; set; } = 16;
         public Material material { get; set; }
-        public bool dynamic => true;
-        public int lineHeight => Mathf.RoundToInt(fontSize * 1.2f);
         public bool HasCharacter(char c) { return true; }
-        public void RequestCharactersInTexture(string characters, int size = 0, FontStyle style = FontStyle.Normal) { }
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) { return new Font(fontname) { fontSize = size }; }
     }
 
     public class TextMesh : Component
@@ -661,47 +448,22 @@ namespace UnityEngine
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
         public float characterSize { get; set; } = 1f;
-        public float lineSpacing { get; set; } = 1f;
-        public float offsetZ { get; set; }
-        public int tabSize { get; set; } = 4;
-        public bool richText { get; set; } = true;
         public TextAnchor anchor { get; set; }
         public TextAlignment alignment { get; set; }
         public Color color { get; set; } = Color.white;
     }
-
-    public enum LODFadeMode { None, CrossFade, SpeedTree }
 
     public struct LOD
     {
         public float screenRelativeTransitionHeight;
         public float fadeTransitionWidth;
         public Renderer[] renderers;
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-        {
-            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; fadeTransitionWidth = 0f;
-        }
     }
 
     public class LODGroup : Component
     {
         LOD[] lods = new LOD[0];
         public bool enabled { get; set; } = true;
-        public LODFadeMode fadeMode { get; set; }
-        public bool animateCrossFading { get; set; }
-        public Vector3 localReferencePoint { get; set; }
-        public float size { get; set; } = 1f;
-        public int lodCount => lods.Length;
         public LOD[] GetLODs() { return (LOD[])lods.Clone(); }
-        public void SetLODs(LOD[] value) { lods = (LOD[])value.Clone(); }
-        public void RecalculateBounds()
-        {
-            var rs = lods.SelectMany(l => l.renderers ?? new Renderer[0]).Where(r => r != null).ToArray();
-            if (rs.Length == 0) return;
-            var b = rs[0].bounds; foreach (var r in rs) b.Encapsulate(r.bounds);
-            localReferencePoint = transform.InverseTransformPoint(b.center);
-            size = Mathf.Max(b.size.x, Mathf.Max(b.size.y, b.size.z));
-        }
-        public void ForceLOD(int index) { }
     }
 }

@@ -26,8 +26,6 @@ namespace UnityEngine
                 return Encoding.UTF8.GetString(data, skip, data.Length - skip);
             }
         }
-        public byte[] bytes => (byte[])data.Clone();
-        public long dataSize => data.Length;
         public override string ToString() { return text; }
     }
 
@@ -54,7 +52,6 @@ namespace UnityEngine
         }
 
         public static T Load<T>(string path) where T : Object { return Load(path, typeof(T)) as T; }
-        public static Object Load(string path) { return Load(path, typeof(Object)); }
         public static Object Load(string path, Type systemTypeInstance)
         {
             if (path == null) return null;
@@ -74,7 +71,6 @@ namespace UnityEngine
         }
 
         public static T[] LoadAll<T>(string path) where T : Object { return LoadAll(path, typeof(T)).Cast<T>().ToArray(); }
-        public static Object[] LoadAll(string path) { return LoadAll(path, typeof(Object)); }
         public static Object[] LoadAll(string path, Type systemTypeInstance)
         {
             string rel = (path ?? "").Replace('\\', '/').Trim('/');
@@ -100,7 +96,6 @@ namespace UnityEngine
         }
 
         public static ResourceRequest LoadAsync(string path) { return LoadAsync(path, typeof(Object)); }
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object { return LoadAsync(path, typeof(T)); }
         public static ResourceRequest LoadAsync(string path, Type type)
         {
             var r = new ResourceRequest { loaded = Load(path, type) };
@@ -118,9 +113,6 @@ namespace UnityEngine
             builtins[key] = o;
             return o;
         }
-
-        public static void UnloadAsset(Object assetToUnload) { }
-        public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Finish(); return op; }
 
         static IEnumerable<string> Candidates(string path)
         {
@@ -269,11 +261,6 @@ namespace UnityEngine
             MissingMemberHandling = MissingMemberHandling.Ignore,
             ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
         };
-        public static string ToJson(object obj) { return ToJson(obj, false); }
-        public static string ToJson(object obj, bool prettyPrint)
-        {
-            return obj == null ? "" : JsonConvert.SerializeObject(obj, prettyPrint ? Formatting.Indented : Formatting.None, Settings);
-        }
         public static T FromJson<T>(string json) { return (T)FromJson(json, typeof(T)); }
         public static object FromJson(string json, Type type)
         {
@@ -283,7 +270,6 @@ namespace UnityEngine
             JsonConvert.PopulateObject(json, o, Settings);
             return o;
         }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite) { JsonConvert.PopulateObject(json, objectToOverwrite, Settings); }
     }
 
     [AttributeUsage(AttributeTargets.Field)]

@@ -24,10 +24,7 @@ namespace UnityEngine
         public TextureWrapMode wrapModeU { get; set; }
         public TextureWrapMode wrapModeV { get; set; }
         public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public virtual int mipmapCount => 1;
-        public Vector2 texelSize => new Vector2(w > 0 ? 1f / w : 0f, h > 0 ? 1f / h : 0f);
-        public IntPtr GetNativeTexturePtr() { return IntPtr.Zero; }
     }
 
     /// <summary>A texture whose pixels are kept (RGBA, rows from the bottom).</summary>
@@ -36,56 +33,27 @@ namespace UnityEngine
         Color32[] pixels;
         bool mips;
         public TextureFormat format { get; private set; }
-        public bool isReadable => true;
-        public bool alphaIsTransparency { get; set; }
         public override int mipmapCount => mips ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(w, h)), 2)) : 1;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             w = Math.Max(1, width); h = Math.Max(1, height); format = textureFormat; mips = mipChain; name = "";
         }
-        public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear) : this(width, height, textureFormat, mipCount != 1, linear) { }
 
         static Texture2D Solid(string name, Color32 c) { var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name }; t.Fill(c); return t; }
-        static Texture2D white, black, gray, red, normal;
+        static Texture2D white;
         public static Texture2D whiteTexture => white ??= Solid("UnityWhite", new Color32(255, 255, 255, 255));
-        public static Texture2D blackTexture => black ??= Solid("UnityBlack", new Color32(0, 0, 0, 255));
-        public static Texture2D grayTexture => gray ??= Solid("UnityGrey", new Color32(128, 128, 128, 255));
-        public static Texture2D redTexture => red ??= Solid("UnityRed", new Color32(255, 0, 0, 255));
-        public static Texture2D normalTexture => normal ??= Solid("UnityNormalMap", new Color32(128, 128, 255, 255));
 
         Color32[] Pixels => pixels ??= new Color32[w * h];
         internal void Fill(Color32 c) { var p = Pixels; for (int i = 0; i < p.Length; i++) p[i] = c; }
-        public Color GetPixel(int x, int y) { return Pixels[Mathf.Clamp(y, 0, h - 1) * w + Mathf.Clamp(x, 0, w - 1)]; }
-        public Color GetPixel(int x, int y, int mipLevel) { return GetPixel(x, y); }
-        public Color GetPixelBilinear(float u, float v) { return GetPixel(Mathf.FloorToInt(u * w), Mathf.FloorToInt(v * h)); }
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < w && y < h) Pixels[y * w + x] = color; }
-        public void SetPixel(int x, int y, Color color, int mipLevel) { SetPixel(x, y, color); }
-        public Color[] GetPixels() { var p = Pixels; var r = new Color[p.Length]; for (int i = 0; i < p.Length; i++) r[i] = p[i]; return r; }
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = GetPixel(x + i, y + j);
-            return r;
-        }
         public Color32[] GetPixels32() { return (Color32[])Pixels.Clone(); }
         public void SetPixels(Color[] colors) { var p = Pixels; for (int i = 0; i < p.Length && i < colors.Length; i++) p[i] = colors[i]; }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
-        }
         public void SetPixels32(Color32[] colors) { var p = Pixels; Array.Copy(colors, p, Math.Min(colors.Length, p.Length)); }
-        public byte[] GetRawTextureData() { var p = Pixels; var b = new byte[p.Length * 4]; for (int i = 0; i < p.Length; i++) { b[i * 4] = p[i].r; b[i * 4 + 1] = p[i].g; b[i * 4 + 2] = p[i].b; b[i * 4 + 3] = p[i].a; } return b; }
-        public void LoadRawTextureData(byte[] data) { var p = Pixels; for (int i = 0; i < p.Length && i * 4 + 3 < data.Length; i++) p[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]); }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-        public void Compress(bool highQuality) { }
-        public bool Reinitialize(int width, int height) { w = Math.Max(1, width); h = Math.Max(1, height); pixels = null; return true; }
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { this.format = format; mips = hasMipMap; return Reinitialize(width, height); }
-        public bool Resize(int width, int height) { return Reinitialize(width, height); }
 
         /// <summary>Copies from the active render texture (or the screen, which is blank) into this
         /// texture at (destX, destY).</summary>
@@ -98,15 +66,6 @@ namespace UnityEngine
                     SetPixel(destX + x, destY + y, from != null ? from.PixelAt((int)source.x + x, (int)source.y + y) : new Color32(0, 0, 0, 255));
         }
 
-        /// <summary>Reads the size of a PNG or JPEG file; the pixels stay blank.</summary>
-        public bool LoadImage(byte[] data) { return LoadImage(data, false); }
-        public bool LoadImage(byte[] data, bool markNonReadable)
-        {
-            if (!ImageFiles.Size(data, out int iw, out int ih)) return false;
-            w = iw; h = ih; pixels = null; format = TextureFormat.RGBA32;
-            Fill(new Color32(255, 255, 255, 255));
-            return true;
-        }
         internal static Texture2D FromImageFile(string file)
         {
             var t = new Texture2D(8, 8, TextureFormat.RGBA32, true) { name = Path.GetFileNameWithoutExtension(file) };
@@ -116,29 +75,8 @@ namespace UnityEngine
         }
 
         public byte[] EncodeToPNG() { return ImageFiles.Png(w, h, Pixels, format != TextureFormat.RGB24); }
-        public byte[] EncodeToJPG() { return EncodeToJPG(75); }
         public byte[] EncodeToJPG(int quality) { return ImageFiles.Jpeg(w, h, Pixels, quality); }
         internal override Object StandInClone() { var c = (Texture2D)base.StandInClone(); c.pixels = pixels != null ? (Color32[])pixels.Clone() : null; return c; }
-    }
-
-    public static class ImageConversion
-    {
-        public static byte[] EncodeToPNG(Texture2D tex) { return tex.EncodeToPNG(); }
-        public static byte[] EncodeToJPG(Texture2D tex, int quality = 75) { return tex.EncodeToJPG(quality); }
-        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable = false) { return tex.LoadImage(data, markNonReadable); }
-    }
-
-    public struct RenderTextureDescriptor
-    {
-        public int width { get; set; }
-        public int height { get; set; }
-        public int depthBufferBits { get; set; }
-        public int msaaSamples { get; set; }
-        public RenderTextureFormat colorFormat { get; set; }
-        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat = RenderTextureFormat.Default, int depthBufferBits = 0)
-        {
-            this.width = width; this.height = height; this.colorFormat = colorFormat; this.depthBufferBits = depthBufferBits; msaaSamples = 1;
-        }
     }
 
     /// <summary>A render texture: its size and a clear colour (nothing is drawn into it).</summary>
@@ -152,47 +90,28 @@ namespace UnityEngine
         {
             w = width; h = height; this.depth = depth; this.format = format; name = "";
         }
-        public RenderTexture(RenderTextureDescriptor desc) : this(desc.width, desc.height, desc.depthBufferBits, desc.colorFormat) { antiAliasing = desc.msaaSamples; }
-        public RenderTexture(RenderTexture other) : this(other.width, other.height, other.depth, other.format) { }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
-        public bool sRGB => true;
-        public RenderTextureDescriptor descriptor => new RenderTextureDescriptor(w, h, format, depth) { msaaSamples = antiAliasing };
-        public bool Create() { created = true; return true; }
-        public bool IsCreated() { return created; }
         public void Release() { created = false; }
-        public void DiscardContents() { }
         internal Color32 PixelAt(int x, int y) { return new Color32(0, 0, 0, 255); }
 
-        public static RenderTexture GetTemporary(int width, int height) { return new RenderTexture(width, height, 0); }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) { return new RenderTexture(width, height, depthBuffer); }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) { return new RenderTexture(width, height, depthBuffer, format); }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite, int antiAliasing = 1)
-        {
-            return new RenderTexture(width, height, depthBuffer, format, readWrite) { antiAliasing = antiAliasing };
-        }
-        public static RenderTexture GetTemporary(RenderTextureDescriptor desc) { return new RenderTexture(desc); }
         public static void ReleaseTemporary(RenderTexture temp) { temp?.Release(); }
     }
 
     public static class Graphics
     {
         public static void Blit(Texture source, RenderTexture dest) { }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) { }
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) { }
-        public static void CopyTexture(Texture src, Texture dst) { }
     }
 
     /// <summary>Screen captures: nothing is drawn here, so a capture is a blank (black) image of the
     /// screen's size.</summary>
     public static class ScreenCapture
     {
-        public enum StereoScreenCaptureMode { LeftEye = 1, RightEye = 2, BothEyes = 3 }
         public static Texture2D CaptureScreenshotAsTexture() { return CaptureScreenshotAsTexture(1); }
         public static Texture2D CaptureScreenshotAsTexture(int superSize)
         {
@@ -209,7 +128,6 @@ namespace UnityEngine
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
             File.WriteAllBytes(filename, t.EncodeToPNG());
         }
-        public static void CaptureScreenshotIntoRenderTexture(RenderTexture renderTexture) { }
     }
 
     /// <summary>Image files: reading a PNG/JPEG size, and small PNG and baseline JPEG encoders.</summary>

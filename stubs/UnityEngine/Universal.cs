@@ -8,7 +8,6 @@ namespace UnityEngine.Rendering
 {
     public struct ScriptableRenderContext
     {
-        public void Submit() { }
     }
 
     public abstract class RenderPipelineAsset : ScriptableObject { }
@@ -16,7 +15,6 @@ namespace UnityEngine.Rendering
     public static class GraphicsSettings
     {
         public static RenderPipelineAsset defaultRenderPipeline { get; set; } = ScriptableObject.CreateInstance<Universal.UniversalRenderPipelineAsset>();
-        public static RenderPipelineAsset renderPipelineAsset { get { return defaultRenderPipeline; } set { defaultRenderPipeline = value; } }
         public static RenderPipelineAsset currentRenderPipeline => QualitySettings.renderPipeline != null ? QualitySettings.renderPipeline : defaultRenderPipeline;
     }
 
@@ -56,12 +54,10 @@ namespace UnityEngine.Rendering
         public VolumeParameter(T value, bool overrideState) { m_Value = value; this.overrideState = overrideState; }
         public virtual T value { get { return m_Value; } set { m_Value = value; } }
         public void Override(T x) { overrideState = true; value = x; }
-        public static implicit operator T(VolumeParameter<T> prop) { return prop.m_Value; }
         public override string ToString() { return value + " (" + overrideState + ")"; }
     }
 
     public class BoolParameter : VolumeParameter<bool> { public BoolParameter(bool value, bool overrideState = false) : base(value, overrideState) { } }
-    public class IntParameter : VolumeParameter<int> { public IntParameter(int value, bool overrideState = false) : base(value, overrideState) { } }
     public class FloatParameter : VolumeParameter<float> { public FloatParameter(float value, bool overrideState = false) : base(value, overrideState) { } }
     public class MinFloatParameter : FloatParameter
     {
@@ -75,16 +71,9 @@ namespace UnityEngine.Rendering
         public ClampedFloatParameter(float value, float min, float max, bool overrideState = false) : base(value, overrideState) { this.min = min; this.max = max; }
         public override float value { get { return m_Value; } set { m_Value = Mathf.Clamp(value, min, max); } }
     }
-    public class ClampedIntParameter : IntParameter
-    {
-        public int min, max;
-        public ClampedIntParameter(int value, int min, int max, bool overrideState = false) : base(value, overrideState) { this.min = min; this.max = max; }
-        public override int value { get { return m_Value; } set { m_Value = Mathf.Clamp(value, min, max); } }
-    }
     public class ColorParameter : VolumeParameter<Color>
     {
         public bool hdr, showAlpha = true, showEyeDropper = true;
-        public ColorParameter(Color value, bool overrideState = false) : base(value, overrideState) { }
         public ColorParameter(Color value, bool hdr, bool showAlpha, bool showEyeDropper, bool overrideState = false) : base(value, overrideState) { this.hdr = hdr; this.showAlpha = showAlpha; this.showEyeDropper = showEyeDropper; }
     }
     public class Vector2Parameter : VolumeParameter<Vector2> { public Vector2Parameter(Vector2 value, bool overrideState = false) : base(value, overrideState) { } }
@@ -94,7 +83,6 @@ namespace UnityEngine.Rendering
     public class VolumeComponent : ScriptableObject
     {
         public bool active { get; set; } = true;
-        public string displayName { get; protected set; } = "";
         /// <summary>The component's parameters (its fields of parameter types).</summary>
         public IReadOnlyList<VolumeParameter> parameters => GetType().GetFields().Where(f => typeof(VolumeParameter).IsAssignableFrom(f.FieldType)).Select(f => (VolumeParameter)f.GetValue(this)).ToList();
         public void SetAllOverridesTo(bool state) { foreach (var p in parameters) p.overrideState = state; }
@@ -112,14 +100,7 @@ namespace UnityEngine.Rendering
             components.Add(c);
             return c;
         }
-        public void Remove<T>() where T : VolumeComponent { components.RemoveAll(c => c is T); }
-        public bool Has<T>() where T : VolumeComponent { return components.Any(c => c is T); }
         public bool Has(Type type) { return components.Any(c => c.GetType() == type); }
-        public bool TryGet<T>(out T component) where T : VolumeComponent
-        {
-            component = components.OfType<T>().FirstOrDefault();
-            return component != null;
-        }
         internal override Object StandInClone()
         {
             var p = (VolumeProfile)base.StandInClone();
@@ -130,34 +111,18 @@ namespace UnityEngine.Rendering
 
     public class Volume : MonoBehaviour
     {
-        VolumeProfile own;
         public bool isGlobal = true;
         public float weight = 1f;
         public float priority;
         public float blendDistance;
         public VolumeProfile sharedProfile;
-        /// <summary>The volume's own copy of its shared profile, made on first use.</summary>
-        public VolumeProfile profile
-        {
-            get
-            {
-                if (own == null) { own = sharedProfile != null ? Instantiate(sharedProfile) : ScriptableObject.CreateInstance<VolumeProfile>(); }
-                return own;
-            }
-            set { own = value; }
-        }
-        public bool HasInstantiatedProfile() { return own != null; }
     }
 }
 
 namespace UnityEngine.Rendering.Universal
 {
     public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing, TemporalAntiAliasing }
-    public enum AntialiasingQuality { Low, Medium, High }
-    public enum CameraRenderType { Base, Overlay }
     public enum TonemappingMode { None, Neutral, ACES }
-    public enum ShadowResolution { _256 = 256, _512 = 512, _1024 = 1024, _2048 = 2048, _4096 = 4096 }
-    public enum MsaaQuality { Disabled = 1, _2x = 2, _4x = 4, _8x = 8 }
 
     public abstract class ScriptableRendererFeature : ScriptableObject
     {
@@ -195,37 +160,14 @@ namespace UnityEngine.Rendering.Universal
         }
         public float renderScale { get; set; } = 1f;
         public int msaaSampleCount { get; set; } = 1;
-        public float shadowDistance { get; set; } = 50f;
-        public int shadowCascadeCount { get; set; } = 1;
-        public bool supportsHDR { get; set; } = true;
-        public bool supportsCameraDepthTexture { get; set; }
-        public bool supportsCameraOpaqueTexture { get; set; }
-        public int maxAdditionalLightsCount { get; set; } = 4;
-        public ShadowResolution mainLightShadowmapResolution { get; set; } = ShadowResolution._2048;
-        public ShadowResolution additionalLightsShadowmapResolution { get; set; } = ShadowResolution._2048;
-        public bool useSRPBatcher { get; set; } = true;
     }
 
     public class UniversalAdditionalCameraData : MonoBehaviour
     {
         public bool renderPostProcessing { get; set; }
         public AntialiasingMode antialiasing { get; set; }
-        public AntialiasingQuality antialiasingQuality { get; set; } = AntialiasingQuality.High;
         public bool renderShadows { get; set; } = true;
-        public bool requiresDepthTexture { get; set; }
-        public bool requiresColorTexture { get; set; }
-        public bool stopNaN { get; set; }
-        public bool dithering { get; set; }
         public LayerMask volumeLayerMask { get; set; } = 1;
-        public Transform volumeTrigger { get; set; }
-        public CameraRenderType renderType { get; set; }
-        public List<Camera> cameraStack { get; } = new List<Camera>();
-    }
-
-    public class UniversalAdditionalLightData : MonoBehaviour
-    {
-        public bool usePipelineSettings { get; set; } = true;
-        public uint renderingLayers { get; set; } = 1;
     }
 
     public static class CameraExtensions
@@ -296,15 +238,9 @@ namespace Unity.Profiling
     {
         readonly string categoryName;
         public ProfilerCategory(string categoryName) { this.categoryName = categoryName; }
-        public string Name => categoryName ?? "";
         public static ProfilerCategory Render => new ProfilerCategory("Render");
-        public static ProfilerCategory Scripts => new ProfilerCategory("Scripts");
         public static ProfilerCategory Memory => new ProfilerCategory("Memory");
         public static ProfilerCategory Internal => new ProfilerCategory("Internal");
-        public static ProfilerCategory Physics => new ProfilerCategory("Physics");
-        public static ProfilerCategory Audio => new ProfilerCategory("Audio");
-        public static ProfilerCategory Animation => new ProfilerCategory("Animation");
-        public static ProfilerCategory Gui => new ProfilerCategory("GUI");
     }
 
     [Flags]
@@ -319,17 +255,8 @@ namespace Unity.Profiling
             return new ProfilerRecorder { running = true };
         }
         public bool Valid => false;
-        public bool IsRunning => running;
-        public long CurrentValue => 0;
-        public double CurrentValueAsDouble => 0;
         public long LastValue => 0;
-        public double LastValueAsDouble => 0;
-        public int Count => 0;
-        public int Capacity => 1;
-        public bool WrappedAround => false;
         public void Start() { running = true; }
-        public void Stop() { running = false; }
-        public void Reset() { }
         public void Dispose() { running = false; }
     }
 }

@@ -4,19 +4,13 @@ using System;
 
 namespace UnityEngine.Video
 {
-    public enum VideoSource { VideoClip, Url }
     public enum VideoRenderMode { CameraFarPlane, CameraNearPlane, RenderTexture, MaterialOverride, APIOnly }
-    public enum VideoAudioOutputMode { None, AudioSource, Direct, APIOnly }
-    public enum VideoAspectRatio { NoScaling, FitVertically, FitHorizontally, FitInside, FitOutside, Stretch }
 
     public sealed class VideoClip : Object
     {
         public double length { get; internal set; } = 5.0;
-        public ulong frameCount => (ulong)(length * frameRate);
-        public double frameRate { get; internal set; } = 30.0;
         public uint width { get; internal set; } = 1920;
         public uint height { get; internal set; } = 1080;
-        public string originalPath => name;
     }
 
     public sealed class VideoPlayer : Behaviour
@@ -31,28 +25,15 @@ namespace UnityEngine.Video
         public event ErrorEventHandler errorReceived;
         public event FrameReadyEventHandler frameReady;
 
-        public VideoSource source { get; set; }
         public VideoClip clip { get; set; }
         public string url { get; set; } = "";
         public VideoRenderMode renderMode { get; set; }
         public RenderTexture targetTexture { get; set; }
-        public Camera targetCamera { get; set; }
-        public float targetCameraAlpha { get; set; } = 1f;
-        public Renderer targetMaterialRenderer { get; set; }
-        public string targetMaterialProperty { get; set; } = "_MainTex";
-        public VideoAspectRatio aspectRatio { get; set; } = VideoAspectRatio.FitHorizontally;
-        public VideoAudioOutputMode audioOutputMode { get; set; } = VideoAudioOutputMode.Direct;
         public bool playOnAwake { get; set; } = true;
         public bool isLooping { get; set; }
-        public bool waitForFirstFrame { get; set; } = true;
-        public bool skipOnDrop { get; set; } = true;
-        public bool sendFrameReadyEvents { get; set; }
         public float playbackSpeed { get; set; } = 1f;
         public bool isPrepared { get; private set; }
-        public Texture texture => targetTexture;
         public double length => clip != null ? clip.length : 0.0;
-        public ulong frameCount => clip != null ? clip.frameCount : 0;
-        public float frameRate => clip != null ? (float)clip.frameRate : 0f;
         public uint width => clip != null ? clip.width : 0;
         public uint height => clip != null ? clip.height : 0;
         double Elapsed => startedAt < 0 ? 0 : (Time.unscaledTimeAsDouble - startedAt) * playbackSpeed;
@@ -67,9 +48,6 @@ namespace UnityEngine.Video
                 return false;
             }
         }
-        public bool isPaused => pausedAt >= 0;
-        public double time { get { return pausedAt >= 0 ? pausedAt : length > 0 && isLooping ? Elapsed % length : Math.Min(Elapsed, length); } set { startedAt = Time.unscaledTimeAsDouble - value / Math.Max(0.01, playbackSpeed); } }
-        public long frame { get { return (long)(time * frameRate); } set { if (frameRate > 0) time = value / frameRate; } }
         public void Prepare()
         {
             if (clip == null && string.IsNullOrEmpty(url)) { errorReceived?.Invoke(this, "No video to prepare."); return; }
@@ -84,11 +62,6 @@ namespace UnityEngine.Video
             started?.Invoke(this);
             frameReady?.Invoke(this, 0);
         }
-        public void Pause() { if (startedAt >= 0) pausedAt = Elapsed; }
         public void Stop() { startedAt = pausedAt = -1; isPrepared = false; }
-        public void SetDirectAudioMute(ushort trackIndex, bool mute) { }
-        public void SetDirectAudioVolume(ushort trackIndex, float volume) { }
-        public void EnableAudioTrack(ushort trackIndex, bool enabled) { }
-        public void SetTargetAudioSource(ushort trackIndex, AudioSource source) { }
     }
 }
