@@ -12,7 +12,6 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         float? aspectOverride;
-        Matrix4x4? projectionOverride;
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
@@ -73,12 +72,6 @@ namespace UnityEngine
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             var l = ToLocal(position);
-            if (projectionOverride.HasValue)
-            {
-                var clip = projectionOverride.Value * new Vector4(l.x, l.y, -l.z, 1f);
-                float w = clip.w != 0f ? clip.w : 1f;
-                return new Vector3(clip.x / w * 0.5f + 0.5f, clip.y / w * 0.5f + 0.5f, l.z);
-            }
             if (orthographic)
                 return new Vector3(l.x / (orthographicSize * aspect) * 0.5f + 0.5f, l.y / orthographicSize * 0.5f + 0.5f, l.z);
             float z = Mathf.Abs(l.z) < 1e-6f ? 1e-6f : l.z;

@@ -26,7 +26,6 @@ namespace UnityEngine.StandIn
     /// </summary>
     public static class Host
     {
-        static readonly List<(LogType type, string text)> log = new List<(LogType, string)>();
         static bool started;
 
         /// <summary>Seconds each frame advances when Time.captureFramerate is not set (default 1/60).</summary>
@@ -70,8 +69,8 @@ namespace UnityEngine.StandIn
             return seen.Where(a => a.GetReferencedAssemblies().Any(r => r.Name == engine)).ToArray();
         }
 
-        /// <summary>Clears the scene, time, input, GUI state and log, and starts Random from its fixed
-        /// seed, as a new player does (between tests).</summary>
+        /// <summary>Clears the scene, time, input and GUI state, and starts Random from its fixed seed, as a
+        /// new player does (between tests).</summary>
         public static void Reset()
         {
             PlayerLoop.Reset();
@@ -81,7 +80,6 @@ namespace UnityEngine.StandIn
             GUI.lastFrame = new GuiItem[0];
             GUIUtility.hotControl = 0; GUI.keyboardFocus = 0;
             Application.openedUrls.Clear();
-            log.Clear();
             started = false;
         }
 
@@ -134,7 +132,5 @@ namespace UnityEngine.StandIn
 
         /// <summary>URLs the game asked to open.</summary>
         public static IReadOnlyList<string> OpenedUrls => Application.openedUrls;
-
-        internal static void RecordLog(LogType type, string text) { lock (log) log.Add((type, text)); }
     }
 }

@@ -134,7 +134,6 @@ namespace UnityEngine
         }
 
         double playStarted = -1;
-        bool emitting;
         public MainModule main { get; } = new MainModule();
         public EmissionModule emission { get; } = new EmissionModule();
         public ShapeModule shape { get; } = new ShapeModule();
@@ -158,7 +157,7 @@ namespace UnityEngine
         internal override void StandInTick()
         {
             if (playStarted < 0 || main.loop || Now - playStarted < Span) return;
-            playStarted = -1; emitting = false;
+            playStarted = -1;
             switch (main.stopAction)
             {
                 case ParticleSystemStopAction.Destroy: Object.Destroy(gameObject); break;
@@ -169,12 +168,11 @@ namespace UnityEngine
         public void Play() { Play(true); }
         public void Play(bool withChildren)
         {
-            playStarted = Now; emitting = true;
+            playStarted = Now;
             if (withChildren) foreach (var c in GetComponentsInChildren<ParticleSystem>()) if (c != this) c.Play(false);
         }
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
-            emitting = false;
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) playStarted = -1;
             else if (playStarted >= 0) playStarted = Now - main.duration;
             if (withChildren) foreach (var c in GetComponentsInChildren<ParticleSystem>()) if (c != this) c.Stop(false, stopBehavior);

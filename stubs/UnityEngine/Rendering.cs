@@ -191,8 +191,7 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         Mesh meshValue;
-        bool ownMesh;
-        public Mesh sharedMesh { get { return meshValue; } set { meshValue = value; ownMesh = false; } }
+        public Mesh sharedMesh { get { return meshValue; } set { meshValue = value; } }
     }
 
     namespace Rendering

@@ -123,7 +123,7 @@ namespace UnityEngine
         internal static void SetSize(int width, int height) { widthValue = Math.Max(1, width); heightValue = Math.Max(1, height); safe = null; }
     }
 
-    /// <summary>Writes to the console; the host may keep the lines too.</summary>
+    /// <summary>Writes to the console.</summary>
     public static class Debug
     {
         static void Write(LogType type, object message)
@@ -131,7 +131,6 @@ namespace UnityEngine
             string text = message == null ? "Null" : message.ToString();
             string line = type == LogType.Log ? text : type + ": " + text;
             if (type == LogType.Log) Console.Out.WriteLine(line); else Console.Error.WriteLine(line);
-            StandIn.Host.RecordLog(type, text);
             Application.RaiseLog(text, "", type);
         }
         public static void Log(object message) { Write(LogType.Log, message); }
@@ -201,8 +200,7 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        int mask;
-        public static implicit operator LayerMask(int i) { return new LayerMask { mask = i }; }
+        public static implicit operator LayerMask(int i) { return new LayerMask(); }
     }
 
     [AttributeUsage(AttributeTargets.Class)]

@@ -249,14 +249,13 @@ namespace Unity.Profiling
     /// <summary>A recorder of engine counters; this stand-in has none to give, so it is never valid.</summary>
     public struct ProfilerRecorder : IDisposable
     {
-        bool running;
         public static ProfilerRecorder StartNew(ProfilerCategory category, string statName, int capacity = 1, ProfilerRecorderOptions options = ProfilerRecorderOptions.Default)
         {
-            return new ProfilerRecorder { running = true };
+            return new ProfilerRecorder();
         }
         public bool Valid => false;
         public long LastValue => 0;
-        public void Start() { running = true; }
-        public void Dispose() { running = false; }
+        public void Start() { }
+        public void Dispose() { }
     }
 }
