@@ -365,8 +365,12 @@ namespace Rallefen.Game
             yield return Still("38-a-la-cama");
 
             // 4) caricia y ronroneo
-            var awake_ = S.cats.First(c => c.moduleId == room.id && c.id != tired.id);
+            // Another cat of the room, or of the house when the demo cats, given to the emptiest
+            // rooms first, leave the tired one alone in it; the camera frames its room.
+            var awake_ = S.cats.FirstOrDefault(c => c.moduleId == room.id && c.id != tired.id)
+                ?? S.cats.First(c => c.moduleId != null && c.id != tired.id);
             ix.SelectCat(awake_.id);
+            ix.FocusRoom();
             game.Hud.Toast(b.PetCat(awake_.id).message);
             game.Crowd.Purr(awake_.id);
             yield return Frames(40);
