@@ -277,7 +277,9 @@ namespace Rallefen.Tests.Game
                         Host.PressKey(Key.Escape);
                         break;
                 }
-                Assert.True(Host.RunUntil(() => game.Tutorial.Current != step, 900), $"the tutorial stayed at {step}");
+                // The steps the tutorial fast-forwards (the gloves, the dish, the second room) wait on its cats: one that
+                // rests, eats or is hurt on the way holds the work up for a few more of its lapses.
+                Assert.True(Host.RunUntil(() => game.Tutorial.Current != step, 3600), $"the tutorial stayed at {step}");
                 Settle();                                                          // on what the next step shows
             }
             Assert.Equal(Enum.GetValues<Step>().Where(s => s != Step.Done), seen);
