@@ -345,19 +345,16 @@ namespace Rallefen.Tests.Game
             RulesData R = game.Rules;
             Host.PressKey(Key.Digit1); Host.RunFrames(90);                // the whole house in view
             // A floor piece in sight that is no feeder, litter box or station, with nothing in front of it.
+            Vector2 at = default;
             ItemTag piece = Object.FindObjectsOfType<ItemTag>().Where(t => t.GetComponent<Collider>() != null).First(t =>
             {
                 PlotLogic.FindItemModule(game.State, t.itemId, out ItemInstance i);
                 if (i == null || R.Item(i.def) is not { placement: Placement.Floor } pd || pd.kind == ItemKind.Station || Pantry.CapacityOf(R, i) > 0 || Litter.IsBox(R, i)) return false;
-                Vector2 sp = Screen(t.GetComponent<Collider>().bounds.center);
-                if (sp.y < 300 || sp.y > 950 || sp.x < 100 || sp.x > 1500) return false;
-                RaycastHit near = Physics.RaycastAll(Camera.main.ScreenPointToRay(sp), 600f, Physics.AllLayers, QueryTriggerInteraction.Collide)
-                    .Where(h => h.collider.GetComponent<ItemTag>() != null || h.collider.GetComponent<CatTag>() != null).OrderBy(h => h.distance).FirstOrDefault();
-                return near.collider != null && near.collider.GetComponent<ItemTag>() == t;
+                return Playing.Reaches(t.GetComponent<Collider>(), out at) && at.y > 300 && at.y < 950 && at.x > 100 && at.x < 1500;
             });
             ModuleInstance from = PlotLogic.Module(game.State, piece.moduleId);
             ItemDef def = R.Item(from.items.First(i => i.id == piece.itemId).def);
-            Host.MoveMouse(Screen(piece.GetComponent<Collider>().bounds.center)); Host.RunFrame();
+            Host.MoveMouse(at); Host.RunFrame();
             Host.MouseDown(); Host.RunFrames(40);
             Host.MouseUp(); Host.RunFrames(2);
             Assert.Equal(piece.itemId, game.Interaction.BubbleItemId);
