@@ -139,9 +139,9 @@ public static class Friends {
                     .ToList();
                 // Stops after dirtSpots successful spawns or 400 tries, whichever comes first, so
                 // a house where SpawnDirt keeps failing cannot loop forever. An empty playable
-                // list would make rng.Next(0) fail.
+                // list spawns nothing.
                 for (int k = 0, spawned = 0;
-                     spawned < r.social.dirtSpots && k < 400; k++)
+                     playable.Count > 0 && spawned < r.social.dirtSpots && k < 400; k++)
                     if (HouseSim.SpawnDirt(r, s, playable[rng.Next(playable.Count)], rng)) {
                         // Marks the newest spot as attack dirt, so Repaired waits until exactly
                         // these spots are cleaned.

@@ -446,7 +446,7 @@ namespace Rallefen.Core {
             switch (kind) {
                 case "dirt":
                     var spots = s.modules.Where(m => m.buildHoursLeft <= 0 && !Navigation.IsConnector(r, m)).ToList();
-                    for (int t = 0, tries = 0; t < r.social.dirtSpots && tries < 400; tries++) {
+                    for (int t = 0, tries = 0; spots.Count > 0 && t < r.social.dirtSpots && tries < 400; tries++) {
                         if (HouseSim.SpawnDirt(r, s, spots[rng.Next(spots.Count)], rng)) {
                             s.dirt[s.dirt.Count - 1].attack = true;
                             t++;
