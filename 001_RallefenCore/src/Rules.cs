@@ -127,6 +127,7 @@ namespace Rallefen.Core
         public int ruinJunk;
         public double basementTimeFactor;
         public int maxPortals;
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<EarlyBuildBand> earlyBuild;
 
         /// <summary>
@@ -140,9 +141,8 @@ namespace Rallefen.Core
             maxStations = 64;
             ruinClearMinutes = 30; ruinJunk = 3; basementTimeFactor = 1.5;
             maxPortals = 4;
-            // Newtonsoft by default reuses an existing list and adds json entries to it, so an
-            // earlyBuild array in rules.json lands after these three bands instead of replacing
-            // them.
+            // an earlyBuild array in rules.json replaces these three bands whole, since the field
+            // asks Newtonsoft to create a new list rather than add to this one.
             earlyBuild = new List<EarlyBuildBand> {
                 new EarlyBuildBand { rooms = 3, factor = 0.05 },
                 new EarlyBuildBand { rooms = 6, factor = 0.15 },
