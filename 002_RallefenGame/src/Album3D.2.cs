@@ -334,7 +334,7 @@ namespace Rallefen.Game
             pages.Render(Album.RightPage(R, spread), rtFront);
             // A drag-driven turn changes the spread before the Hud knows, so the Hud page is
             // brought into line here.
-            if (Album.SpreadOf(Hud.BookPage) != spread)
+            if (!pending && Album.SpreadOf(Hud.BookPage) != spread)
             {
                 syncing = true;
                 Hud.BookGoToPage(System.Math.Max(0, Album.LeftPage(spread)));

@@ -418,7 +418,7 @@ namespace Rallefen.Game
             RenderPage(Rallefen.Core.Album.RightPage(R, spread), rtFront, glowFront);
             // A turn started by hand never went through the hud, so the hud is brought to the
             // spread the book landed on.
-            if (Rallefen.Core.Album.SpreadOf(Hud.BookPage) != spread)
+            if (!pending && Rallefen.Core.Album.SpreadOf(Hud.BookPage) != spread)
             {
                 // The hud's BookChanged fires back into OnBookChanged. The flag stops the book
                 // from reacting to a change it made itself.
