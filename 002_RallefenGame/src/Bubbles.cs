@@ -286,6 +286,7 @@ namespace Rallefen.Game
                     // An immediate trigger that comes again while its bubble still shows keeps
                     // its glyphs rather than flickering to another line of the pool.
                     string[] same = immediate && current != null && current.fromState && current.until > now
+                                    && current.trigger == trigger
                         ? current.glyphs : data.Pick(trigger);
                     // Hold only when the same trigger is still showing. The line keeps its start,
                     // so it does not pop again, and a fresh until extends it.
