@@ -288,8 +288,8 @@ namespace Rallefen.Game
                     if (p == Profession.Explorer)
                     {
                         // The explorer's station only works while it is out, so start an outing.
-                        CatInstance cat = state.cats.First(c => rules.Profession(c) == p);
-                        if (cat.expedition == null)
+                        CatInstance? cat = state.cats.FirstOrDefault(c => rules.Profession(c) == p);
+                        if (cat != null && cat.expedition == null)
                             Log($"expedition: {backend.StartExpedition(cat.id, 1, new string[0]).message}");
                     }
                     game.Interaction.SelectStation(station.id);

@@ -306,8 +306,8 @@ namespace Rallefen.Game
 
                     if (p == Profession.Explorer)
                     {
-                        var explorer = S.cats.First(c => WorksAt(c, station));
-                        if (explorer.expedition == null)
+                        var explorer = S.cats.FirstOrDefault(c => WorksAt(c, station));
+                        if (explorer != null && explorer.expedition == null)
                         {
                             Log("expedition: " + backend.StartExpedition(explorer.id, 1, new string[0]).message);
                         }
