@@ -140,16 +140,16 @@ namespace Rallefen.Game
             // needs visits: shower, bath, scratching, sit, robot, clock time-lapse,
             // first aid, worker desk recharging the jar
             game.Rig.follow = null;
-            yield return To(Near(items.GetValueOrDefault("shower"), 1), 4, "m7-ducha", 60);
-            yield return To(Near(FindItem("bath"), 0.5f), 4, "m8-banera", 60);
-            yield return To(Near(FindItem("scratching_post"), 0.6f), 3.5f, "m9-rascador", 90);
-            yield return To(Near(items.GetValueOrDefault("armchair"), 0.5f), 5, "m10-sillon-planta-florero", 60);
-            yield return To(Near(items.GetValueOrDefault("cleaning_robot"), 0.3f), 6, "m11-robot", 120);
+            if (items.GetValueOrDefault("shower") is ItemInstance shower) yield return To(Near(shower, 1), 4, "m7-ducha", 60);
+            if (FindItem("bath") is ItemInstance bath) yield return To(Near(bath, 0.5f), 4, "m8-banera", 60);
+            if (FindItem("scratching_post") is ItemInstance post) yield return To(Near(post, 0.6f), 3.5f, "m9-rascador", 90);
+            if (items.GetValueOrDefault("armchair") is ItemInstance armchair) yield return To(Near(armchair, 0.5f), 5, "m10-sillon-planta-florero", 60);
+            if (items.GetValueOrDefault("cleaning_robot") is ItemInstance robot) yield return To(Near(robot, 0.3f), 6, "m11-robot", 120);
             // Time runs 600x only for the clock shot and is set back to 1 before the next one.
             game.timeScale = 600;
-            yield return To(Near(FindItem("clock"), 0), 3, "m12-reloj", 90);
+            if (FindItem("clock") is ItemInstance clock) yield return To(Near(clock, 0), 3, "m12-reloj", 90);
             game.timeScale = 1;
-            yield return To(Near(FindItem("first_aid_kit"), 0), 4, "m13-botiquin-cuadro-lampara", 40);
+            if (FindItem("first_aid_kit") is ItemInstance kit) yield return To(Near(kit, 0), 4, "m13-botiquin-cuadro-lampara", 40);
             var desk = S.modules.SelectMany(m => m.items).FirstOrDefault(i => i.def == "worker_desk");
             if (desk != null)
             {
