@@ -111,7 +111,7 @@ namespace Rallefen.Game
             s.dirt.Clear();
             // Only the first birth message is shown as a toast.
             foreach (string line in news.Where(e => e.Contains("gatito")).Take(1)) game.Hud.Toast(line);
-            CatInstance kitten = s.cats.FirstOrDefault(c => !r.Cat(c.def).kitten && c.moduleId == null && c.gender != "male");
+            CatInstance kitten = s.cats.FirstOrDefault(c => r.Cat(c.def).kitten && c.moduleId != null && c.gender != "male");
             Log("kitten: " + (kitten != null ? r.Cat(kitten.def).name + " in " + kitten.moduleId : "none"));
             yield return Frames(16);
             yield return Still("54-gatito");
