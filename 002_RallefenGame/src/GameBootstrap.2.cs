@@ -27,6 +27,7 @@ namespace Rallefen.Game
         /// menu is open, then clears both.
         /// </summary>
         string awayNotice;
+        bool saveUnreadable;
 
         /// <summary>
         /// Null whenever no visit is in progress; ReturnHome puts it back into the backend and
@@ -80,7 +81,7 @@ namespace Rallefen.Game
                 // An unreadable save is logged and replaced by a new game rather than stopping
                 // startup.
                 try { save = LocalBackend.Deserialize(File.ReadAllText(SavePath)); }
-                catch (Exception ex) { Debug.LogWarning("Rallefen: the save could not be read, starting a new game. " + ex.Message); }
+                catch (Exception ex) { Debug.LogWarning("Rallefen: the save could not be read, starting a new game. " + ex.Message); saveUnreadable = true; }
             }
             Backend = new LocalBackend(rules, save ?? LocalBackend.NewGame(rules, rng), rng);
             // Only a restored save is caught up to the current time; a new game has no time away.
@@ -258,6 +259,12 @@ namespace Rallefen.Game
 
         public void Save()
         {
+            // An unreadable save on disk is copied aside before the new house is first saved over it.
+            if (saveUnreadable)
+            {
+                try { File.Copy(SavePath, Path.Combine(Application.persistentDataPath, "rallefen-save-ilegible-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".json"), true); saveUnreadable = false; }
+                catch (Exception ex) { Debug.LogWarning("Rallefen: the unreadable save could not be copied aside. " + ex.Message); return; }
+            }
             try { ((LocalBackend)Backend).Save(SavePath); }
             catch (Exception ex) { Debug.LogWarning("Rallefen: could not save. " + ex.Message); }
         }

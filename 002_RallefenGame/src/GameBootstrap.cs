@@ -39,6 +39,7 @@ namespace Rallefen.Game
         private readonly List<string> events = new List<string>();
         private readonly List<string> awayEvents = new List<string>();
         private string awayNotice;
+        private bool saveUnreadable;
 
         public static string SavePath
         {
@@ -201,6 +202,7 @@ namespace Rallefen.Game
                 catch (Exception e)
                 {
                     Debug.LogWarning("Rallefen: the save could not be read, starting a new game. " + e.Message);
+                    saveUnreadable = true;
                 }
             }
             HouseLoaded = saved != null;
@@ -436,6 +438,15 @@ namespace Rallefen.Game
         {
             // Save can be called before Init has built a backend.
             if (Backend == null) return;
+            // An unreadable save on disk is copied aside before a house that is not the player's
+            // own is first saved over it; a failed copy is tried again at the next save.
+            if (saveUnreadable && !HouseLoaded)
+            {
+                var aside = System.IO.Path.Combine(Application.persistentDataPath,
+                    "rallefen-save-ilegible-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".json");
+                try { System.IO.File.Copy(SavePath, aside, true); saveUnreadable = false; }
+                catch (Exception e) { Debug.LogWarning("Rallefen: the unreadable save could not be copied aside. " + e.Message); return; }
+            }
             try { ((LocalBackend)Backend).Save(SavePath); }
             catch (Exception e) { Debug.LogWarning("Rallefen: could not save. " + e.Message); }
         }

@@ -152,6 +152,21 @@ namespace Rallefen.Tests.Game
         }
 
         [Fact]
+        public void AnUnreadableSaveIsCopiedAsideBeforeTheHouseGoneOnWithIsSavedOverIt()
+        {
+            string dir = Playing.NewDataDir();
+            Playing.Boot(dir);
+            File.WriteAllText(GameBootstrap.SavePath, "{ no es una partida");
+            Playing.Boot(dir);
+            Playing.Click("Volver");
+            Playing.Click("Continuar");
+            Host.PressKey(Key.F1); Host.RunFrames(2);
+            Playing.Click("Guardar");
+            Assert.Equal("{ no es una partida", File.ReadAllText(Directory.GetFiles(dir, "rallefen-save-ilegible-*.json").Single()));
+            Assert.NotNull(Rallefen.Core.LocalBackend.Deserialize(File.ReadAllText(GameBootstrap.SavePath)));
+        }
+
+        [Fact]
         public void EscapePausesAndTheGameGoesOnOrQuitsSaving()
         {
             GameBootstrap game = Playing.ToHouse();
