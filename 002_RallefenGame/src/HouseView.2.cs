@@ -299,7 +299,7 @@ namespace Rallefen.Game
         public void ShowBuildGrid(bool on) { if (gridOverlay != null) gridOverlay.gameObject.SetActive(on); }
 
         /// <summary>
-        /// The signature covers only what affects built geometry: position, wall look, room level,
+        /// The signature covers only what affects built geometry: position, wall and floor look, room level,
         /// build and upgrade flags, and every item's placement, skin and link. A change in any of
         /// these forces a full rebuild; anything else does not.
         /// </summary>
@@ -312,7 +312,7 @@ namespace Rallefen.Game
                 // layouts could in principle produce the same string.
                 sb.Append(m.id).Append(m.x).Append(',').Append(m.level).Append(m.wallColor).Append(m.roomLevel)
                   .Append(m.buildHoursLeft > 0 ? 'B' : 'D').Append(m.upgradeHoursLeft > 0 ? 'U' : '-')
-                  .Append(m.wallStyle).Append('|');
+                  .Append(m.wallStyle).Append(',').Append(m.floorStyle).Append('|');
                 foreach (var it in m.items)
                     sb.Append(it.id).Append(it.gx).Append(',').Append(it.gy).Append(it.rot).Append(it.skin).Append(it.link).Append(';');
             }

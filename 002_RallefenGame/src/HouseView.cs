@@ -458,7 +458,7 @@ namespace Rallefen.Game
                   .Append(m.wallColor).Append(m.roomLevel)
                   .Append(m.buildHoursLeft > 0 ? 'B' : 'D')
                   .Append(m.upgradeHoursLeft > 0 ? 'U' : '-')
-                  .Append(m.wallStyle).Append('|');
+                  .Append(m.wallStyle).Append(',').Append(m.floorStyle).Append('|');
                 foreach (var it in m.items)
                     sb.Append(it.id).Append(it.gx).Append(',').Append(it.gy).Append(it.rot)
                       .Append(it.skin).Append(it.link).Append(StationLevels.Look(it.level)).Append(';');

@@ -310,6 +310,9 @@ namespace Rallefen.Tests.Game
             string floor = lobby.floorStyle, wall = lobby.wallStyle;
             Playing.Click("Suelos");
             Assert.True(PickTile("Suelo: ", () => lobby.floorStyle != floor), "no floor tile changed the floor");
+            Host.RunFrames(3);
+            Assert.Contains(Tag<ModuleTag>(t => t.moduleId == lobby.id).GetComponentsInChildren<Renderer>(),
+                r => r.sharedMaterial != null && r.sharedMaterial.name.StartsWith("Suelo " + lobby.floorStyle));   // built again with it
             Playing.Click("Paredes");
             Assert.True(PickTile("Papel tapiz: ", () => lobby.wallStyle != wall), "no wallpaper tile changed the walls");
         }
