@@ -249,9 +249,9 @@ namespace Rallefen.Game
             {
                 var kv = items[i];
                 var def = R.Consumable(kv.Key);
-                string buff = def.speed > 0 ? $"+{def.speed:P0}" : "sin buff";
+                string buff = def != null && def.speed > 0 ? $"+{def.speed:P0}" : "sin buff";
                 GUI.Box(new Rect(0, i * 38, content.width - 24, 34), GUIContent.none);
-                GUI.Label(new Rect(8, i * 38 + 6, 420, 24), $"{def.name} ×{kv.Value} · {(def.kind == ConsumableKind.Food ? "comida" : "bebida")} {buff}", label);
+                GUI.Label(new Rect(8, i * 38 + 6, 420, 24), $"{def?.name ?? Bag.Name(R, kv.Key)} ×{kv.Value} · {(def?.kind == ConsumableKind.Food ? "comida" : "bebida")} {buff}", label);
                 if (GUI.Button(new Rect(content.width - 150, i * 38 + 3, 120, 28), "Al bolso", smallButton)) Toast(game.Backend.TakeFromPantry(kv.Key, kv.Value).message);
             }
             GUI.EndScrollView();
