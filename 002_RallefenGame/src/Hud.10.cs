@@ -85,7 +85,7 @@ namespace Rallefen.Game
             if (protectedUntil != null)
             {
                 // Only a live protection shows the badge under the sabotage disc.
-                Rect shieldBadge = Sub(r, s, 307, 261, PanelBottom, 39);
+                Rect shieldBadge = Sub(r, s, 307, 261, 120, 39);
                 MockBox(shieldBadge, Cream, AccentColors[7], 2.5f*s, shieldBadge.height*0.5f);
                 PillContent(shieldBadge, RedesignIcon("icon_hourglass", "clock"), protectedUntil, KitLabel(m.Font(21), BoldFont, TextAnchor.MiddleLeft), m.F(DockLabelH), m.F(4));
             }
