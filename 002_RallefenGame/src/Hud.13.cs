@@ -288,7 +288,7 @@ namespace Rallefen.Game
                     cx += r.width + 6f;
                     if (cx > rect.xMax - 16f - 60f) break;
                 }
-                y0 += TailHalf;
+                y0 += 40f;
             }
 
             if (fromBook)
@@ -336,10 +336,10 @@ namespace Rallefen.Game
                 var kv = contents[i];
                 var def = R.Consumable(kv.Key);
                 // P0 turns a speed of 0.15 into "+15%".
-                string buff = def.speed > 0 ? $"+{def.speed:P0}" : "sin buff";
+                string buff = def != null && def.speed > 0 ? $"+{def.speed:P0}" : "sin buff";
                 GUI.Box(new Rect(0, i * 38, board.width - 24f, 34f), GUIContent.none);
                 GUI.Label(new Rect(8, i * 38 + 6, 420f, 24f),
-                    $"{def.name} ×{kv.Value} · {(def.kind == ConsumableKind.Meal ? "comida" : "bebida")} {buff}", label);
+                    $"{def?.name ?? Bag.Name(R, kv.Key)} ×{kv.Value} · {(def?.kind == ConsumableKind.Meal ? "comida" : "bebida")} {buff}", label);
                 if (GUI.Button(new Rect(board.width - 150f, i * 38 + 3, 120f, 28f), "Al bolso", smallButton))
                     Toast(game.Backend.TakeFromPantry(kv.Key, kv.Value).message);
             }
