@@ -253,6 +253,7 @@ namespace Rallefen.Game
                 if (game.Hud.Window != HudWindow.None) game.Hud.Window = HudWindow.None;
                 else if (game.Hud.ArmedConsumable != null) game.Hud.ArmedConsumable = null;
                 else if (Mode != Mode.Play) SetMode(Mode.Play);
+                else if (dragging) { }                                 // Drag suelta el gato con Esc
                 else if (SelectedCatId != null || SelectedStationId != null || SelectedModuleId != null) ClearSelection();
                 else game.Hud.OpenMenu(MenuScreen.Pause);
             }
