@@ -60,7 +60,7 @@ namespace Rallefen.Game
         #region the taxi
         /// <summary>
         /// Each call hands out the next place number; places come back only as leaving cats have
-        /// their doors closed in Done, never below zero.
+        /// their doors closed in Done or their taxi leaves without them, never below zero.
         /// </summary>
         public int TakePlace() => waiting++;
 
@@ -162,6 +162,7 @@ namespace Rallefen.Game
                         t.x = t.stopX; t.speed = 0f;
                         // a hail waits for the passenger himself — opening for an empty kerb would step out onto no one
                         if (!t.leaving || CatWaiting(t)) { t.phase = 2; Play(t, "DoorOpen"); t.until = now + Length(t, "DoorOpen", 0.67f); }
+                        else if (game.Crowd == null || game.Crowd.Get(t.catId) == null) { waiting = Mathf.Max(0, waiting - 1); t.phase = 5; Play(t, "Depart"); t.until = now + Length(t, "Depart", 1f); } // no passenger left to wait for
                     }
                     break;
                 case 2:

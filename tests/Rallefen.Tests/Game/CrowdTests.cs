@@ -96,5 +96,23 @@ namespace Rallefen.Tests.Game
             Assert.True(Host.RunUntil(() => (agent = game.Crowd.Get(cat.id)) != null && agent.leaving == (int)CatCrowd.Dep.No, 3000), "it never walked back in");
             Assert.Equal(Navigation.Lobby(game.State).id, agent.room);
         }
+
+        [Fact]
+        public void ATaxiWhosePassengerIsReleasedAtTheKerbLeavesAndTheNextCatRides()
+        {
+            GameBootstrap game = Playing.ToSampleHouse();
+            ItemInstance table = game.State.modules.SelectMany(m => m.items).First(i => i.def == "explorer_table");
+            CatInstance[] cats = game.State.cats.Where(c => c.moduleId == null).Take(2).ToArray();
+            foreach (CatInstance cat in cats)
+            {
+                game.Backend.SummonCat(cat.id);
+                game.Backend.AssignCatToStation(cat.id, table.id);
+                Host.RunFrames(30);
+                Assert.True(game.Backend.StartExpedition(cat.id, 1, new string[0]).ok);
+                Assert.True(Host.RunUntil(() => game.Crowd.Hailing(cat.id), 6000), "it never hailed a taxi");
+                if (cat == cats[0]) Assert.True(game.Backend.ReleaseCat(cat.id).ok);      // gone before its taxi stops
+            }
+            Assert.True(Host.RunUntil(() => game.Crowd.Get(cats[1].id) == null, 6000), "the next taxi never came");
+        }
     }
 }
