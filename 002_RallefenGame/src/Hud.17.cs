@@ -12,10 +12,10 @@ namespace Rallefen.Game
 
         private struct ScreenArea { public Rect screen; }
 
-        private sealed partial class hp
+        private sealed partial class FoodShop
         {
             public List<(ConsumableDef food, int n)> food;
-            public Hud brz;
+            public Hud hud;
 
             /// <summary>
             /// Returns (price in cookies, button label, whether the tile can be bought). The entry
@@ -26,19 +26,19 @@ namespace Rallefen.Game
                 var (food, n) = this.food[i];
                 if (n > 1)
                 {
-                    this.brz.CountMark(new Rect(t.x + 10f, t.y + 6f, 60f, 30f), n);
+                    this.hud.CountMark(new Rect(t.x + 10f, t.y + 6f, 60f, 30f), n);
                 }
 
-                this.brz.DrawIcon(new Rect(t.x + 20f, t.y + Hud.DockLabelH, t.width - Hud.TailHalf, t.height - Hud.TailHalf), this.brz.ItemIconId(food.id), null);
-                int num = Bag.Count(this.brz.S, food.id);
+                this.hud.DrawIcon(new Rect(t.x + 20f, t.y + Hud.DockLabelH, t.width - Hud.TailHalf, t.height - Hud.TailHalf), this.hud.ItemIconId(food.id), null);
+                int num = Bag.Count(this.hud.S, food.id);
                 if (num > 0)
                 {
-                    this.brz.NumberBadge(new Rect(t.xMax - 36f, t.y + 6f, 30f, 30f), num);
+                    this.hud.NumberBadge(new Rect(t.xMax - 36f, t.y + 6f, 30f, 30f), num);
                 }
 
-                if (t.Contains(this.brz.HudMouse))
+                if (t.Contains(this.hud.HudMouse))
                 {
-                    this.brz.tip = food.name + ((n > 1) ? (" ×" + n) : "") + " · en el bolso: " + num;
+                    this.hud.tip = food.name + ((n > 1) ? (" ×" + n) : "") + " · en el bolso: " + num;
                 }
 
                 // The price covers the whole bundle, e.g. shopCookies 5 with n 3 gives 15. Food
@@ -49,7 +49,7 @@ namespace Rallefen.Game
             internal void Buy(int i)
             {
                 // The backend's message is shown whether the purchase succeeded or not.
-                this.brz.Toast(this.brz.game.Backend.BuyItem(this.food[i].Item1.id, this.food[i].Item2).message, this.brz.ItemIconId(this.food[i].Item1.id));
+                this.hud.Toast(this.hud.game.Backend.BuyItem(this.food[i].Item1.id, this.food[i].Item2).message, this.hud.ItemIconId(this.food[i].Item1.id));
             }
         }
 
