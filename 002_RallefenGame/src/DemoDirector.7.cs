@@ -8,7 +8,7 @@ namespace Rallefen.Game
 {
     public sealed partial class DemoDirector : MonoBehaviour
     {
-        private sealed partial class cc
+        private sealed partial class TutorialScope
         {
             public DemoDirector director;
             public GameState S;
