@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Rallefen.Tests.Game
 {
-    /// <summary>The crowd's agents follow the state (issue 7).</summary>
+    /// <summary>The crowd's agents follow the state.</summary>
     [Collection("Game")]
     public class CrowdTests
     {
