@@ -1,222 +1,369 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-
 namespace Rallefen.Core
 {
-    // salida hacia un vecino: puerta entre dos habitaciones, ascensor o portal
-    public sealed class Link
+    /// <summary>
+    /// Plot geometry: which cells exist, what occupies them and where a new module may go. Levels
+    /// below zero are earth, level zero is ruin, above is air.
+    /// </summary>
+    public static class PlotLogic
     {
-        public ModuleInstance to;
-        public LinkKind kind;
-        public int level;     // nivel donde aparece en el destino
-        public int side;      // para una puerta: por qué cara se entra (-1 o +1)
-    }
-
-    // navegación entre ambientes: puertas, escaleras, ascensores y portales
-    public static class Navigation
-    {
-        public static string Connector(RulesData r, ModuleInstance m) =>
-            r.Module(m?.def)?.connector;    // null si es una habitación normal
-        public static bool IsConnector(RulesData r, ModuleInstance m) => Connector(r, m) != null;
-        public static bool IsStairs(RulesData r, ModuleInstance m) => Connector(r, m) == "stairs";
-        public static bool IsElevator(RulesData r, ModuleInstance m) => Connector(r, m) == "elevator";
-
-        // ¿la puerta puede estar en el nivel indicado?
-        public static bool DoorAt(RulesData r, ModuleInstance m, int level) =>
-            level == m.level || (IsStairs(r, m) && level >= m.level && level < m.level + m.height);
-
-        // vecino por una cara en el nivel dado, si ambos tienen puerta a esa altura
-        public static ModuleInstance DoorNeighbour(RulesData r, GameState s,
-                                                   ModuleInstance m, int side, int level)
+        /// <summary>
+        /// Horas de constructor para levantar un módulo nuevo: las del catálogo por la banda de
+        /// las primeras habitaciones, más lentas bajo tierra, más el desescombro de las ruinas.
+        /// </summary>
+        public static double BuildHours(RulesData r, GameState s, ModuleDef def, int earthCells, int ruinCells)
         {
-            if (!DoorAt(r, m, level)) return null;
-            // The neighbour is found in the cell just past this module's edge, on the same level.
-            int gx = side < 0 ? m.x - 1 : m.x + m.width;
-            var o = PlotLogic.ModuleAt(s, gx, level);
-            // Both sides need a door at that level, so a room cannot open into the middle of a
-            // tall stair.
-            if (o == null || !DoorAt(r, o, level)) return null;
-            return o;
-        }
-
-        public static bool HasPortal(RulesData r, ModuleInstance m) =>
-            m.items.Any(i => r.Item(i.def)?.kind == ItemKind.Portal);
-
-        // terminado: sin horas de obra pendientes
-        static bool Open(ModuleInstance m) => m.buildHoursLeft <= 0;
-
-        // clave de una puerta: la x del muro en que está y el nivel, así la
-        // clave no cambia segun desde qué lado se mire la pareja
-        public static string DoorKey(ModuleInstance m, int side, int level) =>
-            (side < 0 ? m.x : m.x + m.width) + "," + level;
-        public static bool DoorClosed(GameState s, ModuleInstance m, int side, int level) =>
-            s.closedDoors.Contains(DoorKey(m, side, level));
-
-        // cerrada y sin otra salida: no puede salir solo
-        public static bool Locked(RulesData r, GameState s, ModuleInstance m)
-        {
-            // Connectors, the lobby and a missing module never count as locked.
-            if (m == null || IsConnector(r, m) || m.def == "lobby") return false;
-            bool blocked = false;
-            for (int lv = m.level; lv < m.level + m.height; lv++)
-                foreach (int side in new[] { -1, 1 })
-                    if (DoorNeighbour(r, s, m, side, lv) != null && DoorClosed(s, m, side, lv)) blocked = true;
-            // Links only contains doors that are not closed, so a count of zero here means no open
-            // door, working lift or portal is left.
-            return blocked && Links(r, s, m).Count == 0;
-        }
-
-        // salidas de un ambiente concreto: sus puertas abiertas, sus ascensores si hay
-        // luz y sus portales ligados
-        public static List<Link> Links(RulesData r, GameState s, ModuleInstance m)
-        {
-            var links = new List<Link>();
-            // An unfinished module has no exits at all, not even its portals.
-            if (!Open(m)) return links;
-            for (int lv = m.level; lv < m.level + m.height; lv++)
-                foreach (int side in new[] { -1, 1 })
-                {
-                    var o = DoorNeighbour(r, s, m, side, lv);
-                    if (o != null && Open(o) && !DoorClosed(s, m, side, lv))
-                        links.Add(new Link { to = o, kind = LinkKind.Door, level = lv, side = side });
-                }
-            // Lifts link only to other lifts stacked directly above or below in the same column,
-            // and only while services are on and there is no power cut.
-            if (IsElevator(r, m) && s.servicesOn && !s.powerCut)
-                foreach (int dl in new[] { -1, 1 })
-                {
-                    var o = PlotLogic.ModuleAt(s, m.x, m.level + dl);
-                    if (o != null && Open(o) && IsElevator(r, o))
-                        links.Add(new Link { to = o, kind = LinkKind.Elevator, level = o.level });
-                }
-            foreach (var item in m.items)
+            double hours = def.hours * EarlyBuildFactor(r, s);
+            if (earthCells > 0)
             {
-                if (item.link == null || r.Item(item.def)?.kind != ItemKind.Portal) continue;
-                var other = PlotLogic.FindItemModule(s, item.link, out _);
-                // A portal linked to an item in its own module is skipped, and so is one whose
-                // partner module is unfinished.
-                if (other != null && !ReferenceEquals(other, m) && Open(other))
-                    links.Add(new Link { to = other, kind = LinkKind.Portal, level = other.level });
+                hours *= r.plot.basementTimeFactor;
             }
-            return links;
+            return hours + ruinCells * r.plot.ruinClearMinutes / 60.0;
         }
 
-        // el ambiente por el que se llega a calle: la propia entrada o, en su defecto,
-        // el primero. null si aún no hay ninguno en la parcela
-        public static ModuleInstance Lobby(GameState s) =>
-            s.modules.FirstOrDefault(m => m.def == "lobby") ?? s.modules.FirstOrDefault();
-
-        // Lo que un gato alcanza desde un sitio, incluido dónde está
-        public static HashSet<string> Reachable(RulesData r, GameState s, ModuleInstance from)
+        /// <summary>
+        /// Factor de las bandas earlyBuild: la primera cuyo número de habitaciones terminadas
+        /// (sin lobby ni conectores) aún no se alcanza; 1 cuando ya no queda ninguna.
+        /// </summary>
+        public static double EarlyBuildFactor(RulesData r, GameState s)
         {
-            var seen = new HashSet<string>();
-            if (from == null) return seen;
-            var queue = new Queue<ModuleInstance>();
-            seen.Add(from.id);
-            queue.Enqueue(from);
-            while (queue.Count > 0)
-                foreach (var link in Links(r, s, queue.Dequeue()))
-                    if (seen.Add(link.to.id)) queue.Enqueue(link.to);
-            return seen;
-        }
-
-        // ambientes terminados a los que no se llega desde la entrada
-        public static List<ModuleInstance> Unconnected(RulesData r, GameState s)
-        {
-            var reach = Reachable(r, s, Lobby(s));
-            // Connectors are left out, so an unreachable stair or lift on its own is never
-            // reported.
-            return s.modules.Where(m => Open(m) && !IsConnector(r, m) && !reach.Contains(m.id)).ToList();
-        }
-
-        // ruta con menos saltos entre dos ambientes; null si no hay camino
-        public static List<Link> Route(RulesData r, GameState s, ModuleInstance from,
-                                       ModuleInstance to)
-        {
-            if (from == null || to == null) return null;
-            if (ReferenceEquals(from, to)) return new List<Link>();
-            // Keys are module ids; the start module maps to (null, null) so the walk back stops
-            // there.
-            var prev = new Dictionary<string, (ModuleInstance m, Link via)>();
-            var queue = new Queue<ModuleInstance>();
-            prev[from.id] = (null, null);
-            queue.Enqueue(from);
-            while (queue.Count > 0)
+            ModuleInstance lobby = Navigation.Lobby(s);
+            int rooms = 0;
+            foreach (ModuleInstance m in s.modules)
             {
-                var cur = queue.Dequeue();
-                // Breadth-first order means the first time the target is dequeued, the path to it
-                // has the fewest hops.
-                if (ReferenceEquals(cur, to)) break;
-                foreach (var link in Links(r, s, cur))
-                    if (!prev.ContainsKey(link.to.id))
+                if (m != lobby && m.buildHoursLeft <= 0 && !Navigation.IsConnector(r, m))
+                {
+                    rooms++;
+                }
+            }
+            foreach (EarlyBuildBand band in r.plot.earlyBuild)
+            {
+                if (rooms < band.rooms)
+                {
+                    return band.factor;
+                }
+            }
+            return 1.0;
+        }
+
+        public static bool InPlot(RulesData r, int x, int level)
+        {
+            // Width is exclusive and the level range is inclusive at both ends, so maxLevel itself
+            // is a valid level.
+            return x >= 0 && x < r.plot.width && level >= r.plot.minLevel && level <= r.plot.maxLevel;
+        }
+
+        /// <summary>El módulo que ocupa esa celda, o null si la celda está libre.</summary>
+        public static ModuleInstance ModuleAt(GameState s, int x, int level)
+        {
+            // Linear scan over all modules; modules never overlap when placed through
+            // CanPlaceModule, so the first hit is the only one.
+            foreach (ModuleInstance m in s.modules)
+            {
+                // A module covers x..x+width-1 and level..level+height-1; a 2×1 module at (3,0)
+                // covers (3,0) and (4,0).
+                if (x >= m.x && x < m.x + m.width && level >= m.level && level < m.level + m.height)
+                {
+                    return m;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Returns null when no module has that id; callers must check.
+        /// </summary>
+        public static ModuleInstance Module(GameState s, string id)
+        {
+            foreach (ModuleInstance m in s.modules)
+            {
+                if (m.id == id)
+                {
+                    return m;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// A built cell wins over the terrain kind, so a module underground still reports Built,
+        /// not Earth.
+        /// </summary>
+        public static CellState Cell(RulesData r, GameState s, int x, int level)
+        {
+            if (ModuleAt(s, x, level) != null)
+            {
+                return CellState.Built;
+            }
+            if (level < 0)
+            {
+                return CellState.Earth;
+            }
+            if (level == 0)
+            {
+                return CellState.Ruin;
+            }
+            return CellState.Air;
+        }
+
+        public sealed class ModulePlacement
+        {
+            public Check check;
+            /// <summary>
+            /// Counted for the caller to price or time the clearing; they do not block placement.
+            /// </summary>
+            public int ruinCells;   // celdas en ruina que hay que limpiar
+            public int earthCells;  // celdas bajo tierra que hay que excavar
+        }
+
+        /// <summary>
+        /// Checks run in order: plot bounds and overlap per cell, then adjacency, then support. The
+        /// first failure returns with the cell counts gathered so far.
+        /// </summary>
+        public static ModulePlacement CanPlaceModule(RulesData r, GameState s, ModuleDef def, int x, int level)
+        {
+            ModulePlacement r0 = new ModulePlacement { check = Check.Pass };
+            for (int cx = x; cx < x + def.width; cx++)
+            {
+                for (int cl = level; cl < level + def.height; cl++)
+                {
+                    if (!InPlot(r, cx, cl))
                     {
-                        prev[link.to.id] = (cur, link);
-                        queue.Enqueue(link.to);
+                        r0.check = Check.Fail("Fuera del terreno");
+                        return r0;
                     }
+                    CellState c = Cell(r, s, cx, cl);
+                    if (c == CellState.Built)
+                    {
+                        r0.check = Check.Fail("Ese espacio ya está construido");
+                        return r0;
+                    }
+                    if (c == CellState.Ruin)
+                    {
+                        r0.ruinCells++;
+                    }
+                    if (c == CellState.Earth)
+                    {
+                        r0.earthCells++;
+                    }
+                }
             }
-            if (!prev.ContainsKey(to.id)) return null;
-            var route = new List<Link>();
-            var step = to;
-            // The walk back follows the recorded predecessors from the target to the start, and
-            // the list is reversed afterwards.
-            while (!ReferenceEquals(step, from))
+
+            // Tiene que tocar algo ya construido (fuera de él mismo).
+            bool touches = false;
+            // Touching is checked only orthogonally; a module meeting the house only at a corner
+            // fails.
+            for (int cx = x; cx < x + def.width && !touches; cx++)
             {
-                route.Add(prev[step.id].via);
-                step = prev[step.id].m;
+                for (int cl = level; cl < level + def.height && !touches; cl++)
+                {
+                    // Neighbours inside the footprint are excluded, otherwise a module on an empty
+                    // plot could never touch itself into passing; with no modules at all every
+                    // placement fails.
+                    if (IsBuiltOutside(s, cx - 1, cl, x, level, def) || IsBuiltOutside(s, cx + 1, cl, x, level, def)
+                        || IsBuiltOutside(s, cx, cl - 1, x, level, def) || IsBuiltOutside(s, cx, cl + 1, x, level, def))
+                    {
+                        touches = true;
+                    }
+                }
             }
-            route.Reverse();
-            return route;
+            if (!touches)
+            {
+                r0.check = Check.Fail("Debe tocar la casa");
+                return r0;
+            }
+            // Only the row directly under the footprint must be fully built; at level 0 and below
+            // nothing is needed underneath.
+            if (level > 0)
+            {
+                for (int cx = x; cx < x + def.width; cx++)
+                {
+                    if (ModuleAt(s, cx, level - 1) == null)
+                    {
+                        r0.check = Check.Fail("Necesita un módulo debajo");
+                        return r0;
+                    }
+                }
+            }
+            return r0;
         }
 
-        // portales colocados en toda la parcela
-        public static int PortalCount(RulesData r, GameState s) =>
-            s.modules.Sum(m => m.items.Count(i => r.Item(i.def)?.kind == ItemKind.Portal));
-
-        // el primer portal que todavía no tiene pareja
-        public static (ModuleInstance m, ItemInstance p) PendingPortal(
-            RulesData r, GameState s, string exceptId = null)
+        /// <summary>¿Hay un ascensor justo encima o justo debajo de esta celda?</summary>
+        public static bool ElevatorColumnAt(RulesData r, GameState s, int x, int level)
         {
-            foreach (var m in s.modules)
-                foreach (var i in m.items)
-                    if (i.id != exceptId && i.link == null
-                        && r.Item(i.def)?.kind == ItemKind.Portal) return (m, i);
-            return (null, null);
+            return Navigation.IsElevator(r, ModuleAt(s, x, level - 1))
+                || Navigation.IsElevator(r, ModuleAt(s, x, level + 1));
         }
 
-        // casa portales sin pareja: el primero con el segundo y así seguido. Los
-        // ligados ya no cambian; el último, si queda suelto, espera compañero
-        public static void PairLoosePortals(RulesData r, GameState s)
+        /// <summary>
+        /// El ascensor se construye de una vez, las dos celdas.
+        /// <c>other</c> es el piso donde quieres que lleve.
+        /// </summary>
+        public static ModulePlacement CanPlaceElevatorPair(RulesData r, GameState s, ModuleDef def, int x, int level, int other)
         {
-            var loose = s.modules.SelectMany(m => m.items)
-                .Where(i => i.link == null && r.Item(i.def)?.kind == ItemKind.Portal).ToList();
-            if (loose.Count < 2) return;
-            // Pairs are made in list order, (0,1), (2,3) and so on; with an odd count the last
-            // portal stays unpaired.
-            for (int i = 0; i + 1 < loose.Count; i += 2)
+            // The two floors must be adjacent; other == level also fails here.
+            if (System.Math.Abs(other - level) != 1)
             {
-                loose[i].link = loose[i + 1].id;
-                loose[i + 1].link = loose[i].id;
+                return new ModulePlacement { check = Check.Fail("El ascensor se construye en dos pisos seguidos") };
             }
+
+            // A temporary 1×2 def so the pair is checked as one module starting at the lower
+            // floor; materials and cost fields are not copied.
+            ModuleDef pair = new ModuleDef
+            {
+                id = def.id, name = def.name,
+                width = 1, height = 2,
+                connector = def.connector,
+            };
+            return CanPlaceModule(r, s, pair, x, System.Math.Min(level, other));
         }
 
-        // una descripción breve de un conector
-        public static string Describe(RulesData r, GameState s, ModuleInstance m)
+        /// <summary>
+        /// True when the cell is built by an existing module and lies outside the footprint being
+        /// tested.
+        /// </summary>
+        private static bool IsBuiltOutside(GameState s, int cx, int cl, int x, int level, ModuleDef def)
         {
-            if (IsStairs(r, m)) return $"Une los pisos {m.level} y {m.level + 1}";
-            if (IsElevator(r, m))
+            bool insideTheNewOne = cx >= x && cx < x + def.width && cl >= level && cl < level + def.height;
+            return !insideTheNewOne && ModuleAt(s, cx, cl) != null;
+        }
+
+        public static int BuiltCells(GameState s)
+        {
+            int n = 0;
+            foreach (ModuleInstance m in s.modules)
             {
-                // The code scans down and then up along the stacked lifts in the same column;
-                // ModuleAt returning null ends the scan, because IsElevator treats null as not a
-                // lift.
-                int lo = m.level, hi = m.level;
-                while (IsElevator(r, PlotLogic.ModuleAt(s, m.x, lo - 1))) lo--;
-                while (IsElevator(r, PlotLogic.ModuleAt(s, m.x, hi + 1))) hi++;
-                return lo == hi
-                    ? "Solo un piso: apila otro ascensor encima o debajo"
-                    : $"Columna del piso {lo} al {hi}" + (s.servicesOn ? "" : " (parado: sin luz)");
+                n += m.width * m.height;
             }
-            return "";
+            return n;
+        }
+
+        /// <summary>
+        /// Capacity grows linearly with roomLevel; at level 1 it is cells × catsPerCellBase. A 2×1
+        /// room at level 3 with base 2 and per-level 1 holds 2·(2+2·1)=8.
+        /// </summary>
+        public static int CatCapacity(RulesData r, ModuleInstance m)
+        {
+            // Modules still being built contribute nothing.
+            if (m.buildHoursLeft > 0 || Navigation.IsConnector(r, m))
+            {
+                return 0;  // un conector no es sitio de descanso
+            }
+            return m.width * m.height * (r.economy.catsPerCellBase + (m.roomLevel - 1) * r.economy.catsPerCellPerLevel);
+        }
+
+        /// <summary>
+        /// Same formula as CatCapacity with the station constants; zero while building or for
+        /// connectors.
+        /// </summary>
+        public static int StationSlots(RulesData r, ModuleInstance m)
+        {
+            if (m.buildHoursLeft > 0 || Navigation.IsConnector(r, m))
+            {
+                return 0;
+            }
+            return m.width * m.height * (r.economy.stationsPerCellBase + (m.roomLevel - 1) * r.economy.stationsPerCellPerLevel);
+        }
+
+        public static int TotalCatCapacity(RulesData r, GameState s)
+        {
+            int n = 0;
+            foreach (ModuleInstance m in s.modules)
+            {
+                n += CatCapacity(r, m);
+            }
+            return n;
+        }
+
+        public static int CatsIn(GameState s, string moduleId)
+        {
+            int n = 0;
+            foreach (CatInstance c in s.cats)
+            {
+                if (c.moduleId == moduleId)
+                {
+                    n++;
+                }
+            }
+            return n;
+        }
+
+        /// <summary>
+        /// Items whose def is not in the rules are ignored.
+        /// </summary>
+        public static int StationsIn(RulesData r, ModuleInstance m)
+        {
+            int n = 0;
+            foreach (ItemInstance it in m.items)
+            {
+                ItemDef def = r.Item(it.def);
+                if (def != null && def.kind == ItemKind.Station)
+                {
+                    n++;
+                }
+            }
+            return n;
+        }
+
+        public static int StationCount(RulesData r, GameState s)
+        {
+            int n = 0;
+            foreach (ModuleInstance m in s.modules)
+            {
+                n += StationsIn(r, m);
+            }
+            return n;
+        }
+
+        public static bool HasDoor(RulesData r, GameState s, ModuleInstance m, int side, int level)
+        {
+            return Navigation.DoorNeighbour(r, s, m, side, level) != null;
+        }
+
+        /// <summary>
+        /// Returns 0 when there are no modules, which is indistinguishable from a real lowest level
+        /// of 0.
+        /// </summary>
+        public static int MinBuiltLevel(GameState s)
+        {
+            int lo = int.MaxValue;
+            foreach (ModuleInstance m in s.modules)
+            {
+                lo = System.Math.Min(lo, m.level);
+            }
+            return lo == int.MaxValue ? 0 : lo;
+        }
+
+        /// <summary>
+        /// Top level is the last occupied row, level + height − 1; also 0 when empty.
+        /// </summary>
+        public static int MaxBuiltLevel(GameState s)
+        {
+            int hi = int.MinValue;
+            foreach (ModuleInstance m in s.modules)
+            {
+                hi = System.Math.Max(hi, m.level + m.height - 1);
+            }
+            return hi == int.MinValue ? 0 : hi;
+        }
+
+        /// <summary>
+        /// item is set to null whenever the method returns null.
+        /// </summary>
+        public static ModuleInstance FindItemModule(GameState s, string itemId, out ItemInstance item)
+        {
+            foreach (ModuleInstance m in s.modules)
+            {
+                foreach (ItemInstance it in m.items)
+                {
+                    if (it.id == itemId)
+                    {
+                        item = it;
+                        return m;
+                    }
+                }
+            }
+            item = null;
+            return null;
         }
     }
 }
