@@ -30,15 +30,15 @@ namespace Rallefen.Game
                 }
 
                 this.hud.DrawIcon(new Rect(t.x + 20f, t.y + Hud.DockLabelH, t.width - Hud.TailHalf, t.height - Hud.TailHalf), this.hud.ItemIconId(food.id), null);
-                int num = Bag.Count(this.hud.S, food.id);
-                if (num > 0)
+                int inBag = Bag.Count(this.hud.S, food.id);
+                if (inBag > 0)
                 {
-                    this.hud.NumberBadge(new Rect(t.xMax - 36f, t.y + 6f, 30f, 30f), num);
+                    this.hud.NumberBadge(new Rect(t.xMax - 36f, t.y + 6f, 30f, 30f), inBag);
                 }
 
                 if (t.Contains(this.hud.HudMouse))
                 {
-                    this.hud.tip = food.name + ((n > 1) ? (" ×" + n) : "") + " · en el bolso: " + num;
+                    this.hud.tip = food.name + ((n > 1) ? (" ×" + n) : "") + " · en el bolso: " + inBag;
                 }
 
                 // The price covers the whole bundle, e.g. shopCookies 5 with n 3 gives 15. Food
@@ -61,14 +61,14 @@ namespace Rallefen.Game
             internal (int, string, bool) DrawTile(int i, Rect t)
             {
                 WallpaperDef wallpaperDef = this.packs[i];
-                bool flag = this.hud.S.wallpapers.Contains(wallpaperDef.id);
-                Texture2D texture2D = Palette.WallSwatch(wallpaperDef.pattern);
+                bool owned = this.hud.S.wallpapers.Contains(wallpaperDef.id);
+                Texture2D swatch = Palette.WallSwatch(wallpaperDef.pattern);
                 Rect position = new Rect(t.x + Hud.DockGap, t.y + Hud.DockGap, t.width - 36f, t.height - 36f);
-                if (texture2D != null)
+                if (swatch != null)
                 {
                     // A UV range of 0 to 1.5 squeezes one and a half swatch widths into each axis
                     // of the rect.
-                    GUI.DrawTextureWithTexCoords(position, texture2D, new Rect(0f, 0f, 1.5f, 1.5f));
+                    GUI.DrawTextureWithTexCoords(position, swatch, new Rect(0f, 0f, 1.5f, 1.5f));
                 }
                 else
                 {
@@ -77,19 +77,19 @@ namespace Rallefen.Game
 
                 // The checkmark is skipped when no "check" icon exists, so ownership then shows
                 // only in the tooltip and label.
-                if (flag && this.hud.HasIcon("check"))
+                if (owned && this.hud.HasIcon("check"))
                 {
                     this.hud.DrawIcon(new Rect(t.xMax - Hud.TailHalf, t.y + 6f, 34f, 34f), "check", null);
                 }
 
                 if (t.Contains(this.hud.HudMouse))
                 {
-                    this.hud.tip = "Papel tapiz: " + wallpaperDef.name + (string.IsNullOrEmpty(wallpaperDef.season) ? "" : (" · " + wallpaperDef.season)) + (flag ? " · ya es tuyo" : "");
+                    this.hud.tip = "Papel tapiz: " + wallpaperDef.name + (string.IsNullOrEmpty(wallpaperDef.season) ? "" : (" · " + wallpaperDef.season)) + (owned ? " · ya es tuyo" : "");
                 }
 
                 // An owned pack keeps its price but is not buyable, and its label changes to say
                 // so.
-                return (wallpaperDef.cookies, flag ? "Ya es tuyo" : ("Comprar el papel " + wallpaperDef.name), !flag);
+                return (wallpaperDef.cookies, owned ? "Ya es tuyo" : ("Comprar el papel " + wallpaperDef.name), !owned);
             }
 
             internal void Buy(int i)
