@@ -155,7 +155,7 @@ namespace Rallefen.Game
             if (keys != null && !game.Hud.Typing) Hotkeys(keys);
             // With no keyboard on touch devices, Back comes from KeyCode.Escape in the legacy
             // Input manager, which Unity maps to the Android back button.
-            if (!game.demo && TouchInput.Active && keys == null && BackPressed(keys)) Back();
+            if (!game.demo && TouchInput.Active && keys == null && BackPressed(keys) && !dragging) Back();
 
             bool overUi = (TouchInput.Active ? game.Hud.PointerAt(TouchInput.Position) : game.Hud.PointerOverUI)
                 || game.Hud.BlockWorldInput || game.Hud.Window == HudWindow.Book;
@@ -564,7 +564,7 @@ namespace Rallefen.Game
             }
             DragTargetId = DropTarget(ray, S.cats.FirstOrDefault(c => c.id == SelectedCatId));
             // Escape cancels the drag. The cat is released with no target and no throw.
-            bool cancel = Keyboard.current != null && Keyboard.current.escapeKey.wasPressedThisFrame;
+            bool cancel = BackPressed(Keyboard.current);
             if (mouse.Up || cancel)
             { DragTargetId = null; Drop(ray, cancel); }
         }
